@@ -1,0 +1,1258 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+
+namespace QuaroNia
+{
+    public partial class MainWindow : Window
+    {
+        private void RefreshEffectsGrid()
+        {
+            if (_fxGrid == null) return;
+            _fxGrid.Children.Clear();
+            for (int slot = 0; slot < 9; slot++)
+            {
+                int s = slot;
+                var b = MakeButton(EffectLabel(s), "default", (_, __) => PlayEffect(s));
+                b.Margin = new Thickness(4);
+                b.MinHeight = 56;
+                AutomationProperties.SetName(b, "Tocar " + EffectLabel(s));
+                _fxGrid.Children.Add(b);
+            }
+            ApplyStyleRecursive(_fxGrid, ThemePalette.ForName(_prefs.Theme),
+                14d * (_prefs.FontScale / 100d));
+        }
+
+        private void ShowEffectsConfigDialog()
+        {
+            var dlg = CreateStyledDialog("Configurar efeitos sonoros", 620, 620);
+            var stack = new StackPanel { Margin = new Thickness(16) };
+            stack.Children.Add(new TextBlock
+            {
+                Text = "Escolha um arquivo de áudio (até 10 MB) para cada número. Ctrl e o número tocam o efeito na sala ou na chamada.",
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 0, 0, 10),
+            });
+            for (int i = 0; i < 9; i++)
+            {
+                int slot = i;
+                var label = new TextBlock { Text = EffectLabel(slot), FontWeight = FontWeights.Bold, Margin = new Thickness(0, 8, 0, 4) };
+                var row = new WrapPanel();
+                var chooseBtn = MakeButton("Escolher arquivo para o efeito " + (slot + 1), "primary", (_, __) => ChooseEffectFile(slot));
+                var testBtn = MakeButton("Ouvir", "default", (_, __) => PlayEffect(slot));
+                AutomationProperties.SetName(testBtn, "Ouvir o efeito " + (slot + 1) + " só para mim");
+                var removeBtn = MakeButton("Remover", "danger", (_, __) => RemoveEffect(slot));
+                AutomationProperties.SetName(removeBtn, "Remover o efeito " + (slot + 1));
+                foreach (var b in new[] { chooseBtn, testBtn, removeBtn })
+                {
+                    b.Margin = new Thickness(0, 0, 8, 4);
+                    row.Children.Add(b);
+                }
+                stack.Children.Add(label);
+                stack.Children.Add(row);
+            }
+            var closeBtn = MakeButton("Fechar (Esc)", "default", (_, __) => dlg.Close());
+            closeBtn.IsCancel = true; closeBtn.Margin = new Thickness(0, 14, 0, 0);
+            closeBtn.HorizontalAlignment = HorizontalAlignment.Right;
+            stack.Children.Add(closeBtn);
+            KeyboardNavigation.SetTabNavigation(stack, KeyboardNavigationMode.Cycle);
+            dlg.Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = stack };
+            ApplyStyleRecursive(stack, ThemePalette.ForName(_prefs.Theme),
+                14d * (_prefs.FontScale / 100d));
+            dlg.PreviewKeyDown += HandleEffectShortcut;
+            dlg.ShowDialog();
+        }
+
+        // ---- Tempo real ------------------------------------------------------
+        // O servidor envia eventos de salas/avisos/chamadas. Em caso de falha, o
+        // polling atual continua reconciliando o estado.
+
+        private void StartRealtime()
+        {
+            // Reset of the event cursor (-1) forces the polling branch to acquire a fresh version
+            // before its first poll, and the inbox ids at -1 let the first message or note after a
+            // restart count as new.
+            _realtimeGeneration++;
+            _realtimeVersion = -1;
+            _realtimeBoot = null;
+            _inboxMessageId = -1;
+            _inboxNoteId = -1;
+            _inboxSupported = true;
+            _realtimeEverConnected = false;
+            _realtimeLostSounded = false;
+            // Fire-and-forget: the loop ends on its own once the generation changes or the session
+            // is no longer authenticated.
+            _ = RealtimeLoopAsync(_realtimeGeneration);
+        }
+
+        private void StopRealtime()
+        {
+            // Only the generation bump is needed to stop the loop; clearing _realtimeEverConnected
+            // keeps the next login from sounding "connection lost" before a first successful
+            // connection.
+            _realtimeGeneration++;
+            _realtimeEverConnected = false;
+            SetRealtimeConnected(false);
+        }
+
+        private void SetRealtimeConnected(bool connected)
+        {
+            // Repeated calls with the same state are ignored, so the earcons, polling interval and
+            // music panel only react to real transitions.
+            if (_realtimeConnected == connected) return;
+            _realtimeConnected = connected;
+            // "Problema de conexão" / "Conexão normalizada": a fala visível de
+            // navegação não cobre queda e recuperação do canal em tempo real.
+            // Só após uma conexão já estabelecida, para não tocar ao subir o
+            // app; rearmar a cada queda e avisar só a recuperação; e só enquanto
+            // logado — uma falha na tela de login (credenciais erradas) não som.
+            if (connected)
+            {
+                if (_realtimeLostSounded) _audio.PlayEarconFireAndForget("connectionRestored");
+                _realtimeLostSounded = false;
+                _realtimeEverConnected = true;
+            }
+            else if (_realtimeEverConnected && _api.IsAuthenticated && !_realtimeLostSounded)
+            {
+                _audio.PlayEarconFireAndForget("connectionLost");
+                _realtimeLostSounded = true;
+            }
+            AdjustPollingInterval();
+            _musicPanel?.SetRealtime(connected);
+        }
+
+        /// <summary>
+        /// Tries the WebSocket first; once it reports it could not connect, the loop stays on long
+        /// polling for the rest of this generation and never returns to the WebSocket.
+        /// </summary>
+        private async Task RealtimeLoopAsync(int generation)
+        {
+            // Backoff doubles on each failure and wraps back to the base once it reaches 15 s:
+            // WebSocket 1, 2, 4, 8, 16 s, then 1 s again; polling 2, 4, 8, 16 s, then 2 s, each
+            // plus random jitter.
+            var wsBaseDelay = TimeSpan.FromSeconds(1);
+            var wsDelay = wsBaseDelay;
+            var pollingBaseDelay = TimeSpan.FromSeconds(2);
+            var pollingDelay = pollingBaseDelay;
+            var useWebSocket = true;
+            while (true)
+            {
+                if (_realtimeGeneration != generation || !_api.IsAuthenticated) return;
+                try
+                {
+                    if (useWebSocket)
+                    {
+                        var connected = await _api.RunRealtimeAsync(
+                            events =>
+                            {
+                                // Events are applied on the UI thread; the returned bool tells the
+                                // transport whether to keep reading, so a stale generation or a
+                                // logout closes the socket.
+                                Dispatcher.BeginInvoke((Action)(() => ApplyRealtimeEvents(generation, events)));
+                                return !(_realtimeGeneration != generation || !_api.IsAuthenticated);
+                            },
+                            _ =>
+                            {
+                                Dispatcher.BeginInvoke((Action)(() =>
+                                {
+                                    if (_realtimeGeneration != generation) return;
+                                    // A successful open resets the backoff; the write happens on
+                                    // the UI thread, so the loop's next failure reads the reset
+                                    // value.
+                                    wsDelay = wsBaseDelay;
+                                    SetRealtimeConnected(true);
+                                }));
+                            });
+                        // RunRealtimeAsync returning after a successful connection means the
+                        // stream ended normally, and the loop reconnects at once without delay.
+                        if (_realtimeGeneration != generation || !_api.IsAuthenticated) return;
+                        if (!connected)
+                        {
+                            useWebSocket = false;
+                            continue;
+                        }
+                    }
+                    else
+                    {
+                        var topics = TopicsForRealtimeState();
+                        // Polling needs a server version to resume from; after acquiring it the
+                        // loop restarts so that the poll uses the updated _realtimeVersion.
+                        if (_realtimeVersion < 0)
+                        {
+                            await _api.AcquireRealtimeVersionAsync(topics);
+                            if (_realtimeGeneration != generation || !_api.IsAuthenticated) return;
+                            continue;
+                        }
+                        // 20.0 is passed as the long-poll wait, so a quiet server still answers
+                        // within that bound.
+                        var response = await _api.PollRealtimeAsync(_realtimeVersion, 20.0, topics);
+                        if (_realtimeGeneration != generation || !_api.IsAuthenticated) return;
+                        // Invoke, not BeginInvoke: events must be applied before the next poll
+                        // reads _realtimeVersion, or the same range would be fetched twice.
+                        Dispatcher.Invoke(() => ApplyRealtimeEvents(generation, response.Events));
+                        pollingDelay = pollingBaseDelay;
+                        // Polling counts as "not connected" on purpose, so AdjustPollingInterval
+                        // keeps the regular polling active alongside the fallback.
+                        SetRealtimeConnected(false);
+                    }
+                }
+                catch
+                {
+                    if (_realtimeGeneration != generation || !_api.IsAuthenticated) return;
+                    // Não rola/anuncia durante queda; apenas reconecta e reconcilia.
+                    if (useWebSocket)
+                    {
+                        Dispatcher.BeginInvoke((Action)(() => SetRealtimeConnected(false)));
+                        // A new Random per failure is enough here; jitter of 0–500 ms (0–1000 ms
+                        // for polling) spreads reconnects of many clients after a server restart.
+                        var jitter = TimeSpan.FromMilliseconds(new Random().Next(0, 501));
+                        await Task.Delay(wsDelay + jitter);
+                        // The backoff is only advanced if this loop is still current, so a stopped
+                        // loop does not touch shared state.
+                        if (_realtimeGeneration == generation)
+                            wsDelay = wsDelay.TotalSeconds >= 15 ? wsBaseDelay : TimeSpan.FromMilliseconds(wsDelay.TotalMilliseconds * 2);
+                    }
+                    else
+                    {
+                        Dispatcher.BeginInvoke((Action)(() => SetRealtimeConnected(false)));
+                        var jitter = TimeSpan.FromMilliseconds(new Random().Next(0, 1001));
+                        await Task.Delay(pollingDelay + jitter);
+                        if (_realtimeGeneration == generation)
+                            pollingDelay = pollingDelay.TotalSeconds >= 15 ? pollingBaseDelay : TimeSpan.FromMilliseconds(pollingDelay.TotalMilliseconds * 2);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// topics or rooms being null, a "resync" topic, or an empty room list means continuity was
+        /// lost; everything is then reloaded without sounds or announcements.
+        /// </summary>
+        private async Task ApplyRealtimeTopicsAsync(List<string> topics, List<string> rooms)
+        {
+            // Refresh amplo apenas para perda de continuidade/recuperação ou
+            // ausência de topics. Falhas tentam resync; nunca marcam consumido.
+            // Um topic reconhecido faz apenas o refresh do snapshot respectivo.
+            // Nunca reproduz alertas em fetch/resync de inicialização.
+            if (topics == null || rooms == null || topics.Exists(t => t == "resync") || _rooms.Count == 0)
+            {
+                await LoadRooms();
+                // force: true re-reads the call state even when nothing looks changed; announce
+                // and playSound are false so a resync does not repeat alerts already heard.
+                await ApplyCallStateAsync(force: true, announce: false, playSound: false);
+                await ApplyUnreadNotesAsync();
+                await CheckIncomingMessageAsync();
+                await ProcessMusicSourceRequestsAsync();
+                return;
+            }
+            var refreshedCall = false;
+            var bulletinFailed = false;
+            foreach (var topic in topics)
+            {
+                try
+                {
+                    switch (topic)
+                    {
+                        case "rooms":
+                            await RefreshRealtimeRoomsAsync();
+                            break;
+                        case "call.state":
+                            // Records that the call was already refreshed so the fallback check
+                            // after the loop does not query it a second time.
+                            refreshedCall = true;
+                            await ApplyCallStateAsync(force: false, announce: true, playSound: true);
+                            break;
+                        case "notes":
+                            await ApplyUnreadNotesAsync();
+                            break;
+                        case "inbox.private":
+                            await CheckIncomingMessageAsync();
+                            break;
+                        case "music.source":
+                            await ProcessMusicSourceRequestsAsync();
+                            break;
+                        case "bulletins":
+                            if (!await _api.UpdateBulletinFromRealtimeAsync(_prefs))
+                                bulletinFailed = true;
+                            break;
+                        default:
+                            if (ApiClient.TryGetRoomId(topic, out var roomId))
+                            {
+                                var room = _rooms.FirstOrDefault(r => r.id == roomId);
+                                // A topic for a room not in the local list needs the full
+                                // LoadRooms; a known room only needs the lighter non-interactive
+                                // refresh.
+                                await (room == null ? LoadRooms() : RefreshRealtimeRoomsAsync(interactive: false));
+                                break;
+                            }
+                            if (topic?.StartsWith("user:", StringComparison.Ordinal) == true)
+                            {
+                                await ApplyUnreadNotesAsync();
+                                await CheckIncomingMessageAsync();
+                                break;
+                            }
+                            // Any unrecognised topic falls back to a full refresh, which here does
+                            // announce and play sounds because it reflects a live event.
+                            await LoadRooms();
+                            await ApplyCallStateAsync(force: true, announce: true, playSound: true);
+                            await ApplyUnreadNotesAsync();
+                            await CheckIncomingMessageAsync();
+                            break;
+                    }
+                }
+                catch
+                {
+                    // On the first failing topic the rest of the batch is skipped; rooms and the
+                    // bulletin are reloaded instead, and a failed reload is marked so the bulletin
+                    // is tried once more below.
+                    try { await LoadRooms(); }
+                    catch { bulletinFailed = true; }
+                    bulletinFailed |= !await _api.UpdateBulletinFromRealtimeAsync(_prefs);
+                    break;
+                }
+            }
+            // The call state is always reconciled quietly after a batch; if that fails, the cached
+            // call state is shown instead of leaving it stale.
+            if (!refreshedCall)
+            {
+                try { await ApplyCallStateAsync(force: false, announce: false, playSound: false); }
+                catch { LoadCachedCallState(); }
+            }
+            // UpdateBulletinFromRealtimeAsync falha de forma controlada sem
+            // invalidar o snapshot/estado da sessão, inclusive durante login.
+            // Quando o topic chega, reconcilia apenas o boletim: nunca dispara
+            // o resync amplo de salas/chamada/inbox ou repete eventos.
+            if (bulletinFailed)
+                try { await _api.UpdateBulletinFromRealtimeAsync(_prefs); }
+                catch (Exception ex) { LogBackgroundProblem("atualizar boletim do tempo real", ex); }
+        }
+
+        private async Task CheckPrivateInboxAsync()
+        {
+            // Alerta e aviso da central individual independem de o chat aberto
+            // ser o privado: o servidor só traz mensagem não-lida, e marca como
+            // lida apenas a do chat aberto — as demais geram som uma única vez.
+            await ApplyUnreadNotesAsync();
+            // Only with the private ("terminal") chat open and a target set is the quick check
+            // done; otherwise only the unread notes above are handled.
+            if (chatDialogScope != "terminal" || string.IsNullOrEmpty(chatDialogTarget)) return;
+            try
+            {
+                var msg = await _api.PrivateMessageQuickCheckAsync(chatDialogTarget);
+                // Comparing with the last id shown keeps a message the server returns again from
+                // being appended twice.
+                if (msg == null || msg.id == _inboxMessageId) return;
+                _inboxMessageId = msg.id;
+                AppendChatLine($"Nova mensagem privada de {msg.from_username}: {msg.text}");
+            }
+            catch (Exception ex)
+            {
+                LogBackgroundProblem("consultar a caixa individual", ex);
+            }
+        }
+
+        private ComboBox AddAudioCombo(Panel parent, string label, string help)
+        {
+            var lbl = new TextBlock { Text = label, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 4) };
+            var cb = new ComboBox { MinHeight = 40, Margin = new Thickness(0, 0, 0, 6) };
+            // The accessible name drops the trailing colon so screen readers read "Canais", not
+            // "Canais:".
+            AutomationProperties.SetName(cb, label.TrimEnd(':'));
+            if (!string.IsNullOrEmpty(help)) AutomationProperties.SetHelpText(cb, help);
+            parent.Children.Add(lbl);
+            parent.Children.Add(cb);
+            return cb;
+        }
+
+        private static void AddItem(ComboBox cb, string text, object tag, bool selected)
+        {
+            var item = new ComboBoxItem { Content = text, Tag = tag };
+            cb.Items.Add(item);
+            if (selected) cb.SelectedItem = item;
+        }
+
+        private RoomAudioEditor BuildRoomAudioEditor(Panel parent, RoomAudioDto start)
+        {
+            var a = start ?? RoomAudioDto.Default();
+            var ed = new RoomAudioEditor();
+            ed.Application = AddAudioCombo(parent, "Aplicação do áudio:", "Voz usa filtros de eco, ruído e volume automático. Música desliga os filtros para o som sair fiel.");
+            AddItem(ed.Application, "Voz (VoIP) — padrão", "voip", a.application != "music");
+            AddItem(ed.Application, "Música (sem filtros de eco, ruído e volume)", "music", a.application == "music");
+            ed.Rate = AddAudioCombo(parent, "Taxa de amostragem:", null);
+            foreach (var r in RoomAudioRates)
+                AddItem(ed.Rate, (r / 1000) + " kHz" + (r == 48000 ? " — padrão" : ""), r, r == a.sample_rate);
+            // A stored rate not in RoomAudioRates selects the last entry, which is expected to be
+            // the 48 kHz default.
+            if (ed.Rate.SelectedItem == null) ed.Rate.SelectedIndex = RoomAudioRates.Length - 1;
+            ed.Channels = AddAudioCombo(parent, "Canais:", null);
+            AddItem(ed.Channels, "Mono — padrão", 1, a.channels != 2);
+            AddItem(ed.Channels, "Estéreo", 2, a.channels == 2);
+            ed.Bitrate = AddAudioCombo(parent, "Taxa de bits:", "Quanto maior, melhor a qualidade e maior o uso de internet de quem fala.");
+            foreach (var b in RoomAudioBitrates)
+                AddItem(ed.Bitrate, b + " kbps" + (b == 128 ? " — padrão" : ""), b, b == a.bitrate_kbps);
+            // A bitrate outside RoomAudioBitrates is kept as an extra item, so saving without
+            // touching the combo does not change it.
+            if (ed.Bitrate.SelectedItem == null)
+                AddItem(ed.Bitrate, a.bitrate_kbps + " kbps", a.bitrate_kbps, true);
+            ed.Fec = AddAudioCombo(parent, "Correção de erros (FEC):", "Recupera pedaços de voz perdidos quando a internet falha.");
+            AddItem(ed.Fec, "Ligada — padrão", true, a.fec);
+            AddItem(ed.Fec, "Desligada", false, !a.fec);
+            ed.Dtx = AddAudioCombo(parent, "Transmissão descontínua (DTX):", "Ligada, não envia nada enquanto a pessoa está em silêncio.");
+            AddItem(ed.Dtx, "Desligada — padrão", false, !a.dtx);
+            AddItem(ed.Dtx, "Ligada", true, a.dtx);
+            return ed;
+        }
+
+        private RoomAudioDto AudioOfRoom(string roomId)
+        {
+            // Null means "no room"; a room that is unknown or has no audio settings reads as the
+            // defaults.
+            if (string.IsNullOrEmpty(roomId)) return null;
+            foreach (var r in _rooms)
+                if (r.id == roomId) return r.audio ?? RoomAudioDto.Default();
+            return RoomAudioDto.Default();
+        }
+
+        private void ShowRoomAudioDialog(RoomDto room)
+        {
+            if (room == null) return;
+            // Editing is allowed for administrators and the room owner; everyone else only hears
+            // the current settings announced.
+            var canEdit = IsAdmin || (_me != null && room.owner_id == _me.id);
+            var current = room.audio ?? RoomAudioDto.Default();
+            if (!canEdit)
+            {
+                Announce("Áudio da sala " + room.title + ": " + current.Describe() + ". Só quem criou a sala ou um administrador pode mudar.", true);
+                return;
+            }
+            var dlg = CreateStyledDialog("Áudio da sala " + room.title, 520, 640);
+            var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            var stack = new StackPanel { Margin = new Thickness(16) };
+            var help = new TextBlock
+            {
+                Text = "Configuração atual: " + current.Describe() + ".",
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 0, 0, 8),
+            };
+            stack.Children.Add(help);
+            var ed = BuildRoomAudioEditor(stack, current);
+            var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
+            var cancelBtn = MakeButton("Cancelar (Esc)", "default", (_, __) => dlg.Close());
+            cancelBtn.IsCancel = true; cancelBtn.Margin = new Thickness(0, 0, 8, 0);
+            var saveBtn = MakeButton("Salvar áudio da sala", "primary", async (_, __) =>
+            {
+                var dto = ed.Build();
+                try
+                {
+                    var result = await _api.RoomAudioAsync(room.id, dto);
+                    // The server's echo is preferred; if it returns no room, the values sent are
+                    // assumed to have been applied.
+                    room.audio = result.room != null ? result.room.audio : dto;
+                    await LoadRooms();
+                    Announce("Áudio da sala " + room.title + " atualizado: " + (room.audio ?? dto).Describe() + ".", true);
+                    dlg.Close();
+                }
+                catch (ApiException ax)
+                {
+                    Announce("Não foi possível salvar: " + ax.Message, true);
+                }
+            });
+            saveBtn.IsDefault = true;
+            buttons.Children.Add(cancelBtn);
+            buttons.Children.Add(saveBtn);
+            stack.Children.Add(buttons);
+            KeyboardNavigation.SetTabNavigation(stack, KeyboardNavigationMode.Cycle);
+            scroll.Content = stack;
+            dlg.Content = scroll;
+            ApplyStyleRecursive(stack, ThemePalette.ForName(_prefs.Theme),
+                14d * (_prefs.FontScale / 100d));
+            dlg.Loaded += (_, __) => ed.Application.Focus();
+            dlg.ShowDialog();
+        }
+
+        private async Task ApplyJoinedRoomAudioIfChangedAsync()
+        {
+            try
+            {
+                var rooms = await _api.RoomsAsync();
+                // Substitui o snapshot e as listas inteiras: salas encerradas
+                // removidas e ordem/reagregações do servidor refletidas, em vez
+                // de só atualizar o áudio de uma sala ainda presente localmente.
+                _rooms.Clear();
+                _rooms.AddRange(rooms);
+                if (rooms.Count > 0) await RefreshRoomsAndMusicPanelAsync(rooms);
+                var joined = rooms.FirstOrDefault(r => r.id == _joinedRoomId);
+                // A joined room that is gone or has no audio settings compares as the defaults, so
+                // the capture is reconfigured back to them.
+                var audio = (joined == null ? RoomAudioDto.Default() : joined.audio ?? RoomAudioDto.Default()).SignalingKey();
+                // Only an active WebRTC connection whose signature actually differs is
+                // reconfigured, avoiding a needless capture restart.
+                if (_rtcConnection != null && audio != _joinedAudioSignature)
+                    await ApplyAudioCaptureAsync(preserveChannel: true, announce: false);
+                UpdateMenuLabels();
+            }
+            catch (Exception ex) when (ex is ApiException || ex is InvalidOperationException)
+            {
+                // O reconfigure tem a própria falha declarada. Uma falha somente
+                // do snapshot é lista obsoleta, não transporte WebRTC inválido.
+                LogBackgroundProblem("atualizar a sala atual após alteração de áudio", ex);
+            }
+            // Falhas imprevistas sobem ao wrapper para fechar o canal como
+            // transporte possivelmente inválido e preservar presença/conta.
+        }
+
+        private async Task AnnounceRealVoiceQualityAsync()
+        {
+            // Pede ao navegador do canal as configurações REAIS de captura, fluxo
+            // de transmissão e os limites verificados do lado do transmissor e da
+            // conexão — exatamente o que viaja no WebRTC.
+            var raw = await EvalJsAsync(@"(async () => {
+  const st = window.__quaronia.captureStatus;
+  let sender = null, pair = null;
+  if (window.__quaronia.peer) {
+    const senders = window.__quaronia.peer.getSenders().filter(s => s.track && s.track.kind === 'audio');
+    const sender = senders.find(s => s.track.enabled && !s.track.muted) || (st.applied ? senders[0] : null);
+    if (sender) {
+      const pm = await sender.getParameters();
+      const e = (pm.encodings || [])[0] || {};
+      const track = sender.track.getSettings();
+      const wire = window.__quaronia.applied || {};
+      const codec = pm.codecs && pm.codecs.length ? pm.codecs[0] : null;
+      const codecMime = codec && codec.mimeType ? codec.mimeType : '';
+      const codecParams = codec && codec.sdpFmtpLine ? codec.sdpFmtpLine : '';
+      let mime = codecMime || 'Opus';
+      if (st.playing && st.playback.codec) { const c = st.playback.codec; mime = (c.mimeType||'') + (c.sdpFmtpLine ? '; ' + c.sdpFmtpLine : ''); }
+      const clock = codecMime.includes('/') ? Number(codecMime.split('/')[1]) : 0;
+      const trackRate = Number(track.sampleRate) || 0;
+      const config = {
+        transport: window.__quaronia.peer.getReceivers().some(r => r.track && r.track.kind === 'audio') ? 'bidirecional' : 'transmissão',
+        codec: codecMime || 'Opus',
+        codecParameters: codecParams,
+        channels: codec && codec.channels ? Number(codec.channels) : (Number(track.channelCount) || 1),
+        wireSampleRate: clock,
+        captureSampleRate: trackRate || st.audio?.sampleRate || 0,
+        wireBitrate: wire.bitrate || e.maxBitrate || pm.encodings?.[0]?.maxBitrate || 0,
+        dtx: wire.dtx === true,
+        ptime: pm.encodings?.[0]?.ptime || 20,
+        local: {
+          sampleRate: st.audio?.sampleRate || trackRate || 0,
+          channels: Number(track.channelCount) || 0,
+          echoCancellation: track.echoCancellation === true,
+          noiseSuppression: track.noiseSuppression === true,
+          autoGainControl: track.autoGainControl === true,
+          pipelineApplication: st.pipelineApplication || 'não calculado',
+          denoiseActive: !!st.pipelineStats?.noise,
+        },
+      };
+      if (st.playing && st.playback.codec) {
+        const c = st.playback.codec;
+        config.playback = {
+          codec: c.mimeType || '',
+          codecParameters: c.sdpFmtpLine || '',
+          channels: Number(c.channels) || 1,
+          sampleRate: st.playback.audioContext?.sampleRate || c.clockRate || 0,
+        };
+      }
+      return JSON.stringify(config);
+    } else if (pair && (pair.availableOutgoingBitrate || pair.currentRoundTripTime !== undefined)) {
+      return JSON.stringify('Conexão: estimativa de saída ' + (pair.availableOutgoingBitrate) + ' bits por segundo; tempo de ida e volta ' + pair.currentRoundTripTime + ' segundos');
+    }
+    return JSON.stringify('Envio de voz: desconectado');
+  }
+  return JSON.stringify(null);
+})()").ConfigureAwait(false);
+            // The script always returns a JSON string or JSON null; null deserializes to a null
+            // summary and is announced as no answer.
+            var summary = new JavaScriptSerializer().Deserialize<string>(raw);
+            Dispatcher.Invoke(() =>
+            {
+                AnnounceAndPushToTalk("Qualidade verificada no transporte WebRTC: " + (summary ?? "sem resposta do navegador"), true);
+                // Cleared on the UI thread after the announcement, so a new quality request cannot
+                // overlap this one.
+                _qualityRequestInFlight = false;
+            });
+        }
+
+        /// <summary>
+        /// Reads one key from an SDP fmtp line, e.g. "minptime=10;useinbandfec=1" with key
+        /// "useinbandfec" gives "1"; a missing key gives null and a null fmtp throws.
+        /// </summary>
+        private static string ParamOf(string fmtp, string key)
+        {
+            foreach (var p in fmtp.Split(';'))
+            {
+                // Split into at most two parts so a value that itself contains '=' stays intact.
+                var kv = p.Split(new[] { '=' }, 2);
+                if (kv.Length == 2 && kv[0].Trim() == key) return kv[1].Trim();
+            }
+            return null;
+        }
+
+        // ---- Câmera/vídeo na chamada -----------------------------------------
+
+        private void WireVideoEvents()
+        {
+            _audio.VideoCountChanged += n => Dispatcher.BeginInvoke((Action)(() =>
+            {
+                var hadVideo = _videoCount > 0;
+                _videoCount = n;
+                ShowVideoArea(n > 0);
+                // Only the change from no video to some video is announced, and only if the user's
+                // own camera is off, since their own video is already announced by SetCameraAsync.
+                if (!hadVideo && n > 0 && !_cameraOn)
+                    Announce("Vídeo da chamada recebido.", false);
+            }));
+        }
+
+        private void ShowVideoArea(bool show)
+        {
+            if (_hiddenWebView == null) return;
+            if (show)
+            {
+                // O WebView2 visível no canto inferior direito, sobre a tela inteira.
+                _hiddenWebView.Width = 520;
+                _hiddenWebView.Height = 320;
+                _hiddenWebView.HorizontalAlignment = HorizontalAlignment.Right;
+                _hiddenWebView.VerticalAlignment = VerticalAlignment.Bottom;
+                _hiddenWebView.Margin = new Thickness(0, 0, 16, 16);
+                Panel.SetZIndex(_hiddenWebView, 1000);
+            }
+            else
+            {
+                // At 1×1 the WebView2 stays in the visual tree, so the page keeps running the
+                // call's media while hidden.
+                _hiddenWebView.Width = 1;
+                _hiddenWebView.Height = 1;
+                _hiddenWebView.Margin = new Thickness(0);
+                Panel.SetZIndex(_hiddenWebView, 0);
+            }
+        }
+
+        private Button MakeCameraButton()
+        {
+            var btn = MakeButton(_cameraOn ? "Desligar câmera" : "Ligar câmera", "default",
+                async (_, __) => await ToggleCameraAsync());
+            btn.Margin = new Thickness(0, 0, 8, 4);
+            return btn;
+        }
+
+        private void SyncCameraButtons()
+        {
+            // A tela de chamada e a janela flutuante compartilham as instâncias:
+            // o rótulo acompanha os dois lugares em qualquer caminho que mude
+            // o estado, sem depender de cada ramo lembrar de reconstruir.
+            var label = _cameraOn ? "Desligar câmera" : "Ligar câmera";
+            foreach (var b in new[] { _btnCameraBanner, _btnCameraWindow })
+                if (b != null) { b.Content = label; AutomationProperties.SetName(b, label); }
+        }
+
+        private async Task ToggleCameraAsync()
+        {
+            await SetCameraAsync(!_cameraOn);
+        }
+
+        private async Task SetCameraAsync(bool on)
+        {
+            if (on)
+            {
+                try
+                {
+                    await _api.EnableCameraAsync();
+                    await EvalJsAsync("window.__quaronia.setVideoEnabled(true)");
+                    _cameraOn = true;
+                    ShowVideoArea(true);
+                    Announce("Câmera ativada.", false);
+                }
+                catch (Exception ex)
+                {
+                    // On failure the page's video is switched off again, so the page and _cameraOn
+                    // do not disagree.
+                    await EvalJsAsync("window.__quaronia.setVideoEnabled(false)");
+                    Announce(ex is ApiException ? ex.Message : "Não foi possível usar a câmera: " + ex.Message, true);
+                }
+            }
+            else
+            {
+                await EvalJsAsync("window.__quaronia.setVideoEnabled(false)");
+                _cameraOn = false;
+                // The area stays open while others still send video.
+                if (_videoCount == 0) ShowVideoArea(false);
+                Announce("Câmera desativada.", false);
+            }
+            // Level polling is always restarted from scratch, so turning the camera on twice never
+            // leaves two polls running.
+            _audio.StopVideoLevelPolling();
+            if (_cameraOn) _audio.StartVideoLevelPolling();
+            SyncCameraButtons();
+        }
+
+        private async Task OnCallConnectedVideoAsync(CallDto call)
+        {
+            // Only calls flagged as video turn the camera on automatically, and never a second
+            // time if it is already on.
+            if (call?.video != true || _cameraOn) return;
+            try
+            {
+                await _api.EnableCameraAsync();
+                await EvalJsAsync("window.__quaronia.enableVideo()");
+                _cameraOn = true;
+                SyncCameraButtons();
+                Announce("Câmera ligada automaticamente.", false);
+            }
+            catch (Exception ex) when (ex is ApiException || ex is InvalidOperationException || ex is ArgumentException)
+            {
+                await EvalJsAsync("window.__quaronia.setVideoEnabled(false)");
+                LogBackgroundProblem("ligar a câmera automaticamente", ex);
+                // A chamada de voz continua; a câmera pode ser ligada manualmente.
+            }
+        }
+
+        private void OnCallEndedVideo()
+        {
+            _cameraOn = false;
+            _videoCount = 0;
+            SyncCameraButtons();
+            ShowVideoArea(false);
+        }
+        // ---- Música da sala --------------------------------------------------
+
+        private void SetJoinedRoom(string roomId)
+        {
+            // Re-entering the same room keeps the current panel and worker; any change tears both
+            // down before building the new ones.
+            if (roomId == _joinedRoomId) return;
+            _joinedRoomId = roomId;
+            StopMusicSourceWorker();
+            _musicWindow?.Close();
+            _musicPanel?.End();
+            _musicPanel = null;
+            _roomPlayer.Content = null;
+            if (string.IsNullOrEmpty(roomId)) return;
+            var music = new MusicPanel(_api, roomId, _audio);
+            music.TrackStarted += track =>
+            {
+                // The handler checks that its panel is still current and the room is still active,
+                // since events can arrive after a switch.
+                if (_musicPanel != music || _activeRoomId != roomId) return;
+                var quem = track.requested_by == null ? "" : track.requested_by.username + " colocou para tocar: ";
+                AddSystemRoomEvent(quem + track.title);
+            };
+            _musicPanel = music;
+            _roomPlayer.Content = music.PlayerSurface;
+            ApplyThemeAndTypography();
+            music.Start();
+            music.SetRealtime(_realtimeConnected);
+            if (MusicSourceDownloader.IsAvailable)
+            {
+                _musicSourceCancellation = new CancellationTokenSource();
+                // The previous worker is passed in so the new one waits for it to finish before
+                // touching the server queue.
+                _musicSourceWorker = PollMusicSourceRequestsAsync(
+                    _musicSourceWorker, _api, roomId, music, _musicSourceCancellation.Token);
+            }
+        }
+
+        private void StopMusicSourceWorker()
+        {
+            var cancellation = _musicSourceCancellation;
+            if (cancellation == null) return;
+            _musicSourceCancellation = null;
+            // The source is cancelled now but only disposed once the old worker finishes, so the
+            // worker never sees a disposed token.
+            cancellation.Cancel();
+            _musicSourceWorker = DisposeMusicSourceWorkerAsync(_musicSourceWorker, cancellation);
+        }
+
+        private static async Task DisposeMusicSourceWorkerAsync(Task worker, CancellationTokenSource cancellation)
+        {
+            // Espera o processamento anterior chegar a estado terminal e só
+            // então descarta o cancellation source.
+            using (cancellation)
+            {
+                try { await worker; }
+                catch (OperationCanceledException) { }
+            }
+        }
+
+        private async Task PollMusicSourceRequestsAsync(
+            Task previousWorker,
+            ApiClient api,
+            string roomId,
+            MusicPanel panel,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                // Waits for the previous worker or for this worker's own cancellation, whichever
+                // comes first.
+                var finished = await Task.WhenAny(previousWorker, Task.Delay(Timeout.Infinite, cancellationToken));
+                await finished;
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                // o worker anterior pode falhar após cancelamento; a nova sala
+                // ainda inicializa sua própria fila com isolamento por fonte
+            }
+
+            ClientMusicSourceRequestFeedResponse initialFeed;
+            try
+            {
+                initialFeed = await api.ClientMusicSourceRequestsAsync(roomId);
+            }
+            catch (ApiException ex) when (ex.Code == "not_participant" || ex.Status == 403 || ex.Status == 404)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                LogBackgroundProblem("preparar fontes de música auxiliadas", ex);
+                SetClientMusicSourceSupport(panel, false, cancellationToken);
+                return;
+            }
+
+            var retryable = new HashSet<long>();
+            // Requests are handled by slot, then id, so the order is stable across syncs.
+            var ordered = (initialFeed.Requests ?? new List<MusicSourceRequestDto>())
+                .OrderBy(item => item.slot).ThenBy(item => item.id).ToList();
+            // With an empty request list, the single legacy "next" entry is used if the server
+            // sent one.
+            if (ordered.Count == 0)
+            {
+                var legacy = MusicSourceRequestDto.FromLegacyNext(initialFeed.LegacyNext);
+                if (legacy != null) ordered.Add(legacy);
+            }
+            foreach (var request in ordered)
+            {
+                if (cancellationToken.IsCancellationRequested) break;
+                var outcome = await PrepareMusicSourceAsync(api, roomId, request, cancellationToken);
+                // Once the client can't serve a request, the rest is left for the next sync rather
+                // than tried and failed one by one.
+                if (outcome == MusicSourceOutcome.ClientUnsupported)
+                {
+                    SetClientMusicSourceSupport(panel, false, cancellationToken);
+                    // items desta resposta não consumidos retornam na próxima
+                    // sincronização, mesmo se o transporte tempo real falhar
+                    break;
+                }
+                if (outcome == MusicSourceOutcome.Retryable) retryable.Add(request.id);
+            }
+
+            if (cancellationToken.IsCancellationRequested) return;
+            MusicSourceRequestDto pending = null;
+            var hasPending = false;
+            var waitForIncompleteResolutions = false;
+            try
+            {
+                var signals = await api.MusicSourceSyncAsync(roomId);
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    pending = MusicSourceRequestDto.FromSyncSignals(signals);
+                    hasPending = pending != null;
+                    // Waiting for incomplete resolutions is only meaningful when the server said
+                    // the sync was incomplete and returned nothing pending.
+                    waitForIncompleteResolutions = signals?.Incomplete == true && pending == null;
+                }
+            }
+            catch (ApiException ex) when (ex.Code == "not_participant" || ex.Status == 403 || ex.Status == 404)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                LogBackgroundProblem("sincronizar solicitação de fonte de música", ex);
+            }
+
+            // Copied before the dispatcher hop so the UI thread gets a fixed list.
+            var retryableIds = retryable.ToList();
+            if (cancellationToken.IsCancellationRequested) return;
+            await Dispatcher.InvokeAsync(() =>
+            {
+                // Results are dropped if the room changed meanwhile, so an old worker never drives
+                // the new panel.
+                if (!cancellationToken.IsCancellationRequested && _musicPanel == panel)
+                {
+                    panel.RetryMusicSourceInvocations(retryableIds);
+                    // Se uma conclusão impedir o sync autoritativo, o app retoma
+                    // reconciliando com a fila real do servidor logo após a
+                    // conclusão instalar o canal de invocação.
+                    if (waitForIncompleteResolutions) panel.CatchUpOnConnect();
+                    if (_realtimeConnected && hasPending && panel.MusicSourceMode == MusicSourceMode.Auto)
+                        panel.NotifyPendingMusicSourceResponse(pending);
+                }
+            });
+        }
+
+        private void SetClientMusicSourceSupport(
+            MusicPanel panel,
+            bool supported,
+            CancellationToken cancellationToken)
+        {
+            _ = Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+            {
+                if (!cancellationToken.IsCancellationRequested && _musicPanel == panel)
+                    panel.ClientSourceSupported = supported;
+            }));
+        }
+
+        private static async Task<MusicSourceOutcome> PrepareMusicSourceAsync(
+            ApiClient api,
+            string roomId,
+            MusicSourceRequestDto request,
+            CancellationToken cancellationToken)
+        {
+            // Without explicit capabilities, kind and action act as the capability list.
+            var capabilities = request.capabilities ?? new[] { request.kind, request.action };
+            var internetSiteRequest = HasCapability(capabilities, "internet_site_access") ||
+                MusicSourceDownloader.IsInternetSiteQuality(request.quality);
+            var syncVideoSessionRequest = MusicSourceDownloader.IsSyncVideoSessionQuality(request.quality)
+                || HasCapability(capabilities, "sync_youtube_video_session");
+            // Site-access and synchronised video session requests are still tried when the
+            // downloader itself is unavailable.
+            if (!MusicSourceDownloader.IsAvailable && !internetSiteRequest && !syncVideoSessionRequest)
+                return MusicSourceOutcome.ClientUnsupported;
+
+            MusicSourceDownloadResult downloaded;
+            try
+            {
+                ClientMusicSourceTicket ticket;
+                try
+                {
+                    ticket = await api.ClientMusicSourceTicketAsync(roomId, request.id);
+                }
+                catch (ApiException ex) when (
+                    ex.Code == "request_not_found" || ex.Code == "request_expired" ||
+                    ex.Code == "not_participant" || ex.Code == "music_source_unsupported" ||
+                    ex.Status == 403 || ex.Status == 404 || ex.Status == 409 || ex.Status == 410)
+                {
+                    if (ex.Code == "music_source_unsupported")
+                        return MusicSourceOutcome.ClientUnsupported;
+                    return HttpMusicSourceClient.ShouldRetryFailure(ex.Status, ex.Code)
+                        ? MusicSourceOutcome.Retryable
+                        : MusicSourceOutcome.IgnoredOrResolved;
+                }
+
+                // A ticket for a different kind or action than requested is treated as unsupported
+                // rather than served.
+                if (!string.Equals(ticket.kind, request.kind, StringComparison.Ordinal) || !string.Equals(ticket.action, request.action, StringComparison.Ordinal))
+                    return MusicSourceOutcome.ClientUnsupported;
+                var ticketCapabilities = ticket.capabilities ?? new[] { ticket.action };
+                var activateSyncVideoSession = ticket.activate_youtube_video_session == true ||
+                    !string.IsNullOrWhiteSpace(ticket.video_session_token) ||
+                    MusicSourceDownloader.IsSyncVideoSessionQuality(ticket.quality) ||
+                    HasCapability(ticketCapabilities, "sync_youtube_video_session");
+                // A session manager is only created when the ticket asks for one; otherwise the
+                // download runs without it.
+                var syncVideoSession = activateSyncVideoSession ? new SyncVideoSessionManager() : null;
+                var activationSucceeded = false;
+                try
+                {
+                    downloaded = await MusicSourceDownloader.DownloadMp3Async(
+                        ticket.youtube_url,
+                        ticket.quality,
+                        cancellationToken,
+                        syncVideoSession);
+                    if (syncVideoSession != null)
+                    {
+                        string sourceJson;
+                        try
+                        {
+                            // A resposta do navegador pode ser bem maior que o
+                            // envelope JSON comum de controle.
+                            sourceJson = await HttpTransfer.SendJsonAsync(
+                                HttpMethod.Post,
+                                api.ApiRoot + "/rooms/" + Uri.EscapeDataString(roomId) +
+                                    "/music/source-requests/" + ticket.id + "/video-session/activate",
+                                new
+                                {
+                                    kind = request.kind,
+                                    action = request.action,
+                                    video_session_token = ticket.video_session_token,
+                                    session = syncVideoSession.ExportSession(),
+                                },
+                                api.Token,
+                                "video_session_failed",
+                                cancellationToken,
+                                20_000);
+                        }
+                        catch (ApiException) when (syncVideoSession.ResetAndClose())
+                        {
+                            return HttpMusicSourceClient.ShouldRetryFailure(408, "video_session_failed")
+                                ? MusicSourceOutcome.Retryable
+                                : MusicSourceOutcome.IgnoredOrResolved;
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            syncVideoSession.ResetAndClose();
+                            throw new ApiException("video_session_failed");
+                        }
+                        catch (Exception) when (syncVideoSession.ResetAndClose())
+                        {
+                            return MusicSourceOutcome.Retryable;
+                        }
+                        // A generation of 0 means no video was captured for the session, so
+                        // activation counts as unsupported.
+                        if (syncVideoSession.VideoGeneration == 0)
+                        {
+                            syncVideoSession.ResetAndClose();
+                            return HttpMusicSourceClient.ShouldRetryFailure(406, "video_session_unsupported")
+                                ? MusicSourceOutcome.Retryable
+                                : MusicSourceOutcome.IgnoredOrResolved;
+                        }
+                        var envelope = new JavaScriptSerializer().Deserialize<ResponseEnvelope<VideoSessionProgress>>(sourceJson);
+                        // Anything but an ok envelope with accepted true is retried later.
+                        if (envelope?.ok != true || envelope?.data?.accepted != true)
+                        {
+                            syncVideoSession.ResetAndClose();
+                            return MusicSourceOutcome.Retryable;
+                        }
+                    }
+                    activationSucceeded = true;
+                }
+                finally
+                {
+                    // Any exit before success, including an exception, closes the session so it is
+                    // not left open.
+                    if (!activationSucceeded) syncVideoSession?.ResetAndClose();
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancellation by this worker's own token ends quietly; any other cancellation,
+                // such as a timeout, is retried.
+                return cancellationToken.IsCancellationRequested ? MusicSourceOutcome.IgnoredOrResolved : MusicSourceOutcome.Retryable;
+            }
+            catch (MusicSourceRuntimeUnavailableException)
+            {
+                return MusicSourceOutcome.ClientUnsupported;
+            }
+            catch (MusicSourceDownloadException ex)
+            {
+                return HttpMusicSourceClient.ShouldRetryFailure(ex.StatusCode, ex.Code)
+                    ? MusicSourceOutcome.Retryable : MusicSourceOutcome.IgnoredOrResolved;
+            }
+            catch (Exception)
+            {
+                return MusicSourceOutcome.Retryable;
+            }
+
+            if (cancellationToken.IsCancellationRequested) return MusicSourceOutcome.IgnoredOrResolved;
+            using (var stream = new ClientMusicSourceStream())
+            {
+                var announcementEvidence = new HttpTransferAnnouncementEvidence();
+                // Continuations run asynchronously so the commit callback never runs the waiting
+                // code inline on the transfer's thread.
+                var announcementWait = new TaskCompletionSource<bool>(
+                    TaskCreationOptions.RunContinuationsAsynchronously);
+                announcementEvidence.AnnouncementCommitted += committedAt =>
+                {
+                    if (committedAt != null) announcementWait.TrySetResult(true);
+                };
+                // Cancelling the worker also cancels the wait for the announcement.
+                using (var announcementTimeout = cancellationToken.Register(() =>
+                    announcementWait.TrySetCanceled(cancellationToken)))
+                {
+                    HttpTransferResult transferResult;
+                    bool announced;
+                    try {
+                        transferResult = await api.SendMusicSourceRoomEventAsync(
+                            roomId, request.id,
+                            "client-ready", "collector", downloaded.source_id,
+                            downloaded.expires_at, stream, downloaded.size, cancellationToken,
+                            announcementEvidence);
+                        announced = MusicSourceOutcomeResolver.Evaluate(
+                            true, announcementWait.Task.Status == TaskStatus.RanToCompletion,
+                            transferResult.AnnouncementCommittedAt, MusicSourceAnnouncementTerminalState.Timeout) ==
+                            MusicSourceOutcome.IgnoredOrResolved;
+                    } catch (ApiException) {
+                        // Even if the transfer failed, a committed announcement means the server
+                        // already knows the source is ready.
+                        announced = announcementWait.Task.Status == TaskStatus.RanToCompletion;
+                    } catch (OperationCanceledException) when (
+                        announcementEvidence.AnnouncementCommittedAt == null) {
+                        return MusicSourceOutcome.Retryable;
+                    } catch (OperationCanceledException) when (
+                        !cancellationToken.IsCancellationRequested) {
+                        announced = announcementWait.Task.Status == TaskStatus.RanToCompletion;
+                    }
+                    // Without a committed announcement the room event would refer to a source
+                    // nobody announced, so it is not sent.
+                    if (!announced || cancellationToken.IsCancellationRequested) return MusicSourceOutcome.IgnoredOrResolved;
+
+                    try
+                    {
+                        return await api.PerformMusicSourceOperationAsync(() =>
+                            api.RoomEventAsync(
+                                roomId, request.kind, request.action, request.id, downloaded.source_id),
+                            cancellationToken);
+                    }
+                    catch (ApiException ex)
+                    {
+                        // A sala projeta sucesso/falha terminal para todos. Uma falha
+                        // asserida por client-ready apenas autoriza uma conclusão uma
+                        // única vez pelo worker de origem ou pelo coordenador.
+                        return HttpMusicSourceClient.ShouldRetryFailure(ex.Status, ex.Code)
+                            ? MusicSourceOutcome.Retryable
+                            : MusicSourceOutcome.IgnoredOrResolved;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        return cancellationToken.IsCancellationRequested
+                            ? MusicSourceOutcome.IgnoredOrResolved
+                            : MusicSourceOutcome.Retryable;
+                    }
+                    catch (Exception)
+                    {
+                        return MusicSourceOutcome.Retryable;
+                    }
+                }
+            }
+        }
+
+        private void FocusRoomMusic()
+        {
+            var panel = _musicPanel;
+            if (panel == null) { Announce("Entre em uma sala para usar Música do YouTube.", false); return; }
+            // Only one music window exists at a time; a second request brings it to the front.
+            if (_musicWindow != null) { _musicWindow.Activate(); return; }
+            var w = CreateStyledDialog("Música do YouTube — sala " + _activeRoomTitle, 780, 660);
+            w.ResizeMode = ResizeMode.CanResize;
+            w.Content = panel;
+            w.PreviewKeyDown += (_, e) =>
+            {
+                if (e.Key == Key.Escape && Keyboard.Modifiers == ModifierKeys.None) { e.Handled = true; w.Close(); }
+            };
+            w.Loaded += (_, __) => panel.FocusSearch();
+            // Detaching the panel on close lets it be hosted again in a new window.
+            w.Closed += (_, __) => { w.Content = null; if (_musicWindow == w) _musicWindow = null; };
+            _musicWindow = w;
+            ApplyStyleRecursive(panel, ThemePalette.ForName(_prefs.Theme),
+                14d * (_prefs.FontScale / 100d));
+            w.Show();
+        }
+
+        private void HandleFixedMusicEvent(string kind, string message)
+        {
+            _ = Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (kind == "music_start")
+                {
+                    AddSystemRoomEvent(message);
+                    return;
+                }
+                AddSystemRoomEvent("Música da chamada encerrada sem volta.");
+            }));
+        }
+
+        private void MainWindow_SourceInitialized(object sender, EventArgs e)
+        {
+            var source = PresentationSource.FromVisual(this) as HwndSource;
+            if (source != null) source.AddHook(AppsKeyHook);
+        }
+        private async void MainWindow_Closing(object sender, EventArgs e)
+        {
+            // Closing is async void: the window may close before the media host has finished
+            // shutting down.
+            await CloseWindowMediaHostAsync();
+        }
+
+        private async void MainWindow_Closed(object sender, EventArgs e)
+        {
+            StopRealtime();
+            RestoreSleep();
+            _callTimer.Stop();
+            _recTimer.Stop();
+            _rampTimer.Stop();
+            _diagnosticsTimer.Stop();
+            if (_musicPanel != null) { _musicPanel.End(); _musicPanel = null; }
+            StopMusicSourceWorker();
+            if (_musicWindow != null) { _musicWindow.Close(); _musicWindow = null; }
+            // Stops the page's media before the audio engine is disposed.
+            await EvalJsAsync("window.__quaronia.stop()");
+            _audio.Dispose();
+        }
+
+        private void CallTimer_Tick(object sender, EventArgs e)
+        {
+            // Time only counts while the call is accepted; ringing and ended states leave the
+            // clock as it is.
+            if (_activeCall != null && _activeCall.state == "accepted")
+            {
+                _callSeconds++;
+                var t = FormatDuration(_callSeconds);
+                _txtCallTimer.Text = $"Chamada de voz • Duração: {t}";
+                if (_txtCallWinStatus != null)
+                    _txtCallWinStatus.Text = $"Em chamada • Duração: {t} • {(_callMuted ? "Microfone silenciado" : "Microfone ativo")}";
+            }
+        }
+
+        private void RecTimer_Tick(object sender, EventArgs e)
+        {
+            if (_isRecording)
+            {
+                // Elapsed time is computed from the start time instead of counting ticks, so
+                // missed ticks do not skew it.
+                var elapsed = (int)(DateTime.UtcNow - _recStartedAt).TotalSeconds;
+                _txtRecTimer.Text = FormatDuration(elapsed);
+            }
+        }
+
+        private async void RecBtnWin_Click(object sender, RoutedEventArgs e)
+        {
+            if (_activeCall == null || _activeCall.state != "accepted")
+            {
+                Announce("Entre em uma chamada antes de gravar.", true);
+                return;
+            }
+
+            if (!_isRecording)
+            {
+                // State and timer are set before awaiting the page, so a second click meanwhile
+                // takes the stop branch.
+                _isRecording = true;
+                _recStartedAt = DateTime.UtcNow;
+                _txtRecTimer.Text = "00:00";
+                _recTimer.Start();
+                await EvalJsAsync("window.__quaronia.startRecording()");
+                Announce("Gravação da chamada iniciada.", true);
+            }
+            else
+            {
+                _isRecording = false;
+                _recTimer.Stop();
+                // Duration is taken before awaiting the page, so it does not include the time
+                // stopRecording takes.
+                var duration = (int)(DateTime.UtcNow - _recStartedAt).TotalSeconds;
+                var raw = await EvalJsAsync("window.__quaronia.stopRecording()");
+                // The page returns JSON null when it produced no recording; nothing is sent then.
+                if (raw != "null")
+                {
+                    var audioDataUrl = new JavaScriptSerializer().Deserialize<string>(raw);  // o canal devolve JSON; só o áudio produzido agora
+                    try
+                    {
+                        await _api.SendCallRecordingAsync(duration, audioDataUrl);
+                        Announce("Gravação enviada ao autor da sala.", true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Announce("O envio da gravação para o autor falhou: " + ex.Message, true);
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,1249 @@
+using System;
+using System.Net.Http;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Threading;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
+using System.Windows.Automation;
+
+namespace QuaroNia
+{
+    public partial class MainWindow : Window
+    {
+        private void BuildDmExtras(StackPanel composer, DockPanel rightDock)
+        {
+            // Pinned banner above the thread
+            StackPanel banner = new StackPanel { Margin = new Thickness(0, 0, 0, 6), Visibility = Visibility.Collapsed };
+            _txtPinned = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
+            // With nothing pinned, ID 0 is looked up, which finds no entry and announces that.
+            _btnGoPinned = MakeButton("Ir para a mensagem fixada", "default", delegate { SelectFeedMessage(_pinned == null ? 0 : _pinned.id); });
+            _btnGoPinned.Margin = new Thickness(0, 4, 0, 0);
+            _btnGoPinned.HorizontalAlignment = HorizontalAlignment.Left;
+            banner.Children.Add(_txtPinned);
+            banner.Children.Add(_btnGoPinned);
+            // The banner is kept in the text block's Tag so code holding only _txtPinned can show
+            // or hide the whole banner.
+            _txtPinned.Tag = banner;
+            DockPanel.SetDock(banner, Dock.Top);
+            // Inserted at index 1 when the dock has children, or at 0 when it is empty, so Insert
+            // never gets an out-of-range index.
+            rightDock.Children.Insert(Math.Min(1, rightDock.Children.Count), banner);
+
+            // Reply indicator above the input field
+            WrapPanel replyRow = new WrapPanel { Margin = new Thickness(0, 0, 0, 4) };
+            _txtReplyTo = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+            _btnCancelReply = MakeButton("Cancelar resposta", "default", delegate { SetReplyTo(null); });
+            _btnCancelReply.Visibility = Visibility.Collapsed;
+            replyRow.Children.Add(_txtReplyTo);
+            replyRow.Children.Add(_btnCancelReply);
+            composer.Children.Insert(0, replyRow);
+
+            // Every keystroke sends a typing ping for the conversation open at that moment.
+            _txtDmInput.TextChanged += async delegate { await Guard(SendTypingPingAsync(_activeContactId)); };
+
+            // Context menu for the selected DM message (opens from the keyboard too).
+            // The Applications key arrives as Key.Apps and SystemKey == Key.Apps when alt is held.
+            _dmMenu = new ContextMenu();
+            _lstDmFeed.ContextMenu = _dmMenu;
+            // The default menu is suppressed and rebuilt for the selected message each time, so
+            // its items always match that message.
+            _lstDmFeed.ContextMenuOpening += delegate(object s, ContextMenuEventArgs e) { e.Handled = true; OpenDmMessageMenu(); };
+            _lstDmFeed.PreviewKeyDown += delegate(object s, KeyEventArgs e)
+            {
+                // With Alt held, WPF reports Key.System and puts the real key in SystemKey.
+                Key k = e.Key == Key.System ? e.SystemKey : e.Key;
+                // Shift+F10 opens the menu only with Shift alone. Ctrl+Shift+F10 does not.
+                if (k == Key.Apps || (k == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift))
+                {
+                    e.Handled = true;
+                    // Auto-repeat is swallowed but ignored, so holding the key opens the menu only
+                    // once.
+                    if (!e.IsRepeat) OpenDmMessageMenu();
+                }
+            };
+        }
+
+        private bool DmFeedOwnsKeyboard()
+        {
+            return _lstDmFeed != null && _lstDmFeed.IsKeyboardFocusWithin;
+        }
+
+        private void SetReplyTo(MessageDto m)
+        {
+            _replyTo = m;
+            // _replyTo is set even before the UI exists, so the reply target survives until the
+            // composer is built.
+            if (_txtReplyTo == null) return;
+            if (m == null)
+            {
+                _txtReplyTo.Visibility = Visibility.Collapsed;
+                _btnCancelReply.Visibility = Visibility.Collapsed;
+                return;
+            }
+            string who = ResolveUserName(m.sender_id);
+            _txtReplyTo.Text = "Respondendo a " + who + ": " + Short(m.text, 80);
+            _txtReplyTo.Visibility = Visibility.Visible;
+            _btnCancelReply.Visibility = Visibility.Visible;
+            Announce("Respondendo a " + who + ". Digite a resposta e pressione Enter. Para cancelar, use o botão Cancelar resposta.", false);
+        }
+
+        private static string Short(string s, int max)
+        {
+            // Line breaks become spaces and the text is cut to max characters plus an ellipsis.
+            // Short("ab\ncd", 3) gives "ab …". Null gives "".
+            s = (s ?? "").Replace("\r", " ").Replace("\n", " ");
+            return s.Length > max ? s.Substring(0, max) + "…" : s;
+        }
+
+        private string DmEntryText(MessageDto m)
+        {
+            List<string> parts = new List<string>();
+            if (!string.IsNullOrEmpty(m.forwarded_from)) parts.Add("Encaminhada de " + m.forwarded_from + ".");
+            if (!string.IsNullOrEmpty(m.reply_preview)) parts.Add("Em resposta a " + Short(m.reply_preview, 100) + ".");
+            if (m.file != null)
+            {
+                // Explain the file state per receipt: downloaded files are deleted from the
+                // server, so after that the receiving side must not promise a download.
+                string sizeText = AudioCacheStore.FormatBytes(m.file.size);
+                // File entries replace the message text: a message with a file never shows its
+                // text body.
+                parts.Add("Arquivo " + m.file.name + ", " + sizeText + ". "
+                    + (m.file.available
+                        ? "Disponível para baixar: tecla Aplicações e Baixar arquivo."
+                        : "Já baixado por quem recebeu e apagado do servidor."));
+            }
+            else parts.Add(m.text ?? "");
+            if (m.edited) parts.Add("(editada)");
+            // Receipt text is added only to my own messages.
+            if (_me != null && m.sender_id == _me.id) parts.Add(StatusText(m));
+            return string.Join(" ", parts.ToArray());
+        }
+
+        private string StatusText(MessageDto m)
+        {
+            // Deleted messages carry no receipt text.
+            if (m.deleted) return "";
+            string st = m.status;
+            // Peer watermarks override the stored status. With _peerReadId 42, message 40 shows
+            // "Lida." even if its stored status is "sent".
+            if (_peerReadId >= m.id) st = "read";
+            else if (_peerDeliveredId >= m.id && st != "read") st = "delivered";
+            if (st == "read") return "Lida.";
+            if (st == "delivered") return "Entregue.";
+            return "Enviada.";
+        }
+
+        private FeedEntry FindDmEntry(int messageId)
+        {
+            // Feed keys have the form "dm-msg-<id>". Message 7 maps to "dm-msg-7". The search is
+            // linear and returns the first match.
+            string key = "dm-msg-" + messageId;
+            for (int i = 0; i < _dmFeed.Count; i++)
+            {
+                if (_dmFeed[i].Key == key) return _dmFeed[i];
+            }
+            return null;
+        }
+
+        private void RefreshOwnStatuses()
+        {
+            // Text statuses update in place so screen-reader focus isn't stolen.
+            for (int i = 0; i < _dmFeed.Count; i++)
+            {
+                FeedEntry fe = _dmFeed[i];
+                // Only my own messages carry receipts, so the others are skipped.
+                if (fe.Message == null || _me == null || fe.Message.sender_id != _me.id) continue;
+                string fresh = DmEntryText(fe.Message);
+                // Entries are refreshed only when their text changed, so unchanged items are not
+                // re-announced.
+                if (fresh != fe.Text) fe.Refresh(fe.Author, fresh);
+            }
+        }
+
+        /// <summary>Background refresh of the open conversation: stores new messages and
+        /// updates the receipts of my messages (Enviada, Entregue, Lida).</summary>
+        private async Task RefreshDmStateAsync()
+        {
+            if (_activeContactId == null || _me == null) return;
+            List<MessageDto> thread;
+            try
+            {
+                thread = await API.GetThreadInfoAsync(_activeContactId);
+            }
+            catch { return; }
+            // The active contact can be cleared while the request is pending, so it is checked
+            // again after the await.
+            if (_activeContactId == null) return;
+
+            int lastArchived = ChatHistoryStore.LastMessageId(_activeContactId);
+            // The page joins the archive only if its first message is already stored and not past
+            // the next expected ID. With 50 archived, a page starting at 51 joins and one starting
+            // at 53 does not.
+            bool contiguous = thread.Count > 0 && ChatHistoryStore.ContainsMessage(_activeContactId, thread[0].id)
+                && thread[0].id <= lastArchived + 1;
+            // A thread reset (backup previous conversation) issues lower IDs than the
+            // archive already holds.
+            bool backupReset = thread.Count > 0 && lastArchived > 0 && thread[0].id < lastArchived;
+            // Any doubt about continuity triggers a full reload instead of a merge: an empty page,
+            // 120 or more messages, an empty archive, a gap after the archived tail, a page ending
+            // before it, a backup reset, or the window being active in the foreground.
+            bool needsReload = thread.Count == 0 || thread.Count >= 120
+                || ChatHistoryStore.CountMessages(_activeContactId) == 0 || !contiguous
+                || thread[0].id > lastArchived + 1 || thread[thread.Count - 1].id < lastArchived
+                || backupReset
+                || (this.IsActive && ConversationFocusGate.ForegroundNow());
+
+            if (needsReload)
+            {
+                await ReloadDmInPlaceAsync();
+                await MarkDmReadIfVisibleAsync();
+                return;
+            }
+
+            List<MessageDto> added = ChatHistoryStore.ApplyDmMessages(_activeContactId, thread);
+            // Each stored new message goes to the inbound handler. A read is sent first only when
+            // the contact's message arrives while the feed visibly holds focus.
+            foreach (MessageDto m in added)
+            {
+                // A message from the contact the user is looking at is on screen, so
+                // acknowledge it now.
+                if (m.messageType == "dm" && m.sender_id != _me.id && m.sender_id == _activeContactId)
+                {
+                    // Visible means all three: the window is active, it is in the foreground, and
+                    // the keyboard is inside the DM feed.
+                    bool visible = this.IsActive && ConversationFocusGate.ForegroundNow() && DmFeedOwnsKeyboard();
+                    if (visible) await MarkDmReadIfVisibleAsync();
+                }
+                await HandleInboundMessageAsync(m);
+            }
+
+            MessageDto lastMine = null;
+            MessageDto lastFromPeer = null;
+            // The scan goes newest to oldest, and each slot keeps the first match, so both slots
+            // end up holding the latest message of their side.
+            for (int i = thread.Count - 1; i >= 0; i--)
+            {
+                MessageDto m = thread[i];
+                if (lastMine == null && m.sender_id == _me.id && m.messageType == "dm") lastMine = m;
+                if (lastFromPeer == null && m.sender_id != _me.id && m.messageType == "dm") lastFromPeer = m;
+            }
+            if (lastMine != null)
+            {
+                _peerReadId = lastMine.read_id;
+                _peerDeliveredId = lastMine.delivered_id;
+            }
+            if (lastFromPeer != null) await AcceptIdentityAsync(lastFromPeer);
+            // Called after receipts and identity are applied, so a failed-request cache is cleared
+            // only after a successful fetch.
+            API.ClearFailedCache();
+            RefreshOwnStatuses();
+            UpdateContactLabelsInPlace();
+            AudioCacheStore.StopOrphanedUploads(_activeContactId, _dmFeed);
+        }
+
+        private async Task ReloadDmInPlaceAsync()
+        {
+            if (_activeContactId == null || _me == null) return;
+            List<MessageDto> thread;
+            try
+            {
+                thread = await API.GetThreadInfoAsync(_activeContactId);
+            }
+            catch { return; }
+
+            // The same reason applies to the check before any store or feed is touched.
+            if (_activeContactId == null) return;  // the user switched conversations meanwhile
+            int lastArchived = ChatHistoryStore.LastMessageId(_activeContactId);
+            // Pages under 100 messages, or an empty archive, replace the stored thread. Larger
+            // pages are merged only when they continue the archive (first ID at most last + 1);
+            // otherwise they replace it.
+            bool fullReplace = thread.Count < 100 || ChatHistoryStore.CountMessages(_activeContactId) == 0;
+            if (!fullReplace && thread[0].id <= lastArchived + 1)
+                ChatHistoryStore.ArchiveMessages(_activeContactId, thread);
+            else
+                ChatHistoryStore.ReplaceMessages(_activeContactId, thread);
+            // A download elsewhere (another device) can trigger the server-side deletion;
+            // drop cached copies and any open receipt entry if the file is already gone.
+            MessageDto[] snapshot = new MessageDto[_dmFeed.Count];
+            for (int i = 0; i < _dmFeed.Count; i++) snapshot[i] = _dmFeed[i].Message;
+            ChatHistoryStore.PruneUnavailableFileCaches(_me.id, _activeContactId, snapshot);
+
+            // A conversation reset (deletion for everyone on another device) must take the
+            // opened thread down with the archive.
+            if (thread.Count == 0 && lastArchived > 0)
+            {
+                _loadedArchiveThread = null;
+                _dmFeed.Clear();
+                UpdateDmWindowStatus("");
+                UpdateContactLabelsInPlace();
+                return;
+            }
+
+            MessageDto lastMine = null;
+            MessageDto lastFromPeer = null;
+            for (int i = thread.Count - 1; i >= 0; i--)
+            {
+                MessageDto m = thread[i];
+                if (lastMine == null && m.sender_id == _me.id && m.messageType == "dm") lastMine = m;
+                if (lastFromPeer == null && m.sender_id != _me.id && m.messageType == "dm") lastFromPeer = m;
+            }
+            if (lastMine != null)
+            {
+                _peerReadId = lastMine.read_id;
+                _peerDeliveredId = lastMine.delivered_id;
+            }
+            if (lastFromPeer != null) await AcceptIdentityAsync(lastFromPeer);
+
+            // Rebuilding is skipped only when both the messages and the "has more" flag match what
+            // is shown. A change in either one rebuilds the list.
+            if (SameThread(_loadedArchiveThread, thread) && ChatHistoryStore.HasMore(_me.id, _activeContactId) == _archiveHasMore)
+            {
+                // Layout identical to what's on screen: avoids jumping back to the first
+                // item while a screen reader is reading the last message.
+                API.ClearFailedCache();
+                RefreshOwnStatuses();
+                AudioCacheStore.StopOrphanedUploads(_activeContactId, _dmFeed);
+                return;
+            }
+
+            // The selection is read before the feed is cleared, because clearing drops it.
+            int selected = LastMessageId(_lstDmFeed.SelectedItem as FeedEntry);
+            _loadedArchiveThread = thread;
+            _archiveHasMore = ChatHistoryStore.HasMore(_me.id, _activeContactId);
+            _dmFeed.Clear();
+            if (_archiveHasMore)
+            {
+                _dmFeed.Add(FeedEntry.Loading("dm-older", "Mais antigas", "Carregar mais antigas", "Carregar uma página de mensagens no dispositivo: tecla Aplicações e carregar mais antigas."));
+            }
+            bool pinnedAvailable = false;
+            // If the page start lies beyond the thread, the whole thread is shown from index 0.
+            int showFrom = _dmPageStart < thread.Count ? _dmPageStart : 0;
+            for (int i = showFrom; i < thread.Count; i++)
+            {
+                if (_pinned != null && thread[i].id == _pinned.id) pinnedAvailable = true;
+                _dmFeed.Add(FeedEntry.Dm(thread[i], ResolveUserName(thread[i].sender_id), DmEntryText(thread[i])));
+            }
+            AnnounceArchiveProgress(thread.Count - showFrom);
+
+            // Put the reader where it was when possible; otherwise show the latest message.
+            if (selected > 0) SelectFeedMessage(selected);
+            else if (_dmFeed.Count > 0) _lstDmFeed.SelectedIndex = _dmFeed.Count - 1;
+            // The pinned message is fetched separately only when it is outside the shown page and
+            // its ID is not newer than the archive.
+            if (_pinned != null && !pinnedAvailable && _pinned.id <= lastArchived) await LoadPinnedAsync(_activeContactId);
+            UpdateDmWindowStatus("");
+            API.ClearFailedCache();
+            UpdateContactLabelsInPlace();
+            AudioCacheStore.StopOrphanedUploads(_activeContactId, _dmFeed);
+        }
+
+        /// <summary>Marks the newest incoming message as read when the user is actually
+        /// looking at the open conversation.</summary>
+        private async Task MarkDmReadIfVisibleAsync()
+        {
+            if (_activeContactId == null || _me == null) return;
+            // The chat is in the foreground AND the DM feed actually holds the keyboard.
+            if (!ConversationFocusGate.ForegroundNow() || !DmFeedOwnsKeyboard()) return;
+            // Only the newest DM from the contact is acknowledged.
+            int latest = 0;
+            // Searched from the end, so the first match is the newest DM from the active contact.
+            // Voice and upload entries without a Message are skipped.
+            for (int i = _dmFeed.Count - 1; i >= 0; i--)
+            {
+                if (_dmFeed[i].Message != null && _dmFeed[i].Message.sender_id == _activeContactId && _dmFeed[i].Message.messageType == "dm")
+                {
+                    latest = _dmFeed[i].Message.id;
+                    break;
+                }
+            }
+            // Zero means the contact has no DM in the feed, so nothing is acknowledged.
+            if (latest == 0) return;
+            if (ChatHistoryStore.WasAlreadyRead(_me.id, _activeContactId, latest))
+                _unreadByPeer.Remove(_activeContactId);
+            string fp = await EnsureDmKeyAsync(_activeContactId);
+            int done = ChatHistoryStore.LastDeliveredTo(_me.id, _activeContactId);
+            // A read acknowledgement is also an implicit delivery acknowledgement.
+            if (done < latest) await API.SendDmDeliveredAsync(_activeContactId, latest, fp);
+            // If read was already recorded up to this ID, only the unread marker is cleared and no
+            // request is sent.
+            if (ChatHistoryStore.LastReadTo(_me.id, _activeContactId) >= latest) { _unreadByPeer.Remove(_activeContactId); UpdateContactLabelsInPlace(); return; }
+            // The receipt is stored and the unread marker cleared only after the server accepts
+            // the read. On failure they stay, so a later pass retries.
+            if (!await API.SendDmReadAsync(_activeContactId, latest, fp)) return;
+            ChatHistoryStore.StoreReceipt(_me.id, _activeContactId, latest, 0, 0);
+            _unreadByPeer.Remove(_activeContactId);
+            UpdateContactLabelsInPlace();
+        }
+
+        // === Contact list with unread markers ===
+
+        private async Task LoadConversationsAsync()
+        {
+            BoardPageDto board = await API.GetBoardAsync();
+            foreach (ProfileDto p in board.profiles) API.Cache(p);
+            _contacts.Clear();
+            foreach (ProfileDto p in board.profiles)
+            {
+                if (p.id != _me.id && API.VisibleIds.Contains(p.id))
+                {
+                    // The stored last ID per peer only ever moves forward.
+                    if (p.last_message_id > LastIdOf(p.id)) _lastIdByPeer[p.id] = p.last_message_id;
+                    _contacts.Add(p);
+                }
+            }
+            SortContactsLikeTelegram();
+            callsTab.LoadContacts(_contacts, _me.id);
+
+            _lstContacts.Items.Clear();
+            int unreadContacts = 0;
+            foreach (ProfileDto p in _contacts)
+            {
+                ListBoxItem li = MakeDmContact(p);
+                _lstContacts.Items.Add(li);
+                if (UnreadOf(p.id) > 0) unreadContacts++;
+            }
+            _dmUnread.Content = unreadContacts > 0 ? "Não lidas " + unreadContacts : "Não lidas";
+
+            if (!string.IsNullOrEmpty(_activeContactId) && API.TryGiveUserName(_activeContactId))
+            {
+                // With the unread filter on, no contact is preselected; otherwise the first one
+                // is.
+                _lstDmContacts.SelectedIndex = _dmUnread.IsChecked == true ? -1 : 0;
+            }
+        }
+
+        /// <summary>Refreshes the contact labels without rebuilding the contacts list:
+        /// rebuilding changed the Automation name of the selected item and the screen reader
+        /// read it again without moving the focus, which looked like random repetitions.</summary>
+        private void UpdateContactLabelsInPlace()
+        {
+            if (_lstContacts == null) return;
+            int unread = 0;
+            foreach (object obj in _lstContacts.Items)
+            {
+                ListBoxItem li = obj as ListBoxItem;
+                ProfileDto p = li == null ? null : li.Tag as ProfileDto;
+                if (p == null) continue;
+                UpdateDmContact(li, p);
+                if (UnreadOf(p.id) > 0) unread++;
+            }
+            _dmUnread.Content = unread > 0 ? "Não lidas " + unread : "Não lidas";
+        }
+
+        private static int UnreadOf(string peerId)
+        {
+            int value;
+            return peerId != null && _unreadByPeer.TryGetValue(peerId, out value) ? value : 0;
+        }
+
+        private static int LastIdOf(string peerId)
+        {
+            int value;
+            return peerId != null && _lastIdByPeer.TryGetValue(peerId, out value) ? value : 0;
+        }
+
+        // === Message context menu (keyboard reachable) ===
+
+        private void OpenDmMessageMenu()
+        {
+            FeedEntry fe = _lstDmFeed.SelectedItem as FeedEntry;
+            if (fe == null || fe.Message == null)
+            {
+                Announce(fe != null && fe.IsAudio
+                    ? "Mensagem de voz: Enter reproduz. As opções valem para mensagens de texto e arquivos."
+                    : "Escolha uma mensagem com as setas para ver as opções.", false);
+                return;
+            }
+            MessageDto m = fe.Message;
+            bool own = _me != null && m.sender_id == _me.id;
+            _dmMenu.Items.Clear();
+
+            AddMenu("Responder", delegate { SetReplyTo(m); _txtDmInput.Focus(); });
+            if (m.file != null && m.file.available) AddMenu("Baixar arquivo", async delegate { await Guard(DownloadDmFileAsync(m)); });
+            if (!m.deleted && m.file == null) AddMenu("Copiar texto", delegate { TrySetClipboard(m.text); Announce("Texto copiado."); });
+            if (own && !m.deleted && m.file == null) AddMenu("Editar", delegate { ShowEditDmDialog(m); });
+            if (!m.deleted && m.file == null) AddMenu("Encaminhar", delegate { ShowForwardDialog(m); });
+            bool isPinned = _pinned != null && _pinned.id == m.id;
+            // isPinned is captured when the menu is built, so the item acts on the state shown at
+            // that time.
+            AddMenu(isPinned ? "Desafixar" : "Fixar na conversa", async delegate { await Guard(PinDmAsync(isPinned ? null : m)); });
+            AddMenu("Apagar só para mim", async delegate { await Guard(DeleteDmAsync(m, false)); });
+            if (own && !m.deleted) AddMenu("Apagar para todos", async delegate { await Guard(DeleteDmAsync(m, true)); });
+
+            AutomationProperties.SetName(_dmMenu, "Opções da mensagem");
+            ListBoxItem container = _lstDmFeed.ItemContainerGenerator.ContainerFromItem(fe) as ListBoxItem;
+            // When the item has no generated container (for example when it is scrolled out of a
+            // virtualized list), the menu is anchored to the list instead.
+            _dmMenu.PlacementTarget = container == null ? (UIElement)_lstDmFeed : container;
+            _dmMenu.Placement = PlacementMode.Bottom;
+            _dmMenu.IsOpen = true;
+            // Focus moves to the first item only after the popup has opened and rendered, and only
+            // if it is still open.
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(delegate
+            {
+                if (_dmMenu.IsOpen && _dmMenu.Items.Count > 0) ((MenuItem)_dmMenu.Items[0]).Focus();
+            }));
+        }
+
+        private void AddMenu(string header, RoutedEventHandler click)
+        {
+            MenuItem mi = new MenuItem { Header = header };
+            mi.Click += click;
+            _dmMenu.Items.Add(mi);
+        }
+
+        private void SelectFeedMessage(int messageId)
+        {
+            FeedEntry fe = FindDmEntry(messageId);
+            if (fe == null) { Announce("A mensagem não está entre as últimas carregadas.", false); return; }
+            _lstDmFeed.SelectedItem = fe;
+            _lstDmFeed.ScrollIntoView(fe);
+            ListBoxItem container = _lstDmFeed.ItemContainerGenerator.ContainerFromItem(fe) as ListBoxItem;
+            // The container is focused as well as selected so keyboard and screen-reader focus
+            // follow the selection.
+            if (container != null) container.Focus();
+        }
+        private async Task DeleteDmAsync(MessageDto m, bool forAll)
+        {
+            var r = await API.DeleteDmMessageAsync(_activeContactId, m.id, forAll);
+            if (!r.Ok) { Announce("Não foi possível apagar: " + API.DescribeHttpError(r, "tente novamente mais tarde.")); return; }
+
+            if (r.Data != null) m = r.Data;
+            FeedEntry fe = FindDmEntry(m.id);
+            if (fe != null) fe.Refresh(fe.Author, DmEntryText(m));
+            Announce(forAll ? "Mensagem apagada para todos." : "Mensagem apagada.");
+        }
+
+        private void ShowEditDmDialog(MessageDto m)
+        {
+            Window dlg = CreateStyledDialog("Editar mensagem", 520, 260);
+            StackPanel p = new StackPanel { Margin = new Thickness(16) };
+            // With AcceptsReturn off, Enter reaches the default Save button instead of adding a
+            // line. The text is capped at 4000 characters.
+            TextBox txt = new TextBox { Text = m.text, MinHeight = 60, TextWrapping = TextWrapping.Wrap, AcceptsReturn = false, Padding = new Thickness(8), MaxLength = 4000 };
+            AutomationProperties.SetName(txt, "Novo texto da mensagem");
+            WrapPanel row = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+            Button btnCancel = MakeButton("Cancelar (Esc)", "default", delegate { dlg.DialogResult = false; });
+            // IsCancel lets Esc close the dialog through this button.
+            btnCancel.IsCancel = true;
+            btnCancel.Margin = new Thickness(0, 0, 8, 0);
+            Button btnSave = MakeButton("Salvar", "primary", async delegate { await Guard(SaveDmEditAsync(m, txt.Text, dlg)); });
+            btnSave.IsDefault = true;
+            row.Children.Add(btnCancel);
+            row.Children.Add(btnSave);
+            p.Children.Add(new TextBlock { Text = "Novo texto:", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) });
+            p.Children.Add(txt);
+            p.Children.Add(row);
+            dlg.Content = p;
+            ApplyStyleRecursive(p, ThemePalette.ForName(_prefs.Theme), 14.0 * (_prefs.FontScale / 100.0));
+            dlg.Loaded += delegate { txt.Focus(); txt.SelectAll(); };
+            dlg.ShowDialog();
+        }
+
+        private void ShowForwardDialog(MessageDto m)
+        {
+            Window dlg = CreateStyledDialog("Encaminhar mensagem", 460, 480);
+            DockPanel p = new DockPanel { Margin = new Thickness(16) };
+            TextBlock heading = new TextBlock { Text = "Escolha o contato e pressione Enter:", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) };
+            DockPanel.SetDock(heading, Dock.Top);
+            ListBox list = new ListBox { MinHeight = 200 };
+            AutomationProperties.SetName(list, "Contatos para encaminhar");
+            foreach (ProfileDto c in _contacts)
+            {
+                if (_me != null && c.id == _me.id) continue;
+                ListBoxItem li = new ListBoxItem { Content = c.username, Tag = c, Padding = new Thickness(8) };
+                list.Items.Add(li);
+            }
+            Button btnCancel = MakeButton("Cancelar (Esc)", "default", delegate { dlg.DialogResult = false; });
+            btnCancel.IsCancel = true;
+            btnCancel.Margin = new Thickness(0, 10, 0, 0);
+            DockPanel.SetDock(btnCancel, Dock.Bottom);
+
+            Func<Task> send = async delegate
+            {
+                ListBoxItem li = list.SelectedItem as ListBoxItem;
+                ProfileDto target = li == null ? null : li.Tag as ProfileDto;
+                if (target == null) { Announce("Escolha um contato da lista."); return; }
+                await Guard(ForwardDmAsync(target.id, ResolveUserName(target.id), m, dlg));
+            };
+            list.KeyDown += async delegate(object sender, KeyEventArgs e)
+            {
+                if (e.Key == Key.Return)
+                {
+                    // Marked handled so Enter does not also reach other handlers.
+                    e.Handled = true;
+                    await send();
+                }
+            };
+            list.MouseDoubleClick += async delegate(object sender, MouseButtonEventArgs e) { await send(); };
+
+            p.Children.Add(heading);
+            p.Children.Add(btnCancel);
+            p.Children.Add(list);
+            dlg.Content = p;
+            ApplyStyleRecursive(p, ThemePalette.ForName(_prefs.Theme), 14.0 * (_prefs.FontScale / 100.0));
+            // Focus is set first and then the first contact is selected, so a plain Enter forwards
+            // to it.
+            dlg.Loaded += delegate { list.Focus(); list.SelectedIndex = 0; };
+            dlg.ShowDialog();
+        }
+
+        private void ShowDmSearchDialog()
+        {
+            if (string.IsNullOrEmpty(_activeContactId)) { Announce("Abra uma conversa primeiro.", true); return; }
+            Window dlg = CreateStyledDialog("Buscar na conversa com " + _activeContactName, 560, 520);
+            DockPanel p = new DockPanel { Margin = new Thickness(16) };
+            StackPanel top = new StackPanel();
+            DockPanel.SetDock(top, Dock.Top);
+            TextBox q = new TextBox { MinHeight = 40, Padding = new Thickness(8) };
+            AutomationProperties.SetName(q, "Texto para buscar na conversa");
+            TextBlock status = new TextBlock { Margin = new Thickness(0, 6, 0, 6), TextWrapping = TextWrapping.Wrap };
+            AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+            ListBox results = new ListBox();
+            AutomationProperties.SetName(results, "Resultados da busca. Enter vai até a mensagem na conversa.");
+
+            Func<Task> run = async delegate
+            {
+                // Whitespace-only queries count as empty.
+                string text = q.Text == null ? "" : q.Text.Trim();
+                if (string.IsNullOrEmpty(text)) { status.Text = "Digite um texto para buscar."; return; }
+                status.Text = "Buscando…";
+                results.Items.Clear();
+                List<MessageDto> found;
+                try
+                {
+                    found = await API.SearchDmMessagesAsync(_activeContactId, text);
+                }
+                catch (HttpRequestException)
+                {
+                    status.Text = "Falha de conexão com o QuaroNia.";
+                    return;
+                }
+                catch
+                {
+                    status.Text = "A busca falhou no servidor. Tente novamente em instantes.";
+                    return;
+                }
+                if (found.Count == 0) { status.Text = "Nenhuma mensagem encontrada."; return; }
+                foreach (MessageDto m in found)
+                {
+                    ListBoxItem it = new ListBoxItem { Content = SignalR.DmTimeLabel(m) + " " + ResolveUserName(m.sender_id) + ": " + (m.text ?? ""), Tag = m, Padding = new Thickness(8) };
+                    results.Items.Add(it);
+                }
+                status.Text = found.Count + " encontrada(s).";
+                results.Focus();
+                results.SelectedIndex = 0;
+            };
+
+            q.KeyDown += async delegate(object s, KeyEventArgs e) { if (e.Key == Key.Return) { e.Handled = true; await run(); } };
+            results.KeyDown += async delegate(object s, KeyEventArgs e)
+            {
+                if (e.Key == Key.Return)
+                {
+                    e.Handled = true;
+                    ListBoxItem it = results.SelectedItem as ListBoxItem;
+                    MessageDto m = it == null ? null : it.Tag as MessageDto;
+                    // The dialog closes only when the jump to the message succeeds. Otherwise it
+                    // stays open on the results.
+                    if (await ArchiveMessageIdAsync(_activeContactId, m)) dlg.DialogResult = true;
+                }
+            };
+
+            Button btnRun = MakeButton("Buscar", "primary", async delegate { await Guard(run()); });
+            btnRun.HorizontalAlignment = HorizontalAlignment.Left;
+            btnRun.Margin = new Thickness(0, 6, 0, 0);
+            top.Children.Add(q);
+            top.Children.Add(btnRun);
+            top.Children.Add(status);
+
+            Button btnClose = MakeButton("Fechar (Esc)", "default", delegate { dlg.DialogResult = false; });
+            btnClose.IsCancel = true;
+            btnClose.Margin = new Thickness(0, 10, 0, 0);
+            DockPanel.SetDock(btnClose, Dock.Bottom);
+
+            p.Children.Add(top);
+            p.Children.Add(btnClose);
+            p.Children.Add(results);
+            dlg.Content = p;
+            ApplyStyleRecursive(p, ThemePalette.ForName(_prefs.Theme), 14.0 * (_prefs.FontScale / 100.0));
+            dlg.Loaded += delegate { q.Focus(); };
+            dlg.ShowDialog();
+        }
+
+        // === Files and voice notes ===
+
+        private async Task AttachFileAsync(string filter)
+        {
+            if (string.IsNullOrEmpty(_activeContactId)) { Announce("Abra uma conversa primeiro.", true); return; }
+            // Audio and other files are checked separately, so one of each may be in progress, but
+            // never two of the same kind.
+            if (AudioCacheStore.HasActiveUploadFor(_activeContactId, filter == "audio"))
+            {
+                Announce("Já existe um envio em andamento. Aguarde terminar antes de escolher outro arquivo.");
+                return;
+            }
+            OpenFileDialog dialog = new OpenFileDialog { Title = filter == "audio" ? "Escolher mensagem de voz" : "Escolher arquivo" };
+            dialog.Filter = filter == "audio"
+                ? "Áudios|*.ogg;*.opus;*.mp3;*.wav;*.m4a;*.aac;*.webm;*.flac;*.alac;*.amr;*.3gp|Todos os arquivos|*.*"
+                : "Todos os arquivos|*.*";
+            dialog.CheckFileExists = true;
+            if (dialog.ShowDialog(this) != true) return;
+            long dataRemaining = await API.GetDmDataRemainingAsync();
+            // A negative remaining amount skips both quota checks.
+            if (dataRemaining >= 0 && dataRemaining < FileProfileOptions.MaxFileSize)
+            {
+                Announce("Seu limite restante de envio de dados está abaixo de 1 GB. O arquivo não será enviado.");
+                return;
+            }
+            long fileSize;
+            try { fileSize = new System.IO.FileInfo(dialog.FileName).Length; }
+            catch { fileSize = 0L; }
+            // Unreadable files and empty files both end up at size 0 and are refused.
+            if (fileSize == 0L)
+            {
+                Announce("Não foi possível ler o arquivo escolhido.");
+                return;
+            }
+            if (dataRemaining >= 0 && dataRemaining < fileSize)
+            {
+                Announce("Envio cancelado: seu limite restante de envio de dados é " + AudioCacheStore.FormatBytes(dataRemaining) + ".");
+                return;
+            }
+            // During a call or voice room the upload is also capped by the call audio profile's
+            // maximum.
+            if ((_inCall || _voiceRoomCid != 0) && fileSize > _callAudio.PreferredMaximum)
+            {
+                Announce(CallAudioProfileGate.OfflineDmTooLargeMessage);
+                return;
+            }
+
+            // Treated as audio only when picked through the audio filter and the extension is an
+            // audio one.
+            bool isAudio = filter == "audio" && FileValidationStreams.HasAudioExtension(dialog.FileName);
+            IDisposable upload = AudioCacheStore.BeginSenderUpload(_activeContactId, isAudio, dialog.FileName);
+            Announce(isAudio ? "Preparando mensagem de voz para envio." : "Preparando arquivo para envio.");
+            FeedEntry fe = FeedEntry.MyUpload(dialog.FileName, isAudio);
+            // A placeholder message with my sender ID lets the entry count as mine before the
+            // server returns the real message.
+            fe.Message = new MessageDto { sender_id = _me.id };
+            _dmFeed.Add(fe);
+            bool uploaded = false;
+            try
+            {
+                FileProfileOptions profile = await OnlineAccountProfileCoordinator.PrepareUploadProfileAsync(
+                    API.GetProfilePrivacyAsync,
+                    API.SetProfilePrivacyAsync);
+                ApiResult<MessageDto> up = await API.UploadDmFileAsync(
+                    _activeContactId,
+                    dialog.FileName,
+                    isAudio,
+                    profile,
+                    delegate(long sent, long total)
+                    {
+                        // Progress is posted to the dispatcher at Background priority, so the
+                        // entry is updated on the UI thread. Updates stop while no conversation is
+                        // active.
+                        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate
+                        {
+                            if (_activeContactId != null)
+                            {
+                                fe.Refresh(_me.nickname, FileValidationStreams.DisplayNameFromPath(dialog.FileName) + ". Enviando. " + AudioCacheStore.FormatBytes(sent) + " de " + AudioCacheStore.FormatBytes(total) + ".", true, true);
+                            }
+                        }));
+                    },
+                    null,
+                    upload.Cancellation);
+                if (!up.Ok)
+                {
+                    fe.Refresh(_me.nickname, FileValidationStreams.DisplayNameFromPath(dialog.FileName) + ". Envio não concluído.", false, false);
+                    Announce(up.CodeError == "stopped" ? "Envio interrompido." : "Não foi possível enviar: " + API.DescribeHttpError(up, "tente novamente mais tarde."));
+                    return;
+                }
+                if (up.Data == null)
+                {
+                    fe.Refresh(_me.nickname, FileValidationStreams.DisplayNameFromPath(dialog.FileName) + ". Envio não concluído.", false, false);
+                    Announce("O servidor confirmou o envio sem devolver os dados da mensagem.");
+                    return;
+                }
+                uploaded = true;
+                // A 200 here is treated as the message being saved with the old privacy data, so
+                // the upload is reported as not completed.
+                if (API.Status == 200)
+                {
+                    OnlineAccountProfileCoordinator.ReportUploadProfileFailure();
+                    fe.Refresh(_me.nickname, FileValidationStreams.DisplayNameFromPath(dialog.FileName) + ". Envio não concluído.", false, false);
+                    Announce("Envio não concluído: o servidor salvou a mensagem com os dados de privacidade anteriores.");
+                    return;
+                }
+                upload.Dispose();
+                fe.Refresh(DmFeedEntryFormatter.OwnAuthor(_me.nickname), DmEntryText(up.Data), false, false);
+                fe.Message = up.Data;
+                ChatHistoryStore.StoreDmMessage(up.Data, _activeContactId, true);
+                // The returned key may be the bare contact ID or "dm:" plus the ID. Both count as
+                // the active chat.
+                bool belongsToActiveChat = _activeContactId != null && up.Data.conversationType == "dm"
+                    && (string.Equals(up.Data.conversationKey, _activeContactId, StringComparison.Ordinal)
+                        || string.Equals(up.Data.conversationKey, "dm:" + _activeContactId, StringComparison.Ordinal));
+                if (_activeContactId != null && !belongsToActiveChat)
+                {
+                    API.CorrectConversationType(up.Data, _activeContactId);
+                }
+                else if (isAudio && FileValidationStreams.HasAudioExtension(dialog.FileName))
+                {
+                    AudioCacheStore.StoreUploadedAudio(_me.id, _activeContactId, up.Data.id, dialog.FileName);
+                }
+                // Only a 201 reports the remaining time before automatic deletion.
+                Announce(API.StatusCode == 201 ? "Arquivo enviado e sucesso, restam " + up.Data.file.remaining_text + " até a exclusão automática." : "sucesso, envio confirmado.");
+                try
+                {
+                    fe.FocusIfStillSelected();
+                }
+                catch { }
+            }
+            finally
+            {
+                if (uploaded)
+                {
+                    upload.Dispose();
+                }
+            }
+        }
+
+        /// <summary>Downloads a DM file to the Downloads folder, with progress.</summary>
+        private async Task DownloadDmFileAsync(MessageDto m)
+        {
+            if (m.file == null)
+            {
+                Announce(m.messageType == "dm_audio" || m.messageType == "dm-audio"
+                    ? "Esta mensagem de voz é de um modelo antigo; apague-a na conversa e grave de novo."
+                    : "Escolha uma mensagem com arquivo.");
+                return;
+            }
+            if (!m.file.available)
+            {
+                Announce(m.file.name + ": já baixado por quem recebeu. O arquivo era apagado do servidor depois do download.");
+                return;
+            }
+            string dir;
+            try
+            {
+                dir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                if (string.IsNullOrEmpty(dir))
+                {
+                    Announce("O Windows não informou a pasta do seu perfil.");
+                    return;
+                }
+                dir += "\\Downloads";
+                if (!System.IO.Directory.Exists(dir))
+                    System.IO.Directory.CreateDirectory(dir);
+            }
+            catch
+            {
+                Announce("Não foi possível preparar a pasta Downloads para salvar o arquivo.");
+                return;
+            }
+            // A missing or blank name falls back to a fixed file name.
+            string baseName = FileValidationStreams.DisplayNameFromPath(string.IsNullOrEmpty(m.file.name) ? "arquivo-quaronia.bin" : m.file.name);
+            if (string.IsNullOrWhiteSpace(baseName)) baseName = "arquivo-quaronia.bin";
+            // Names are cut to 180 characters, and trailing spaces and dots are trimmed after the
+            // cut.
+            if (baseName.Length > 180) baseName = baseName.Substring(0, 180).TrimEnd(' ', '.');
+            string dest = dir + "\\" + baseName;
+            int i = 1;
+            while (System.IO.File.Exists(dest))
+            {
+                try { if (SignedInt64Text.IsCanonicalText(System.IO.File.ReadAllText(dest).Trim())) break; } catch { }
+                // Existing files get a counter prefix: "1-name", then "2-name", and so on.
+                dest = dir + "\\" + (i++) + "-" + baseName;
+            }
+            string dl;
+            // The temporary name carries the message ID, so concurrent downloads of different
+            // messages do not share a file.
+            try { dl = System.IO.Path.GetRandomFileName() + ".download-" + m.id; }
+            catch
+            {
+                Announce("Não foi possível preparar um nome temporário seguro para baixar o arquivo.");
+                return;
+            }
+
+            Action<long, long?> progress = delegate(long done, long? total)
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate
+                {
+                    FeedEntry entry = FindDmEntry(m.id);
+                    if (entry != null)
+                    {
+                        string parcial = FileValidationStreams.DisplayNameFromPath(m.file.name) + ". " + m.file.size_text + ". Baixando. "
+                            + AudioCacheStore.FormatBytes(done) + (total.HasValue ? " de " + AudioCacheStore.FormatBytes(total.Value) : "") + ".";
+                        entry.Refresh(entry.Author, parcial, true, true);
+                    }
+                }));
+            };
+            // Do not clear unrelated entries: another transfer may be active for a voice
+            // note. Opening a different thread still cancels the one in progress.
+            ApiResult r = await API.DownloadDmFileAsync(_activeContactId, m.id, dl, progress);
+            // A 200 status on this call is treated as not delivered. The temporary file is removed
+            // whether or not the result was Ok.
+            if (API.Status == 200)
+            {
+                if (r.Ok)
+                {
+                    try { if (System.IO.File.Exists(dl)) System.IO.File.Delete(dl); } catch { }
+                }
+                else
+                {
+                    try { if (System.IO.File.Exists(dl)) System.IO.File.Delete(dl); } catch { }
+                }
+                Announce(r.CodeError == "stopped" ? "Download cancelado." : "Download não concluído: o servidor deixou o arquivo disponível, mas o QuaroNia não abriu nem validou uma resposta segura. Nada foi salvo; pressione Aplicações e Baixar arquivo para tentar novamente.");
+                return;
+            }
+            if (!r.Ok)
+            {
+                try { if (System.IO.File.Exists(dl)) System.IO.File.Delete(dl); } catch { }
+                Announce(r.CodeError == "stopped" ? "Download cancelado." : "Não foi possível baixar: " + API.DescribeHttpError(r, "tente novamente."));
+                return;
+            }
+
+            bool complete = false;
+            try
+            {
+                if (System.IO.File.Exists(dl))
+                {
+                    // File.Move fails when the target exists, so any file already at the
+                    // destination is deleted first.
+                    if (System.IO.File.Exists(dest)) System.IO.File.Delete(dest);
+                    System.IO.File.Move(dl, dest);
+                    complete = true;
+                }
+            }
+            catch { complete = false; }
+            // On a failed move, the temporary file is removed.
+            try { if (!complete && System.IO.File.Exists(dl)) System.IO.File.Delete(dl); } catch { }
+            // The download record is cleared whether or not the file was saved.
+            AudioCacheStore.RemoveDownload(m.id);
+            if (complete)
+            {
+                // The server is told about the delivery only after the file is in place. If that
+                // call fails, the local message is kept.
+                var finalize = await API.FinalizeDmDeliveryAsync(_activeContactId, m.id);
+                if (finalize.Ok && finalize.Data != null)
+                {
+                    m = finalize.Data;
+                }
+                FeedEntry completedEntry = FindDmEntry(m.id);
+                if (completedEntry != null)
+                {
+                    completedEntry.Message = m;
+                    completedEntry.Refresh(completedEntry.Author, DmEntryText(m));
+                }
+                Announce("Download concluído: " + dest);
+            }
+            else
+            {
+                Announce("Download não concluído: não foi possível salvar o arquivo em Downloads. Nada foi salvo nem apagado do servidor.");
+            }
+        }
+        private async void HandleEffectShortcut(object sender, KeyEventArgs e)
+        {
+            // Only Ctrl with no other modifier is handled; any other combination passes through.
+            if (Keyboard.Modifiers != ModifierKeys.Control)
+            {
+                return;
+            }
+
+            Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+            // Every Ctrl key is marked handled, including unmapped ones and repeats, so held keys
+            // never reach other controls.
+            e.Handled = true;
+            if (e.IsRepeat)
+            {
+                return;
+            }
+
+            if (key == Key.Space)
+            {
+                // Ctrl+Space triggers the silent-effect slot.
+                await Guard(TriggerEffectAsync(EffectWithoutSoundIndex));
+            }
+            else if (TryEffectSlot(key, out int slot))
+            {
+                await Guard(TriggerEffectAsync(slot));
+            }
+            else if (key == Key.D0 || key == Key.NumPad0)
+            {
+                await Guard(ControlEffectAsync("toggle"));
+            }
+        }
+
+        private async Task EnsureEffectsLoadedAsync()
+        {
+            if (_effectsLoaded)
+            {
+                return;
+            }
+
+            EnsureEffectsHost();
+            EffectCatalog catalog = await API.GetEffectCatalogAsync();
+            _fxMax = FlashInt(catalog.max_seconds, 0, 30, 10);
+            _fxRange = FlashInt(catalog.range_seconds, 0, EffectDefaults.MaxPreviewRangeSeconds, 3);
+            if (catalog.categories != null)
+            {
+                foreach (EffectCategoryInfo category in catalog.categories.Values)
+                {
+                    if (category != null)
+                    {
+                        ApplyServerEffectPolicy(category.MaxSeconds, IsVipCategories(category.Key));
+                    }
+                }
+            }
+            _effectsLoaded = true;
+        }
+
+        private async Task SendEffectToAudioAsync(int slot)
+        {
+            EnsureEffectsHost();
+            if (PreviewEffectWithoutSound(slot, catalogLoaded: false))
+            {
+                Announce(EffectLabel(slot) + ": preparado em nota de voz.");
+                return;
+            }
+
+            if (IsEffectOnCooldown(slot) && !_hasServerFxCooldown)
+            {
+                Announce("Aguarde o tempo da transmissão.");
+                return;
+            }
+
+            byte[] effectAudio;
+            try
+            {
+                effectAudio = await API.GetEffectAsync(slot);
+            }
+            catch (ArgumentException ex)
+            {
+                Announce("Efeito bloqueado: " + ex.Message);
+                return;
+            }
+
+            if (effectAudio == null)
+            {
+                Announce("Não foi possível transmitir o efeito selecionado.");
+                return;
+            }
+
+            bool called;
+            // Effects go out as FX1 when nothing is streaming or loading, or when the slot is
+            // already FX1. Otherwise they share the music channel with effect priority.
+            if (!(_player.HasStream || _player.Loading) || GetEffectCategory(slot) == AudioCategoryFx1)
+            {
+                SetAudioShare(AudioCategoryFx1, _prefs.Volume, enabled: true, save: false);
+                called = await _signalR.SendAudioAsync(effectAudio, AudioCategoryFx1, AudioPriority);
+            }
+            else
+            {
+                _player.SetEffectPriority(true);
+                called = await _signalR.SendAudioAsync(effectAudio, AudioCategoryMusics, AudioPriority);
+            }
+            if (!called)
+            {
+                Announce(
+                    DateTime.UtcNow < _effectSendGateUntil
+                        ? SendGateMessage()
+                        : "Falha ao transmitir o efeito."
+                );
+                return;
+            }
+
+            MarkEffectUsed(slot);
+            Announce(EffectLabel(slot) + ": transmitido para todos os ativos nesta sala.");
+        }
+
+        private string EffectLabel(int slot)
+        {
+            string name = SoundEffectsStore.NameOf(slot);
+            // Slots are zero-based and shown one-based: slot 0 becomes "Efeito 1 (Ctrl+1)". An
+            // empty slot name shows "vazio".
+            return "Efeito " + (slot + 1) + " (Ctrl+" + (slot + 1) + "): " + (name ?? "vazio");
+        }
+
+        private async Task TriggerEffectAsync(int slot)
+        {
+            EnsureEffectsHost();
+            bool previewRequested = IsPreviewEffectKey(slot);
+
+            // In-call the button only previews the sound locally; it isn't sent to the
+            // other call member as a voice note.
+            if (_inCall)
+            {
+                if (PreviewEffectWithoutSound(slot, catalogLoaded: false))
+                {
+                    Announce(EffectLabel(slot) + ": preparado no player para os ouvintes da conversa.");
+                }
+                return;
+            }
+
+            try
+            {
+                await EnsureEffectsLoadedAsync();
+            }
+            catch (HttpRequestException ex) { Announce("Falha de conexão: " + ex.Message); return; }
+            catch (Exception ex) { Announce("Erro na requisição de efeitos: " + ex.Message); return; }
+
+            // Order matters: a voice room wins over a contact voice conversation, and local
+            // playback is only the last resort.
+            if (_voiceRoomCid != 0)
+            {
+                if (previewRequested && PreviewEffectWithoutSound(slot, catalogLoaded: true))
+                {
+                    Announce(EffectLabel(slot) + ": preparado localmente nesta sala.");
+                    return;
+                }
+                await Guard(SendEffectToAudioAsync(slot));
+                return;
+            }
+
+            if (_conversationActive && _contactVoiceCid != 0)
+            {
+                // The preview toggle keeps the effect local; otherwise it is transmitted.
+                if (previewRequested && PreviewEffectWithoutSound(slot, catalogLoaded: true))
+                {
+                    Announce(EffectLabel(slot) + ": preparado de forma local.");
+                    return;
+                }
+                await Guard(SendEffectToAudioAsync(slot));
+                return;
+            }
+
+            // Outside rooms and calls only a locally cached copy can play.
+            if (!ChatHistoryStore.TryLoadEffectCache(slot, out byte[] cachedAudio))
+            {
+                // The unavailable notice is given once per slot. Later presses return silently.
+                if (!_fxSourceUnsupported.Contains(slot))
+                {
+                    _fxSourceUnsupported.Add(slot);
+                    Announce("O servidor não liberou acesso a este efeito neste momento. Se o efeito estiver na sua lista, aguarde o cache ou pressione Atualizar. A opção global de repertório e as permissões individuais do efeito continuam válidas.");
+                }
+                return;
+            }
+            // The cached audio must be non-empty and within the audio file size limit.
+            if (cachedAudio.LongLength == 0 || cachedAudio.LongLength > FileValidationStreams.MaxAudioFileSize)
+            {
+                Announce("O efeito encontrado neste dispositivo é inválido. Configure o efeito novamente.");
+                return;
+            }
+            if (!PlayEffectBytesDirectly(slot, cachedAudio, announcePlaying: true, announceBlocked: true))
+            {
+                return;
+            }
+            // The source counter wraps from 254 back to 0, so it stays within 0–254.
+            _fxSrc = (_fxSrc + 1) % 255;
+            SendTogether(new StreamPayload
+            {
+                type = "fx", slot = slot, src = _fxSrc,
+                maxSeconds = FlashInt(_fxMax, 0, FileProfileOptions.MaxFxMaximumSeconds, FileProfileOptions.FxMaximumDefault), range = _fxRange
+            });
+            MarkEffectUsed(slot);
+            Announce(EffectLabel(slot) + ": tocando nesta máquina.");
+            if (!_fxSourceUnsupported.Contains(slot))
+            {
+                // The preload is started without awaiting it, so playback is not delayed.
+                Guard(PreloadOneEffectAsync(slot));
+            }
+        }
+
+        private async Task ControlEffectAsync(string command)
+        {
+            EnsureEffectsHost();
+            if (_inCall)
+            {
+                _player.ControlLocalEffect(command, out string callMessage);
+                if (string.IsNullOrWhiteSpace(callMessage))
+                {
+                    // When the player reports nothing, a message is derived from the command. Any
+                    // command other than pause or resume is announced as stopped.
+                    callMessage = command == "pause" ? "Pausado." : command == "resume" ? "Retomado." : "Parado.";
+                }
+                Announce(callMessage);
+                return;
+            }
+
+            if (_voiceRoomCid == 0)
+            {
+                string localMessage;
+                _player.ControlLocalEffect(command, out localMessage);
+                if (!string.IsNullOrWhiteSpace(localMessage))
+                {
+                    Announce(localMessage);
+                }
+                else
+                {
+                    Announce(command == "stop" ? "Parado." : command == "pause" ? "Pausado." : "Retomado.");
+                }
+                return;
+            }
+
+            ApiResult<ServerEventDto> r = command == "stop" ? await API.StopEffectAsync() : await API.ControlEffectAsync(command);
+            if (!r.Ok)
+            {
+                // A 403 is reported as an owner-only action.
+                string detail = r.HttpStatus == 403 ? "somente o dono da sala" : API.DescribeHttpError(r);
+                Announce("Não foi possível " + (command == "pause" ? "pausar" : command == "resume" ? "retomar" : "parar") + ": " + detail);
+                return;
+            }
+            // The control is broadcast only after the server accepted it.
+            Guard(_signalR.BroadcastEffectControlAsync(command));
+
+            // An "effect_control" event carries the server's own text, which is applied and
+            // announced instead of the default.
+            if (r.Data != null && r.Data.name == "effect_control")
+            {
+                ApplyEffectControl(r.Data.message);
+                Announce(r.Data.message);
+                return;
+            }
+            Announce(command == "stop" ? "Parado." : command == "pause" ? "Pausado." : "Retomado.");
+        }
+
+        private TabItem BuildEffectsSubTab()
+        {
+            TabItem effectsTab = new TabItem { Header = "Efeitos sonoros" };
+            Border card = new Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(2), Padding = new Thickness(14), Margin = new Thickness(0, 8, 0, 0) };
+            card.Tag = "card";
+
+            StackPanel sp = new StackPanel();
+            var fh = new TextBlock { Text = "Efeitos sonoros (mesa de som)", FontWeight = FontWeights.Bold };
+            fh.Tag = "h2";
+            sp.Children.Add(fh);
+            _txtSoundTarget = new TextBlock
+            {
+                Text = "Ctrl+1 a Ctrl+9 tocam o efeito na sala ou na chamada, mesmo com o microfone desativado. Ctrl+0 pausa o efeito atual. Pressione duas vezes rapidamente para pará-lo.",
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 4, 0, 10)
+            };
+            _txtSoundTarget.Tag = "muted";
+            sp.Children.Add(_txtSoundTarget);
+            Button btnConfigFx = MakeButton("Configurar efeitos sonoros", "primary", delegate { ShowEffectsConfigDialog(); });
+            btnConfigFx.Margin = new Thickness(0, 0, 0, 10);
+            sp.Children.Add(btnConfigFx);
+            _fxGrid = new UniformGrid { Columns = 2 };
+            sp.Children.Add(_fxGrid);
+            RefreshEffectsGrid();
+
+            WrapPanel fxActions = new WrapPanel();
+            fxActions.Children.Add(MakeButton("Pausar efeito", "default", async delegate { await Guard(ControlEffectAsync("pause")); }));
+            fxActions.Children.Add(MakeButton("Retomar efeito", "default", async delegate { await Guard(ControlEffectAsync("resume")); }));
+            fxActions.Children.Add(MakeButton("Parar efeito atual", "default", async delegate { await Guard(ControlEffectAsync("stop")); }));
+            fxActions.Children.Add(MakeButton("Parar todos os efeitos", "default", async delegate { await Guard(StopAllEffectsAsync()); }));
+            sp.Children.Add(fxActions);
+
+            card.Child = sp;
+            effectsTab.Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = card };
+            return effectsTab;
+        }
+    }
+}

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+
+namespace QuaroNia
+{
+    public partial class MainWindow
+    {
+        // --------- Chats (list + open) ---------
+
+        private async Task OpenContactDmAsync(ProfileDto? contact)
+        {
+            if (contact == null) return;
+            if (contact.id == _activeContactId)
+            {
+                // Já está na conversa desse contato. Não limpar/recarregar.
+                UpdateStartCallButtonVisibility();
+                return;
+            }
+
+            // Persiste o rascunho do contato atual antes de trocar.
+            if (!string.IsNullOrEmpty(_activeContactId))
+            {
+                // An empty box removes the entry instead of storing "", so _dmDrafts holds only
+                // non-empty drafts.
+                if (_txtDmInput.Text.Length == 0) _dmDrafts.Remove(_activeContactId);
+                else _dmDrafts[_activeContactId] = _txtDmInput.Text;
+            }
+
+            _activeContactId = contact.id;
+            _activeContactName = contact.username;
+            // Marks the text change as a draft restore, not user typing; the finally resets the
+            // flag even if assigning Text throws.
+            _restoringDmDraft = true;
+            try
+            {
+                _txtDmInput.Text = _dmDrafts.TryGetValue(contact.id, out var draft) ? draft : "";
+            }
+            finally { _restoringDmDraft = false; }
+
+            if (_isRecording || _recordStarting)
+                await CancelRecordingAsync().ConfigureAwait(true);
+            // Switching contacts while the recording was being cancelled changed _activeContactId;
+            // stop so this call does not reset or load state over the newer conversation.
+            if (_activeContactId != contact.id) return;
+
+            // Reseta cursores e estado antes de carregar histórico
+            _dmRevision = -1; _peerReadId = 0; _peerDeliveredId = 0; _peerTyping = false;
+            _lastReadSent = 0;
+            _pinned = null; SetReplyTo(null);
+            _lastDmMsgId = 0;
+            _lastDmNoteId = 0;
+            _dmFeed.Clear();
+
+            _txtDmTitle.Text = contact.username;
+            _dmInitial.Text = DmInitial(contact.username);
+            _txtDmStatus.Text = "Conversa privada";
+            if (_txtPinned != null)
+                ((StackPanel)_txtPinned.Tag).Visibility = Visibility.Collapsed;
+            UpdateStartCallButtonVisibility();
+
+            // Carrega histórico inicial
+            await LoadDmHistoryAsync(initial: true).ConfigureAwait(true);
+            // Another contact may have been opened while history loaded; skip the announcement and
+            // focus so they belong only to the conversation now shown.
+            if (_activeContactId != contact.id) return;
+            Announce($"Conversa privada com {contact.username} aberta.");
+            // Pointer no topo (header/fixada/título).
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(FocusDmTop));
+        }
+
+        // --------- DM history refresh ---------
+
+        private async Task LoadDmHistoryAsync(bool initial)
+        {
+            if (!_api.IsAuthenticated || string.IsNullOrEmpty(_activeContactId)) return;
+            try
+            {
+                var contactId = _activeContactId!;
+
+                // ------- Texto -------
+                var msgs = initial
+                    ? await _api.GetMessagesAsync(contactId).ConfigureAwait(true)
+                    : await _api.GetMessageUpdatesAsync(contactId, _lastDmMsgId).ConfigureAwait(true);
+
+                // Each await can resume after the user switched contacts; discarding results whose
+                // contactId no longer matches keeps another chat's messages out of this feed.
+                if (_activeContactId != contactId) return;
+
+                if (msgs != null)
+                {
+                    for (int i = 0; i < msgs.Count; i++)
+                    {
+                        var m = msgs[i];
+                        // Keep the highest id seen, so later incremental loads ask only for
+                        // messages after it even when the list is not ordered by id.
+                        if (m.id > _lastDmMsgId) _lastDmMsgId = m.id;
+                        AddDmTextEntry(m);
+                    }
+                }
+
+                // ------- Voz -------
+                var notes = await _api.ListVoiceNotesAsync(contactId, _lastDmNoteId).ConfigureAwait(true);
+                if (_activeContactId != contactId) return;
+
+                if (notes != null)
+                {
+                    for (int i = 0; i < notes.Count; i++)
+                    {
+                        var n = notes[i];
+                        if (n.id > _lastDmNoteId) _lastDmNoteId = n.id;
+                        // One cache key per note id; an existing file's path and length are passed
+                        // so the entry can play without downloading again.
+                        var cacheKey = "dm-note-" + n.id;
+                        var cachedPath = AudioCacheStore.GetPath(cacheKey, n.codec);
+                        long cachedLen = File.Exists(cachedPath) ? new FileInfo(cachedPath).Length : 0L;
+                        AddOrUpdateDmAudio(n, File.Exists(cachedPath) ? cachedPath : null, cachedLen);
+                    }
+                }
+                // Keeps at most 60 entries in the feed, so repeated refreshes do not let it grow
+                // without limit.
+                TrimFeed(_dmFeed, 60);
+
+                await RefreshDmStateAsync().ConfigureAwait(true);
+
+                // Marca como recebido se a view está visível
+                await MarkDmReadIfVisibleAsync().ConfigureAwait(true);
+            }
+            catch { }
+        }
+
+        // --------- Send DM text ---------
+
+        private async Task SendOrEditDmAsync()
+        {
+            if (string.IsNullOrEmpty(_activeContactId))
+            {
+                Announce("Selecione um contato primeiro.", true);
+                return;
+            }
+            var text = _txtDmInput.Text.Trim();
+            if (string.IsNullOrEmpty(text)) return;
+            try
+            {
+                var contactId = _activeContactId!;
+                // Captured before the await so the reply target cannot change while sending.
+                var savedReplyToId = _replyTo?.id;
+                var saved = await _api.SendMessageAsync(contactId, text, savedReplyToId).ConfigureAwait(true);
+
+                // The user switched away while the send was in flight. Drop the stored draft only
+                // if it still equals the sent text, so later edits survive and the reply is not
+                // resent.
+                if (contactId != _activeContactId)
+                {
+                    if (_dmDrafts.TryGetValue(contactId, out var d) && d.Trim() == text)
+                        _dmDrafts.Remove(contactId);
+                    return;
+                }
+
+                SetReplyTo(null);
+                // Clear only if the box still holds the sent text; anything typed during the send
+                // is kept.
+                if (_txtDmInput.Text.Trim() == text)
+                    _txtDmInput.Clear();
+
+                // Moves the cursor past our own message so the next incremental refresh does not
+                // return it again.
+                if (saved.id > _lastDmMsgId)
+                    _lastDmMsgId = saved.id;
+                AddDmTextEntry(saved);
+                _audio.PlayEarconFireAndForget("msgSent");
+                Announce("Mensagem enviada.");
+            }
+            catch (Exception ex)
+            {
+                Announce("Erro ao enviar mensagem: " + ex.Message, true);
+            }
+        }
+
+        // --------- Calls ---------
+
+        private async void OnCallMuteClick(object sender, RoutedEventArgs e) => await ToggleCallMuteAsync().ConfigureAwait(true);
+
+        private async void OnCallEndClick(object sender, RoutedEventArgs e)
+        {
+            await RespondCallAsync("end").ConfigureAwait(true);
+        }
+
+        private async void OnCallInviteClick(object sender, RoutedEventArgs e) => await ShowInviteToCallDialogAsync().ConfigureAwait(true);
+
+        private async void OnCallWinKeyDown(object sender, KeyEventArgs e)
+        {
+            // Ctrl+M toggles mute. Alt chords arrive as Key.System, so SystemKey holds the real
+            // key.
+            if (e.Key == Key.M && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                e.Handled = true;
+                await ToggleCallMuteAsync().ConfigureAwait(true);
+            }
+            else if (e.Key == Key.Escape)
+            {
+                e.Handled = true;
+                await RespondCallAsync("end").ConfigureAwait(true);
+            }
+            else if (e.Key == Key.System && e.SystemKey == Key.D && Keyboard.Modifiers == ModifierKeys.Alt)
+            {
+                e.Handled = true;
+                await RespondCallAsync("end").ConfigureAwait(true);
+            }
+            else if (e.Key == Key.System && e.SystemKey == Key.C && Keyboard.Modifiers == ModifierKeys.Alt)
+            {
+                e.Handled = true;
+                await ShowInviteToCallDialogAsync().ConfigureAwait(true);
+            }
+            else if (e.Key == Key.System && e.SystemKey == Key.A && Keyboard.Modifiers == ModifierKeys.Alt)
+            {
+                e.Handled = true;
+                _btnCallWinMute?.Focus();
+                Announce(_txtCallWinStatus?.Text ?? "Janela da chamada.");
+            }
+        }
+
+        private async Task StartCallAsync(bool video)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(_activeContactId)) return;
+                // Each new call starts unmuted, whatever the previous call left behind.
+                _callMuted = false;
+                var call = await _api.StartCallAsync(_activeContactId!, video).ConfigureAwait(true);
+                UpdateCallBanner(call);
+                await EnsureAudioReadyWithPrefsAsync().ConfigureAwait(true);
+                _audio.PlayEarconFireAndForget("ringback");
+                // Both times are set together so the ring timer measures ringback repeats and
+                // total ring time from the same moment.
+                _lastRingbackAt = DateTime.UtcNow;
+                _ringStartedAt = DateTime.UtcNow;
+                _ringTimer?.Start();
+                Announce((video ? "Chamada de vídeo para " : "Chamando ") + _activeContactName + ". Janela de chamada aberta.", true);
+            }
+            catch (Exception ex)
+            {
+                Announce("Não foi possível iniciar chamada: " + ex.Message, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QuaroNia
+{
+    public partial class MainWindow : Window
+    {
+    }
+}

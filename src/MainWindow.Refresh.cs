@@ -1,0 +1,23 @@
+using System;
+using System.Net.Http;
+using System.Windows;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+
+namespace QuaroNia
+{
+    public partial class MainWindow : Window
+    {
+        // Uma unica sondagem por vez.
+        private async Task PollUpdatesAsync()
+        {
+            // Wait(0) never blocks: a poll arriving while another runs is skipped, not queued.
+            if (!_api.IsAuthenticated || !_refreshGate.Wait(0)) return;
+            try
+            {
+                await PollUpdatesCoreAsync();
+            }
+            finally { _refreshGate.Release(); }
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+
+namespace QuaroNia
+{
+    /// <summary>
+    /// Property names are lower-case and snake_case to match the wire fields, so renaming any of
+    /// them stops that field from being filled when the payload is deserialized.
+    /// </summary>
+    public class StreamResultDto
+    {
+        public string boot { get; set; }
+        public long v { get; set; }
+        public List<string> topics { get; set; }
+        public List<string> rooms { get; set; }
+    }
+
+    public class InboxNoteDto
+    {
+        public int id { get; set; }
+        public string sender_id { get; set; }
+        public string created_at { get; set; }
+    }
+
+    public class InboxDto
+    {
+        /// <summary>
+        /// Ids are int, so values past int range fail to deserialize.
+        /// </summary>
+        public int last_message_id { get; set; }
+        public int last_note_id { get; set; }
+        public List<MessageDto> messages { get; set; }
+        public List<InboxNoteDto> notes { get; set; }
+    }
+
+    public class RecordedNoteArgs : EventArgs
+    {
+        public string Mime { get; set; }
+        /// <summary>
+        /// Audio arrives as Base64 text, so its length is about four thirds of SizeBytes.
+        /// </summary>
+        public string AudioBase64 { get; set; }
+        public int DurationSec { get; set; }
+        public long SizeBytes { get; set; }
+    }
+}
