@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace QuaroNia
 {
     // ---------- Response DTO ----------
@@ -53,5 +55,57 @@ namespace QuaroNia
         public string from_id { get; set; }
         public string from_name { get; set; }
         public VoiceConnectionDto voice { get; set; }
+    }
+}
+
+namespace QuaroNia
+{
+    // ---------- Música da sala ----------
+    public class MusicTrackDto
+    {
+        public string entry_id { get; set; }
+        public string video_id { get; set; }
+        public string playlist_id { get; set; }
+        public string title { get; set; }
+
+        /// <summary>The text the lists show and screen readers speak.</summary>
+        public string Display { get { return title; } }
+    }
+
+    public class RoomMusicDto
+    {
+        public bool configured { get; set; }
+        public long revision { get; set; }
+        public MusicTrackDto current { get; set; }
+        public List<MusicTrackDto> queue { get; set; }
+        public int queue_count { get; set; }
+        public bool paused { get; set; }
+        public bool loading { get; set; }
+        public bool radio { get; set; }
+        public int volume { get; set; }
+        public string playback_error { get; set; }
+        public bool can_control { get; set; }
+        public bool can_previous { get; set; }
+        public bool can_next { get; set; }
+    }
+
+    /// <summary>A server request for this client to supply the audio of a queue entry.</summary>
+    public class MusicSourceRequestDto
+    {
+        public long id { get; set; }
+        public int slot { get; set; }
+        public string kind { get; set; }
+        public string action { get; set; }
+        public string[] capabilities { get; set; }
+        public string quality { get; set; }
+        public string entry_id { get; set; }
+        public string video_id { get; set; }
+    }
+
+    public enum MusicSourceOutcome
+    {
+        IgnoredOrResolved,
+        Retryable,
+        ClientUnsupported
     }
 }
