@@ -82,7 +82,6 @@ namespace QuaroNia
             }
         }
         void BtnAdmin_Click(object sender, RoutedEventArgs e) { if (IsAdmin) new AdminWindow { Owner = this }.ShowDialog(); }
-        public bool IsAdmin => AuthSession.IsAdminUser(_me);
         void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
             // The settings window receives whether the live link is down. Saved settings are

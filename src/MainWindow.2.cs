@@ -21,36 +21,6 @@ namespace QuaroNia
     /// </summary>
     public partial class MainWindow : Window
     {
-        private readonly UserPrefs _prefs;
-        private readonly Microsoft.Web.WebView2.Wpf.WebView2 _hiddenWebView;
-        private readonly AudioBridge _audio;
-        private readonly List<ParticipantDto> _participants = new List<ParticipantDto>();
-        private bool _voiceConnected = false;
-        private bool _liveMicOn = false;
-        private TextBlock? _livePolite;
-        private TextBlock? _liveAssertive;
-
-        private Grid? _rootGrid;
-        private Border? _authView;
-        private DockPanel? _mainView;
-
-        private TextBox? _txtEmail;
-        private PasswordBox? _txtPassword;
-        private TextBox? _txtPasswordVisible;
-        private CheckBox? _chkShowAuthPassword;
-        private CheckBox? _chkRememberLogin;
-        private Button? _btnForgetLogin;
-        private TextBlock? _txtAuthStatus;
-        private TextBlock? _txtHeaderRoom;
-        private TextBlock? _txtHeaderUser;
-        private Button? _btnHeaderCallJump;
-        private TextBlock? _txtFooterStatus;
-        private TabControl? _tabs;
-        private TextBlock? _txtMicLevel;
-        private ProgressBar? _barMicLevel;
-        private ProgressBar? _barSoundTestLevel;
-        private TextBlock? _txtStatCodec;
-
 
         /// <summary>
         /// Audio engine events are raised off the UI thread, so every handler marshals through

@@ -16,47 +16,6 @@ namespace QuaroNia
 {
     public partial class MainWindow : Window
     {
-        private readonly UserPrefs _prefs;
-        private readonly AudioBridge _audio;
-        private ProfileDto _me;
-
-        private readonly List<RoomDto> _rooms = new List<RoomDto>();
-        private readonly List<ParticipantDto> _participants = new List<ParticipantDto>();
-        private readonly ObservableCollection<FeedEntry> _roomFeed = new ObservableCollection<FeedEntry>();
-        private string _activeRoomId = null;
-        private string _joinedRoomId = null;
-        private string _activeRoomTitle = "";
-
-        private string _activeContactId = null;
-        private bool _voiceConnected = false;
-        private bool _liveMicOn = false;
-        private bool _isRecording = false;
-        private bool _recordStopping = false;
-        private string _recordingScope = "";
-        private DispatcherTimer _recTimer;
-
-        private CallDto _activeCall = null;
-
-        // Main UI
-        private DockPanel _mainView;
-        private TextBlock _txtHeaderRoom;
-        private TreeView _roomsTree;
-        private TextBlock _txtActiveRoomTitle;
-        private TextBlock _txtActiveRoomMeta;
-        private TextBlock _txtCodecBadge;
-        private Button _btnConnectVoice;
-        private Button _btnLiveMic;
-        private Button _btnRoomRecordVoice;
-        private Button _btnRoomCancelRecord;
-        private Button _btnDmCancelRecord;
-        private TextBlock _txtRecTimer;
-        private TextBlock _txtMicLevel;
-        private ProgressBar _barMicLevel;
-        private TextBlock _txtRoomAudioCount;
-        private Button _btnStartCall;
-        private Button _btnDmRecord;
-        private TextBlock _txtSoundTarget;
-        private Button _btnStartVideoCall;
 
         private bool FocusRoomsTreeItem()
         {
