@@ -32,6 +32,8 @@ namespace QuaroNia
             }
             catch (Exception ex)
             {
+                _liveMicOn = false;
+                UpdateVoiceButtons();
                 _audio.PlayEarconFireAndForget("error");
                 Announce("Erro ao alternar microfone: " + ex.Message, true);
             }
@@ -53,6 +55,12 @@ namespace QuaroNia
             if (_recordStarting)
             {
                 await CancelRecordingAsync();
+                return;
+            }
+
+            if (_isRecording && _recordingScope != scope)
+            {
+                Announce("Ação ignorada: você já está gravando uma mensagem de voz nesta conversa. Pare a gravação atual para iniciar outra.", false);
                 return;
             }
 
@@ -111,6 +119,7 @@ namespace QuaroNia
                         return;
                     }
 
+                    _audio.PlayEarconFireAndForget("micOpen");
                     Announce("Gravando mensagem de voz. Pressione Ctrl+R para enviar ou Esc para cancelar.", true);
                 }
                 catch (Exception ex)
@@ -151,6 +160,7 @@ namespace QuaroNia
             catch
             {
                 FinishRecordingState();
+                Announce("Erro ao parar gravação.", true);
             }
         }
 
@@ -167,6 +177,7 @@ namespace QuaroNia
             if (_isRecording)
                 await StopRecordingAsync();
 
+            _audio.PlayEarconFireAndForget("cancelled");
             Announce("Gravação cancelada. Nenhum áudio foi enviado.", true);
         }
 
@@ -293,6 +304,7 @@ namespace QuaroNia
             }
             catch
             {
+                if (reset) Announce("Erro ao carregar gravações da sala.", false);
             }
         }
 

@@ -126,6 +126,7 @@ namespace QuaroNia
                     await LoadRoomsAsync();
                     break;
 
+                case "room.deleted":
                 case "room_deleted":
                     // Runs when the deleted room is either the joined room or the viewed room.
                     if (ev.room_id == _joinedRoomId || ev.room_id == _activeRoomId)
@@ -139,6 +140,27 @@ namespace QuaroNia
                         accessibleAnnouncement = motivo;
                     }
                     await LoadRoomsAsync();
+                    break;
+                case "rooms.changed": case "active_group_call.changed": case "room.changed": case "rooms.message_changed":
+                    if (ev.kind != "rooms.message_changed") await LoadRoomsAsync();
+                    if (ev.kind == "rooms.message_changed" || ev.room_id == _joinedRoomId) await LoadRoomMessagesAsync(false);
+                    if (ev.kind == "room.changed") accessibleAnnouncement = $"Evento na sala {where}: {ev.text}";
+                    break;
+                case "presence.changed": case "user.updated": case "dm.presence": case "system":
+                    await RefreshContactStatusAsync();
+                    if (ev.kind == "system") accessibleAnnouncement = ev.text;
+                    break;
+                case "dm.message":
+                    await CheckPrivateInboxAsync();
+                    break;
+                case "account.deleted":
+                    await HandleAccountRemovedAsync("deleted", "Sua conta foi encerrada.");
+                    break;
+                case "dm.call": case "dm.accept": case "dm.answer": case "dm.decline": case "dm.end": case "dm.mic_granted": case "dm.no_mic":
+                    await PollCallsAsync();
+                    break;
+                case "ptt.closed": case "ptt.error":
+                    accessibleAnnouncement = ev.kind == "ptt.closed" ? "A fala ao vivo foi encerrada." : ev.text;
                     break;
             }
 
@@ -261,6 +283,7 @@ namespace QuaroNia
 
                 if (res.status == "granted")
                 {
+                    if (!IsPttStillHeld()) { _pttLiveGrantId = res.grant_id; await ReleasePttLiveAsync("Tecla solta antes da resposta"); return; }
                     await BeginPttTransmissionAsync(res.grant_id, res.voice);
                     return;
                 }
@@ -289,6 +312,7 @@ namespace QuaroNia
             {
                 // Any failure, including a null reply, resets every PTT flag so the next press
                 // starts clean.
+                await ReleasePttLiveAsync("Falha ao iniciar o PTT ao vivo");
                 _pttLiveActive = false;
                 _pttWaitingFloor = false;
                 _pttLiveKeyHeld = false;

@@ -135,6 +135,7 @@ namespace QuaroNia
             if (room == null) { Announce("Selecione uma sala para renomear.", true); return; }
             var dlg = CreateStyledDialog("Renomear sala", 420, 210);
             var txt = new TextBox { Text = room.title, Margin = new Thickness(0, 0, 0, 12) };
+            txt.MaxLength = 80;
             AutomationProperties.SetName(txt, "Novo nome da sala " + room.title);
             Func<Task> save = async () => {
                 // Runs of spaces and tabs collapse into one space and the ends are trimmed, so "
@@ -236,6 +237,7 @@ namespace QuaroNia
                 // never carries over to a later batch.
                 _pendingEventEarcon = null;
             }
+            catch (ApiException ex) when (ex.StatusCode == 401) { _pollTimer?.Stop(); Announce("Sessão expirada. Faça login novamente.", true); }
             catch { }
         }
     }

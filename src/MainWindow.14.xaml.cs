@@ -269,6 +269,7 @@ namespace QuaroNia
                 {
                     _dmRevision = state.revision;
                     await ReloadDmInPlaceAsync();
+                    await MarkDmReadIfVisibleAsync();
                 }
                 // This runs on every path, so the baseline is set even on the first read and after
                 // a reload.

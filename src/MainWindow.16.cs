@@ -82,6 +82,7 @@ public partial class MainWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
         var fi = new FileInfo(dlg.FileName);
+        if (fi.Length == 0) { Announce("Não foi possível ler o arquivo escolhido.", true); return; }
         // 300 MB is 314,572,800 bytes; the long literal keeps the product out of int overflow.
         if (fi.Length > 300L * 1024 * 1024) { _audio.PlayEarconFireAndForget("error"); Announce("O arquivo passa de 300 MB.", true); return; }
         // The conversation and reply target are captured before awaiting, so switching chats

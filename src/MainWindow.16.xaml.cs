@@ -84,13 +84,14 @@ namespace QuaroNia {
             await SetCameraAsync(!_cameraOn);
         }
 
-        async Task SetCameraAsync(bool on) {
+        async Task SetCameraAsync(bool on, bool quiet = false) {
             try {
                 await _audio.SetCameraAsync(on);
                 _cameraOn = on;
                 SyncCameraButtons();
                 if (on) ShowVideoArea(true);
-                Announce(on ? "Câmera ligada." : "Câmera desligada.", true);
+                else if (_videoCount == 0) ShowVideoArea(false);
+                if (!quiet) Announce(on ? "Câmera ligada." : "Câmera desligada.", true);
             } catch (Exception ex) {
                 // After a failure the camera is treated as off, whatever its state was before, so
                 // the buttons never show a camera that is on.

@@ -12,7 +12,6 @@ namespace QuaroNia
     {
         void CancelAutoConnect() => _autoConnectCanceled = true;
 
-        void BtnLogin_Click(object sender, RoutedEventArgs e) => _ = DoLoginAsync();
         void StartRecent_Click(object sender, RoutedEventArgs e)
         {
             if (_lastRoom == null) return;
@@ -36,6 +35,7 @@ namespace QuaroNia
                     : kind == "ban" ? "Sua conta foi banida do servidor por um administrador."
                     : "Você foi desconectado do servidor por um administrador.";
                 await DoLogoutAsync(text);
+                _txtPassword.Clear(); _txtPasswordVisible?.Clear();
             }
             finally
             {
@@ -81,7 +81,9 @@ namespace QuaroNia
                 _refreshToken = null;
             }
             _api.Logout(); ProtectedSessionStore.ClearSession(); UpdateForgetButtonVisibility(); _me = null; _roomFeed.Clear(); _dmFeed.Clear();
+            _rooms.Clear();
             _mainView.Visibility = Visibility.Collapsed; _authView.Visibility = Visibility.Visible;
+            if (!string.IsNullOrEmpty(forcedReason)) { Show(); WindowState = WindowState.Normal; Activate(); }
             _txtAuthStatus.Text = string.IsNullOrEmpty(forcedReason) ? "Sessão encerrada." : forcedReason!;
             _txtEmail.Focus();
             if (string.IsNullOrEmpty(forcedReason)) Announce("Você saiu da conta.");

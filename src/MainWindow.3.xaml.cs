@@ -7,9 +7,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using QuaroNia.Net;
-using QuaroNia.Audio;
-using QuaroNia.Audio.Effects;
 
 namespace QuaroNia
 {

@@ -44,6 +44,7 @@ namespace QuaroNia
                 return;
             }
 
+            _txtProfileStatus.Text = "Alterando senha...";
             try
             {
                 string email = await _api.ChangePasswordAsync(cur, nw);
@@ -79,6 +80,7 @@ namespace QuaroNia
             if (_me == null) return;
             var name = _txtProfDisplayName.Text.Trim();
             var username = _txtProfUsername.Text.Trim();
+            _txtProfileStatus.Text = "Salvando...";
             try
             {
                 _me = await _api.UpdateProfileAsync(name, username);
@@ -117,6 +119,7 @@ namespace QuaroNia
                 // image/jpeg.
                 string mime = ext == ".png" ? "image/png" : ext == ".webp" ? "image/webp" : "image/jpeg";
                 var b64 = Convert.ToBase64String(bytes);
+                _txtProfilePhotoStatus.Text = "Enviando foto de perfil...";
                 _me = await _api.UploadPhotoAsync(mime, b64);
                 // The preview is set from the local bytes only after the upload succeeded, so a
                 // failed upload leaves the old preview.
@@ -143,6 +146,7 @@ namespace QuaroNia
             // The username alone when there is no display name; otherwise "name (username)".
             string finalName = string.IsNullOrWhiteSpace(_me.display_name) ? _me.username : $"{_me.display_name} ({_me.username})";
             _txtHeaderUser.Text = finalName;
+            _txtHeaderUser.Text += _me.is_admin ? " - Administrador" : " - Usuário";
 
             if (_txtProfDisplayName != null) _txtProfDisplayName.Text = _me.display_name ?? "";
             if (_txtProfUsername != null) _txtProfUsername.Text = _me.username ?? "";

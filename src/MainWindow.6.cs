@@ -13,92 +13,6 @@ namespace QuaroNia
 {
     public partial class MainWindow : Window
     {
-        // ---------- carregar histórico/mensagens debaixo p/cima (painel DM) ----------
-        private async Task LoadDmHistoryAsync(bool initial)
-        {
-            if (_peerId == null) return;
-            try
-            {
-                int before = _prefs.ChatFetchCount;
-                string url = string.Format("/api/chat/private/history?user_id={0}&limit={1}", _peerId, before);
-                string result = await C().GetAsync(url);
-                HistoryResponseDto h = Json.DeserializeAny(result, typeof(HistoryResponseDto)) as HistoryResponseDto;
-
-                // ---------- preserva posição de leitura ----------
-                // Quem está lendo uma conversa não tem que ser empurrado pra baixo nem perder o
-                // ponto em que parou a cada nova leitura. Antes de mexer no feed, memorizo:
-                //  - se eu estava no fundo (lido como "últimas mensagens") — só assim sigo
-                //    a rolagem quando chegam itens no fim
-                //  - o id da mensagem do topo visível + quanto ele estava deslocado dentro da
-                //    viewport, para restaurar depois que as entradas são reordenadas
-                ListView lv = _dmListView;
-                ScrollViewer sv = lv == null ? null : FindScrollViewer(lv);
-                // && binds tighter than ||, so either test makes this true: the scroll viewer is
-                // within 4 px of the end, or the selection is on the last item. With extent 1000,
-                // viewport 400 and offset 597 the gap is 3, so it counts as the bottom. With an
-                // empty feed, Count - 1 is -1 and an unselected list (-1) also counts as the
-                // bottom.
-                bool wasAtBottom = (sv != null) && (sv.ExtentHeight - sv.ViewportHeight - sv.VerticalOffset < 4)
-                                   || (lv != null && lv.SelectedIndex >= _dmFeed.Count - 1);
-                // The anchor is captured before any entry is added or updated. Reading it after
-                // the feed changes would give the new top item, not the one the user was reading.
-                string anchorKey = lv == null ? null : GetTopVisibleScope(lv);
-
-                if (initial)
-                {
-                    if (h != null && h.messages != null && h.messages.Count > 0)
-                    {
-                        foreach (MessageDto m in h.messages)
-                        {
-                            // Math.Max means the last-read id only ever grows. Reloading or
-                            // receiving older pages cannot move it backwards.
-                            _prefs.LastReadMessageId = Math.Max(_prefs.LastReadMessageId, m.id);
-                            AddDmTextEntry(m);
-                        }
-                    }
-                    if (h != null)
-                        for (int i = 0; i < h.voice_notes.Count; i++)
-                        {
-                                VoiceNoteDto n = h.voice_notes[i];
-                                string ext, cPath, mPath; long sz;
-                                // Only voice notes already present in the local audio cache get a
-                                // feed entry. A note that is not cached is skipped on this pass.
-                                if (AudioCacheStore.TryFindCached(n.id, out ext, out cPath, out mPath, out sz))
-                                {
-                                    AddOrUpdateDmAudio(n, cPath, sz);
-                                }
-                        }
-                }
-                else if (h != null)
-                {
-                    if (h.messages != null)
-                    {
-                        foreach (MessageDto m in h.messages)
-                        {
-                            _prefs.LastReadMessageId = Math.Max(_prefs.LastReadMessageId, m.id);
-                            AddDmTextEntry(m);
-                        }
-                    }
-                    if (h != null)
-                        for (int i = 0; i < h.voice_notes.Count; i++)
-                        {
-                            VoiceNoteDto n = h.voice_notes[i];
-                            string ext, cPath, mPath; long sz;
-                            if (AudioCacheStore.TryFindCached(n.id, out ext, out cPath, out mPath, out sz))
-                            {
-                                AddOrUpdateDmAudio(n, cPath, sz);
-                            }
-                        }
-                }
-
-                // This runs once, after every text and audio entry is merged. Both scroll state
-                // values passed here come from before the merge, so follow-to-bottom or anchor
-                // restore reflects where the reader actually was.
-                AlignDmScroll(sv, lv, wasAtBottom, anchorKey);
-            }
-            catch { }
-        }
-
         // ---------- adição/atualização da mensagem de texto na lista ----------
         private void AddDmTextEntry(MessageDto m)
         {
@@ -498,32 +412,6 @@ namespace QuaroNia
         // =================================================================
         // ------------------ POLLING DE ATUALIZAÇÕES NA NUVEM ---------
         // =================================================================
-        private async Task PollUpdatesAsync()
-        {
-            // Once the session is flagged invalid, every later tick returns immediately. The flag
-            // is never reset in this class.
-            if (_tokenInvalidated) return;
-            try
-            {
-                await PollUpdatesCoreAsync();
-            }
-            catch (Exception ex)
-            {
-                // Session expiry is detected only from the exception text. Any other failure is
-                // reported and polling continues.
-                if (ex.Message != null && ex.Message.Contains("Sessão expirada"))
-                {
-                    _tokenInvalidated = true;
-                    if (_pollTimer != null) _pollTimer.Stop();
-                    MessageBox.Show("Sua sessão foi encerrada em outro dispositivo ou expirou.",
-                        "Sessão expirada", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    Announce("Sessão expirada. Faça login novamente.", true);
-                    return;
-                }
-                ErrorReporter.Report("Atualização automática", ex);
-            }
-        }
-
         private async Task PollUpdatesCoreAsync()
         {
             // privados — chat e mensagens de voz de quem estiver selecionado

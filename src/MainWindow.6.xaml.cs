@@ -51,6 +51,7 @@ namespace QuaroNia
             // ignored here, so clearing and refilling the combos never overwrites the saved device
             // ids or re-applies devices mid-refresh.
             if (_loadingDevices) return;
+            if (!IsLoaded || _cmbInputDevice == null || _cmbOutputDevice == null) return;
             var inputItem = _cmbInputDevice.SelectedItem as ComboBoxItem;
             var outputItem = _cmbOutputDevice.SelectedItem as ComboBoxItem;
             // Tags hold the device id strings set in RefreshAudioDevicesAsync; no selection is
@@ -60,7 +61,9 @@ namespace QuaroNia
             // Preferences are saved before the engine call, so the choice persists even if
             // SetDevicesAsync throws.
             _prefs.Save();
+            Announce("Trocando microfone para: " + (inputItem?.Content?.ToString() ?? "desconhecido") + ". Aguarde um segundo.", false);
             await _audio.SetDevicesAsync(_prefs.InputDeviceId, _prefs.OutputDeviceId);
+            _txtSoundTestStatus.Text = "Dispositivos de som atualizados.";
             Announce("Dispositivos de som atualizados.");
         }
 
@@ -72,6 +75,7 @@ namespace QuaroNia
             try
             {
                 _txtSoundTestStatus.Text = "Carregando dispositivos de áudio...";
+                Announce(_txtSoundTestStatus.Text, false);
                 await EnsureAudioReadyWithPrefsAsync();
                 var devices = await _audio.ListDevicesAsync();
                 _cmbInputDevice.Items.Clear();
@@ -102,6 +106,11 @@ namespace QuaroNia
                 _cmbOutputDevice.SelectedIndex = selOutput;
                 _txtSoundTestStatus.Text = "Encontrados " + devices.Item1.Count + " microfone(s) e " + devices.Item2.Count + " dispositivo(s) de saída.";
                 Announce(_txtSoundTestStatus.Text);
+                if (selInput == 0 && !string.IsNullOrEmpty(_prefs.InputDeviceId))
+                {
+                    _txtSoundTestStatus.Text = "Nota: seu microfone preferido da última sessão está desconectado. Usando padrão do Windows.";
+                    Announce(_txtSoundTestStatus.Text, false);
+                }
             }
             catch (Exception ex)
             {
@@ -136,6 +145,7 @@ namespace QuaroNia
             // preparing the audio engine fails.
             _txtSoundTestStatus.Text = "Gravando 3 segundos do microfone selecionado";
             Announce(_txtSoundTestStatus.Text);
+            if (_barSoundTestLevel != null) _barSoundTestLevel.Value = 0;
             try
             {
                 await EnsureAudioReadyWithPrefsAsync();

@@ -219,16 +219,6 @@ namespace QuaroNia
 
         private async void ToggleVoiceConnection() => await ToggleVoiceConnectionAsync();
 
-        private async Task ToggleVoiceConnectionAsync()
-        {
-            // A join still in progress counts as connected, so toggling during a join leaves
-            // instead of starting a second join.
-            if (_voice.IsVoiceChannelConnected || _voice.IsJoinInProgress)
-                await LeaveCurrentRoomAsync();
-            else
-                await EnterSelectedRoomAsync();
-        }
-
         private async void AnnounceRealVoiceQuality() => await AnnounceRealVoiceQualityAsync();
 
         private async Task AnnounceRealVoiceQualityAsync()

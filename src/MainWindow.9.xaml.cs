@@ -88,7 +88,7 @@ namespace QuaroNia
             try { await _api.PingRoomPresenceAsync(_joinedRoomId); } catch { }
             await LoadRoomsAsync();
             // sala tem conversa (gravação ou transcrição): carrega sem tocar nada (silencioso)
-            await LoadRoomRecordingsAsync(silent: true);
+            await LoadRoomRecordingsAsync(reset: true);
             await LoadRoomMessagesAsync(silent: true);
         }
 
@@ -210,7 +210,7 @@ namespace QuaroNia
                 RebuildRoomsTree();
                 UpdateActiveRoomHeader();
             }
-            await LoadRoomRecordingsAsync(silent: true);
+            await LoadRoomRecordingsAsync(reset: true);
             await LoadRoomMessagesAsync(silent: true);
             _audio.PlayEarconFireAndForget("roomJoin");
             Announce($"Sala selecionada: {room.title}.");
@@ -233,6 +233,8 @@ namespace QuaroNia
                     Announce("Saiu da voz ao vivo.");
                     return;
                 }
+                if (string.IsNullOrEmpty(_activeRoomId) && (_roomsTree.SelectedItem as TreeViewItem)?.Tag is RoomDto)
+                { await EnterSelectedRoomAsync(); return; }
                 if (string.IsNullOrEmpty(_activeRoomId))
                 {
                     Announce("Nenhuma sala selecionada. Crie uma sala ou escolha uma na Árvore de Salas.", true);

@@ -17,6 +17,12 @@ namespace QuaroNia
             {
                 await PollUpdatesCoreAsync();
             }
+            catch (Exception ex)
+            {
+                // A 401 that survives the session refresh means the session is gone: polling stops.
+                if (ex is ApiException ae && ae.StatusCode == 401) { _pollTimer?.Stop(); Announce("Sessão expirada. Faça login novamente.", true); return; }
+                ErrorLog.Write(ex);
+            }
             finally { _refreshGate.Release(); }
         }
     }
