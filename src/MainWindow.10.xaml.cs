@@ -43,6 +43,10 @@ namespace QuaroNia
         // Gravação de mensagens de voz
         // =====================================================================
 
+        /// <summary>
+        /// Toggling in the scope that is recording stops and sends. A request from the other scope
+        /// is refused, so only one recording runs at a time.
+        /// </summary>
         private async Task ToggleRecordingAsync(string scope, string targetId)
         {
             // A stop already in flight swallows further toggles, so one take is never stopped
@@ -58,16 +62,21 @@ namespace QuaroNia
                 return;
             }
 
-            if (_isRecording && _recordingScope != scope)
-            {
-                Announce("Ação ignorada: você já está gravando uma mensagem de voz nesta conversa. Pare a gravação atual para iniciar outra.", false);
-                return;
-            }
-
             if (_isRecording)
-                await StopRecordingAsync();
+            {
+                if (_recordingScope == scope)
+                {
+                    await StopRecordingAsync();
+                }
+                else
+                {
+                    Announce("Ação ignorada: você já está gravando uma mensagem de voz nesta conversa. Pare a gravação atual para iniciar outra.", false);
+                }
+            }
             else
+            {
                 await StartRecordingAsync(scope, targetId);
+            }
         }
 
         private async Task StartRecordingAsync(string scope, string targetId)
@@ -139,6 +148,8 @@ namespace QuaroNia
 
         private async Task StopRecordingAsync()
         {
+            // _recordStopping blocks a second stop while the first is still awaiting the audio
+            // layer.
             if (!_isRecording || _recordStopping)
                 return;
 
@@ -157,13 +168,16 @@ namespace QuaroNia
                     Announce("Gravação encerrada. Enviando mensagem de voz...", true);
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 FinishRecordingState();
-                Announce("Erro ao parar gravação.", true);
+                Announce("Erro ao parar gravação: " + ex.Message, true);
             }
         }
 
+        /// <summary>
+        /// Cancelling stops the audio layer and throws the result away, so nothing is uploaded.
+        /// </summary>
         private async Task CancelRecordingAsync()
         {
             if (!_isRecording && !_recordStarting)
@@ -294,6 +308,8 @@ namespace QuaroNia
                         string path = AudioCacheStore.GetPath(cacheKey, rec.codec);
                         // Recordings that are not cached get a null path and a size of 0.
                         long size = File.Exists(path) ? new FileInfo(path).Length : 0L;
+                        // Entries are deduplicated by server id, so repeated loads never add the
+                        // same recording twice.
                         AddOrUpdateRoomAudio(rec, File.Exists(path) ? path : null, size);
                     }
                 }
@@ -302,9 +318,11 @@ namespace QuaroNia
                 TrimFeed(_roomFeed, 60);
                 _txtRoomAudioCount.Text = string.Format("{0} item(ns) na sala", _roomFeed.Count);
             }
-            catch
+            catch (Exception ex)
             {
-                if (reset) Announce("Erro ao carregar gravações da sala.", false);
+                // Only a full reload reports the failure. Background polls stay silent.
+                if (reset)
+                    Announce("Erro ao carregar gravações da sala: " + ex.Message, false);
             }
         }
 

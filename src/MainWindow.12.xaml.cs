@@ -14,47 +14,54 @@ namespace QuaroNia
 	{
 		private async Task PollCallsAsync()
 		{
-			List<CallDto> list = await this._api.ListCallsAsync();
-			List<CallDto> calls = list;
-			CallDto activeCall = null;
-			if (calls != null)
+			try
 			{
-				// Takes the first call that is ringing or accepted; later matches in the list are
-				// ignored, so the banner shows at most one call.
-				for (int i = 0; i < calls.Count; i++)
+				List<CallDto> list = await this._api.ListCallsAsync();
+				List<CallDto> calls = list;
+				CallDto activeCall = null;
+				if (calls != null)
 				{
-					if (calls[i].state == "ringing" || calls[i].state == "accepted")
+					// Takes the first call that is ringing or accepted; later matches in the list are
+					// ignored, so the banner shows at most one call.
+					for (int i = 0; i < calls.Count; i++)
 					{
-						activeCall = calls[i];
-						break;
+						if (calls[i].state == "ringing" || calls[i].state == "accepted")
+						{
+							activeCall = calls[i];
+							break;
+						}
 					}
 				}
+				// The ring dialog fires only for a ringing call addressed to this user that differs
+				// from the call already tracked in _activeCall, so repeated polls of the same call do
+				// not ring again.
+				bool showRingDialog = activeCall != null && activeCall.state == "ringing" && this._me != null && activeCall.callee_id == this._me.id && (this._activeCall == null || this._activeCall.id != activeCall.id);
+				this.UpdateCallBanner(activeCall);
+				if (showRingDialog)
+				{
+					// Audio setup failure is swallowed so the ring earcon and spoken announcement
+					// still happen.
+					try
+					{
+						await this.EnsureAudioReadyWithPrefsAsync();
+					}
+					catch
+					{
+					}
+					this._audio.PlayEarconFireAndForget("ring");
+					// _ringStartedAt is set just before the timer starts, so the timer sees the start
+					// time of this ring.
+					this._ringStartedAt = DateTime.UtcNow;
+					if (this._ringTimer != null)
+					{
+						this._ringTimer.Start();
+					}
+					this.Announce((activeCall.video ? ("Chamada de vídeo recebida de " + this.ResolveUserName(activeCall.caller_id)) : ("Chamada recebida de " + this.ResolveUserName(activeCall.caller_id))) + ". Pressione Alt mais A para atender ou Alt mais D para recusar.", polite: true);
+				}
 			}
-			// The ring dialog fires only for a ringing call addressed to this user that differs
-			// from the call already tracked in _activeCall, so repeated polls of the same call do
-			// not ring again.
-			bool showRingDialog = activeCall != null && activeCall.state == "ringing" && this._me != null && activeCall.callee_id == this._me.id && (this._activeCall == null || this._activeCall.id != activeCall.id);
-			this.UpdateCallBanner(activeCall);
-			if (showRingDialog)
+			catch
 			{
-				// Audio setup failure is swallowed so the ring earcon and spoken announcement
-				// still happen.
-				try
-				{
-					await this.EnsureAudioReadyWithPrefsAsync();
-				}
-				catch
-				{
-				}
-				this._audio.PlayEarconFireAndForget("ring");
-				// _ringStartedAt is set just before the timer starts, so the timer sees the start
-				// time of this ring.
-				this._ringStartedAt = DateTime.UtcNow;
-				if (this._ringTimer != null)
-				{
-					this._ringTimer.Start();
-				}
-				this.Announce((activeCall.video ? ("Chamada de vídeo recebida de " + this.ResolveUserName(activeCall.caller_id)) : ("Chamada recebida de " + this.ResolveUserName(activeCall.caller_id))) + ". Pressione Alt mais A para atender ou Alt mais D para recusar.", polite: true);
+				// chamada já expirou etc
 			}
 		}
 

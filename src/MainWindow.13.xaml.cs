@@ -36,6 +36,98 @@ namespace QuaroNia
             string accessibleAnnouncement = null;
             bool generalPresenceAllowed = _prefs.AnnounceConnections;
 
+            // Reloads the room list and, when the joined room is the one affected, clears the
+            // cursors before refetching so the whole feed is rebuilt.
+            if (ev.kind == "rooms.changed" || ev.kind == "active_group_call.changed")
+            {
+                await LoadRoomsAsync();
+                if (ev.room_id == _joinedRoomId || ev.room_id == _activeRoomId)
+                {
+                    ClearRoomContent();
+                    await LoadRoomRecordingsAsync(true);
+                    await LoadRoomMessagesAsync(true);
+                }
+                return null;
+            }
+            if (ev.kind == "rooms.message_changed")
+            {
+                await LoadRoomMessagesAsync(false);
+                return null;
+            }
+            if (ev.kind == "presence.changed")
+            {
+                await RefreshContactStatusAsync();
+                return null;
+            }
+            if (ev.kind == "system")
+            {
+                await RefreshContactStatusAsync();
+                return ev.text;
+            }
+            if (ev.kind == "room.changed")
+            {
+                if (ev.room_id == _joinedRoomId)
+                {
+                    await LoadRoomMessagesAsync(false);
+                    return $"Evento na sala {where}: {ev.text}";
+                }
+                await LoadRoomsAsync();
+                return $"Evento em sala: {ev.text}";
+            }
+            if (ev.kind == "user.updated")
+            {
+                await RefreshContactStatusAsync();
+                return null;
+            }
+            if (ev.kind == "account.deleted")
+            {
+                await HandleAccountRemovedAsync("deleted", "Sua conta foi encerrada.");
+                return null;
+            }
+            if (ev.kind == "ptt.closed")
+            {
+                return "A fala ao vivo foi encerrada.";
+            }
+            if (ev.kind == "ptt.error")
+            {
+                return ev.text;
+            }
+            if (ev.kind == "dm.call")
+            {
+                await PollCallsAsync();
+                return null;
+            }
+            if (ev.kind == "dm.presence")
+            {
+                await RefreshContactStatusAsync();
+                return null;
+            }
+            if (ev.kind == "dm.accept" || ev.kind == "dm.answer" ||
+                ev.kind == "dm.decline" || ev.kind == "dm.end" ||
+                ev.kind == "dm.mic_granted" || ev.kind == "dm.no_mic")
+            {
+                await PollCallsAsync();
+                string fromName = who;
+                if (ev.kind == "dm.mic_granted" && _callWindow != null)
+                {
+                    _callWindow.Topmost = true;
+                    _callWindow.WindowState = WindowState.Normal;
+                    _callWindow.Activate();
+                }
+                string msg = ev.kind == "dm.accept" ? $"{fromName} aceitou a chamada."
+                    : ev.kind == "dm.answer" ? $"{fromName} atendeu a chamada."
+                    : ev.kind == "dm.decline" ? $"{fromName} recusou a chamada."
+                    : ev.kind == "dm.mic_granted" ? $"{fromName} permitiu usar o microfone."
+                    : ev.kind == "dm.no_mic" ? $"{fromName} não permitiu usar o microfone."
+                    : $"{fromName} desligou.";
+                return msg;
+            }
+            if (ev.kind == "dm.message")
+            {
+                await CheckPrivateInboxAsync();
+                return null;
+            }
+
             switch (ev.kind)
             {
                 case "announcement":
@@ -140,27 +232,6 @@ namespace QuaroNia
                         accessibleAnnouncement = motivo;
                     }
                     await LoadRoomsAsync();
-                    break;
-                case "rooms.changed": case "active_group_call.changed": case "room.changed": case "rooms.message_changed":
-                    if (ev.kind != "rooms.message_changed") await LoadRoomsAsync();
-                    if (ev.kind == "rooms.message_changed" || ev.room_id == _joinedRoomId) await LoadRoomMessagesAsync(false);
-                    if (ev.kind == "room.changed") accessibleAnnouncement = $"Evento na sala {where}: {ev.text}";
-                    break;
-                case "presence.changed": case "user.updated": case "dm.presence": case "system":
-                    await RefreshContactStatusAsync();
-                    if (ev.kind == "system") accessibleAnnouncement = ev.text;
-                    break;
-                case "dm.message":
-                    await CheckPrivateInboxAsync();
-                    break;
-                case "account.deleted":
-                    await HandleAccountRemovedAsync("deleted", "Sua conta foi encerrada.");
-                    break;
-                case "dm.call": case "dm.accept": case "dm.answer": case "dm.decline": case "dm.end": case "dm.mic_granted": case "dm.no_mic":
-                    await PollCallsAsync();
-                    break;
-                case "ptt.closed": case "ptt.error":
-                    accessibleAnnouncement = ev.kind == "ptt.closed" ? "A fala ao vivo foi encerrada." : ev.text;
                     break;
             }
 
@@ -283,7 +354,17 @@ namespace QuaroNia
 
                 if (res.status == "granted")
                 {
-                    if (!IsPttStillHeld()) { _pttLiveGrantId = res.grant_id; await ReleasePttLiveAsync("Tecla solta antes da resposta"); return; }
+                    if (!IsPttStillHeld())
+                    {
+                        // Soltou enquanto esperava a rede: cede a vez se conseguimos uma.
+                        _pttLiveGrantId = res.grant_id;
+                        await ReleasePttLiveAsync("Tecla solta antes da resposta");
+                        return;
+                    }
+                    if (res.voice == null)
+                    {
+                        throw new InvalidOperationException("connection ausente no aceite do PTT ao vivo.");
+                    }
                     await BeginPttTransmissionAsync(res.grant_id, res.voice);
                     return;
                 }
@@ -308,10 +389,37 @@ namespace QuaroNia
                         await ReleasePttLiveAsync("Tecla solta antes da resposta");
                 }
             }
+            catch (ApiException ex) when (ex.Code != null)
+            {
+                _pttWaitingFloor = false;
+                UpdatePttLiveUi();
+                switch (ex.Code)
+                {
+                    case "room_locked":
+                        Speak("A Fala ao vivo está desativada nesta sala. Use o áudio STT.");
+                        break;
+                    case "sfu_unavailable":
+                        Speak("Fala ao vivo desativada no servidor. Use o áudio STT.");
+                        break;
+                    case "not_found":
+                        Speak(scope == "dm"
+                            ? "Sem conversa aberta para este contato."
+                            : "Sala não encontrada.");
+                        break;
+                    case "busy":
+                        Speak("Servidor ocupado. Tente o PTT novamente em instantes.");
+                        break;
+                    default:
+                        Speak("Não foi possível iniciar a fala ao vivo.");
+                        break;
+                }
+            }
             catch (Exception ex)
             {
                 // Any failure, including a null reply, resets every PTT flag so the next press
                 // starts clean.
+                // Any failure starting transport, including a missing connection, releases the
+                // grant so the floor is not held without audio.
                 await ReleasePttLiveAsync("Falha ao iniciar o PTT ao vivo");
                 _pttLiveActive = false;
                 _pttWaitingFloor = false;

@@ -133,9 +133,9 @@ namespace QuaroNia
         private void ShowRenameRoomDialog(RoomDto room)
         {
             if (room == null) { Announce("Selecione uma sala para renomear.", true); return; }
-            var dlg = CreateStyledDialog("Renomear sala", 420, 210);
-            var txt = new TextBox { Text = room.title, Margin = new Thickness(0, 0, 0, 12) };
-            txt.MaxLength = 80;
+            var dlg = CreateStyledDialog("Renomear Sala", 460, 230);
+            var txt = new TextBox { MinHeight = 40, Padding = new Thickness(8), Margin = new Thickness(0, 0, 0, 14),
+                                         MaxLength = 80, Text = room.title };
             AutomationProperties.SetName(txt, "Novo nome da sala " + room.title);
             Func<Task> save = async () => {
                 // Runs of spaces and tabs collapse into one space and the ends are trimmed, so "
@@ -156,6 +156,7 @@ namespace QuaroNia
                     // The cached header title is updated only when the renamed room is the one
                     // currently open.
                     if (_activeRoomId == room.id) _activeRoomTitle = newTitle;
+                    // Recarrega lista pra refletir o novo nome
                     await LoadRoomsAsync();
                     UpdateActiveRoomHeader();
                     // The old name is read from room.title, which was captured before the rename,
@@ -173,7 +174,8 @@ namespace QuaroNia
             btnBar.Children.Add(btnCancel);
             btnBar.Children.Add(btnSave);
             var panel = new StackPanel { Margin = new Thickness(16) };
-            var lbl = new TextBlock { Text = "Novo nome da sala:", Margin = new Thickness(0, 0, 0, 6) };
+            var lbl = new TextBlock { Text = "Novo nome da sala (3 a 80 caracteres):",
+                                        FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) };
             panel.Children.Add(lbl);
             panel.Children.Add(txt);
             panel.Children.Add(btnBar);
@@ -202,43 +204,73 @@ namespace QuaroNia
         private async Task PollServerEventsAsync()
         {
             if (!_api.IsAuthenticated) return;
-            try
+            int backoffSec = 1;
+            const int maxBackoffSec = 30;
+            while (_api.IsAuthenticated)
             {
-                // With no valid position yet, this poll only sets the starting id and announces
-                // nothing.
-                if (_lastServerEventId < 0)
+                try
                 {
-                    ServerEventsResultDto snapshot = await _api.GetServerEventsAsync(null);
-                    if (snapshot != null) _lastServerEventId = snapshot.last_id;
+                    // With no valid position yet, this poll only sets the starting id and announces
+                    // nothing.
+                    if (_lastServerEventId < 0)
+                    {
+                        ServerEventsResultDto snapshot = await _api.GetServerEventsAsync(null);
+                        if (snapshot != null) _lastServerEventId = snapshot.last_id;
+                        return;
+                    }
+                    ServerEventsResultDto result = await _api.GetServerEventsAsync(_lastServerEventId);
+                    if (result == null) return;
+                    var pieces = new List<string>();
+                    if (result.events != null)
+                    {
+                        foreach (ServerEventDto ev in result.events)
+                        {
+                            string label = await HandleServerEventAsync(ev);
+                            if (!string.IsNullOrEmpty(label)) pieces.Add(label);
+                        }
+                    }
+                    // The position moves forward only after every event in the batch has been handled;
+                    // if handling throws, the same batch is fetched again next time.
+                    _lastServerEventId = result.last_id;
+                    if (pieces.Count > 0)
+                    {
+                        // The earcon is queued by the event handlers and plays once per batch, only
+                        // when something will be spoken.
+                        if (_pendingEventEarcon != null) _audio.PlayEarconFireAndForget(_pendingEventEarcon);
+                        Announce(string.Join(" ", pieces), false);
+                    }
+                    // The pending earcon is cleared even when nothing was spoken, so a queued sound
+                    // never carries over to a later batch.
+                    _pendingEventEarcon = null;
+
+                    // Reconciliação da tabela online: o diff push não é satisfatório
+                    // para eventos `left` quando o heartbeat de 550s do servidor mata
+                    // sockets sem FIN — clientes remanescentes ficariam pra sempre bolha
+                    // sobre o avatar. O snapshot fallback (cada 60s server-side) + poll
+                    // contínuo de presença garante inclusão/remoção validadas em ~5s.
+                    await RefreshContactStatusAsync();
                     return;
                 }
-                ServerEventsResultDto result = await _api.GetServerEventsAsync(_lastServerEventId);
-                if (result == null) return;
-                var pieces = new List<string>();
-                if (result.events != null)
+                catch (ApiException ex) when (ex.StatusCode == 401)
                 {
-                    foreach (ServerEventDto ev in result.events)
-                    {
-                        string label = await HandleServerEventAsync(ev);
-                        if (!string.IsNullOrEmpty(label)) pieces.Add(label);
-                    }
+                    _pollTimer?.Stop();
+                    Speak("Sessão expirada. Faça login novamente.");
+                    return;
                 }
-                // The position moves forward only after every event in the batch has been handled;
-                // if handling throws, the same batch is fetched again next time.
-                _lastServerEventId = result.last_id;
-                if (pieces.Count > 0)
+                // Only a transport failure (server unreachable) is retried here; any other
+                // failure gives up until the next poll.
+                catch (HttpRequestException) { }
+                catch { return; }
+                // Waits backoffSec seconds in 100 ms slices so a logout during the wait ends
+                // the loop within about 100 ms instead of up to 30 s.
+                for (int waited = 0; waited < backoffSec * 10 && _api.IsAuthenticated; waited++)
                 {
-                    // The earcon is queued by the event handlers and plays once per batch, only
-                    // when something will be spoken.
-                    if (_pendingEventEarcon != null) _audio.PlayEarconFireAndForget(_pendingEventEarcon);
-                    Announce(string.Join(" ", pieces), false);
+                    await Task.Delay(100);
                 }
-                // The pending earcon is cleared even when nothing was spoken, so a queued sound
-                // never carries over to a later batch.
-                _pendingEventEarcon = null;
+                // Backoff doubles per consecutive failure and caps at 30 s: 1, 2, 4, 8, 16,
+                // 30, 30. A successful poll resets it to 1.
+                backoffSec = Math.Min(maxBackoffSec, backoffSec * 2);
             }
-            catch (ApiException ex) when (ex.StatusCode == 401) { _pollTimer?.Stop(); Announce("Sessão expirada. Faça login novamente.", true); }
-            catch { }
         }
     }
 }

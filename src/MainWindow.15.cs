@@ -105,6 +105,7 @@ namespace QuaroNia
         _pttLiveChannelKey = null;
         _pttLiveGrantId = null;
         _pttRenewTimer?.Stop();
+        UpdatePttLiveUi();
 
         try
         {

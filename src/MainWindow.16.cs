@@ -75,6 +75,13 @@ public partial class MainWindow : Window
     private async Task AttachFileAsync(string filter)
     {
         if (string.IsNullOrEmpty(_activeContactId)) { Announce("Abra uma conversa primeiro.", true); return; }
+        // Audio and other files are checked separately, so one of each may be in progress, but
+        // never two of the same kind.
+        if (AudioCacheStore.HasActiveUploadFor(_activeContactId, filter == "audio"))
+        {
+            Announce("Já existe um envio em andamento. Aguarde terminar antes de escolher outro arquivo.");
+            return;
+        }
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
             Filter = filter,
@@ -82,7 +89,15 @@ public partial class MainWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
         var fi = new FileInfo(dlg.FileName);
-        if (fi.Length == 0) { Announce("Não foi possível ler o arquivo escolhido.", true); return; }
+        long fileSize;
+        try { fileSize = fi.Length; }
+        catch { fileSize = 0L; }
+        // Unreadable files and empty files both end up at size 0 and are refused.
+        if (fileSize == 0L)
+        {
+            Announce("Não foi possível ler o arquivo escolhido.");
+            return;
+        }
         // 300 MB is 314,572,800 bytes; the long literal keeps the product out of int overflow.
         if (fi.Length > 300L * 1024 * 1024) { _audio.PlayEarconFireAndForget("error"); Announce("O arquivo passa de 300 MB.", true); return; }
         // The conversation and reply target are captured before awaiting, so switching chats
@@ -103,9 +118,15 @@ public partial class MainWindow : Window
             // 0% is never spoken.
             Dispatcher.BeginInvoke(new Action(() => { if (pct > 0) Announce("Enviando: " + pct + "%."); }));
         };
+        IDisposable upload = AudioCacheStore.BeginSenderUpload(convo, filter == "audio", dlg.FileName);
         try
         {
             var m = await _api.UploadFileAsync(convo, dlg.FileName, rid, progress);
+            if (m == null)
+            {
+                Announce("O servidor confirmou o envio sem devolver os dados da mensagem.");
+                return;
+            }
             // The sent message is only added to the feed if the same conversation is still open;
             // _lastDmMsgId only moves forward.
             if (convo == _activeContactId) { SetReplyTo(null); if (m.id > _lastDmMsgId) _lastDmMsgId = m.id; AddDmTextEntry(m); }
@@ -113,6 +134,10 @@ public partial class MainWindow : Window
             Announce("Arquivo " + fi.Name + " enviado.", false);
         }
         catch (Exception ex) { _audio.PlayEarconFireAndForget("error"); Announce("Não foi possível enviar o arquivo: " + ex.Message, true); }
+        finally
+        {
+            upload.Dispose();
+        }
     }
 
     private async Task SaveFileAsync(MessageDto m)

@@ -90,9 +90,16 @@ namespace QuaroNia {
                 _cameraOn = on;
                 SyncCameraButtons();
                 if (on) ShowVideoArea(true);
-                else if (_videoCount == 0) ShowVideoArea(false);
-                if (!quiet) Announce(on ? "Câmera ligada." : "Câmera desligada.", true);
+                else {
+                    // The area stays open while others still send video.
+                    if (_videoCount == 0) ShowVideoArea(false);
+                }
+                if (!quiet)
+                    Announce(on ? "Câmera ligada." : "Câmera desligada.", true);
             } catch (Exception ex) {
+                // On failure the page's video is switched off again, so the page and _cameraOn
+                // do not disagree.
+                await EvalJsAsync("window.__quaronia.setVideoEnabled(false)");
                 // After a failure the camera is treated as off, whatever its state was before, so
                 // the buttons never show a camera that is on.
                 _cameraOn = false;

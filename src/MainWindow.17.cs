@@ -48,6 +48,11 @@ namespace QuaroNia
             if (slot < 0 || slot >= 9) return;
             if (SoundEffectsStore.FileOf(slot) == null) { Announce($"Efeito {slot + 1} está vazio. Configure em Configurações, Efeitos sonoros.", true); return; }
             if (!_voiceConnected) { Announce("Os efeitos sonoros tocam numa sala de voz ou numa chamada. Entre numa sala primeiro.", true); return; }
+            if (IsEffectOnCooldown(slot))
+            {
+                Announce("Aguarde o tempo da transmissão.");
+                return;
+            }
             // The room and call are captured before waiting so the check after loading can tell
             // whether the user left or switched voice while this play was queued.
             string originRoom = _joinedRoomId, originCall = _callVoiceId;
@@ -60,6 +65,16 @@ namespace QuaroNia
                 // Se saiu da voz ou trocou de sala enquanto a fila e o carregamento terminavam, o efeito não toca.
                 if (!_voiceConnected || _joinedRoomId != originRoom || _callVoiceId != originCall) return;
                 await _audio.PlayEffectAsync(slot, true);
+                MarkEffectUsed(slot);
+                // In a call the effect reaches the other call member; otherwise everyone in the voice room.
+                if (originCall != null)
+                {
+                    Announce(EffectLabel(slot) + ": preparado no player para os ouvintes da conversa.");
+                }
+                else
+                {
+                    Announce(EffectLabel(slot) + ": transmitido para todos os ativos nesta sala.");
+                }
             }
             catch (Exception x) { Announce("Não foi possível tocar o efeito: " + x.Message, true); }
             finally { _effectCommands.Release(); }

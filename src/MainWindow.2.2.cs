@@ -35,7 +35,8 @@ namespace QuaroNia
                     : kind == "ban" ? "Sua conta foi banida do servidor por um administrador."
                     : "Você foi desconectado do servidor por um administrador.";
                 await DoLogoutAsync(text);
-                _txtPassword.Clear(); _txtPasswordVisible?.Clear();
+                _txtPassword.Clear();
+                if (_txtPasswordVisible != null) _txtPasswordVisible.Clear();
             }
             finally
             {
@@ -83,7 +84,12 @@ namespace QuaroNia
             _api.Logout(); ProtectedSessionStore.ClearSession(); UpdateForgetButtonVisibility(); _me = null; _roomFeed.Clear(); _dmFeed.Clear();
             _rooms.Clear();
             _mainView.Visibility = Visibility.Collapsed; _authView.Visibility = Visibility.Visible;
-            if (!string.IsNullOrEmpty(forcedReason)) { Show(); WindowState = WindowState.Normal; Activate(); }
+            if (!string.IsNullOrEmpty(forcedReason))
+            {
+                Show();
+                WindowState = WindowState.Normal;
+                Activate();
+            }
             _txtAuthStatus.Text = string.IsNullOrEmpty(forcedReason) ? "Sessão encerrada." : forcedReason!;
             _txtEmail.Focus();
             if (string.IsNullOrEmpty(forcedReason)) Announce("Você saiu da conta.");
@@ -117,11 +123,6 @@ namespace QuaroNia
             {
                 // manter última lista em falha transitória de rede
             }
-        }
-
-        async Task EnterRoomAndConnectAsync(RoomDto room, bool skipPasswordPrompt = false)
-        {
-            await EnterRoomAudioAsync(room, skipPasswordPrompt);
         }
     }
 }

@@ -84,6 +84,7 @@ namespace QuaroNia
 
         private void StartRealtime()
         {
+            if (_me == null) return;
             // Reset of the event cursor (-1) forces the polling branch to acquire a fresh version
             // before its first poll, and the inbox ids at -1 let the first message or note after a
             // restart count as new.
@@ -284,6 +285,84 @@ namespace QuaroNia
             }
             // Falhas imprevistas sobem ao wrapper para fechar o canal como
             // transporte possivelmente inválido e preservar presença/conta.
+        }
+
+        private async Task AnnounceRealVoiceQualityAsync()
+        {
+            if (!_voiceConnected)
+            {
+                Announce("Voz: desconectada. Entre em uma sala de voz para testar a qualidade real do áudio.", false);
+                _qualityRequestInFlight = false;
+                return;
+            }
+            // Pede ao navegador do canal as configurações REAIS de captura, fluxo
+            // de transmissão e os limites verificados do lado do transmissor e da
+            // conexão — exatamente o que viaja no WebRTC.
+            var raw = await EvalJsAsync(@"(async () => {
+  const st = window.__quaronia.captureStatus;
+  let sender = null, pair = null;
+  if (window.__quaronia.peer) {
+    const senders = window.__quaronia.peer.getSenders().filter(s => s.track && s.track.kind === 'audio');
+    const sender = senders.find(s => s.track.enabled && !s.track.muted) || (st.applied ? senders[0] : null);
+    if (sender) {
+      const pm = await sender.getParameters();
+      const e = (pm.encodings || [])[0] || {};
+      const track = sender.track.getSettings();
+      const wire = window.__quaronia.applied || {};
+      const codec = pm.codecs && pm.codecs.length ? pm.codecs[0] : null;
+      const codecMime = codec && codec.mimeType ? codec.mimeType : '';
+      const codecParams = codec && codec.sdpFmtpLine ? codec.sdpFmtpLine : '';
+      let mime = codecMime || 'Opus';
+      if (st.playing && st.playback.codec) { const c = st.playback.codec; mime = (c.mimeType||'') + (c.sdpFmtpLine ? '; ' + c.sdpFmtpLine : ''); }
+      const clock = codecMime.includes('/') ? Number(codecMime.split('/')[1]) : 0;
+      const trackRate = Number(track.sampleRate) || 0;
+      const config = {
+        transport: window.__quaronia.peer.getReceivers().some(r => r.track && r.track.kind === 'audio') ? 'bidirecional' : 'transmissão',
+        codec: codecMime || 'Opus',
+        codecParameters: codecParams,
+        channels: codec && codec.channels ? Number(codec.channels) : (Number(track.channelCount) || 1),
+        wireSampleRate: clock,
+        captureSampleRate: trackRate || st.audio?.sampleRate || 0,
+        wireBitrate: wire.bitrate || e.maxBitrate || pm.encodings?.[0]?.maxBitrate || 0,
+        dtx: wire.dtx === true,
+        ptime: pm.encodings?.[0]?.ptime || 20,
+        local: {
+          sampleRate: st.audio?.sampleRate || trackRate || 0,
+          channels: Number(track.channelCount) || 0,
+          echoCancellation: track.echoCancellation === true,
+          noiseSuppression: track.noiseSuppression === true,
+          autoGainControl: track.autoGainControl === true,
+          pipelineApplication: st.pipelineApplication || 'não calculado',
+          denoiseActive: !!st.pipelineStats?.noise,
+        },
+      };
+      if (st.playing && st.playback.codec) {
+        const c = st.playback.codec;
+        config.playback = {
+          codec: c.mimeType || '',
+          codecParameters: c.sdpFmtpLine || '',
+          channels: Number(c.channels) || 1,
+          sampleRate: st.playback.audioContext?.sampleRate || c.clockRate || 0,
+        };
+      }
+      return JSON.stringify(config);
+    } else if (pair && (pair.availableOutgoingBitrate || pair.currentRoundTripTime !== undefined)) {
+      return JSON.stringify('Conexão: estimativa de saída ' + (pair.availableOutgoingBitrate) + ' bits por segundo; tempo de ida e volta ' + pair.currentRoundTripTime + ' segundos');
+    }
+    return JSON.stringify('Envio de voz: desconectado');
+  }
+  return JSON.stringify(null);
+})()").ConfigureAwait(false);
+            // The script always returns a JSON string or JSON null; null deserializes to a null
+            // summary and is announced as no answer.
+            var summary = new JavaScriptSerializer().Deserialize<string>(raw);
+            Dispatcher.Invoke(() =>
+            {
+                AnnounceAndPushToTalk("Qualidade verificada no transporte WebRTC: " + (summary ?? "sem resposta do navegador"), true);
+                // Cleared on the UI thread after the announcement, so a new quality request cannot
+                // overlap this one.
+                _qualityRequestInFlight = false;
+            });
         }
 
         /// <summary>

@@ -20,6 +20,10 @@ namespace QuaroNia
     {
         // ---------------- Perfil ----------------
 
+        /// <summary>
+        /// Reads from whichever box of each pair is currently in use. While the checkbox is on, the
+        /// PasswordBoxes are not kept in sync with what is typed.
+        /// </summary>
         private async Task ChangePasswordFromProfileAsync()
         {
             // Read from the visible text boxes or the password boxes according to the
@@ -74,13 +78,19 @@ namespace QuaroNia
             }
         }
 
+        /// <summary>
+        /// Sends the trimmed name fields. On success it reloads the profile from the server so the
+        /// header and fields reflect what was stored.
+        /// </summary>
         private async Task SaveProfileAsync()
         {
             // Without a loaded profile there is nothing to update.
             if (_me == null) return;
             var name = _txtProfDisplayName.Text.Trim();
             var username = _txtProfUsername.Text.Trim();
-            _txtProfileStatus.Text = "Salvando...";
+            // The status text is set first so the field shows feedback while the request is
+            // pending.
+            _txtProfileStatus.Text = "...";
             try
             {
                 _me = await _api.UpdateProfileAsync(name, username);
@@ -95,6 +105,10 @@ namespace QuaroNia
             }
         }
 
+        /// <summary>
+        /// Lets the user pick an image file and uploads it. Canceling the dialog returns without
+        /// touching the status or the preview.
+        /// </summary>
         private async Task PickAndUploadPhotoAsync()
         {
             var dlg = new OpenFileDialog
@@ -119,11 +133,12 @@ namespace QuaroNia
                 // image/jpeg.
                 string mime = ext == ".png" ? "image/png" : ext == ".webp" ? "image/webp" : "image/jpeg";
                 var b64 = Convert.ToBase64String(bytes);
-                _txtProfilePhotoStatus.Text = "Enviando foto de perfil...";
+                _txtProfilePhotoStatus.Text = "...";
                 _me = await _api.UploadPhotoAsync(mime, b64);
                 // The preview is set from the local bytes only after the upload succeeded, so a
                 // failed upload leaves the old preview.
                 SetProfilePreview(bytes);
+                SyncProfileUI();
                 _txtProfilePhotoStatus.Text = "Foto atualizada";
                 _txtProfileStatus.Text = "Foto de perfil enviada e salva com sucesso.";
                 _audio.PlayEarconFireAndForget("newMsg");

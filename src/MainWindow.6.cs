@@ -433,23 +433,6 @@ namespace QuaroNia
             await PollCallsAsync();
         }
 
-        private async Task PollCallsAsync()
-        {
-            try
-            {
-                string json = await C().GetAsync("/api/calls/active");
-                // The token flag is checked again after the await, because another poll may have
-                // invalidated the session meanwhile.
-                if (_tokenInvalidated || json == null) return;
-                CallResponseDto resp = Json.Deserialize<CallResponseDto>(json);
-                UpdateCallBanner(resp != null ? resp.call : null);
-            }
-            catch
-            {
-                // chamada já expirou etc
-            }
-        }
-
         private void AdjustPollingInterval()
         {
             if (_pollTimer == null) return;

@@ -51,9 +51,13 @@ namespace QuaroNia
             // ignored here, so clearing and refilling the combos never overwrites the saved device
             // ids or re-applies devices mid-refresh.
             if (_loadingDevices) return;
+            // Skips selection events that arrive before the window is loaded, such as the initial
+            // SelectedIndex assignment, so nothing is saved or switched during construction.
             if (!IsLoaded || _cmbInputDevice == null || _cmbOutputDevice == null) return;
             var inputItem = _cmbInputDevice.SelectedItem as ComboBoxItem;
             var outputItem = _cmbOutputDevice.SelectedItem as ComboBoxItem;
+            string inputLabel = (_cmbInputDevice.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "desconhecido";
+            // 1. Persiste imediatamente a escolha pelo device.id estável.
             // Tags hold the device id strings set in RefreshAudioDevicesAsync; no selection is
             // stored as the empty default id.
             _prefs.InputDeviceId = inputItem == null ? "" : Convert.ToString(inputItem.Tag);
@@ -61,7 +65,8 @@ namespace QuaroNia
             // Preferences are saved before the engine call, so the choice persists even if
             // SetDevicesAsync throws.
             _prefs.Save();
-            Announce("Trocando microfone para: " + (inputItem?.Content?.ToString() ?? "desconhecido") + ". Aguarde um segundo.", false);
+            // 2. Anuncia comutação não bloqueante ao leitor de tela.
+            Announce($"Trocando microfone para: {inputLabel}. Aguarde um segundo.");
             await _audio.SetDevicesAsync(_prefs.InputDeviceId, _prefs.OutputDeviceId);
             _txtSoundTestStatus.Text = "Dispositivos de som atualizados.";
             Announce("Dispositivos de som atualizados.");
@@ -78,6 +83,8 @@ namespace QuaroNia
                 Announce(_txtSoundTestStatus.Text, false);
                 await EnsureAudioReadyWithPrefsAsync();
                 var devices = await _audio.ListDevicesAsync();
+                // The list is rebuilt with "system default" first and an empty Tag, matching how the
+                // tab first builds it. Index 0 therefore always means the default.
                 _cmbInputDevice.Items.Clear();
                 // An empty Tag stands for the system default, matching the empty id that
                 // OnDeviceSelectionChangedAsync stores when nothing is selected.
@@ -92,6 +99,7 @@ namespace QuaroNia
                     // preference stays untouched until the user picks again.
                     if (item.id == _prefs.InputDeviceId) selInput = i + 1;
                 }
+                // Reaplica a preferência salva (pelo ID estável) depois de recarregar a lista.
                 _cmbInputDevice.SelectedIndex = selInput;
 
                 _cmbOutputDevice.Items.Clear();
@@ -106,10 +114,12 @@ namespace QuaroNia
                 _cmbOutputDevice.SelectedIndex = selOutput;
                 _txtSoundTestStatus.Text = "Encontrados " + devices.Item1.Count + " microfone(s) e " + devices.Item2.Count + " dispositivo(s) de saída.";
                 Announce(_txtSoundTestStatus.Text);
+                // Index 0 together with a non-empty saved id is read as the saved device no longer
+                // being in the reloaded list.
                 if (selInput == 0 && !string.IsNullOrEmpty(_prefs.InputDeviceId))
                 {
                     _txtSoundTestStatus.Text = "Nota: seu microfone preferido da última sessão está desconectado. Usando padrão do Windows.";
-                    Announce(_txtSoundTestStatus.Text, false);
+                    Announce(_txtSoundTestStatus.Text);
                 }
             }
             catch (Exception ex)
@@ -145,7 +155,7 @@ namespace QuaroNia
             // preparing the audio engine fails.
             _txtSoundTestStatus.Text = "Gravando 3 segundos do microfone selecionado";
             Announce(_txtSoundTestStatus.Text);
-            if (_barSoundTestLevel != null) _barSoundTestLevel.Value = 0;
+            _barSoundTestLevel.Value = 0;
             try
             {
                 await EnsureAudioReadyWithPrefsAsync();

@@ -52,7 +52,7 @@ namespace QuaroNia
 
         private async void OnRecordedNote(RecordedNoteArgs args) => await HandleRecordedNoteAsync(args);
 
-        private void OnDmIncoming(DmIncomingResult message) => OnDmIncomingMessage(message);
+        private void OnDmIncoming(MessageDto message) => OnDmIncomingMessage(message);
 
         private void OnDmActive() => OnDmActiveChanged();
 
@@ -220,14 +220,6 @@ namespace QuaroNia
         private async void ToggleVoiceConnection() => await ToggleVoiceConnectionAsync();
 
         private async void AnnounceRealVoiceQuality() => await AnnounceRealVoiceQualityAsync();
-
-        private async Task AnnounceRealVoiceQualityAsync()
-        {
-            if (_voice.IsVoiceChannelConnected)
-                await AnnounceCurrentVoiceQualityAsync();
-            else
-                Announce("Voz: desconectada. Entre em uma sala de voz para testar a qualidade real do áudio.", false);
-        }
 
         private async void Admin_Kick_Click(object sender, RoutedEventArgs e)
         {

@@ -21,7 +21,7 @@ namespace QuaroNia
 {
     public partial class MainWindow : Window
     {
-        private async Task EnterRoomAsync(RoomDto? room, bool skipPasswordPrompt = false)
+        async Task EnterRoomAndConnectAsync(RoomDto room, bool skipPasswordPrompt = false)
         {
             if (room == null) return;
 
@@ -38,7 +38,22 @@ namespace QuaroNia
                 }
                 try
                 {
-                    await _api.JoinRoomWithPasswordAsync(room.id, pwd);
+                    Announce("Verificando acesso...", false);
+                    // The password is checked against the server before any voice join. On failure
+                    // the method shows the error and returns without touching voice state.
+                    try
+                    {
+                        await _api.JoinRoomWithPasswordAsync(room.id, pwd);
+                    }
+                    catch (ApiException ex) when (ex.StatusCode == 403)
+                    {
+                        // A wrong password gets one second chance. A second failure goes to the
+                        // catches below.
+                        Announce("Senha incorreta.", true);
+                        pwd = PromptRoomPassword(room);
+                        if (string.IsNullOrWhiteSpace(pwd)) return;
+                        await _api.JoinRoomWithPasswordAsync(room.id, pwd);
+                    }
                 }
                 catch (ApiException ex)
                 {
@@ -46,6 +61,7 @@ namespace QuaroNia
                     // A 403 is announced as a wrong password. Any other API status falls back to
                     // the server message.
                     Announce(ex.StatusCode == 403 ? $"Senha incorreta. Você não entrou na sala {room.title}." : $"Não foi possível entrar na sala: {ex.Message}", true);
+                    MessageBox.Show(this, "Senha incorreta ou acesso negado: " + ex.Message, "Erro de Autenticação", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
                 catch (Exception ex)
@@ -70,20 +86,94 @@ namespace QuaroNia
                 _roomFeed.Clear();
             }
             // Presence is pinged before the voice step and pinged again after it, so the server
-            // sees the joined room whether or not the voice connect succeeds.
+            // sees the joined room while the voice connects. A failed voice step leaves it again.
             try { await _api.PingRoomPresenceAsync(_joinedRoomId); } catch { }
             // A voice connection to the same room is kept. A connection to a different room is
-            // torn down by hand first so that ToggleVoiceConnectionAsync, which disconnects when
-            // _voiceConnected is true, connects to the new room instead.
+            // torn down by hand first, so the join below starts from a disconnected state.
             if (!_voiceConnected || roomChanged)
             {
-                if (_voiceConnected)
+                try
                 {
+                    if (_voiceConnected)
+                    {
+                        try { await _audio.LeaveRoomAsync(); } catch { }
+                        _voiceConnected = false;
+                        _liveMicOn = false;
+                    }
+
+                    Announce("Solicitando autorização...", false);
+                    VoiceConnectionDto voice = await _api.GetVoiceTokenAsync(room.id);
+
+                    // Connection flags are set before the audio setup, so any later failure falls into
+                    // the catch that resets them.
+                    _liveMicOn = false;
+                    _voiceConnected = true;
+
+                    Announce("Autorização concedida. Restaurando estilos de sala e codec de voz...", false);
+                    // Every audio preference is applied again on each join, so changes made while
+                    // disconnected take effect at the next join.
+                    await EnsureAudioReadyWithPrefsAsync();
+                    _appliedRoomAudio = AudioOfRoom(room.id);
+                    await _audio.JoinRoomAsync(voice.url, voice.token, _appliedRoomAudio);
+                    _callVoiceId = null;
+                    _audio.PlayEarconFireAndForget("roomJoin");
+                    UpdateActiveRoomHeader();
+                    UpdateVoiceButtons();
+
+                    Announce(
+                        $"Bem-vindo à sala {room.title}. " +
+                        "Microfone fechado. Pressione Ctrl mais M para abrir o microfone.",
+                        false
+                    );
+                }
+                catch (Exception ex)
+                {
+                    // Any failure undoes the whole join: the mic stops, the connection is dropped, and
+                    // the active room selection is cleared as well.
                     try { await _audio.LeaveRoomAsync(); } catch { }
                     _voiceConnected = false;
                     _liveMicOn = false;
+                    _activeRoomId = null;
+                    _activeRoomTitle = "";
+                    SetJoinedRoom(null);
+                    try { await _api.LeaveRoomPresenceAsync(); } catch { }
+                    UpdateActiveRoomHeader();
+                    UpdateVoiceButtons();
+                    ErrorLog.Write(ex);
+
+                    string details = ex.Message;
+                    // An ApiException carries its HTTP status apart from the server text, so the
+                    // status is put in front of the details for the checks below.
+                    if (ex is ApiException apiEx && apiEx.StatusCode > 0 && !details.Contains(apiEx.StatusCode.ToString())) details = $"HTTP {apiEx.StatusCode}: {details}";
+                    string help = "O detalhe técnico foi gravado no arquivo erros.log da pasta de dados.";
+                    // Help text is chosen by matching substrings in the exception message. A message
+                    // that matches none of them keeps the generic text.
+                    if (details.Contains("401") || details.Contains("403") || details.Contains("Unauthorized"))
+                    {
+                        help = "Acesso negado pela sala. Se ela for privada, confirme a senha, permissão, convite direto e se ela ainda existe.";
+                    }
+                    else if (details.Contains("404") || details.ToLower().Contains("not found"))
+                    {
+                        help = "O servidor não encontrou a sala ou a URL pública informada está incorreta.";
+                    }
+                    else if (details.Contains("429"))
+                    {
+                        help = "Aguarde alguns segundos e tente novamente.";
+                    }
+                    else if (details.IndexOf("cancel", StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        help = "A conexão foi cancelada. Aguarde alguns segundos e tente entrar na voz novamente.";
+                    }
+
+                    _audio.PlayEarconFireAndForget("error");
+                    Announce("Falha ao entrar: " + details, false);
+                    MessageBox.Show(this,
+                        $"Não foi possível entrar na voz da sala.\n\nDetalhe técnico: {details}\n\n{help}",
+                        "Erro de conexão de voz",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+                    return;
                 }
-                await ToggleVoiceConnectionAsync();
             }
             try { await _api.PingRoomPresenceAsync(_joinedRoomId); } catch { }
             await LoadRoomsAsync();
@@ -192,7 +282,7 @@ namespace QuaroNia
             bool roomChanged = _activeRoomId != room.id;
             _activeRoomId = room.id;
             _activeRoomTitle = room.title;
-            // Unlike EnterRoomAsync, the playback positions and feed reset here even when the same
+            // Unlike EnterRoomAndConnectAsync, the playback positions and feed reset here even when the same
             // room is selected again.
             _lastRoomRecId = 0;
             _lastRoomMsgId = 0;
@@ -222,7 +312,16 @@ namespace QuaroNia
             {
                 if (_voiceConnected)
                 {
-                    await _audio.LeaveRoomAsync();
+                    try
+                    {
+                        await _audio.LeaveRoomAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        _audio.PlayEarconFireAndForget("error");
+                        Announce("Erro ao desconectar: " + ex.Message, true);
+                        return;
+                    }
                     // _participants is emptied on disconnect so that no speakers from the old call
                     // remain listed.
                     _callVoiceId = null; _voiceConnected = false; _liveMicOn = false; _participants.Clear();
@@ -234,7 +333,10 @@ namespace QuaroNia
                     return;
                 }
                 if (string.IsNullOrEmpty(_activeRoomId) && (_roomsTree.SelectedItem as TreeViewItem)?.Tag is RoomDto)
-                { await EnterSelectedRoomAsync(); return; }
+                {
+                    await EnterSelectedRoomAsync();
+                    return;
+                }
                 if (string.IsNullOrEmpty(_activeRoomId))
                 {
                     Announce("Nenhuma sala selecionada. Crie uma sala ou escolha uma na Árvore de Salas.", true);

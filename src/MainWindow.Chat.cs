@@ -92,6 +92,26 @@ namespace QuaroNia
                 // contactId no longer matches keeps another chat's messages out of this feed.
                 if (_activeContactId != contactId) return;
 
+                // ---------- preserva posição de leitura ----------
+                // Quem está lendo uma conversa não tem que ser empurrado pra baixo nem perder o
+                // ponto em que parou a cada nova leitura. Antes de mexer no feed, memorizo:
+                //  - se eu estava no fundo (lido como "últimas mensagens") — só assim sigo
+                //    a rolagem quando chegam itens no fim
+                //  - o id da mensagem do topo visível + quanto ele estava deslocado dentro da
+                //    viewport, para restaurar depois que as entradas são reordenadas
+                ListBox lv = _lstDmFeed;
+                ScrollViewer sv = lv == null ? null : FindScrollViewer(lv);
+                // && binds tighter than ||, so either test makes this true: the scroll viewer is
+                // within 4 px of the end, or the selection is on the last item. With extent 1000,
+                // viewport 400 and offset 597 the gap is 3, so it counts as the bottom. With an
+                // empty feed, Count - 1 is -1 and an unselected list (-1) also counts as the
+                // bottom.
+                bool wasAtBottom = (sv != null) && (sv.ExtentHeight - sv.ViewportHeight - sv.VerticalOffset < 4)
+                                   || (lv != null && lv.SelectedIndex >= _dmFeed.Count - 1);
+                // The anchor is captured before any entry is added or updated. Reading it after
+                // the feed changes would give the new top item, not the one the user was reading.
+                string anchorKey = lv == null ? null : GetTopVisibleScope(lv);
+
                 if (msgs != null)
                 {
                     for (int i = 0; i < msgs.Count; i++)
@@ -125,6 +145,11 @@ namespace QuaroNia
                 // Keeps at most 60 entries in the feed, so repeated refreshes do not let it grow
                 // without limit.
                 TrimFeed(_dmFeed, 60);
+
+                // This runs once, after every text and audio entry is merged. Both scroll state
+                // values passed here come from before the merge, so follow-to-bottom or anchor
+                // restore reflects where the reader actually was.
+                AlignDmScroll(sv, lv, wasAtBottom, anchorKey);
 
                 await RefreshDmStateAsync().ConfigureAwait(true);
 

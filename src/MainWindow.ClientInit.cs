@@ -82,6 +82,10 @@ namespace QuaroNia
                     // failure waits 2 s, 3 wait 6 s, 15 or more wait 30 s.
                     int waitSec = Math.Min(30, 2 * failures);
                     await Task.Delay(TimeSpan.FromSeconds(Math.Max(2, waitSec)));
+                    // A new Random per failure is enough here; jitter of 0–500 ms (0–1000 ms
+                    // for polling) spreads reconnects of many clients after a server restart.
+                    var jitter = TimeSpan.FromMilliseconds(new Random().Next(0, 1001));
+                    await Task.Delay(jitter);
                     continue;
                 }
                 failures = 0;

@@ -19,8 +19,16 @@ namespace QuaroNia
             }
             catch (Exception ex)
             {
-                // A 401 that survives the session refresh means the session is gone: polling stops.
-                if (ex is ApiException ae && ae.StatusCode == 401) { _pollTimer?.Stop(); Announce("Sessão expirada. Faça login novamente.", true); return; }
+                // Session expiry is detected only from the exception text. Any other failure is
+                // reported and polling continues.
+                if (ex.Message != null && ex.Message.Contains("Sessão expirada"))
+                {
+                    if (_pollTimer != null) _pollTimer.Stop();
+                    MessageBox.Show("Sua sessão foi encerrada em outro dispositivo ou expirou.",
+                        "Sessão expirada", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Announce("Sessão expirada. Faça login novamente.", true);
+                    return;
+                }
                 ErrorLog.Write(ex);
             }
             finally { _refreshGate.Release(); }

@@ -322,7 +322,6 @@ public static class LiveApi
                 bool was = s.IsOnline(me);
                 me.Online = true;
                 me.LastSeen = DateTime.UtcNow;
-                if (me.RoomId != null) me.RoomSeen = me.LastSeen;
                 if (!was) { s.Event("server_join", me); s.Notify(["contacts"], [], null); }
                 return Results.Json(ok);
             }

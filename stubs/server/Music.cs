@@ -219,7 +219,8 @@ public static class MusicApi
             Track t;
             lock (s.Gate) { t = FindEntry(s.Enterable(id, s.Authenticate(c)).Music, entryId); }
             string path = Path.Combine(s.FilesDir, "music-" + entryId);
-            await using (var fs = File.Create(path)) await c.Request.Body.CopyToAsync(fs);
+            try { await using (var fs = File.Create(path)) await c.Request.Body.CopyToAsync(fs); }
+            catch { File.Delete(path); throw; }
             if (new FileInfo(path).Length == 0) throw new Fail(400, "O áudio enviado está vazio.");
             lock (s.Gate)
             {

@@ -10,7 +10,7 @@ using QuaroNia.StandIn;
 
 const long MaxFileBytes = 314572800; // 300 MB, the app's attachment limit
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
-builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = MaxFileBytes + 1024 * 1024);
+builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 64 * 1024 * 1024); // JSON bodies; files raise it
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
 var s = new Store(app.Configuration);
@@ -625,7 +625,8 @@ app.MapPost("/v1/files", async (HttpContext c, string? recipient_id, string? nam
     c.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = MaxFileBytes;
     var file = new StoredFile { Id = Store.NewToken()[..16], Name = fileName, Mime = c.Request.ContentType ?? "application/octet-stream" };
     file.Path = Path.Combine(s.FilesDir, file.Id);
-    await using (var fs = File.Create(file.Path)) await c.Request.Body.CopyToAsync(fs);
+    try { await using (var fs = File.Create(file.Path)) await c.Request.Body.CopyToAsync(fs); }
+    catch { File.Delete(file.Path); throw; }
     file.Size = new FileInfo(file.Path).Length;
     lock (s.Gate)
     {

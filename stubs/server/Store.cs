@@ -24,7 +24,6 @@ public sealed class Account
     public bool Banned, Online;
     public DateTime LastSeen;
     public string? RoomId;
-    public DateTime RoomSeen;
     public string Label => string.IsNullOrWhiteSpace(DisplayName) ? Username : DisplayName!;
 }
 
@@ -268,7 +267,6 @@ public sealed class Store
     {
         string? old = RoomOf(a);
         a.RoomId = roomId;
-        a.RoomSeen = DateTime.UtcNow;
         if (old == roomId) return;
         if (old != null) Event("room_leave", a, Rooms[old]);
         if (roomId != null) Event("room_join", a, Rooms[roomId]);

@@ -22,6 +22,7 @@ namespace QuaroNia.Tests
         private static readonly object BuildGate = new object();
         private readonly Process _process;
         private readonly StringBuilder _log = new StringBuilder();
+        private readonly string _storage = Path.Combine(Path.GetTempPath(), "quaronia-standin-files-" + Guid.NewGuid().ToString("N"));
 
         public StandInServer(params string[] settings)
         {
@@ -31,7 +32,9 @@ namespace QuaroNia.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Url = "http://127.0.0.1:" + port;
-            var start = Dotnet("\"" + dll + "\" --urls " + Url + " " + string.Join(" ", settings.Select(s => "\"--" + s + "\"")));
+            Directory.CreateDirectory(_storage);
+            var start = Dotnet("\"" + dll + "\" --urls " + Url + " \"--Storage:Dir=" + _storage + "\" "
+                + string.Join(" ", settings.Select(s => "\"--" + s + "\"")));
             start.WorkingDirectory = Path.GetDirectoryName(dll);
             _process = Process.Start(start);
             _process.OutputDataReceived += (o, e) => { lock (_log) _log.AppendLine(e.Data); };
@@ -59,6 +62,7 @@ namespace QuaroNia.Tests
             try { if (!_process.HasExited) _process.Kill(); } catch (InvalidOperationException) { }
             _process.WaitForExit(10000);
             _process.Dispose();
+            try { Directory.Delete(_storage, true); } catch (IOException) { }
         }
 
         private static ProcessStartInfo Dotnet(string arguments)
@@ -86,7 +90,7 @@ namespace QuaroNia.Tests
             {
                 DateTime newest = Directory.GetFiles(server).Select(File.GetLastWriteTimeUtc).Max();
                 if (File.Exists(dll) && File.GetLastWriteTimeUtc(dll) >= newest) return dll;
-                using (var build = Process.Start(Dotnet("build \"" + Path.Combine(server, "Server.csproj") + "\" -c Debug -nologo")))
+                using (var build = Process.Start(Dotnet("build \"" + Path.Combine(server, "Server.csproj") + "\" -c Debug -nologo -nodeReuse:false")))
                 {
                     Task<string> output = build.StandardOutput.ReadToEndAsync(), errors = build.StandardError.ReadToEndAsync();
                     build.WaitForExit();
@@ -122,7 +126,7 @@ namespace QuaroNia.Tests
         public StandInServer Server { get; }
 
         /// <summary>Registers a new account and signs it in; an admin when the name is "admin".</summary>
-        public async Task<Tuple<ApiClient, ProfileDto>> SignUpAsync(string name)
+        public async Task<(ApiClient Api, ProfileDto Me)> SignUpAsync(string name)
         {
             int n = Interlocked.Increment(ref _count);
             string email = name == "admin" ? AdminEmail : name + n + "@teste.local";
@@ -130,7 +134,7 @@ namespace QuaroNia.Tests
             try { await api.RegisterAsync(email, name + n, "senha-segura"); }
             catch (ApiException ex) when (ex.StatusCode == 409 && name == "admin") { }
             await api.LoginAsync(email, "senha-segura", false);
-            return Tuple.Create(api, await api.GetMeAsync());
+            return (api, await api.GetMeAsync());
         }
 
         public void Dispose()
