@@ -100,6 +100,32 @@ namespace QuaroNia
         public string quality { get; set; }
         public string entry_id { get; set; }
         public string video_id { get; set; }
+
+        /// <summary>The single "next" entry of an older server, when it names an entry.</summary>
+        public static MusicSourceRequestDto FromLegacyNext(MusicSourceRequestDto legacyNext)
+        {
+            return legacyNext != null && !string.IsNullOrEmpty(legacyNext.entry_id) ? legacyNext : null;
+        }
+
+        /// <summary>The request a sync reports as pending, or null when there is none.</summary>
+        public static MusicSourceRequestDto FromSyncSignals(MusicSourceSyncSignals signals)
+        {
+            return signals != null ? FromLegacyNext(signals.Pending) : null;
+        }
+    }
+
+    /// <summary>The music-source requests waiting for this client in a room.</summary>
+    public class ClientMusicSourceRequestFeedResponse
+    {
+        public List<MusicSourceRequestDto> Requests { get; set; }
+        public MusicSourceRequestDto LegacyNext { get; set; }
+    }
+
+    /// <summary>A room's music-source sync: the pending request and whether the sync was complete.</summary>
+    public class MusicSourceSyncSignals
+    {
+        public MusicSourceRequestDto Pending { get; set; }
+        public bool Incomplete { get; set; }
     }
 
     public enum MusicSourceOutcome
