@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 namespace QuaroNia
 {
     /// <summary>Cliente HTTP da API (token de acesso + refresh token).</summary>
-    public class ApiClient
+    public partial class ApiClient
     {
         private readonly HttpClient _http;      // chamadas gerais
         private readonly HttpClient _audioHttp; // notas de voz e gravações (timeout maior)

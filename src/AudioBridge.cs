@@ -10,7 +10,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace QuaroNia
 {
-    public class AudioBridge
+    public partial class AudioBridge
     {
         private readonly WebView2 _webView;
         private readonly string _audioDir;

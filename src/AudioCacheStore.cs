@@ -10,7 +10,7 @@ namespace QuaroNia
     /// <summary>
     /// Quản lý file audio đã mã hóa tại máy local.
     /// </summary>
-    public static class AudioCacheStore
+    public static partial class AudioCacheStore
     {
         /// <summary>
         /// Every read creates the folder if it is missing, so callers can always write into the

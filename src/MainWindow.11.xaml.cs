@@ -130,7 +130,7 @@ namespace QuaroNia
             catch { }
         }
 
-        private async Task HandleHangUpAsync()
+        private async Task ToggleCallMuteAsync()
         {
             if (_activeCall == null) return;
             var id = _activeCall.id;

@@ -141,6 +141,21 @@ namespace QuaroNia
             catch { /* leitor de tela indisponível — sem ação */ }
         }
 
+        /// <summary>
+        /// The form other parts call: polite by default; highPriority or interrupt, or polite set to
+        /// false, makes the announcement assertive.
+        /// </summary>
+        private void Announce(string message, bool highPriority = false, bool polite = true, bool interrupt = false)
+        {
+            Announce(message, highPriority || interrupt || !polite);
+        }
+
+        /// <summary>Speak(...) is the polite announcement under the name some parts use.</summary>
+        private void Speak(string message)
+        {
+            Announce(message, false);
+        }
+
         // Barramento de status em cascata: ao vivo (janela de chamada -> footer principal) -> AutomationPeer LiveRegionChanged -> SAPI direto
         private void Announce(string message, bool assertive)
         {

@@ -435,7 +435,7 @@ namespace QuaroNia
     // ---------------------------------------------------------------
     // Preferências salvas no PC do próprio usuário.
     // ---------------------------------------------------------------
-    public class UserPrefs
+    public partial class UserPrefs
     {
         public string ApiBaseUrl { get; set; }
         public bool RememberLogin { get; set; }

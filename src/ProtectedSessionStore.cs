@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 
 namespace QuaroNia
 {
-    public static class ProtectedSessionStore
+    public static partial class ProtectedSessionStore
     {
         /// <summary>
         /// The same entropy must be passed to Protect and Unprotect. If it changes, existing
