@@ -1,0 +1,556 @@
+// The app's audio page: answers AudioBridge's JSON commands (voice rooms through LiveKit, the
+// microphone, notes, playback, effects, devices, camera) and reports events back to the app.
+(function () {
+  'use strict';
+  var LK = window.LivekitClient;
+  var host = window.chrome && window.chrome.webview;
+  var NOTE_LIMIT = 16 * 1024 * 1024;
+  var state = {
+    prefs: { earconsEnabled: true, earconVolume: 0.7, bitrate: 128000, ignoreSilence: true },
+    inputId: '', outputId: '',
+    room: null, leaving: false, roomAudio: null, musicMuted: false, micOn: false,
+    pttRoom: null,
+    effects: {}, effect: null,
+    recorder: null, playback: null, meter: null,
+    callRecorder: null
+  };
+  var ctx = null;
+
+  function post(msg) { if (host) host.postMessage(msg); }
+  function sleep(ms) { return new Promise(function (r) { setTimeout(r, ms); }); }
+  function fail(reason, message) { var e = new Error(message || reason); e.reason = reason; return e; }
+
+  function audioContext() {
+    if (!ctx) ctx = new AudioContext();
+    if (ctx.state === 'suspended') ctx.resume();
+    if (state.outputId && ctx.setSinkId && ctx.sinkId !== state.outputId) ctx.setSinkId(state.outputId).catch(function () { });
+    return ctx;
+  }
+
+  function toBase64(blob) {
+    return new Promise(function (resolve, reject) {
+      var r = new FileReader();
+      r.onload = function () { resolve(String(r.result).split(',')[1] || ''); };
+      r.onerror = function () { reject(r.error); };
+      r.readAsDataURL(blob);
+    });
+  }
+
+  function fromBase64(b64) {
+    var bin = atob(b64), bytes = new Uint8Array(bin.length);
+    for (var i = 0; i < bin.length; i++) bytes[i] = bin.charCodeAt(i);
+    return bytes.buffer;
+  }
+
+  // ---------- earcons: short tone patterns, one per name ----------
+  var EARCONS = {
+    error: [[220, 0.12], [165, 0.2]], success: [[660, 0.08], [990, 0.12]],
+    micOpen: [[520, 0.06], [780, 0.08]], micClose: [[780, 0.06], [520, 0.08]],
+    cancelled: [[400, 0.1], [300, 0.1]], chatSent: [[880, 0.05]], msgSent: [[740, 0.05], [980, 0.05]],
+    newMsg: [[988, 0.07], [1319, 0.09]], privateMsg: [[1175, 0.07], [880, 0.07], [1175, 0.09]],
+    dmOpen: [[600, 0.05], [900, 0.05]], treeNav: [[1400, 0.02]], announcement: [[523, 0.1], [659, 0.1], [784, 0.14]],
+    roomJoin: [[440, 0.08], [554, 0.08], [659, 0.12]], roomLeave: [[659, 0.08], [554, 0.08], [440, 0.12]],
+    callConnected: [[587, 0.08], [880, 0.14]], callEnded: [[880, 0.08], [440, 0.16]],
+    connectionLost: [[300, 0.15], [200, 0.25]], connectionRestored: [[300, 0.08], [450, 0.08], [600, 0.12]],
+    ring: [[480, 0.4], [0, 0.1], [480, 0.4]], ringback: [[440, 0.6]],
+    pttStart: [[1000, 0.04]], pttStop: [[700, 0.04]], pttBusy: [[350, 0.08], [350, 0.08]], pttIncoming: [[1200, 0.05], [1500, 0.05]],
+    playlistLoop: [[660, 0.05], [660, 0.05]]
+  };
+
+  function earcon(name) {
+    if (!state.prefs.earconsEnabled) return;
+    var notes = EARCONS[name] || [[600, 0.08]];
+    var c = audioContext(), t = c.currentTime;
+    var gain = c.createGain();
+    gain.gain.value = 0.3 * state.prefs.earconVolume;
+    gain.connect(c.destination);
+    notes.forEach(function (n) {
+      if (n[0] > 0) {
+        var o = c.createOscillator();
+        o.frequency.value = n[0];
+        o.connect(gain);
+        o.start(t);
+        o.stop(t + n[1]);
+      }
+      t += n[1] + 0.02;
+    });
+  }
+
+  // ---------- capture and publishing options from the room's audio settings ----------
+  function captureOptions() {
+    var a = state.roomAudio || {};
+    var voice = a.application !== 'music';
+    var o = {
+      echoCancellation: voice, autoGainControl: voice,
+      noiseSuppression: voice || state.prefs.ignoreSilence,
+      channelCount: a.channels || 1
+    };
+    if (a.sample_rate) o.sampleRate = a.sample_rate;
+    if (state.inputId) o.deviceId = state.inputId;
+    return o;
+  }
+
+  function publishOptions() {
+    var a = state.roomAudio || {};
+    return {
+      audioPreset: { maxBitrate: (a.bitrate_kbps || 128) * 1000 },
+      dtx: !!a.dtx || state.prefs.ignoreSilence,
+      red: a.fec !== false,
+      forceStereo: a.channels === 2
+    };
+  }
+
+  // ---------- microphone level ----------
+  function meter(stream) {
+    if (state.meter) { clearInterval(state.meter.timer); state.meter.source.disconnect(); state.meter = null; }
+    if (!stream) { post({ event: 'micLevel', pct: 0 }); return; }
+    var c = audioContext(), source = c.createMediaStreamSource(stream), analyser = c.createAnalyser();
+    analyser.fftSize = 512;
+    source.connect(analyser);
+    var data = new Float32Array(analyser.fftSize), m = { source: source, peak: 0 };
+    m.timer = setInterval(function () {
+      analyser.getFloatTimeDomainData(data);
+      var p = 0;
+      for (var i = 0; i < data.length; i++) p = Math.max(p, Math.abs(data[i]));
+      var pct = Math.min(100, Math.round(p * 100));
+      m.peak = Math.max(m.peak, pct);
+      post({ event: 'micLevel', pct: pct });
+    }, 200);
+    state.meter = m;
+  }
+
+  function micTrack(room) {
+    var pub = room && room.localParticipant.getTrackPublication(LK.Track.Source.Microphone);
+    return pub && pub.track ? pub.track : null;
+  }
+
+  // ---------- rooms ----------
+  function sendRoster() {
+    var r = state.room, list = [];
+    if (r) {
+      list.push(r.localParticipant);
+      r.remoteParticipants.forEach(function (p) { list.push(p); });
+    }
+    post({ event: 'roster', participants: list.map(function (p) { return { id: p.identity, name: p.name || p.identity, speaking: !!p.isSpeaking }; }) });
+  }
+
+  function sendVideoCount() {
+    post({ event: 'videoCount', count: document.querySelectorAll('#media video').length });
+  }
+
+  function attach(track, pub) {
+    var el = track.attach();
+    if (track.kind === 'audio') {
+      el.muted = state.musicMuted && pub && pub.trackName === 'music';
+      if (state.outputId && el.setSinkId) el.setSinkId(state.outputId).catch(function () { });
+    }
+    document.getElementById('media').appendChild(el);
+    if (track.kind === 'video') sendVideoCount();
+  }
+
+  async function connect(url, token, main) {
+    var room = new LK.Room({ adaptiveStream: false, dynacast: false });
+    room.on(LK.RoomEvent.TrackSubscribed, function (track, pub) { attach(track, pub); });
+    room.on(LK.RoomEvent.TrackUnsubscribed, function (track) {
+      track.detach().forEach(function (el) { el.remove(); });
+      sendVideoCount();
+    });
+    if (main) {
+      [LK.RoomEvent.ParticipantConnected, LK.RoomEvent.ParticipantDisconnected, LK.RoomEvent.ActiveSpeakersChanged]
+        .forEach(function (e) { room.on(e, sendRoster); });
+      room.on(LK.RoomEvent.Reconnecting, function () { post({ event: 'reconnecting' }); });
+      room.on(LK.RoomEvent.Reconnected, function () { post({ event: 'reconnected', mic: state.micOn }); });
+      room.on(LK.RoomEvent.Disconnected, function () {
+        if (state.room !== room) return;
+        state.room = null; state.micOn = false; meter(null);
+        if (!state.leaving) post({ event: 'disconnected' });
+      });
+      room.on(LK.RoomEvent.DataReceived, function (payload, participant) {
+        try {
+          var d = JSON.parse(new TextDecoder().decode(payload));
+          if (d.type === 'sound') post({ event: 'soundReceived', name: d.name, from: participant ? (participant.name || participant.identity) : '' });
+        } catch (e) { }
+      });
+    }
+    await room.connect(url, token, { autoSubscribe: true });
+    if (state.inputId) await room.switchActiveDevice('audioinput', state.inputId).catch(function () { });
+    return room;
+  }
+
+  async function leaveMain() {
+    var r = state.room;
+    if (!r) return;
+    state.leaving = true;
+    try { await r.disconnect(); } finally { state.leaving = false; state.room = null; state.micOn = false; meter(null); sendRoster(); }
+  }
+
+  async function setMic(room, enabled) {
+    await room.localParticipant.setMicrophoneEnabled(enabled, captureOptions(), publishOptions());
+    if (room === state.room) {
+      state.micOn = enabled;
+      var t = micTrack(room);
+      meter(enabled && t ? new MediaStream([t.mediaStreamTrack]) : null);
+      post({ event: 'mic', mic: enabled });
+    }
+  }
+
+  async function voiceStats() {
+    var r = state.room;
+    if (!r || r.state !== 'connected') return { connected: false };
+    var t = micTrack(r);
+    if (!state.micOn || !t || !t.sender) return { connected: true, micOn: false, kbps: 0, fmtp: '' };
+    var first = await outbound(t.sender);
+    await sleep(2000);
+    var second = await outbound(t.sender);
+    // bytes * 8 / milliseconds is kilobits per second.
+    var kbps = first && second && second.t > first.t ? Math.round((second.bytes - first.bytes) * 8 / (second.t - first.t)) : 0;
+    return { connected: true, micOn: true, kbps: kbps, fmtp: second ? second.fmtp : '' };
+  }
+
+  async function outbound(sender) {
+    var report = await sender.getStats(), out = null, codecs = {};
+    report.forEach(function (s) {
+      if (s.type === 'outbound-rtp' && s.kind === 'audio') out = s;
+      if (s.type === 'codec') codecs[s.id] = s;
+    });
+    if (!out) return null;
+    var c = out.codecId ? codecs[out.codecId] : null;
+    return { bytes: out.bytesSent, t: out.timestamp, fmtp: c && c.sdpFmtpLine ? c.sdpFmtpLine : '' };
+  }
+
+  // ---------- notes ----------
+  function startRecorder(stream, bitrate, done) {
+    var mime = MediaRecorder.isTypeSupported('audio/webm;codecs=opus') ? 'audio/webm;codecs=opus' : '';
+    var rec = new MediaRecorder(stream, mime ? { mimeType: mime, audioBitsPerSecond: bitrate } : { audioBitsPerSecond: bitrate });
+    var chunks = [], started = Date.now();
+    rec.ondataavailable = function (e) { if (e.data && e.data.size) chunks.push(e.data); };
+    rec.onstop = function () { done(new Blob(chunks, { type: rec.mimeType || 'audio/webm' }), (Date.now() - started) / 1000); };
+    rec.start(250);
+    return rec;
+  }
+
+  async function finishNote(blob, seconds) {
+    if (blob.size === 0 || blob.size > NOTE_LIMIT || seconds < 0.5) { post({ event: 'recordingFailed', reason: 'size' }); return; }
+    post({ event: 'noteRecorded', mime: blob.type, audio: await toBase64(blob), durationSec: Math.max(1, Math.round(seconds)), sizeBytes: blob.size });
+  }
+
+  async function recordStart(bitrate) {
+    if (state.recorder) throw fail('busy', 'Já existe uma gravação em andamento.');
+    var stream;
+    try {
+      stream = await navigator.mediaDevices.getUserMedia({ audio: Object.assign(captureOptions(), state.inputId ? { deviceId: { exact: state.inputId } } : {}) });
+    } catch (e) { throw fail('microphone_denied', e.message); }
+    meter(stream);
+    state.recorder = startRecorder(stream, bitrate || state.prefs.bitrate, function (blob, seconds) {
+      stream.getTracks().forEach(function (t) { t.stop(); });
+      state.recorder = null;
+      meter(null);
+      finishNote(blob, seconds).catch(function () { post({ event: 'recordingFailed', reason: 'error' }); });
+    });
+  }
+
+  function recordStop() {
+    if (!state.recorder) throw fail('not_recording', 'Nenhuma gravação em andamento.');
+    state.recorder.stop();
+  }
+
+  async function generateTestAudio(bitrate) {
+    var c = audioContext(), dest = c.createMediaStreamDestination(), osc = c.createOscillator(), gain = c.createGain();
+    osc.frequency.value = 440;
+    gain.gain.value = 0.2;
+    osc.connect(gain);
+    gain.connect(dest);
+    var rec = startRecorder(dest.stream, bitrate || state.prefs.bitrate, function (blob, seconds) {
+      finishNote(blob, seconds).catch(function () { post({ event: 'recordingFailed', reason: 'error' }); });
+    });
+    osc.start();
+    await sleep(2000);
+    osc.stop();
+    rec.stop();
+  }
+
+  // ---------- playback ----------
+  function stopPlayback() {
+    var p = state.playback;
+    state.playback = null;
+    if (p) { p.pause(); p.removeAttribute('src'); p.load(); }
+  }
+
+  async function playRecording(b64, mime, speed) {
+    stopPlayback();
+    var el = new Audio('data:' + (mime || 'audio/webm') + ';base64,' + b64);
+    el.playbackRate = speed || 1;
+    if (state.outputId && el.setSinkId) await el.setSinkId(state.outputId).catch(function () { });
+    el.onended = function () { if (state.playback === el) { state.playback = null; post({ event: 'playbackEnded' }); } };
+    state.playback = el;
+    await el.play();
+  }
+
+  // ---------- effects ----------
+  async function effectLoad(slot, b64) {
+    if (!b64) { delete state.effects[slot]; return; }
+    state.effects[slot] = await audioContext().decodeAudioData(fromBase64(b64));
+  }
+
+  async function effectPlay(slot, toRoom) {
+    var buffer = state.effects[slot];
+    if (!buffer) throw fail('effect_empty', 'Efeito ' + (slot + 1) + ' vazio.');
+    effectStop();
+    var c = audioContext(), src = c.createBufferSource();
+    src.buffer = buffer;
+    src.connect(c.destination);
+    var e = { source: src, startedAt: c.currentTime, offset: 0, slot: slot, state: 'playing', published: null };
+    if (toRoom && state.room) {
+      var dest = c.createMediaStreamDestination();
+      src.connect(dest);
+      var track = new LK.LocalAudioTrack(dest.stream.getAudioTracks()[0]);
+      e.published = track;
+      await state.room.localParticipant.publishTrack(track, { name: 'effect' });
+      var name = 'Efeito ' + (slot + 1);
+      await state.room.localParticipant.publishData(new TextEncoder().encode(JSON.stringify({ type: 'sound', name: name })), { reliable: true });
+    }
+    src.onended = function () { if (state.effect === e && e.state === 'playing') finishEffect(e); };
+    src.start();
+    state.effect = e;
+  }
+
+  function finishEffect(e) {
+    e.state = 'stopped';
+    if (e.published && state.room) state.room.localParticipant.unpublishTrack(e.published).catch(function () { });
+    if (state.effect === e) state.effect = null;
+  }
+
+  function effectStop() {
+    var e = state.effect;
+    if (!e) return;
+    e.state = 'stopped';
+    try { e.source.stop(); } catch (x) { }
+    finishEffect(e);
+  }
+
+  function effectControl(command) {
+    var e = state.effect;
+    if (!e) return 'none';
+    if (command === 'stop') { effectStop(); return 'stopped'; }
+    if (command === 'toggle') command = e.state === 'playing' ? 'pause' : 'resume';
+    if (command === 'pause' && e.state === 'playing') {
+      e.offset += audioContext().currentTime - e.startedAt;
+      e.state = 'paused';
+      e.source.stop();
+    } else if (command === 'resume' && e.state === 'paused') {
+      var c = audioContext(), src = c.createBufferSource();
+      src.buffer = state.effects[e.slot];
+      src.connect(c.destination);
+      src.onended = e.source.onended;
+      e.source = src;
+      e.startedAt = c.currentTime;
+      e.state = 'playing';
+      src.start(0, e.offset);
+    }
+    return e.state;
+  }
+
+  // ---------- devices ----------
+  async function listDevices() {
+    var probe = await navigator.mediaDevices.getUserMedia({ audio: true }).catch(function () { return null; });
+    var all = await navigator.mediaDevices.enumerateDevices();
+    if (probe) probe.getTracks().forEach(function (t) { t.stop(); });
+    function pick(kind) {
+      return all.filter(function (d) { return d.kind === kind && d.deviceId !== 'default' && d.deviceId !== 'communications'; })
+        .map(function (d, i) { return { id: d.deviceId, label: d.label || ('Dispositivo ' + (i + 1)) }; });
+    }
+    return { inputs: pick('audioinput'), outputs: pick('audiooutput') };
+  }
+
+  async function setDevices(inputId, outputId) {
+    state.inputId = inputId || '';
+    state.outputId = outputId || '';
+    var rooms = [state.room, state.pttRoom].filter(Boolean);
+    for (var i = 0; i < rooms.length; i++) {
+      if (state.inputId) await rooms[i].switchActiveDevice('audioinput', state.inputId);
+      if (state.outputId) await rooms[i].switchActiveDevice('audiooutput', state.outputId);
+    }
+    if (state.outputId) {
+      document.querySelectorAll('#media audio').forEach(function (el) { if (el.setSinkId) el.setSinkId(state.outputId).catch(function () { }); });
+      audioContext();
+    }
+  }
+
+  async function testSpeaker(outputId) {
+    var previous = state.outputId;
+    if (outputId) state.outputId = outputId;
+    try {
+      var c = audioContext(), o = c.createOscillator(), g = c.createGain();
+      o.frequency.value = 660;
+      g.gain.value = 0.25;
+      o.connect(g);
+      g.connect(c.destination);
+      o.start();
+      await sleep(800);
+      o.stop();
+    } finally { state.outputId = previous; }
+  }
+
+  async function testMicrophone(inputId, outputId) {
+    var stream = await navigator.mediaDevices.getUserMedia({ audio: inputId ? { deviceId: { exact: inputId } } : true })
+      .catch(function (e) { throw fail('microphone_denied', e.message); });
+    meter(stream);
+    var peak = 0;
+    var blob = await new Promise(function (resolve) {
+      var rec = startRecorder(stream, 64000, function (b) { resolve(b); });
+      setTimeout(function () { peak = state.meter ? state.meter.peak : 0; rec.stop(); }, 3000);
+    });
+    stream.getTracks().forEach(function (t) { t.stop(); });
+    meter(null);
+    var el = new Audio(URL.createObjectURL(blob));
+    if (outputId && el.setSinkId) await el.setSinkId(outputId).catch(function () { });
+    await el.play();
+    await new Promise(function (r) { el.onended = r; });
+    return { peak: peak, seconds: 3 };
+  }
+
+  // ---------- camera ----------
+  async function setCamera(enabled) {
+    if (!state.room) throw fail('not_connected', 'Sem conexão de voz.');
+    var pub = await state.room.localParticipant.setCameraEnabled(enabled);
+    var local = document.getElementById('local-video');
+    if (local) local.remove();
+    if (enabled && pub && pub.track) {
+      var el = pub.track.attach();
+      el.id = 'local-video';
+      document.getElementById('media').appendChild(el);
+    }
+    sendVideoCount();
+  }
+
+  // ---------- commands ----------
+  var actions = {
+    setAudioPrefs: function (m) {
+      state.prefs = { earconsEnabled: !!m.earconsEnabled, earconVolume: Number(m.earconVolume), bitrate: Number(m.bitrate), ignoreSilence: !!m.ignoreSilence };
+    },
+    earcon: function (m) { earcon(m.name); },
+    roomMusicMute: function (m) {
+      state.musicMuted = !!m.muted;
+      if (state.room) state.room.remoteParticipants.forEach(function (p) {
+        p.audioTrackPublications.forEach(function (pub) {
+          if (pub.trackName === 'music' && pub.track) pub.track.attachedElements.forEach(function (el) { el.muted = state.musicMuted; });
+        });
+      });
+    },
+    join: async function (m) {
+      await leaveMain();
+      state.musicMuted = !!m.musicMuted;
+      state.roomAudio = m.audio || null;
+      state.room = await connect(m.url, m.token, true);
+      sendRoster();
+    },
+    roomAudio: async function (m) {
+      state.roomAudio = m.audio || null;
+      if (state.room && state.micOn) { await setMic(state.room, false); await setMic(state.room, true); }
+    },
+    voiceStats: voiceStats,
+    leave: leaveMain,
+    mic: async function (m) {
+      if (!state.room) throw fail('not_connected', 'Sem conexão de voz.');
+      await setMic(state.room, !!m.enabled);
+    },
+    pttJoin: async function (m) {
+      if (state.pttRoom) await state.pttRoom.disconnect();
+      state.pttRoom = await connect(m.url, m.token, false);
+      if (m.publish) await state.pttRoom.localParticipant.setMicrophoneEnabled(true, captureOptions(), publishOptions());
+    },
+    pttSetMic: async function (m) {
+      var room = m.usePttRoom ? state.pttRoom : state.room;
+      if (!room) throw fail('not_connected', 'Sem conexão de voz.');
+      await setMic(room, !!m.enabled);
+    },
+    pttLeave: async function () {
+      var r = state.pttRoom;
+      state.pttRoom = null;
+      if (r) await r.disconnect();
+    },
+    effectLoad: function (m) { return effectLoad(m.slot, m.audio); },
+    effectPlay: function (m) { return effectPlay(m.slot, !!m.toRoom); },
+    effectControl: function (m) { return { state: effectControl(m.command) }; },
+    effectStop: function () { effectStop(); },
+    camera: function (m) { return setCamera(!!m.enabled); },
+    recordStart: function (m) { return recordStart(Number(m.bitrate)); },
+    recordStop: recordStop,
+    generateTestAudio: function (m) { return generateTestAudio(Number(m.bitrate)); },
+    playRecording: function (m) { return playRecording(m.audio, m.mime, Number(m.speed)); },
+    setPlaybackSpeed: function (m) { if (state.playback) state.playback.playbackRate = Number(m.speed) || 1; },
+    stopPlayback: stopPlayback,
+    listDevices: listDevices,
+    setDevices: function (m) { return setDevices(m.inputDeviceId, m.outputDeviceId); },
+    testSpeaker: function (m) { return testSpeaker(m.outputDeviceId); },
+    testMicrophone: function (m) { return testMicrophone(m.inputDeviceId, m.outputDeviceId); }
+  };
+
+  async function handle(m) {
+    var reply = { event: 'done', id: m.id, ok: true };
+    try {
+      var fn = actions[m.action];
+      if (!fn) throw fail('unknown_action', m.action);
+      var result = await fn(m);
+      if (result && typeof result === 'object') Object.keys(result).forEach(function (k) { reply[k] = result[k]; });
+    } catch (e) {
+      reply.ok = false;
+      reply.reason = e.reason || 'error';
+      reply.message = e.message || String(e);
+    }
+    post(reply);
+  }
+
+  // ---------- the page's own object, for scripts the app runs directly ----------
+  window.__quaronia = {
+    get captureStatus() {
+      var t = micTrack(state.room), settings = t ? t.mediaStreamTrack.getSettings() : {};
+      return {
+        applied: !!(t && state.micOn), playing: !!state.playback, playback: {},
+        audio: { sampleRate: settings.sampleRate || 0 },
+        pipelineApplication: (state.roomAudio && state.roomAudio.application) || 'voip'
+      };
+    },
+    get peer() {
+      var r = state.room;
+      if (!r) return null;
+      return {
+        getSenders: function () { var t = micTrack(r); return t && t.sender ? [t.sender] : []; },
+        getReceivers: function () {
+          var list = [];
+          r.remoteParticipants.forEach(function (p) {
+            p.audioTrackPublications.forEach(function (pub) { if (pub.track && pub.track.receiver) list.push(pub.track.receiver); });
+          });
+          return list;
+        }
+      };
+    },
+    get applied() { var o = publishOptions(); return { bitrate: o.audioPreset.maxBitrate, dtx: o.dtx }; },
+    enableVideo: function () { return setCamera(true); },
+    setVideoEnabled: function (on) { return setCamera(!!on); },
+    stop: async function () { effectStop(); stopPlayback(); if (state.recorder) state.recorder.stop(); await actions.pttLeave(); await leaveMain(); },
+    startRecording: function () {
+      var c = audioContext(), dest = c.createMediaStreamDestination();
+      document.querySelectorAll('#media audio').forEach(function (el) { if (el.srcObject) c.createMediaStreamSource(el.srcObject).connect(dest); });
+      var t = micTrack(state.room);
+      if (t) c.createMediaStreamSource(new MediaStream([t.mediaStreamTrack])).connect(dest);
+      var finished = new Promise(function (resolve) {
+        state.callRecorder = startRecorder(dest.stream, state.prefs.bitrate, function (blob) { resolve(blob); });
+      });
+      state.callRecorder.finished = finished;
+    },
+    stopRecording: async function () {
+      var rec = state.callRecorder;
+      state.callRecorder = null;
+      if (!rec) return null;
+      rec.stop();
+      var blob = await rec.finished;
+      if (!blob.size) return null;
+      return 'data:' + blob.type + ';base64,' + await toBase64(blob);
+    }
+  };
+
+  if (host) host.addEventListener('message', function (e) { handle(e.data); });
+  var opus = window.MediaRecorder && MediaRecorder.isTypeSupported('audio/webm;codecs=opus');
+  post({ event: 'ready', codec: opus ? 'Opus (WebM)' : 'WebM', livekitLoaded: !!LK });
+})();

@@ -1,0 +1,117 @@
+// Drives the app's audio page (src/audio) in headless Chromium the way AudioBridge does: JSON
+// commands in through a stand-in of WebView2's window.chrome.webview, events and replies out.
+import { test, before, after } from 'node:test';
+import assert from 'node:assert/strict';
+import http from 'node:http';
+import fs from 'node:fs';
+import path from 'node:path';
+import { fileURLToPath } from 'node:url';
+import { chromium } from 'playwright-core';
+
+const here = path.dirname(fileURLToPath(import.meta.url));
+const pageDir = path.join(here, '..', '..', 'src', 'audio');
+const files = {
+  '/index.html': path.join(pageDir, 'index.html'),
+  '/bridge.js': path.join(pageDir, 'bridge.js'),
+  '/livekit.js': path.join(pageDir, 'node_modules', 'livekit-client', 'dist', 'livekit-client.umd.js'),
+};
+let server, browser, page, nextId = 0;
+
+before(async () => {
+  server = http.createServer((req, res) => {
+    const file = files[req.url];
+    if (!file) { res.writeHead(404); res.end(); return; }
+    res.writeHead(200, { 'Content-Type': file.endsWith('.html') ? 'text/html' : 'text/javascript' });
+    fs.createReadStream(file).pipe(res);
+  }).listen(0, '127.0.0.1');
+  await new Promise((r) => server.once('listening', r));
+  browser = await chromium.launch({
+    executablePath: process.env.CHROMIUM || '/usr/bin/chromium',
+    args: ['--no-sandbox', '--disable-gpu', '--use-fake-ui-for-media-stream', '--use-fake-device-for-media-stream',
+      '--autoplay-policy=no-user-gesture-required', '--disable-background-networking', '--no-first-run'],
+  });
+  page = await browser.newPage();
+  await page.addInitScript(() => {
+    window.__out = [];
+    window.chrome = window.chrome || {};
+    window.chrome.webview = {
+      postMessage: (m) => window.__out.push(JSON.parse(JSON.stringify(m))),
+      addEventListener: (type, fn) => { window.__deliver = (data) => fn({ data }); },
+    };
+  });
+  await page.goto(`http://127.0.0.1:${server.address().port}/index.html`);
+});
+
+after(async () => {
+  await browser?.close();
+  server?.close();
+});
+
+function waitFor(predicate, ms = 10000) {
+  return page.waitForFunction(predicate, null, { timeout: ms }).then((h) => h.jsonValue());
+}
+
+async function send(action, fields = {}) {
+  const id = ++nextId;
+  await page.evaluate((m) => window.__deliver(m), { id, action, ...fields });
+  return waitFor(`window.__out.find(m => m.event === 'done' && m.id === ${id})`);
+}
+
+function nextEvent(name, after) {
+  return waitFor(`window.__out.slice(${after}).find(m => m.event === '${name}')`);
+}
+
+const mark = () => page.evaluate(() => window.__out.length);
+
+test('the page reports ready with LiveKit loaded', async () => {
+  const ready = await waitFor("window.__out.find(m => m.event === 'ready')");
+  assert.equal(ready.livekitLoaded, true);
+  assert.match(ready.codec, /WebM/);
+});
+
+test('a note recorded from the microphone comes back as audio and plays to its end', async () => {
+  const at = await mark();
+  assert.equal((await send('recordStart', { bitrate: 32000 })).ok, true);
+  await new Promise((r) => setTimeout(r, 1200));
+  assert.equal((await send('recordStop')).ok, true);
+  const note = await nextEvent('noteRecorded', at);
+  assert.match(note.mime, /^audio\/webm/);
+  assert.ok(note.sizeBytes > 0 && note.durationSec >= 1 && note.audio.length > 0);
+
+  const played = await mark();
+  assert.equal((await send('playRecording', { audio: note.audio, mime: note.mime, speed: 2 })).ok, true);
+  await nextEvent('playbackEnded', played);
+});
+
+test('stopping a recording that never started fails with its reason', async () => {
+  const reply = await send('recordStop');
+  assert.equal(reply.ok, false);
+  assert.equal(reply.reason, 'not_recording');
+});
+
+test('effects load, play, pause, resume and stop; an empty slot is refused', async () => {
+  const at = await mark();
+  await send('generateTestAudio', { bitrate: 32000 });
+  const note = await nextEvent('noteRecorded', at);
+  assert.equal((await send('effectLoad', { slot: 2, audio: note.audio })).ok, true);
+  assert.equal((await send('effectPlay', { slot: 2, toRoom: false })).ok, true);
+  assert.equal((await send('effectControl', { command: 'pause' })).state, 'paused');
+  assert.equal((await send('effectControl', { command: 'toggle' })).state, 'playing');
+  assert.equal((await send('effectControl', { command: 'stop' })).state, 'stopped');
+  assert.equal((await send('effectControl', { command: 'pause' })).state, 'none');
+  const empty = await send('effectPlay', { slot: 7, toRoom: false });
+  assert.equal(empty.ok, false);
+  assert.equal(empty.reason, 'effect_empty');
+});
+
+test('devices are listed and voice commands need a room', async () => {
+  const devices = await send('listDevices');
+  assert.ok(devices.inputs.length > 0);
+  assert.ok(devices.inputs.every((d) => d.id && d.label));
+  const mic = await send('mic', { enabled: true });
+  assert.equal(mic.ok, false);
+  assert.equal(mic.reason, 'not_connected');
+  const stats = await send('voiceStats');
+  assert.equal(stats.connected, false);
+  assert.equal((await send('noSuchAction')).reason, 'unknown_action');
+});
