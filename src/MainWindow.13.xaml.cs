@@ -200,7 +200,7 @@ namespace QuaroNia
                         if (target != null)
                         {
                             Announce($"Um administrador moveu você para a sala {target.title}.", true);
-                            await EnterRoomAndConnectAsync(target, fromAdminMove: true);
+                            await EnterRoomAndConnectAsync(target, skipPasswordPrompt: true);
                         }
                     }
                     break;
@@ -365,7 +365,7 @@ namespace QuaroNia
                     {
                         throw new InvalidOperationException("connection ausente no aceite do PTT ao vivo.");
                     }
-                    await BeginPttTransmissionAsync(res.grant_id, res.voice);
+                    await StartPttLiveAsync(res.grant_id, res.voice);
                     return;
                 }
 

@@ -205,7 +205,7 @@ namespace QuaroNia
                 // grant id. Other statuses keep the wait going.
                 if (status != null && status.is_mine && !string.IsNullOrEmpty(status.grant_id))
                 {
-                    await BeginPttTransmissionAsync(status.grant_id, status.voice);
+                    await StartPttLiveAsync(status.grant_id, status.voice);
                 }
             }
             catch

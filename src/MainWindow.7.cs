@@ -80,7 +80,7 @@ namespace QuaroNia
                 var snap = new System.Collections.Generic.List<int>();
                 for (int i = 0; i < _contacts.Count; i++)
             {
-                    snap.Add(_contacts[i].id);
+                    snap.Add(LocalNumber(_contacts[i].id));
             }
                 return snap;
             }));
@@ -134,7 +134,7 @@ namespace QuaroNia
                     // the peer is told directly with a dm.end event.
                     if (!string.IsNullOrEmpty(sess.Data.sessionId))
                     {
-                        var stop = await _api.PostJsonAsync($"/api/voice/sessions/{sess.Data.sessionId}/stop", new { });
+                        var stop = await _api.StopVoiceSessionAsync(sess.Data.sessionId);
                         ok = stop.Ok;
                     }
                     else
@@ -319,7 +319,7 @@ namespace QuaroNia
                 int peerIndex = -1;
                 for (int i = 0; i < _contacts.Count; i++)
                 {
-                    if (_contacts[i].id == peerId)
+                    if (LocalNumber(_contacts[i].id) == peerId)
                     {
                         peerUserId = _contacts[i].user_id;
                         peerIndex = i;

@@ -105,6 +105,8 @@ namespace QuaroNia
         public bool has_photo { get; set; }
         public bool online { get; set; }
         public bool is_admin { get; set; }
+        /// <summary>The account id under the name older callers use (contacts are accounts).</summary>
+        public string user_id { get { return id; } }
     }
 
     public class RoomDto
@@ -332,6 +334,12 @@ namespace QuaroNia
         public string url { get; set; }
         public string token { get; set; }
         public string room { get; set; }
+        /// <summary>The media server address under the name the PTT transmission uses.</summary>
+        public string server_url { get { return url; } }
+        /// <summary>The room access token, which is the credential for the media server.</summary>
+        public string server_password { get { return token; } }
+        /// <summary>The identity the token was issued for (its "sub" claim), or null.</summary>
+        public string user { get { return VoiceTokenClaims.Subject(token); } }
     }
 
     public class ParticipantDto

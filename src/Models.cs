@@ -55,6 +55,8 @@ namespace QuaroNia
         public string from_id { get; set; }
         public string from_name { get; set; }
         public VoiceConnectionDto voice { get; set; }
+        /// <summary>The grant of the transmission being offered; a new one for each transmission.</summary>
+        public string grant_id { get; set; }
     }
 }
 

@@ -306,7 +306,7 @@ public static class LiveApi
                     Expire(s, ch);
                     if (ch.HolderId == null || ch.HolderId == me.Id) continue;
                     var from = s.Find(ch.HolderId);
-                    return Results.Json(new { active = true, channel_key = ch.Key, livekit_room = ch.VoiceRoom, from_id = from.Id, from_name = from.Label, voice = Voice(s, me, ch.VoiceRoom, false) });
+                    return Results.Json(new { active = true, channel_key = ch.Key, livekit_room = ch.VoiceRoom, from_id = from.Id, from_name = from.Label, grant_id = ch.GrantId, voice = Voice(s, me, ch.VoiceRoom, false) });
                 }
                 return Results.Json(new { active = false });
             }
