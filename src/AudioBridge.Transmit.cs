@@ -21,11 +21,14 @@ namespace QuaroNia
             return CallAsync("join", f);
         }
 
-        /// <summary>Changes the send bitrate of the current session; 0 or less changes nothing.</summary>
+        /// <summary>
+        /// Changes the send bitrate (bit/s) of the current session, with the voice defaults for
+        /// the rest of the room audio; 0 or less changes nothing.
+        /// </summary>
         public Task UpdateAudioSettingsAsync(int audioBitrate)
         {
             if (audioBitrate <= 0) return Task.FromResult(0);
-            return CallAsync("setAudioPrefs", new Dictionary<string, object> { { "bitrate", audioBitrate } });
+            return ApplyRoomAudioAsync(new RoomAudioDto { bitrate_kbps = audioBitrate / 1000 });
         }
 
         /// <summary>Mutes or unmutes every remote participant heard in the current session.</summary>

@@ -24,20 +24,26 @@ namespace QuaroNia
         private int LocalNumber(string id)
         {
             if (string.IsNullOrEmpty(id)) return 0;
-            int n;
-            if (!_localNumbers.TryGetValue(id, out n))
+            lock (_localNumbers)
             {
-                _localNumberIds.Add(id);
-                n = _localNumberIds.Count;
-                _localNumbers[id] = n;
+                int n;
+                if (!_localNumbers.TryGetValue(id, out n))
+                {
+                    _localNumberIds.Add(id);
+                    n = _localNumberIds.Count;
+                    _localNumbers[id] = n;
+                }
+                return n;
             }
-            return n;
         }
 
         /// <summary>The server id behind a local number, or null for an unknown number.</summary>
         private string IdOfLocalNumber(int number)
         {
-            return number >= 1 && number <= _localNumberIds.Count ? _localNumberIds[number - 1] : null;
+            lock (_localNumbers)
+            {
+                return number >= 1 && number <= _localNumberIds.Count ? _localNumberIds[number - 1] : null;
+            }
         }
 
         private ProfileDto ContactByNumber(int number)
@@ -137,10 +143,13 @@ namespace QuaroNia
             await MonitorPttIncomingAsync();
         }
 
-        /// <summary>Reads one contact's online flag from the server into the contact list.</summary>
+        /// <summary>
+        /// Reads one contact's online flag from the server into the contact list. It may run off
+        /// the UI thread; the list is read and written on the UI thread.
+        /// </summary>
         private async Task RefreshContactPresenceAsync(int contactNumber)
         {
-            var contact = ContactByNumber(contactNumber);
+            var contact = Dispatcher.Invoke(new Func<ProfileDto>(() => ContactByNumber(contactNumber)));
             if (contact == null || string.IsNullOrEmpty(contact.username)) return;
             var found = await _api.GetContactsAsync(contact.username);
             if (found == null) return;
@@ -148,7 +157,8 @@ namespace QuaroNia
             {
                 if (found[i] != null && found[i].id == contact.id)
                 {
-                    contact.online = found[i].online;
+                    bool online = found[i].online;
+                    Dispatcher.Invoke(new Action(() => contact.online = online));
                     return;
                 }
             }
