@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Threading.Tasks;
 
 namespace QuaroNia
 {
@@ -230,6 +231,97 @@ namespace QuaroNia
             pttCard.Child=pttStack;Grid.SetColumn(pttCard,2);grid.Children.Add(pttCard);
 
             tab.Content=grid;return tab;
+        }
+
+        // ---------- Ações da aba Mensagens e do Push to Talk ----------
+
+        /// <summary>Searches contacts by the text typed in the search box.</summary>
+        private Task SearchContact()
+        {
+            return LoadContactsAsync(_txtContactSearch.Text);
+        }
+
+        /// <summary>Opens the conversation of the contact selected in the list; nothing when no contact is selected.</summary>
+        private Task OpenSelectedContact()
+        {
+            var item=_lstContacts.SelectedItem as ListBoxItem;
+            var contact=item==null?null:item.Tag as ProfileDto;
+            return contact==null?Task.CompletedTask:OpenContactDmAsync(contact);
+        }
+
+        /// <summary>The nearest visual ancestor of type T, the element itself included; null when there is none.</summary>
+        private static T FindVisualParentOfType<T>(DependencyObject element) where T:DependencyObject
+        {
+            while(element!=null)
+            {
+                if(element is T found)return found;
+                // Text runs are not visuals, so their logical parent is followed instead.
+                element=element is Visual||element is System.Windows.Media.Media3D.Visual3D?VisualTreeHelper.GetParent(element):LogicalTreeHelper.GetParent(element);
+            }
+            return null;
+        }
+
+        private Task StartDmCallAsync(bool video) { return StartCallAsync(video); }
+
+        private Task AcceptDmCallAsync() { return RespondCallAsync("accept"); }
+
+        private Task DeclineDmCallAsync() { return RespondCallAsync("decline"); }
+
+        private Task EndDmCallAsync() { return RespondCallAsync("end"); }
+
+        /// <summary>Mutes or unmutes the microphone of the call; nothing happens when it is already so.</summary>
+        private async Task SetDmCallMutedAsync(bool muted)
+        {
+            if(_activeCall==null){Announce("Nenhuma chamada em andamento.",true);return;}
+            if(_callMuted!=muted)await ToggleCallMuteAsync();
+        }
+
+        /// <summary>The call microphone's state, as the call banner reads it.</summary>
+        private CallMicrophone Microphone { get { return _callMicrophone??(_callMicrophone=new CallMicrophone(this)); } }
+        private CallMicrophone _callMicrophone;
+
+        private sealed class CallMicrophone
+        {
+            private readonly MainWindow _owner;
+            public CallMicrophone(MainWindow owner) { _owner=owner; }
+            /// <summary>True while the user's microphone in the call is muted.</summary>
+            public bool IsMuted { get { return _owner._callMuted; } }
+        }
+
+        /// <summary>Sends the typed message, or saves the edit of the message being edited.</summary>
+        private Task SendDmAsync() { return SendOrEditDmAsync(); }
+
+        /// <summary>Starts a voice message to the open conversation, or stops and sends the one being recorded.</summary>
+        private Task RecordDmAsync() { return ToggleRecordingAsync("dm",_activeContactId); }
+
+        private Task CancelDmVoiceRecordingAsync() { return CancelRecordingAsync(); }
+
+        /// <summary>
+        /// Press of the private push-to-talk button. With the mouse button held it asks for the
+        /// floor with the chosen contact and captures the mouse so the release always arrives.
+        /// The button's Click comes after the mouse is released: from a mouse it is ignored (the
+        /// press and release already ran), from the keyboard (Enter or Space) it toggles talking.
+        /// </summary>
+        private async Task PttLiveDmPressAsync()
+        {
+            if(string.IsNullOrEmpty(_pttContactId)){Announce("Escolha um contato na lista do Push to Talk primeiro.",true);return;}
+            if(System.Windows.Input.Mouse.LeftButton!=System.Windows.Input.MouseButtonState.Pressed)
+            {
+                if(System.Windows.Input.InputManager.Current.MostRecentInputDevice is System.Windows.Input.KeyboardDevice&&!_pttLiveKeyHeld)
+                    await TogglePttLiveAsync("dm",_pttContactId);
+                return;
+            }
+            if(_pttLiveActive||_pttWaitingFloor||_pttLiveKeyHeld)return;
+            _btnPttLiveDm.CaptureMouse();
+            await AcquirePttLiveAsync("dm",_pttContactId,false);
+        }
+
+        /// <summary>Release of the private push-to-talk button: frees the mouse and ends the talk, unless in toggle mode or the key holds it.</summary>
+        private async Task PttLiveDmReleaseAsync()
+        {
+            if(_btnPttLiveDm.IsMouseCaptured)_btnPttLiveDm.ReleaseMouseCapture();
+            if(_pttLiveToggleMode||_pttLiveKeyHeld)return;
+            if(_pttLiveActive||_pttWaitingFloor)await ReleasePttLiveAsync("Botão solto");
         }
     }
 }

@@ -132,7 +132,7 @@ namespace QuaroNia
             {
                 if (!hasEmail()) return;
                 var r = await _poller.KickAsync(email());
-                report(r == ApiResult.Ok ? "Desconectado." : Errors.MessageFor(r, "Não foi possível chutar"));
+                report(r.Ok ? "Desconectado." : Errors.MessageFor(r, "Não foi possível chutar"));
             });
             btnKick.Margin = new Thickness(0, 0, 8, 6);
             var btnBan = MakeButton("Banir", "danger", async (s, e) =>
@@ -147,7 +147,7 @@ namespace QuaroNia
             {
                 if (!hasEmail()) return;
                 var r = await _poller.UnbanAsync(email());
-                report(r == ApiResult.Ok ? "Pessoa desbanida." : (r == ApiResult.NotFound ? "Não há banimento para esse e-mail." : Errors.MessageFor(r, "Não foi possível desbanir")));
+                report(r.Ok ? "Pessoa desbanida." : (r == ApiResult.NotFound ? "Não há banimento para esse e-mail." : Errors.MessageFor(r, "Não foi possível desbanir")));
             });
             btnUnban.Margin = new Thickness(0, 0, 8, 6);
 
@@ -175,7 +175,7 @@ namespace QuaroNia
             var btnBanned = MakeButton("Ver e-mails banidos", "default", async (s, e) =>
             {
                 var r = await ShowBannedEmailsDialogAsync();
-                if (r != ApiResult.Ok) report(Errors.MessageFor(r, "Não foi possível carregar os banidos"));
+                if (!r.Ok) report(Errors.MessageFor(r, "Não foi possível carregar os banidos"));
             });
             btnBanned.Margin = new Thickness(0, 0, 8, 6);
             actions.Children.Add(btnKick);
@@ -187,6 +187,7 @@ namespace QuaroNia
             var lblOnline = new TextBlock { Text = "Quem está conectado agora", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) };
             lblOnline.Tag = "h2";
             var lstOnline = new ListBox { MinHeight = 120, MaxHeight = 220, Margin = new Thickness(0, 0, 0, 6) };
+            _lstUsers = lstOnline;
             AutomationProperties.SetName(lstOnline, "Pessoas conectadas. Enter coloca o e-mail no campo acima.");
             lstOnline.KeyDown += (s, e) => { if (e.Key == Key.Enter && lstOnline.SelectedItem is OnlineUserRow row) { txtEmail.Text = row.Email; txtEmail.Focus(); e.Handled = true; } };
             var btnRefresh = MakeButton("Atualizar lista de conectados", "default", null);
@@ -208,7 +209,7 @@ namespace QuaroNia
                 });
                 // The administrator's own row is skipped. With no logged-in user, the comparison
                 // is against an empty string.
-                foreach (var u in users) { if (u.Email != null && u.Email.Equals(_me?.Email ?? "", StringComparison.OrdinalIgnoreCase)) continue; lstOnline.Items.Add(new OnlineUserRow(u.Username ?? u.Email, u.Email, u.IsOnline, u.ActionReason ?? "", u.RoomId)); }
+                foreach (var u in users) { if (u.AccountId != null && u.AccountId == _me?.id) continue; lstOnline.Items.Add(new OnlineUserRow(u.Username ?? u.Email, u.Email, u.IsOnline, u.ActionReason ?? "", u.RoomId)); }
                 report(lstOnline.Items.Count + " pessoa(s) conectada(s)" + (online > 0 ? " (" + online + " online)." : "."));
             };
             btnRefresh.Click += async (s, e) => await loadOnline();
@@ -253,6 +254,7 @@ namespace QuaroNia
                 Announce("Sem resposta do servidor. Verifique a rede e tente novamente.", true);
                 return;
             }
+            if (call.Email == null) call.Email = roster.FirstOrDefault(m => m != null && m.id == call.AccountId)?.email;
             // The first roster member who is not the call's other party and not already in a call
             // is invited; only one person is invited per action.
             var picked = roster.FirstOrDefault(m =>
@@ -605,5 +607,111 @@ namespace QuaroNia
             }));
         }
         #endregion Setas percorrem as abas
+
+        #region Administração e convites: membros usados acima
+
+        /// <summary>The server client under the name the admin panel uses.</summary>
+        private ApiClient _poller => _api;
+
+        /// <summary>The admin panel's list of connected people (OnlineUserRow items) while it is open.</summary>
+        private ListBox _lstUsers;
+
+        /// <summary>
+        /// Lists the banned e-mails in a dialog where the selected one can be unbanned. Returns the
+        /// outcome of loading the list; the dialog opens only when it loaded.
+        /// </summary>
+        private async Task<ApiResult> ShowBannedEmailsDialogAsync()
+        {
+            var bans = await _poller.FetchBansAsync();
+            if (bans == null) return Errors.Last;
+            var dlg = CreateStyledDialog("E-mails banidos", 520, 420);
+            var panel = new StackPanel { Margin = new Thickness(16) };
+            var status = new TextBlock { Text = bans.Count == 0 ? "Nenhum e-mail banido." : bans.Count + " e-mail(s) banido(s).", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+            AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Assertive);
+            var lst = new ListBox { MinHeight = 160, MaxHeight = 240, Margin = new Thickness(0, 0, 0, 12) };
+            AutomationProperties.SetName(lst, "E-mails banidos. Delete desbane o selecionado.");
+            foreach (var b in bans)
+            {
+                if (b == null) continue;
+                string text = b.email + (string.IsNullOrEmpty(b.label) ? "" : " (" + b.label + ")")
+                    + (string.IsNullOrEmpty(b.banned_by) ? "" : ", banido por " + b.banned_by)
+                    + (string.IsNullOrEmpty(b.banned_at) ? "" : " em " + b.banned_at);
+                var item = new ListBoxItem { Content = text, Tag = b };
+                AutomationProperties.SetName(item, text);
+                lst.Items.Add(item);
+            }
+            if (lst.Items.Count > 0) lst.SelectedIndex = 0;
+            Func<Task> unban = async () =>
+            {
+                var item = lst.SelectedItem as ListBoxItem;
+                var ban = item?.Tag as AdminBanDto;
+                if (ban == null) { status.Text = "Escolha um e-mail da lista."; Announce(status.Text, true); return; }
+                var r = await _poller.UnbanAsync(ban.email);
+                status.Text = r.Ok ? ban.email + " foi desbanido e pode entrar de novo." : Errors.MessageFor(r, "Não foi possível desbanir");
+                Announce(status.Text, true);
+                if (r.Ok) { lst.Items.Remove(item); if (lst.Items.Count > 0) { lst.SelectedIndex = 0; lst.Focus(); } }
+            };
+            lst.KeyDown += async (s, e) => { if (e.Key == Key.Delete) { e.Handled = true; await unban(); } };
+            var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+            var btnUnban = MakeButton("Desbanir selecionado", "default", async (s, e) => await unban());
+            btnUnban.Margin = new Thickness(0, 0, 8, 0);
+            var btnClose = MakeButton("Fechar (Esc)", "default", (s, e) => dlg.Close());
+            btnClose.IsCancel = true;
+            actions.Children.Add(btnUnban);
+            actions.Children.Add(btnClose);
+            panel.Children.Add(status);
+            panel.Children.Add(lst);
+            panel.Children.Add(actions);
+            KeyboardNavigation.SetTabNavigation(panel, KeyboardNavigationMode.Cycle);
+            dlg.Content = panel;
+            ApplyStyleRecursive(panel, ThemePalette.ForName(_prefs.Theme), 14.0 * (_prefs.FontScale / 100.0));
+            dlg.Loaded += (s, e) => { if (lst.Items.Count > 0) lst.Focus(); else btnClose.Focus(); };
+            dlg.ShowDialog();
+            return ApiResult.Success();
+        }
+
+        /// <summary>The other person of the call being invited into.</summary>
+        private sealed class CallPeer
+        {
+            public string AccountId;
+            /// <summary>The person's e-mail, filled from the room roster once it is loaded (null when they are not in the room).</summary>
+            public string Email;
+        }
+
+        /// <summary>
+        /// The answered call to invite people into, with its other person. Announces why and gives
+        /// nulls when there is no answered call, or no room whose people could be invited.
+        /// </summary>
+        private (CallDto room, CallPeer call) TryGetPeopleTarget()
+        {
+            var call = _activeCall;
+            if (call == null) { Announce("Nenhuma chamada em andamento.", true); return (null, null); }
+            if (call.state != "accepted") { Announce("Convide pessoas depois que a chamada for atendida.", true); return (null, null); }
+            if (string.IsNullOrEmpty(_joinedRoomId)) { Announce("Entre em uma sala para convidar quem está nela para a chamada.", true); return (null, null); }
+            string peerId = _me != null && call.caller_id == _me.id ? call.callee_id : call.caller_id;
+            return (call, new CallPeer { AccountId = peerId });
+        }
+
+        /// <summary>Who a line of the call log comes from.</summary>
+        private enum ChatParticipant { Self, Peer, System }
+
+        /// <summary>The log of the call in progress (its window's status line), or null without a call.</summary>
+        private CallSessionLog _session => _activeCall == null ? null : (_callSessionLog ?? (_callSessionLog = new CallSessionLog(this)));
+        private CallSessionLog _callSessionLog;
+
+        private sealed class CallSessionLog
+        {
+            private readonly MainWindow _owner;
+            public CallSessionLog(MainWindow owner) { _owner = owner; }
+
+            /// <summary>Writes the line on the call window's status line, marking the user's own lines.</summary>
+            public void AppendLog(string text, ChatParticipant from)
+            {
+                if (_owner._txtCallWinStatus == null || string.IsNullOrEmpty(text)) return;
+                _owner._txtCallWinStatus.Text = from == ChatParticipant.Self ? "Você: " + text : text;
+            }
+        }
+
+        #endregion
     }
 }

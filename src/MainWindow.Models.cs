@@ -205,6 +205,30 @@ namespace QuaroNia
         public string banned_at { get; set; }
     }
 
+    /// <summary>
+    /// One person connected now, as the admin panel lists them: built from AdminOnlineDto
+    /// (not read from JSON), with where they are in ActionReason.
+    /// </summary>
+    public class AdminOnlineEntry
+    {
+        public string AccountId { get; set; }
+        public string Username { get; set; }
+        public string Email { get; set; }
+        public bool IsOnline { get; set; }
+        public string ActionReason { get; set; }
+        public string RoomId { get; set; }
+    }
+
+    /// <summary>One person in the signed-in account's voice room (GET /v1/live/roster).</summary>
+    public class LiveRosterMemberDto
+    {
+        public string id { get; set; }
+        public string label { get; set; }
+        public string email { get; set; }
+        /// <summary>True while the person is in a ringing or answered call.</summary>
+        public bool in_call { get; set; }
+    }
+
     public class RoomUserNode
     {
         public string AccountId { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -91,7 +92,7 @@ public partial class MainWindow
             // Kicking yourself is rejected here, before any request is sent.
             if (IsSelf(_menuUser.AccountId)) { SetStatus("Você não pode se chutar do servidor."); return; }
             // The reason is always sent as an empty string from this menu item.
-            var (ok, err) = await ApiReasonAsync(HttpMethod.Post, "/api/admin/kick", new { username = _menuUser.AccountId, roomId = _selectedRoom.Id, reason = "" });
+            var (ok, err) = await ApiReasonAsync(() => _api.AdminKickAsync(null, _menuUser.AccountId));
             // On failure the status shows the error text returned by ApiReasonAsync.
             SetStatus(ok ? $"{_menuUser.Label} chutado do servidor." : "Falha ao chutar: " + err);
         };
@@ -167,11 +168,11 @@ public partial class MainWindow
             while (hit != null && hit is not TreeViewItem) hit = VisualTreeHelper.GetParent(hit);
             // Double-clicks on empty space, on non-room data or on nodes without a Room are
             // ignored.
-            if (hit is not TreeViewItem item || item.DataContext is not RoomUserNode node || node.Room == null) return;
-            NyelangNavigationSounds.Instance.PlayForEvent(AppEventKey.MoveInTab);
+            if (hit is not TreeViewItem item || (item.Tag as RoomDto ?? (item.Tag as RoomUserNode)?.Room) is not RoomDto room) return;
+            _audio.PlayEarconFireAndForget("treeNav");
             // The clicked room's id is passed explicitly, so that room is joined even if the
             // selection has not moved to it yet.
-            var mt = await TryJoinSelectedRoomAsync(preferredRoomId: node.Room.Id);
+            var mt = await TryJoinSelectedRoomAsync(preferredRoomId: room.id);
             if (mt != null) FocusRoomDialog(mt);
         };
 
@@ -324,4 +325,116 @@ public partial class MainWindow
         tab.Content = roomsGrid;
         return tab;
     }
+
+    // ---------- Ações da árvore de salas ----------
+
+    /// <summary>The room the tree's options menu acts on: the pinned menu room or the selection.</summary>
+    private RoomDto _selectedRoom => MenuRoom();
+
+    private bool IsSelf(string accountId) => _me != null && !string.IsNullOrEmpty(accountId) && accountId == _me.id;
+
+    /// <summary>Shows the result of a room-tree action: spoken at once and written under the room title.</summary>
+    private void SetStatus(string text)
+    {
+        if (_txtActiveRoomMeta != null) _txtActiveRoomMeta.Text = text;
+        Announce(text, true);
+    }
+
+    /// <summary>Runs a server call and gives (true, null), or (false, the reason) when it failed.</summary>
+    private static async Task<(bool ok, string err)> ApiReasonAsync(Func<Task> call)
+    {
+        try
+        {
+            await call();
+            return (true, null);
+        }
+        catch (ApiException ex) { return (false, ex.Message); }
+        catch (HttpRequestException) { return (false, "sem resposta do servidor. Verifique a rede e tente novamente."); }
+        catch (TaskCanceledException) { return (false, "sem resposta do servidor. Verifique a rede e tente novamente."); }
+    }
+
+    /// <summary>
+    /// Enters the room with the given id, or else the room of the tree's menu or selection, and
+    /// returns it once joined; null when there is no room or the join did not happen (cancelled
+    /// password, refusal, error).
+    /// </summary>
+    private async Task<RoomDto> TryJoinSelectedRoomAsync(string preferredRoomId = null)
+    {
+        RoomDto room = null;
+        if (!string.IsNullOrEmpty(preferredRoomId))
+            foreach (var r in _rooms) if (r != null && r.id == preferredRoomId) { room = r; break; }
+        room ??= MenuRoom();
+        if (room == null)
+        {
+            Announce(_rooms.Count == 0 ? "Nenhuma sala criada. Use o botão Criar Sala para criar a primeira." : "Escolha uma sala na árvore primeiro.", true);
+            return null;
+        }
+        await EnterRoomAndConnectAsync(room);
+        return _joinedRoomId == room.id ? room : null;
+    }
+
+    /// <summary>Puts focus in the joined room's conversation: its message box, or its message list.</summary>
+    private void FocusRoomDialog(RoomDto room)
+    {
+        if (room == null) return;
+        if (_txtRoomChatInput != null && _txtRoomChatInput.IsVisible && _txtRoomChatInput.IsEnabled) _txtRoomChatInput.Focus();
+        else _lstRoomFeed?.Focus();
+    }
+
+    /// <summary>Leaves the room the user is in; true when they are out of it afterwards.</summary>
+    private async Task<bool> TryLeaveSelectedRoomAsync()
+    {
+        if (!_voiceConnected && string.IsNullOrEmpty(_joinedRoomId))
+        {
+            Announce("Você não está conectado em nenhuma sala no momento.");
+            return false;
+        }
+        await LeaveCurrentRoomAsync();
+        return !_voiceConnected && string.IsNullOrEmpty(_joinedRoomId);
+    }
+
+    /// <summary>After leaving a room, focus goes to the button that creates rooms.</summary>
+    private void FocusRoomCreation()
+    {
+        if (_btnNewRoom != null && _btnNewRoom.IsVisible) _btnNewRoom.Focus();
+        else _roomsTree?.Focus();
+    }
+
+    /// <summary>
+    /// Measures and announces the real voice quality. Without a voice connection it says so
+    /// only when noticeOnFault is set (a user's request); otherwise it stays quiet.
+    /// </summary>
+    private async Task RefreshVoiceQualityAsync(bool noticeOnFault = false)
+    {
+        if (!_voiceConnected && !noticeOnFault) return;
+        await AnnounceRealVoiceQualityAsync();
+    }
+
+    /// <summary>
+    /// Q (without modifiers) in the rooms tree measures the voice now and speaks its real quality
+    /// (codec, bitrate, packets); the key is consumed so the tree does not search by letter.
+    /// </summary>
+    private async Task AnnounceVoicePacketKeyAsync(KeyEventArgs e)
+    {
+        if (e.Handled || e.Key != Key.Q || Keyboard.Modifiers != ModifierKeys.None) return;
+        e.Handled = true;
+        await RefreshVoiceQualityAsync(noticeOnFault: true);
+    }
+
+    /// <summary>
+    /// The rooms tree's keys: E, Enter or Space enters the selected room, R leaves the room,
+    /// F2 renames and Delete deletes the selected room (RoomsTree_PreviewKeyDown). Keys already
+    /// handled are left alone.
+    /// </summary>
+    private Task HandleTreeNavKeyAsync(KeyEventArgs e)
+    {
+        if (!e.Handled) RoomsTree_PreviewKeyDown(_roomsTree, e);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Connects or disconnects the live voice of the selected room.</summary>
+    private Task ToggleLiveKitVoiceAsync() => ToggleVoiceConnectionAsync();
+
+    /// <summary>Opens or closes the continuous microphone in the room (Ctrl+M).</summary>
+    private Task TestLiveVoiceAsync() => ToggleLiveMicAsync();
 }

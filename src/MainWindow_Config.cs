@@ -103,6 +103,7 @@ namespace QuaroNia
                 _audio.EarconVolume = _prefs.EarconVolume;
                 // TTS volume uses a 0 to 1 scale. For example, 40% becomes 0.4.
                 _audio.TtsVolume = _prefs.EarconVolume / 100.0;
+                ApplySpeechVolume();
                 if (_txtVolDisplay != null) _txtVolDisplay.Text = $"Volume dos sons do GS Talk: {_prefs.EarconVolume}%";
                 _prefs.Save();
                 if (WebBridge.WebViewReady) await WebBridge.SendToWebAsync(new { type = "pref/set", earconVolume = _prefs.EarconVolume });
@@ -383,6 +384,38 @@ namespace QuaroNia
             var btn = new Button { Content = text, MinHeight = 42, Padding = new Thickness(12, 6, 12, 6), FontWeight = FontWeights.Bold, Tag = styleTag };
             if (onClick != null) btn.Click += onClick;
             return btn;
+        }
+        #endregion
+
+        #region Áudio: nomes usados pela aba Som
+        /// <summary>The audio page, under the name the sound tab uses.</summary>
+        private AudioBridge WebBridge => _audio;
+
+        /// <summary>The player of voice messages and recordings, which plays on the audio page.</summary>
+        private AudioBridge _playerWindow => _audio;
+
+        /// <summary>The live voice as the sound tab checks it: connected while a room's voice is up.</summary>
+        private VoiceEngineState _engine => new VoiceEngineState(_voiceConnected);
+
+        private struct VoiceEngineState
+        {
+            public VoiceEngineState(bool isConnected) { IsConnected = isConnected; }
+            public bool IsConnected { get; }
+        }
+
+        /// <summary>
+        /// Gives the built-in SAPI voice the speech volume kept in the audio bridge (0 to 1 becomes
+        /// SAPI's 0 to 100). The voice exists only after its first use; Announce creates it.
+        /// </summary>
+        private void ApplySpeechVolume()
+        {
+            if (_sapiVoice == null) return;
+            try
+            {
+                int volume = (int)Math.Round(Math.Max(0.0, Math.Min(1.0, _audio.TtsVolume)) * 100);
+                _sapiVoice.GetType().InvokeMember("Volume", System.Reflection.BindingFlags.SetProperty, null, _sapiVoice, new object[] { volume });
+            }
+            catch (Exception ex) { ErrorLog.Write(ex); }
         }
         #endregion
     }

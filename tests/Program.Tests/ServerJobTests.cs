@@ -205,6 +205,26 @@ namespace QuaroNia.Tests
         }
 
         [Fact]
+        public async Task InviteFromTheRoomRosterIntoACall()
+        {
+            var (a, aMe) = await _f.SignUpAsync("tito");
+            var (b, bMe) = await _f.SignUpAsync("ursula");
+            var (c, cMe) = await _f.SignUpAsync("vera");
+            var room = await a.CreateRoomAsync("Roda de conversa");
+            foreach (var api in new[] { a, b, c }) await api.PingRoomPresenceAsync(room.id);
+            var call = await a.StartCallAsync(bMe.id);
+            await b.CallActionAsync(call.id, "accept");
+
+            var roster = await a.FetchLiveRosterAsync();
+            Assert.Equal(new[] { true, false }, new[] { bMe.id, cMe.id }.Select(id => roster.Single(m => m.id == id).in_call));
+            string veraEmail = roster.Single(m => m.id == cMe.id).email;
+            Assert.True(await a.InviteCallAsync(call, veraEmail));
+            Assert.Equal("ringing", (await c.ListCallsAsync()).Single().state);
+            Assert.False(await a.InviteCallAsync(call, "ninguem@teste.local"));
+            Assert.Equal(404, Errors.Last.Status);
+        }
+
+        [Fact]
         public async Task PushToTalkFloorPassesInTurn()
         {
             var (a, aMe) = await _f.SignUpAsync("mara");
