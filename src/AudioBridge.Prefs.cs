@@ -47,7 +47,7 @@ namespace QuaroNia
         /// "pref/set" and "audio/prefs" carry sound settings (ignoreSilence, earconsEnabled,
         /// earconVolume in percent, bitrate), which are kept here and sent to the page as one
         /// "setAudioPrefs" command with every setting known so far; any other type is sent as a
-        /// command of that name with the remaining fields.
+        /// command of that name with the remaining fields (its failures are thrown).
         /// </summary>
         public async Task SendToWebAsync(object message)
         {
@@ -71,7 +71,11 @@ namespace QuaroNia
             if (_earconVolume.HasValue) f["earconVolume"] = _earconVolume.Value / 100.0;
             if (_bitrate.HasValue) f["bitrate"] = _bitrate.Value;
             if (_ignoreSilence.HasValue) f["ignoreSilence"] = _ignoreSilence.Value;
-            await CallAsync("setAudioPrefs", f);
+            // The settings are already kept here and in prefs.json, and go to the page again with
+            // the next SyncAudioPrefsAsync, so a page that does not answer is logged, not thrown
+            // into the settings tab's handlers.
+            try { await CallAsync("setAudioPrefs", f); }
+            catch (Exception ex) { ErrorLog.Write(ex); }
         }
 
         private async void SendPrefsFireAndForget()
