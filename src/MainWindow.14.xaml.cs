@@ -144,7 +144,7 @@ namespace QuaroNia
                             // The held flag is set before the await, so a key release during
                             // acquisition is still seen by OnPreviewKeyUp and releases the floor.
                             _pttLiveKeyHeld = true;
-                            await AcquirePttLiveAsync("dm", _pttContactId, listenOnly: false);
+                            await AcquirePttLiveAsync("dm", _pttContactId, toggleMode: false);
                         }
                         else
                         {

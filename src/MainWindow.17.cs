@@ -13,6 +13,7 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
@@ -129,5 +130,41 @@ namespace QuaroNia
                 Announce("Não foi possível usar esse arquivo: " + ex.Message, true);
             }
         };
+
+        // Um efeito transmitido ocupa o canal por um instante: o mesmo número não toca de novo
+        // antes disso, para que segurar ou repetir o atalho não encavale cópias do som.
+        static readonly TimeSpan EffectCooldown = TimeSpan.FromSeconds(2);
+        readonly DateTime[] _effectLastPlayed = new DateTime[SoundEffectsStore.SlotCount];
+
+        /// <summary>True while the slot's last broadcast is younger than the cooldown.</summary>
+        bool IsEffectOnCooldown(int slot)
+        {
+            if (slot < 0 || slot >= _effectLastPlayed.Length) return false;
+            return DateTime.UtcNow - _effectLastPlayed[slot] < EffectCooldown;
+        }
+
+        /// <summary>Starts the slot's cooldown after a broadcast.</summary>
+        void MarkEffectUsed(int slot)
+        {
+            if (slot >= 0 && slot < _effectLastPlayed.Length) _effectLastPlayed[slot] = DateTime.UtcNow;
+        }
+
+        /// <summary>
+        /// Ctrl+Space: the first slot still without a sound, so the shortcut tells which number is
+        /// free to configure; -1 (nothing to play) when all nine hold a clip.
+        /// </summary>
+        int EffectWithoutSoundIndex { get { return SoundEffectsStore.FirstEmptySlot(); } }
+
+        /// <summary>Maps Ctrl+1 to Ctrl+9 (top row or keypad) to slots 0 to 8.</summary>
+        static bool TryEffectSlot(Key key, out int slot)
+        {
+            if (key >= Key.D1 && key <= Key.D9) { slot = key - Key.D1; return true; }
+            if (key >= Key.NumPad1 && key <= Key.NumPad9) { slot = key - Key.NumPad1; return true; }
+            slot = -1;
+            return false;
+        }
+
+        /// <summary>"Parar todos os efeitos": stops every effect on the audio page.</summary>
+        Task StopAllEffectsAsync() => ControlEffectAsync("all");
     }
 }

@@ -246,6 +246,7 @@ namespace QuaroNia
             {
                 if (_pinned != null && thread[i].id == _pinned.id) pinnedAvailable = true;
                 _dmFeed.Add(FeedEntry.Dm(thread[i], ResolveUserName(thread[i].sender_id), DmEntryText(thread[i])));
+                _dmFeed[_dmFeed.Count - 1].IsOutgoing = thread[i].sender_id == _me.id;
             }
             AnnounceArchiveProgress(thread.Count - showFrom);
 
@@ -312,6 +313,7 @@ namespace QuaroNia
                 {
                     // The stored last ID per peer only ever moves forward.
                     if (p.last_message_id > LastIdOf(p.id)) _lastIdByPeer[p.id] = p.last_message_id;
+                    _unreadByPeer[p.id] = p.unread_count;
                     _contacts.Add(p);
                 }
             }
@@ -551,7 +553,7 @@ namespace QuaroNia
                 if (found.Count == 0) { status.Text = "Nenhuma mensagem encontrada."; return; }
                 foreach (MessageDto m in found)
                 {
-                    ListBoxItem it = new ListBoxItem { Content = SignalR.DmTimeLabel(m) + " " + ResolveUserName(m.sender_id) + ": " + (m.text ?? ""), Tag = m, Padding = new Thickness(8) };
+                    ListBoxItem it = new ListBoxItem { Content = ShortTime(m.created_at) + " " + ResolveUserName(m.sender_id) + ": " + (m.text ?? ""), Tag = m, Padding = new Thickness(8) };
                     results.Items.Add(it);
                 }
                 status.Text = found.Count + " encontrada(s).";
@@ -668,7 +670,7 @@ namespace QuaroNia
             };
             // Do not clear unrelated entries: another transfer may be active for a voice
             // note. Opening a different thread still cancels the one in progress.
-            ApiResult r = await API.DownloadDmFileAsync(_activeContactId, m.id, dl, progress);
+            var r = await API.DownloadDmFileAsync(_activeContactId, m.id, dl, progress);
             // A 200 status on this call is treated as not delivered. The temporary file is removed
             // whether or not the result was Ok.
             if (API.Status == 200)
@@ -805,6 +807,273 @@ namespace QuaroNia
             card.Child = sp;
             effectsTab.Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = card };
             return effectsTab;
+        }
+
+        // === Direct messages: state and helpers of the archive view ===
+
+        /// <summary>The server client under the name the conversation code uses.</summary>
+        private ApiClient API { get { return _api; } }
+
+        /// <summary>Unread messages per contact, from the contacts board.</summary>
+        private static readonly Dictionary<string, int> _unreadByPeer = new Dictionary<string, int>();
+        /// <summary>Newest message id per contact, from the contacts board; only moves forward.</summary>
+        private static readonly Dictionary<string, int> _lastIdByPeer = new Dictionary<string, int>();
+        /// <summary>The thread the feed was last built from (null forces the next rebuild).</summary>
+        private List<MessageDto> _loadedArchiveThread;
+        /// <summary>Whether the feed was built with the "older messages" entry.</summary>
+        private bool _archiveHasMore;
+        /// <summary>Index in the thread of the first message shown in the feed.</summary>
+        private int _dmPageStart;
+        private string _archiveAnnouncedFor;
+        private CallsTab _callsTab;
+
+        /// <summary>The conversations list under the name the board code uses.</summary>
+        private ListBox _lstDmContacts { get { return _lstContacts; } }
+
+        /// <summary>The contact list of the Push to Talk tab.</summary>
+        private CallsTab callsTab
+        {
+            get { return _callsTab ?? (_callsTab = new CallsTab(() => _lstPttContacts, ContactLabel)); }
+        }
+
+        /// <summary>
+        /// Runs a job started from a button, key or menu: a server refusal or a network failure is
+        /// announced; anything else goes to the error log and the usual unexpected-error notice.
+        /// </summary>
+        private async Task Guard(Task job)
+        {
+            try
+            {
+                await job;
+            }
+            catch (ApiException ex)
+            {
+                Announce("O servidor recusou: " + ex.Message, true);
+            }
+            catch (HttpRequestException)
+            {
+                Announce("Falha de conexão com o QuaroNia. Tente novamente.", true);
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Write(ex);
+                ReportUnexpectedError(ex);
+            }
+        }
+
+        /// <summary>Tells the contact we are typing, at most once every 4 seconds, and not for a
+        /// restored draft or an empty box.</summary>
+        private async Task SendTypingPingAsync(string contactId)
+        {
+            if (_restoringDmDraft || string.IsNullOrEmpty(contactId) || string.IsNullOrWhiteSpace(_txtDmInput.Text)) return;
+            if ((DateTime.UtcNow - _lastTypingSent).TotalSeconds < 4) return;
+            _lastTypingSent = DateTime.UtcNow;
+            await _api.SendTypingAsync(contactId);
+        }
+
+        /// <summary>The status line under the contact's name: the given text, or when empty the
+        /// typing notice or "Conversa privada".</summary>
+        private void UpdateDmWindowStatus(string text)
+        {
+            if (_txtDmStatus == null) return;
+            if (!string.IsNullOrEmpty(text)) _txtDmStatus.Text = text;
+            else _txtDmStatus.Text = _peerTyping ? _activeContactName + " está digitando…" : "Conversa privada";
+        }
+
+        /// <summary>
+        /// The key the receipts of the conversation are sent with (the two account ids in a fixed
+        /// order); the conversation's archive entry is created if it is missing.
+        /// </summary>
+        private Task<string> EnsureDmKeyAsync(string peerId)
+        {
+            if (_me == null || string.IsNullOrEmpty(peerId)) return Task.FromResult<string>(null);
+            if (ChatHistoryStore.LastReadTo(_me.id, peerId) == 0 && ChatHistoryStore.LastDeliveredTo(_me.id, peerId) == 0)
+                ChatHistoryStore.StoreReceipt(_me.id, peerId, 0, 0, 0);
+            return Task.FromResult(ChatHistoryStore.ConversationKey(_me.id, peerId));
+        }
+
+        /// <summary>
+        /// Accepts who sent the newest message of the contact: when that account's name is not
+        /// known yet, it is looked up among the contacts, so the feed and the list read a name and
+        /// not an id.
+        /// </summary>
+        private async Task AcceptIdentityAsync(MessageDto fromPeer)
+        {
+            if (fromPeer == null || string.IsNullOrEmpty(fromPeer.sender_id) || _userNames.ContainsKey(fromPeer.sender_id)) return;
+            List<ProfileDto> found;
+            try { found = await _api.GetContactsAsync(""); }
+            catch (ApiException) { return; }
+            catch (HttpRequestException) { return; }
+            if (found == null) return;
+            foreach (ProfileDto p in found)
+            {
+                if (p == null || string.IsNullOrEmpty(p.id)) continue;
+                _userNames[p.id] = p.username;
+                API.Cache(p);
+            }
+            UpdateContactLabelsInPlace();
+        }
+
+        /// <summary>True when both threads hold the same messages in the same state (text, edit,
+        /// deletion, receipt, file availability).</summary>
+        private static bool SameThread(List<MessageDto> a, List<MessageDto> b)
+        {
+            if (a == null || b == null || a.Count != b.Count) return false;
+            for (int i = 0; i < a.Count; i++)
+            {
+                MessageDto x = a[i], y = b[i];
+                if (x.id != y.id || x.text != y.text || x.edited != y.edited || x.deleted != y.deleted || x.status != y.status) return false;
+                if ((x.file == null) != (y.file == null)) return false;
+                if (x.file != null && x.file.available != y.file.available) return false;
+            }
+            return true;
+        }
+
+        /// <summary>Id of the message of a feed entry (0 for entries without a message).</summary>
+        private static int LastMessageId(FeedEntry fe)
+        {
+            return fe == null || fe.Message == null ? 0 : fe.Message.id;
+        }
+
+        /// <summary>
+        /// Says how many messages the conversation shows, once per opened conversation, and
+        /// whether older ones are in the archive on this device.
+        /// </summary>
+        private void AnnounceArchiveProgress(int shown)
+        {
+            if (_archiveAnnouncedFor == _activeContactId) return;
+            _archiveAnnouncedFor = _activeContactId;
+            if (shown <= 0) { Announce("Nenhuma mensagem nesta conversa ainda.", false); return; }
+            Announce(shown + (shown == 1 ? " mensagem carregada." : " mensagens carregadas.")
+                + (_archiveHasMore ? " Há mensagens mais antigas guardadas neste computador." : ""), false);
+        }
+
+        /// <summary>
+        /// Reads the pinned message again and, when the feed does not show it, puts it at the
+        /// top, so "Ir para a mensagem fixada" finds it.
+        /// </summary>
+        private async Task LoadPinnedAsync(string peerId)
+        {
+            ConversationStateDto state = await _api.GetConversationStateAsync(peerId);
+            if (peerId != _activeContactId || state == null) return;
+            _pinned = state.pinned;
+            if (_pinned == null || FindDmEntry(_pinned.id) != null) return;
+            MessageDto m = ChatHistoryStore.GetMessage(peerId, _pinned.id) ?? _pinned;
+            FeedEntry fe = FeedEntry.Dm(m, ResolveUserName(m.sender_id), "Fixada. " + DmEntryText(m));
+            fe.IsOutgoing = _me != null && m.sender_id == _me.id;
+            int at = _dmFeed.Count > 0 && _dmFeed[0].Key == "dm-older" ? 1 : 0;
+            _dmFeed.Insert(at, fe);
+        }
+
+        /// <summary>Orders the contacts by the newest message exchanged, then by name.</summary>
+        private void SortContactsLikeTelegram()
+        {
+            _contacts.Sort((a, b) =>
+            {
+                int byLast = LastIdOf(b.id).CompareTo(LastIdOf(a.id));
+                return byLast != 0 ? byLast : string.Compare(a.username, b.username, StringComparison.OrdinalIgnoreCase);
+            });
+        }
+
+        /// <summary>A conversations-list item for the contact, labelled like the others.</summary>
+        private ListBoxItem MakeDmContact(ProfileDto p)
+        {
+            ListBoxItem li = new ListBoxItem
+            {
+                Content = new DmContactRow(p),
+                Tag = p,
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(3, 8, 3, 8),
+                Foreground = ThemePalette.ForName(_prefs.Theme).TextMain
+            };
+            UpdateDmContact(li, p);
+            return li;
+        }
+
+        /// <summary>Puts the text on the clipboard, retrying while another program holds it.</summary>
+        private bool TrySetClipboard(string text)
+        {
+            for (int attempt = 0; attempt < 5; attempt++)
+            {
+                try
+                {
+                    Clipboard.SetText(text ?? "");
+                    return true;
+                }
+                catch (System.Runtime.InteropServices.COMException)
+                {
+                    System.Threading.Thread.Sleep(30);
+                }
+            }
+            Announce("A área de transferência está ocupada por outro programa.", true);
+            return false;
+        }
+
+        /// <summary>Pins the message in the conversation, or unpins with null.</summary>
+        private async Task PinDmAsync(MessageDto m)
+        {
+            if (string.IsNullOrEmpty(_activeContactId)) return;
+            await _api.PinMessageAsync(_activeContactId, m == null ? (int?)null : m.id);
+            await RefreshDmStateAsync();
+            Announce(m == null ? "Mensagem desafixada." : "Mensagem fixada na conversa.");
+        }
+
+        /// <summary>Saves the edited text of the message and closes the dialog.</summary>
+        private async Task SaveDmEditAsync(MessageDto m, string text, Window dlg)
+        {
+            string clean = (text ?? "").Trim();
+            if (clean.Length == 0) { Announce("A mensagem não pode ficar vazia.", true); return; }
+            if (clean == (m.text ?? "").Trim()) { dlg.DialogResult = false; return; }
+            MessageDto saved = await _api.EditMessageAsync(m.id, clean);
+            FeedEntry fe = FindDmEntry(m.id);
+            if (fe != null && saved != null)
+            {
+                fe.Message = saved;
+                fe.Refresh(fe.Author, DmEntryText(saved));
+            }
+            dlg.DialogResult = true;
+            Announce("Mensagem editada.");
+        }
+
+        /// <summary>Forwards the message to the contact and closes the dialog.</summary>
+        private async Task ForwardDmAsync(string targetId, string targetName, MessageDto m, Window dlg)
+        {
+            MessageDto sent = await _api.ForwardMessageAsync(m.id, targetId);
+            if (sent != null && targetId == _activeContactId)
+            {
+                if (sent.id > _lastDmMsgId) _lastDmMsgId = sent.id;
+                AddDmTextEntry(sent);
+            }
+            dlg.DialogResult = true;
+            _audio.PlayEarconFireAndForget("msgSent");
+            Announce("Mensagem encaminhada para " + targetName + ".");
+        }
+
+        /// <summary>
+        /// Takes the reader to a message of the conversation (a search result): when the feed
+        /// starts after it, the feed is rebuilt from that message on. False when the message is
+        /// not in the conversation any more.
+        /// </summary>
+        private async Task<bool> ArchiveMessageIdAsync(string peerId, MessageDto m)
+        {
+            if (m == null || peerId != _activeContactId) return false;
+            if (FindDmEntry(m.id) == null && _loadedArchiveThread != null)
+            {
+                int index = _loadedArchiveThread.FindIndex(x => x.id == m.id);
+                if (index >= 0 && index < _dmPageStart)
+                {
+                    _dmPageStart = index;
+                    _loadedArchiveThread = null;
+                    await ReloadDmInPlaceAsync();
+                }
+            }
+            if (FindDmEntry(m.id) == null)
+            {
+                Announce("Essa mensagem não está mais na conversa.", false);
+                return false;
+            }
+            SelectFeedMessage(m.id);
+            return true;
         }
     }
 }

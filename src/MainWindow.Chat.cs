@@ -273,5 +273,76 @@ namespace QuaroNia
                 Announce("Não foi possível iniciar chamada: " + ex.Message, true);
             }
         }
+
+        // --------- DM reading position ---------
+
+        /// <summary>The ScrollViewer inside the list's template (null before it is applied).</summary>
+        private static ScrollViewer FindScrollViewer(DependencyObject root)
+        {
+            if (root == null) return null;
+            if (root is ScrollViewer found) return found;
+            int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+            for (int i = 0; i < count; i++)
+            {
+                ScrollViewer sv = FindScrollViewer(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
+                if (sv != null) return sv;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Key of the first entry shown at the top of the feed. The feed lists scroll by item
+        /// (CanContentScroll), so the vertical offset is the index of the top item.
+        /// </summary>
+        private string GetTopVisibleScope(ListBox lv)
+        {
+            ScrollViewer sv = FindScrollViewer(lv);
+            if (sv == null || lv.Items.Count == 0) return null;
+            int top = (int)Math.Floor(sv.VerticalOffset);
+            if (top < 0 || top >= lv.Items.Count) return null;
+            return (lv.Items[top] as FeedEntry)?.Key;
+        }
+
+        /// <summary>
+        /// After the feed changed: a reader who was at the end follows the new messages; anyone
+        /// else gets the entry that was at the top back at the top.
+        /// </summary>
+        private void AlignDmScroll(ScrollViewer sv, ListBox lv, bool wasAtBottom, string anchorKey)
+        {
+            if (sv == null || lv == null) return;
+            lv.UpdateLayout();
+            if (wasAtBottom)
+            {
+                sv.ScrollToEnd();
+                return;
+            }
+            if (string.IsNullOrEmpty(anchorKey)) return;
+            for (int i = 0; i < _dmFeed.Count; i++)
+            {
+                if (_dmFeed[i].Key == anchorKey)
+                {
+                    sv.ScrollToVerticalOffset(i);
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Focus after opening a conversation: the pinned message button when there is one,
+        /// otherwise the newest message in the feed, otherwise the text box.
+        /// </summary>
+        private void FocusDmTop()
+        {
+            StackPanel pinnedBar = _txtPinned == null ? null : _txtPinned.Tag as StackPanel;
+            if (pinnedBar != null && pinnedBar.Visibility == Visibility.Visible && _btnGoPinned != null && _btnGoPinned.Focus()) return;
+            if (_lstDmFeed != null && _dmFeed.Count > 0)
+            {
+                _lstDmFeed.SelectedIndex = _dmFeed.Count - 1;
+                _lstDmFeed.ScrollIntoView(_lstDmFeed.SelectedItem);
+                if (_lstDmFeed.ItemContainerGenerator.ContainerFromIndex(_dmFeed.Count - 1) is ListBoxItem li && li.Focus()) return;
+                if (_lstDmFeed.Focus()) return;
+            }
+            _txtDmInput?.Focus();
+        }
     }
 }

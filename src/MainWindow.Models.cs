@@ -105,6 +105,9 @@ namespace QuaroNia
         public bool has_photo { get; set; }
         public bool online { get; set; }
         public bool is_admin { get; set; }
+        // Quadro de contatos (/v1/board): última mensagem trocada e quantas não foram lidas.
+        public int last_message_id { get; set; }
+        public int unread_count { get; set; }
     }
 
     public class RoomDto
@@ -258,6 +261,14 @@ namespace QuaroNia
         public DmFileDto file { get; set; }
         // Recibo na linha do tempo: queued, delivered ou read.
         public string status { get; set; }
+        // Até onde o destinatário já recebeu e leu a conversa, quando o servidor montou a mensagem.
+        public int read_id { get; set; }
+        public int delivered_id { get; set; }
+
+        /// <summary>Kind of timeline entry: a MessageDto is always a direct message ("dm"), with
+        /// text or a file; voice notes come as <see cref="VoiceNoteDto"/>.</summary>
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public string messageType { get { return "dm"; } }
     }
 
     public class DmFileDto
@@ -267,6 +278,10 @@ namespace QuaroNia
         public string mime { get; set; }
         public long size { get; set; }
         public bool available { get; set; }
+
+        /// <summary>The size as read to the user, for example "1.50 MB".</summary>
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public string size_text { get { return AudioCacheStore.FormatBytes(size); } }
     }
 
     public class ConversationDto
@@ -429,6 +444,52 @@ namespace QuaroNia
         public FeedEntry()
         {
             Speed = 1.0;
+        }
+
+        /// <summary>
+        /// Refresh for a transfer in progress: transferring marks the entry as busy (a download
+        /// or upload is running); notify false updates the fields without raising change events,
+        /// so a screen reader is not sent every progress step.
+        /// </summary>
+        public void Refresh(string author, string text, bool transferring, bool notify)
+        {
+            Transferring = transferring;
+            if (notify) { Refresh(author, text); return; }
+            Author = author;
+            Text = text;
+        }
+
+        /// <summary>True while a file transfer of this entry is running.</summary>
+        public bool Transferring { get; set; }
+
+        /// <summary>A direct message entry, keyed "dm-msg-&lt;id&gt;" like the other DM entries.</summary>
+        public static FeedEntry Dm(MessageDto m, string author, string text)
+        {
+            return new FeedEntry
+            {
+                Key = "dm-msg-" + m.id,
+                Scope = "dm",
+                RemoteId = m.id,
+                SenderName = author,
+                Author = author,
+                Text = text,
+                Message = m
+            };
+        }
+
+        /// <summary>
+        /// A placeholder entry that stands for an action on the feed (for example loading older
+        /// messages): read as a system entry, its label followed by the help text.
+        /// </summary>
+        public static FeedEntry Loading(string key, string author, string label, string help)
+        {
+            return new FeedEntry
+            {
+                Key = key,
+                IsSystem = true,
+                Author = author,
+                Text = label + ". " + help
+            };
         }
     }
 
