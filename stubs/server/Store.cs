@@ -295,6 +295,7 @@ public sealed class Store
             id = m.Id, sender_id = m.SenderId, receiver_id = m.ReceiverId, text = m.Deleted ? "" : m.Text,
             created_at = m.CreatedAt, edited = m.Edited, deleted = m.Deleted, reply_to_id = m.ReplyToId,
             reply_preview = m.ReplyPreview, forwarded_from = m.ForwardedFrom, status,
+            read_id = c.LastRead.GetValueOrDefault(m.ReceiverId), delivered_id = c.LastDelivered.GetValueOrDefault(m.ReceiverId),
             file = f == null || m.Deleted ? null : new { id = f.Id, name = f.Name, mime = f.Mime, size = f.Size, available = f.Available },
         };
     }

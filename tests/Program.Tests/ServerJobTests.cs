@@ -183,6 +183,40 @@ namespace QuaroNia.Tests
         }
 
         [Fact]
+        public async Task ArchiveBoardReceiptsAndFileHandOver()
+        {
+            var (a, aMe) = await _f.SignUpAsync("marta");
+            var (b, bMe) = await _f.SignUpAsync("nuno");
+            string src = Path.Combine(_f.Data, "fotos.zip"), dest = Path.Combine(_f.Data, "fotos-recebidas.zip");
+            File.WriteAllBytes(src, new byte[] { 1, 2, 3, 4, 5 });
+            var text = await a.SendMessageAsync(bMe.id, "oi");
+            var file = await a.UploadFileAsync(bMe.id, src, null, null);
+
+            var row = (await b.GetBoardAsync()).profiles.Single(p => p.id == aMe.id);
+            Assert.Equal(file.id, row.last_message_id);
+            Assert.Equal(2, row.unread_count);
+            Assert.Contains(aMe.id, b.VisibleIds);
+
+            await b.SendDmDeliveredAsync(aMe.id, text.id, aMe.id + ":" + bMe.id);
+            Assert.Equal(text.id, (await a.GetConversationStateAsync(bMe.id)).peer_last_delivered_id);
+            Assert.True(await b.SendDmReadAsync(aMe.id, file.id, null));
+            Assert.Equal(file.id, (await a.GetThreadInfoAsync(bMe.id)).Single(m => m.id == text.id).read_id);
+
+            long got = 0;
+            var down = await b.DownloadDmFileAsync(aMe.id, file.id, dest, (done, total) => got = done);
+            Assert.True(down.Ok);
+            Assert.Equal(5, got);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(dest));
+            Assert.Equal(403, (await a.FinalizeDmDeliveryAsync(bMe.id, file.id)).Status);
+            var handed = await b.FinalizeDmDeliveryAsync(aMe.id, file.id);
+            Assert.True(handed.Ok);
+            Assert.False(handed.Data.file.available);
+            var again = await b.DownloadDmFileAsync(aMe.id, file.id, dest + "2", null);
+            Assert.False(again.Ok);
+            Assert.Equal(404, again.Status);
+        }
+
+        [Fact]
         public async Task CallsRingAcceptInviteAndEnd()
         {
             var (a, _) = await _f.SignUpAsync("joao");
