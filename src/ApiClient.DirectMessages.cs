@@ -41,7 +41,7 @@ namespace QuaroNia
                 r.CodeError = "network";
                 r.Error = "Falha de conexão com o QuaroNia.";
             }
-            else throw ex;
+            else System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
         }
     }
 

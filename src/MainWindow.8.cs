@@ -881,14 +881,12 @@ namespace QuaroNia
         }
 
         /// <summary>
-        /// The key the receipts of the conversation are sent with (the two account ids in a fixed
-        /// order); the conversation's archive entry is created if it is missing.
+        /// The key the receipts of the conversation are sent with: the two account ids in a fixed
+        /// order, so ApiClient refuses a receipt meant for another conversation.
         /// </summary>
         private Task<string> EnsureDmKeyAsync(string peerId)
         {
             if (_me == null || string.IsNullOrEmpty(peerId)) return Task.FromResult<string>(null);
-            if (ChatHistoryStore.LastReadTo(_me.id, peerId) == 0 && ChatHistoryStore.LastDeliveredTo(_me.id, peerId) == 0)
-                ChatHistoryStore.StoreReceipt(_me.id, peerId, 0, 0, 0);
             return Task.FromResult(ChatHistoryStore.ConversationKey(_me.id, peerId));
         }
 
@@ -936,16 +934,14 @@ namespace QuaroNia
         }
 
         /// <summary>
-        /// Says how many messages the conversation shows, once per opened conversation, and
-        /// whether older ones are in the archive on this device.
+        /// When the archive on this device holds messages older than the feed shows, says so once
+        /// per conversation, with how many the feed shows; otherwise stays silent.
         /// </summary>
         private void AnnounceArchiveProgress(int shown)
         {
-            if (_archiveAnnouncedFor == _activeContactId) return;
+            if (!_archiveHasMore || _archiveAnnouncedFor == _activeContactId) return;
             _archiveAnnouncedFor = _activeContactId;
-            if (shown <= 0) { Announce("Nenhuma mensagem nesta conversa ainda.", false); return; }
-            Announce(shown + (shown == 1 ? " mensagem carregada." : " mensagens carregadas.")
-                + (_archiveHasMore ? " Há mensagens mais antigas guardadas neste computador." : ""), false);
+            Announce("Mostrando as últimas " + shown + " mensagens. Há mensagens mais antigas guardadas neste computador, no item Mais antigas no início da conversa.", false);
         }
 
         /// <summary>
