@@ -447,20 +447,23 @@ namespace QuaroNia
         }
 
         /// <summary>
-        /// Refresh for a transfer in progress: transferring marks the entry as busy (a download
-        /// or upload is running); notify false updates the fields without raising change events,
-        /// so a screen reader is not sent every progress step.
+        /// Sets both fields and raises only the change events asked for: notifyText for Author
+        /// and Text (what is drawn), notifySummary for AccessibleSummary (what the screen reader
+        /// reads), so frequent updates such as transfer progress can stay off the reader.
         /// </summary>
-        public void Refresh(string author, string text, bool transferring, bool notify)
+        public void Refresh(string author, string text, bool notifyText, bool notifySummary)
         {
-            Transferring = transferring;
-            if (notify) { Refresh(author, text); return; }
             Author = author;
             Text = text;
+            var handler = PropertyChanged;
+            if (handler == null) return;
+            if (notifyText)
+            {
+                handler(this, new System.ComponentModel.PropertyChangedEventArgs("Author"));
+                handler(this, new System.ComponentModel.PropertyChangedEventArgs("Text"));
+            }
+            if (notifySummary) handler(this, new System.ComponentModel.PropertyChangedEventArgs("AccessibleSummary"));
         }
-
-        /// <summary>True while a file transfer of this entry is running.</summary>
-        public bool Transferring { get; set; }
 
         /// <summary>A direct message entry, keyed "dm-msg-&lt;id&gt;" like the other DM entries.</summary>
         public static FeedEntry Dm(MessageDto m, string author, string text)
