@@ -44,7 +44,7 @@ namespace QuaroNia
                 {
                     _participants.Clear();
                     _participants.AddRange(list);
-                    RebuildRoomsTree(announce: false);
+                    RebuildRoomsTree(false);
                     UpdateActiveRoomHeader();
                 }));
             };
@@ -102,6 +102,7 @@ namespace QuaroNia
                     }
                     else
                     {
+                        if (!await SendRecordedNoteAsync(args)) return;
                         FinishRecordingState();
                         _audio.PlayEarconFireAndForget("success");
                         string phrase = args.Kind == "dmVoice" ? "Áudio do Direct Message enviado." : "Áudio da mensagem gravada com êxito.";
@@ -157,7 +158,7 @@ namespace QuaroNia
                     _liveMicOn = false;
                     _participants.Clear();
                     UpdateVoiceButtons();
-                    RebuildRoomsTree(announce: false);
+                    RebuildRoomsTree(false);
                     UpdateActiveRoomHeader();
                     Announce("Desconectado da sala de voz.", false);
                 }));
@@ -372,7 +373,8 @@ namespace QuaroNia
             AutomationProperties.SetName(_btnForgetLogin, "Esquecer e-mail e sessão salvos neste dispositivo");
 
             var authButtons = new WrapPanel { Margin = new Thickness(0, 6, 0, 10) };
-            var btnEntrar = MakeButton("Entrar", "primary", async (s, e) => await DoLoginAsync());
+            var btnEntrar = MakeButton("Entrar", "primary", async (s, e) => await BtnLogin_Click(s, e));
+            _btnSendCode = btnEntrar;
             // IsDefault makes Enter anywhere in the form trigger sign-in.
             btnEntrar.IsDefault = true;
             btnEntrar.Margin = new Thickness(0, 0, 8, 8);
@@ -478,6 +480,7 @@ namespace QuaroNia
             _mainView.Children.Add(footerBorder);
 
             _tabs = new TabControl { BorderThickness = new Thickness(0) };
+            _tabs.SelectionChanged += OnTabSelectionChanged;
             _tabs.SelectionChanged += async (s, ev) =>
             {
                 // SelectionChanged bubbles up from selectors inside the tab pages. The Source

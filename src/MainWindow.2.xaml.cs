@@ -579,7 +579,7 @@ namespace QuaroNia
 
         private async Task EnsureAudioReadyWithPrefsAsync()
         {
-            try { WrtcManager.Instance.SetInputDevice(_prefs.InputDeviceId); WrtcManager.Instance.SetOutputDevice(_prefs.OutputDeviceId); WrtcManager.Instance.SetMasterVolume(_prefs.MasterVolume); } catch { }
+            await EnsureAudioRuntimeAsync();
             // The short delay gives device changes time to apply; ConfigureAwait(false) means the
             // code after it may not run on the UI thread.
             await Task.Delay(60).ConfigureAwait(false);

@@ -74,7 +74,7 @@ namespace QuaroNia
                 await LoadRoomsAsync();
                 await LoadContactsAsync("");
                 await LoadRoomRecordingsAsync(reset: true);
-                await LoadRoomMessagesAsync(reset: true);
+                await LoadRoomMessagesAsync(true);
                 _pollTimer.Start();
                 StartRealtime();
                 UpdateVaultStats();
@@ -203,7 +203,7 @@ namespace QuaroNia
                 await LoadRoomsAsync();
                 await LoadContactsAsync("");
                 await LoadRoomRecordingsAsync(reset: true);
-                await LoadRoomMessagesAsync(reset: true);
+                await LoadRoomMessagesAsync(true);
                 _pollTimer.Start();
                 StartRealtime();
                 UpdateVaultStats();

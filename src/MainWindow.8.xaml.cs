@@ -220,7 +220,7 @@ namespace QuaroNia
                     _txtPassword.Password = password;
                     if (_txtPasswordVisible != null) _txtPasswordVisible.Text = password;
                     dlg.Close();
-                    await DoLoginAsync();
+                    await BtnLogin_Click(this, new RoutedEventArgs());
                 }
                 catch (Exception ex)
                 {

@@ -222,6 +222,8 @@ namespace QuaroNia
         public string sha256 { get; set; }
         public long size { get; set; }
         public string notes { get; set; }
+        /// <summary>Command-line arguments for a silent run of the installer; null for the default.</summary>
+        public string args { get; set; }
     }
 
     public class ServerEventDto

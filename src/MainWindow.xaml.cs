@@ -56,10 +56,12 @@ namespace QuaroNia
             var btnLogout = MakeButton("Deslogar da Conta", "danger", async (_, __) =>
             {
                 await _websiteClient.LogoutAsync();
+                ProtectedSessionStore.ClearSession();
                 this.DialogResult = true;
                 this.Close();
             });
             butRow.Children.Add(btnSaveProf);
+            butRow.Children.Add(btnLogout);
             
             profilePanel.Children.Add(lblName);
             profilePanel.Children.Add(_txtProfDisplayName);

@@ -42,5 +42,28 @@ namespace QuaroNia
         public string AudioBase64 { get; set; }
         public int DurationSec { get; set; }
         public long SizeBytes { get; set; }
+        /// <summary>
+        /// What the note was recorded for, set when it is handed on: "dmVoice" for a private
+        /// message, "room" for the room history, "ptt" for a held push-to-talk recording.
+        /// </summary>
+        public string Kind { get; set; }
+        /// <summary>The file holding the note, when it was written to disk; null for base64 only.</summary>
+        public string FilePath { get; set; }
+        /// <summary>Length of the note in milliseconds.</summary>
+        public int DurationMs { get; set; }
+    }
+
+    /// <summary>The server's answer to the sign-up e-mail check (POST /v1/auth/test-email).</summary>
+    public class EmailTestDto
+    {
+        public string email { get; set; }
+        /// <summary>The account already using the address, or empty when it is free.</summary>
+        public string id { get; set; }
+        public string app_version { get; set; }
+        public string server_version { get; set; }
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public string appVersion { get { return app_version; } }
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public string serverVersion { get { return server_version; } }
     }
 }

@@ -483,6 +483,7 @@ public static class LiveApi
                 server_version = typeof(LiveApi).Assembly.GetName().Version?.ToString(3), latest_version = s.Config["Client:LatestVersion"],
                 min_version = s.Config["Client:MinVersion"], download_path = name == null ? null : "/v1/client/download/" + Uri.EscapeDataString(name),
                 file = name, sha256 = file?.Sha, size = file?.Size ?? 0, notes = s.Config["Client:Notes"],
+                args = s.Config["Client:InstallerArgs"],
             });
         });
 
