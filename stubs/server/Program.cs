@@ -667,4 +667,5 @@ LiveApi.Map(app, s);
 MusicApi.Map(app, s);
 CallRosterApi.Map(app, s);
 DirectMessagesApi.Map(app, s);
+SignInApi.Map(app, s);
 app.Run();
