@@ -24,6 +24,32 @@ namespace QuaroNia
             app.Run();
         }
 
+        /// <summary>The open main window, or null when there is none.</summary>
+        internal static MainWindow OpenMainWindow()
+        {
+            if (Current == null) return null;
+            foreach (Window w in Current.Windows)
+                if (w is MainWindow main) return main;
+            return null;
+        }
+
+        /// <summary>True while an incoming call rings in the main window with its banner shown.</summary>
+        public static bool IsIncomingCallOpen()
+        {
+            var main = OpenMainWindow();
+            return main != null && main.IncomingCallShowing;
+        }
+
+        /// <summary>The audio-device settings of the open main window, or null when there is none.</summary>
+        public static AudioPrefs CurrentAudioPrefs
+        {
+            get
+            {
+                var main = OpenMainWindow();
+                return main != null ? main.CurrentAudioPrefs() : null;
+            }
+        }
+
         /// <summary>
         /// An exception that reaches the dispatcher is written to erros.log and reported by the
         /// open window, and the program stays open.

@@ -49,6 +49,7 @@ namespace QuaroNia
 					{
 					}
 					this._audio.PlayEarconFireAndForget("ring");
+					this.StartWatchdogRing();
 					// _ringStartedAt is set just before the timer starts, so the timer sees the start
 					// time of this ring.
 					this._ringStartedAt = DateTime.UtcNow;
@@ -134,7 +135,8 @@ namespace QuaroNia
 			{
 				Margin = new Thickness(22.0)
 			};
-			RoomAudioEditor audioEditor = new RoomAudioEditor();
+			StackPanel audioPanel = new StackPanel();
+			RoomAudioEditor audioEditor = BuildRoomAudioEditor(audioPanel, RoomAudioDto.Default());
 			TextBox txt = new TextBox();
 			AutomationProperties.SetName(txt, "Nome da sala");
 			Label lblLong = new Label
@@ -215,7 +217,7 @@ namespace QuaroNia
 			panel.Children.Add(txt);
 			panel.Children.Add(lblPassword);
 			panel.Children.Add(pwd);
-			panel.Children.Add(audioEditor);
+			panel.Children.Add(audioPanel);
 			panel.Children.Add(btnOk);
 			panel.Children.Add(btnCancel);
 			dlg.Content = panel;

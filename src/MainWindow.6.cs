@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
+using AudioEditor = QuaroNia.RoomAudioEditor;
 
 namespace QuaroNia
 {

@@ -324,8 +324,10 @@ app.MapGet("/v1/room-messages/{roomId}", (HttpContext c, string roomId, int? aft
 {
     lock (s.Gate)
     {
-        s.Enterable(roomId, s.Authenticate(c));
-        return Results.Json(s.RoomMessages.Where(m => m.RoomId == roomId && m.Id > (after ?? 0)).ToList());
+        var me = s.Authenticate(c);
+        s.Enterable(roomId, me);
+        int cleared = ChatClearApi.RoomClearedUpTo(s, me.Id, roomId);
+        return Results.Json(s.RoomMessages.Where(m => m.RoomId == roomId && m.Id > (after ?? 0) && m.Id > cleared).ToList());
     }
 });
 
@@ -665,4 +667,5 @@ app.MapGet("/v1/inbox", (HttpContext c, int? after_message, int? after_note) =>
 
 LiveApi.Map(app, s);
 MusicApi.Map(app, s);
+ChatClearApi.Map(app, s);
 app.Run();

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace QuaroNia
+{
+    /// <summary>Audio page calls of the notification sounds, the microphone test with its levels
+    /// and the call voice volume.</summary>
+    public partial class AudioBridge
+    {
+        /// <summary>
+        /// Plays an earcon on the given output device ("" for the page's current one). Like the
+        /// other earcons, nothing is sent while the page is not ready.
+        /// </summary>
+        public Task PlayEarconOnDeviceAsync(string name, string outputId)
+        {
+            if (!IsReady) return Task.FromResult(0);
+            var f = new Dictionary<string, object>();
+            f["name"] = name;
+            if (!string.IsNullOrEmpty(outputId)) f["outputDeviceId"] = outputId;
+            return CallAsync("earcon", f);
+        }
+
+        /// <summary>Plays a sound by the name the composer uses ("message" is the sent-message
+        /// earcon; other names are earcon names).</summary>
+        public void Play(string sound)
+        {
+            PlayEarconFireAndForget(sound == "message" ? "msgSent" : sound);
+        }
+
+        /// <summary>
+        /// Records the microphone for the given time and returns its level: the approximate level
+        /// in dB, and the average and peak in percent (0-100), as the page measured them.
+        /// </summary>
+        public async Task<Tuple<double, int, int>> TestMicrophoneAsync(string inputId, int durationMs)
+        {
+            var f = new Dictionary<string, object>();
+            f["inputDeviceId"] = inputId ?? "";
+            f["durationMs"] = durationMs;
+            f["measure"] = true;
+            var d = await CallAsync("testMicrophone", f);
+            double db = d != null && d.ContainsKey("db") && d["db"] != null ? Convert.ToDouble(d["db"]) : double.NegativeInfinity;
+            int avg = d != null && d.ContainsKey("avg") && d["avg"] != null ? Convert.ToInt32(d["avg"]) : 0;
+            int peak = d != null && d.ContainsKey("peak") && d["peak"] != null ? Convert.ToInt32(d["peak"]) : 0;
+            return Tuple.Create(db, avg, peak);
+        }
+    }
+}
