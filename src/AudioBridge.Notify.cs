@@ -28,6 +28,36 @@ namespace QuaroNia
             PlayEarconFireAndForget(sound == "message" ? "msgSent" : sound);
         }
 
+        private float _voiceMix = 1f;
+
+        /// <summary>
+        /// The volume of the other voices in calls and rooms, 1 = as received, 0..2. A new value
+        /// is sent to the page at once when it is ready; it is kept either way.
+        /// </summary>
+        public float VoiceMix
+        {
+            get { return _voiceMix; }
+            set
+            {
+                _voiceMix = Math.Max(0f, Math.Min(2f, value));
+                SendVoiceMix();
+            }
+        }
+
+        private async void SendVoiceMix()
+        {
+            if (!IsReady) return;
+            try { await CallAsync("voiceVolume", new Dictionary<string, object> { { "volume", (double)_voiceMix } }); } catch { }
+        }
+
+        /// <summary>Stops the sound of a speaker or microphone test still playing, when the
+        /// settings are closed.</summary>
+        public async void CloseDiagnosticsPreview()
+        {
+            if (!IsReady) return;
+            try { await CallAsync("stopPlayback", null); } catch { }
+        }
+
         /// <summary>
         /// Records the microphone for the given time and returns its level: the approximate level
         /// in dB, and the average and peak in percent (0-100), as the page measured them.

@@ -28,7 +28,7 @@ namespace QuaroNia
                 Announce("Selecione uma conversa primeiro.");
                 return;
             }
-            var peerId = _activeContactId.Value;
+            var peerId = _activeContactId;
             var peerName = FriendlyDmName(_activeContactName, peerId);
             if (requireConfirmation && System.Windows.MessageBox.Show(
                     $"Limpar a conversa com {peerName}?\n\nSuas mensagens serão apagadas para você. A outra pessoa continuará vendo o histórico dela, a menos que ela também use Limpar conversa.",
@@ -81,7 +81,7 @@ namespace QuaroNia
                 Announce("Falha ao limpar chat da sala: " + ex.Message, highPriority: true);
             }
         }
-        void BtnAdmin_Click(object sender, RoutedEventArgs e) { if (IsAdmin) new AdminWindow { Owner = this }.ShowDialog(); }
+        void BtnAdmin_Click(object sender, RoutedEventArgs e) { if (IsAdmin) ShowAdminDialog(); }
         void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
             // The settings window receives whether the live link is down. Saved settings are

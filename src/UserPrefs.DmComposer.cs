@@ -12,5 +12,8 @@ namespace QuaroNia
 
         /// <summary>The newest message id read in the "messages to me" conversation.</summary>
         public int LastReadMessageId { get; set; }
+
+        /// <summary>The volume of the other voices in calls and rooms, in percent (0-200).</summary>
+        public int VoiceMixPercent { get; set; } = 100;
     }
 }
