@@ -99,6 +99,29 @@ namespace QuaroNia.Tests
         }
 
         [Fact]
+        public async Task ClearChatHidesHistoryOnlyForWhoClears()
+        {
+            var (a, aMe) = await _f.SignUpAsync("clara");
+            var (b, bMe) = await _f.SignUpAsync("caio");
+            await a.SendMessageAsync(bMe.id, "Oi, Caio");
+            await b.SendMessageAsync(aMe.id, "Oi!");
+            Assert.Equal(2, (await a.ClearDmAsync(bMe.id)).cleared);
+            Assert.Empty(await a.GetMessagesAsync(bMe.id));
+            Assert.Equal(2, (await b.GetMessagesAsync(aMe.id)).Count);
+            await b.SendPrivateTextAsync(aMe.id, "Depois da limpeza", null, null, null, "");
+            Assert.Equal("Depois da limpeza", (await a.GetMessagesAsync(bMe.id)).Single().text);
+
+            var room = await a.CreateRoomAsync("Limpeza");
+            await a.SendRoomMessageAsync(room.id, "antes");
+            var cleared = await a.ClearRoomChatAsync(room.id);
+            Assert.Equal(1, cleared.cleared);
+            Assert.Empty(await a.ListRoomMessagesAsync(room.id, 0));
+            await a.SendRoomMessageAsync(room.id, "depois");
+            Assert.Equal("depois", (await a.ListRoomMessagesAsync(room.id, 0)).Single().text);
+            Assert.Equal(2, (await b.ListRoomMessagesAsync(room.id, 0)).Count);
+        }
+
+        [Fact]
         public async Task RoomRecordingsKeepTheirAudio()
         {
             var (a, aMe) = await _f.SignUpAsync("gravador");
