@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace QuaroNia
@@ -60,7 +61,9 @@ namespace QuaroNia
 
         /// <summary>
         /// Records the microphone for the given time and returns its level: the approximate level
-        /// in dB, and the average and peak in percent (0-100), as the page measured them.
+        /// in dB, and the average and peak in percent (0-100). The page's answer gives them when it
+        /// measures ("db", "avg", "peak"); otherwise they come from the page's micLevel events
+        /// received during the test.
         /// </summary>
         public async Task<Tuple<double, int, int>> TestMicrophoneAsync(string inputId, int durationMs)
         {
@@ -68,10 +71,39 @@ namespace QuaroNia
             f["inputDeviceId"] = inputId ?? "";
             f["durationMs"] = durationMs;
             f["measure"] = true;
-            var d = await CallAsync("testMicrophone", f);
-            double db = d != null && d.ContainsKey("db") && d["db"] != null ? Convert.ToDouble(d["db"]) : double.NegativeInfinity;
-            int avg = d != null && d.ContainsKey("avg") && d["avg"] != null ? Convert.ToInt32(d["avg"]) : 0;
-            int peak = d != null && d.ContainsKey("peak") && d["peak"] != null ? Convert.ToInt32(d["peak"]) : 0;
+            var samples = new List<int>();
+            Action<int> onLevel = pct => { lock (samples) samples.Add(pct); };
+            DateTime started = DateTime.UtcNow;
+            MicLevelChanged += onLevel;
+            Dictionary<string, object> d;
+            try
+            {
+                d = await CallAsync("testMicrophone", f);
+                bool measured = d != null && d.ContainsKey("avg") && d["avg"] != null;
+                int left = durationMs - (int)(DateTime.UtcNow - started).TotalMilliseconds;
+                if (!measured && left > 0) await Task.Delay(left);
+            }
+            finally { MicLevelChanged -= onLevel; }
+
+            int avg, peak;
+            if (d != null && d.ContainsKey("avg") && d["avg"] != null)
+            {
+                avg = Convert.ToInt32(d["avg"]);
+                peak = d.ContainsKey("peak") && d["peak"] != null ? Convert.ToInt32(d["peak"]) : avg;
+            }
+            else
+            {
+                lock (samples)
+                {
+                    avg = samples.Count == 0 ? 0 : (int)Math.Round(samples.Average());
+                    peak = samples.Count == 0 ? 0 : samples.Max();
+                }
+            }
+            // Without the page's figure, the level in dB is taken from the average as a fraction of
+            // full scale, e.g. 10% gives -20 dB; silence is floored at -90 dB.
+            double db = d != null && d.ContainsKey("db") && d["db"] != null
+                ? Convert.ToDouble(d["db"])
+                : (avg > 0 ? 20 * Math.Log10(avg / 100.0) : -90.0);
             return Tuple.Create(db, avg, peak);
         }
     }
