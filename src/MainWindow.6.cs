@@ -54,6 +54,7 @@ namespace QuaroNia
             };
 
             _dmFeed.Add(e);
+            _dmOtherSaidLast = !e.IsOutgoing;
         }
 
         // ---------- adição/atualização do audio na lista DM ----------
