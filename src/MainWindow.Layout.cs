@@ -22,9 +22,6 @@ namespace QuaroNia
         /// <summary>Set when the user chose to quit the program rather than only sign out.</summary>
         private bool _isQuitting;
 
-        /// <summary>Whether the live link to the server is up.</summary>
-        private bool _socketConnected { get { return _realtimeConnected; } }
-
         /// <summary>Whether the user is in a voice room.</summary>
         private bool _inRoom { get { return !string.IsNullOrEmpty(_joinedRoomId); } }
 

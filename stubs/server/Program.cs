@@ -324,8 +324,10 @@ app.MapGet("/v1/room-messages/{roomId}", (HttpContext c, string roomId, int? aft
 {
     lock (s.Gate)
     {
-        s.Enterable(roomId, s.Authenticate(c));
-        return Results.Json(s.RoomMessages.Where(m => m.RoomId == roomId && m.Id > (after ?? 0)).ToList());
+        var me = s.Authenticate(c);
+        s.Enterable(roomId, me);
+        int cleared = ChatClearApi.RoomClearedUpTo(s, me.Id, roomId);
+        return Results.Json(s.RoomMessages.Where(m => m.RoomId == roomId && m.Id > (after ?? 0) && m.Id > cleared).ToList());
     }
 });
 
@@ -668,4 +670,5 @@ MusicApi.Map(app, s);
 CallRosterApi.Map(app, s);
 DirectMessagesApi.Map(app, s);
 SignInApi.Map(app, s);
+ChatClearApi.Map(app, s);
 app.Run();
