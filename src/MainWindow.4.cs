@@ -530,5 +530,27 @@ namespace QuaroNia
             if (IsUsableFocusTarget(old))
                 e.Handled = true;
         }
+
+        /// <summary>
+        /// When the user last pressed a key, clicked or typed in any window. Static, like the class
+        /// handlers in <see cref="InstallFocusMask"/> that set it, which are registered once for
+        /// every window of the process.
+        /// </summary>
+        private static DateTime _lastUserInputUtc = DateTime.MinValue;
+
+        /// <summary>Names the feed's action buttons with the action and the entry they act on.</summary>
+        private readonly ContextualAudioLabelConverter _audioLabelConv = new ContextualAudioLabelConverter();
+
+        /// <summary>
+        /// Stores the speed on the entry for its next playback, applies it at once when the entry
+        /// is the one playing, and announces it.
+        /// </summary>
+        private async System.Threading.Tasks.Task SetAudioSpeedAsync(FeedEntry entry, double speed)
+        {
+            entry.Speed = speed;
+            if (_currentPlayingKey == entry.Key)
+                await _audio.SetPlaybackSpeedAsync(speed);
+            Announce(string.Format("Velocidade ajustada para {0}x.", speed), false);
+        }
     }
 }

@@ -175,6 +175,18 @@ namespace QuaroNia
                 && o.dtx == dtx && o.fec == fec;
         }
 
+        /// <summary>
+        /// One string for the values the page negotiates the voice with, as ToDictionary sends
+        /// them, e.g. "48000/1/voip/128/fec1/dtx0": two settings give the same key exactly when the
+        /// capture would be set up the same way.
+        /// </summary>
+        public string SignalingKey()
+        {
+            var d = ToDictionary();
+            return string.Format("{0}/{1}/{2}/{3}/fec{4}/dtx{5}", d["sample_rate"], d["channels"], d["application"],
+                d["bitrate_kbps"], fec ? 1 : 0, dtx ? 1 : 0);
+        }
+
         public string Describe()
         {
             // The rate is divided as an integer, so 44100 is described as 44 kHz.
