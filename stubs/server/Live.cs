@@ -30,7 +30,7 @@ public static class LiveApi
     private static bool Involved(Call k, string id) => k.CallerId == id || k.CalleeId == id || k.Members.Contains(id) || k.Invited.Contains(id);
 
     /// <summary>The call as one account sees it: an invitation rings for the invited person.</summary>
-    private static object CallView(Call k, string viewer) => new
+    internal static object CallView(Call k, string viewer) => new
     {
         id = k.Id, caller_id = k.CallerId, callee_id = k.Invited.Contains(viewer) ? viewer : k.CalleeId,
         state = k.Invited.Contains(viewer) && k.State == "accepted" ? "ringing" : k.State, created_at = k.CreatedAt,
@@ -39,7 +39,7 @@ public static class LiveApi
 
     private static bool Busy(Store s, string id) => s.Calls.Values.Any(k => (k.State is "ringing" or "accepted") && (k.Members.Contains(id) || k.CalleeId == id));
 
-    private static void CallChanged(Store s, Call k) =>
+    internal static void CallChanged(Store s, Call k) =>
         s.Notify(["calls"], [], [.. k.Members.Concat(k.Invited).Append(k.CallerId).Append(k.CalleeId)]);
 
     // ---------------- push to talk ----------------
