@@ -497,6 +497,11 @@ namespace QuaroNia
             if (MusicSourceDownloader.IsAvailable)
             {
                 _musicSourceCancellation = new CancellationTokenSource();
+                // With the downloader at hand this client offers sources until the server says
+                // otherwise, and the panel serves the requests that come later through this worker's
+                // preparation.
+                music.ClientSourceSupported = true;
+                music.MusicSourceInvoker = (request, token) => PrepareMusicSourceAsync(_api, roomId, request, token);
                 // The previous worker is passed in so the new one waits for it to finish before
                 // touching the server queue.
                 _musicSourceWorker = PollMusicSourceRequestsAsync(
@@ -990,6 +995,192 @@ namespace QuaroNia
                     }
                 }
             }
+        }
+
+        // ---- Lacunas preenchidas: efeitos, áudio da sala, câmera, encerramento ----
+
+        /// <summary>The sample rates offered for a room, in Hz; the last one is the 48 kHz default.</summary>
+        private static readonly int[] RoomAudioRates = { 8000, 12000, 16000, 24000, 48000 };
+
+        /// <summary>The bitrates offered for a room, in kbps, within the 6 to 510 kbps that Opus takes.</summary>
+        private static readonly int[] RoomAudioBitrates = { 24, 32, 48, 64, 96, 128, 192, 256, 320, 510 };
+
+        /// <summary>
+        /// Set while a voice quality report is being gathered from the audio page, so a second
+        /// request does not overlap it; cleared when the report is announced.
+        /// </summary>
+        private bool _qualityRequestInFlight;
+
+        /// <summary>Animates volume ramps of the call window; stopped when the window closes.</summary>
+        private readonly DispatcherTimer _rampTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+
+        /// <summary>Refreshes the voice diagnostics while they are shown; stopped when the window closes.</summary>
+        private readonly DispatcherTimer _diagnosticsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+
+        /// <summary>Plays the slot's effect only for this user, as the "Ouvir" buttons say.</summary>
+        private void PlayEffect(int slot)
+        {
+            PlayEffectSlotAsync(slot);
+        }
+
+        /// <summary>
+        /// Opens the file picker for the slot from the window in front (the effects dialog) and
+        /// keeps that dialog's label of the slot up to date.
+        /// </summary>
+        private void ChooseEffectFile(int slot)
+        {
+            Window owner = ActiveDialogOrSelf();
+            ChooseEffectFileClick(owner, slot, EffectSlotLabel(owner, slot))(owner, new RoutedEventArgs());
+        }
+
+        /// <summary>Empties the slot, updating the label of the slot in the window in front.</summary>
+        private void RemoveEffect(int slot)
+        {
+            DeleteRoomSoundEffect(slot, EffectSlotLabel(ActiveDialogOrSelf(), slot));
+        }
+
+        private Window ActiveDialogOrSelf()
+        {
+            foreach (Window w in OwnedWindows)
+                if (w.IsActive) return w;
+            return this;
+        }
+
+        /// <summary>
+        /// The TextBlock of the window that shows the slot's current label, or a detached one when
+        /// the window has none, so the callers can always set its text.
+        /// </summary>
+        private TextBlock EffectSlotLabel(Window window, int slot)
+        {
+            string text = EffectLabel(slot);
+            var pending = new Stack<DependencyObject>();
+            pending.Push(window);
+            while (pending.Count > 0)
+            {
+                var node = pending.Pop();
+                if (node is TextBlock tb && tb.Text == text) return tb;
+                foreach (object child in LogicalTreeHelper.GetChildren(node))
+                    if (child is DependencyObject d) pending.Push(d);
+            }
+            return new TextBlock();
+        }
+
+        /// <summary>Reloads the room list from the server and redraws it (the tree, the header and the joined room's audio).</summary>
+        private Task LoadRooms()
+        {
+            return RefreshRoomsAsync();
+        }
+
+        /// <summary>
+        /// Redraws what depends on the room list just stored in <see cref="_rooms"/>: the rooms
+        /// tree, the active room header and the joined room's music panel.
+        /// </summary>
+        private Task RefreshRoomsAndMusicPanelAsync(List<RoomDto> rooms)
+        {
+            RebuildRoomsTree(false);
+            UpdateActiveRoomHeader();
+            if (_musicPanel != null && rooms.Any(r => r.id == _joinedRoomId)) _musicPanel.Nudge();
+            return Task.FromResult(0);
+        }
+
+        /// <summary>
+        /// The voice room connection whose capture follows the room's audio settings: the audio
+        /// page while this user is in a voice room (not a call), otherwise null.
+        /// </summary>
+        private AudioBridge _rtcConnection
+        {
+            get { return _voiceConnected && string.IsNullOrEmpty(_callVoiceId) && !string.IsNullOrEmpty(_joinedRoomId) ? _audio : null; }
+        }
+
+        /// <summary>The signalling key of the room audio the capture was last set up with, or null before the first one.</summary>
+        private string _joinedAudioSignature
+        {
+            get { return _appliedRoomAudio == null ? null : _appliedRoomAudio.SignalingKey(); }
+        }
+
+        /// <summary>
+        /// Sets the capture up with the joined room's current audio settings. With preserveChannel
+        /// the page reconfigures the running session; without it the room is left and joined again
+        /// with a fresh voice token. Failures are announced and logged, not thrown.
+        /// </summary>
+        private async Task ApplyAudioCaptureAsync(bool preserveChannel, bool announce)
+        {
+            var audio = AudioOfRoom(_joinedRoomId);
+            if (audio == null) return;
+            try
+            {
+                if (preserveChannel)
+                {
+                    await _audio.ApplyRoomAudioAsync(audio);
+                }
+                else
+                {
+                    var voice = await _api.GetVoiceTokenAsync(_joinedRoomId);
+                    await _audio.LeaveRoomAsync();
+                    await _audio.JoinRoomAsync(voice.url, voice.token, audio);
+                }
+                _appliedRoomAudio = audio;
+                if (announce) Announce("O áudio da sala mudou: " + audio.Describe() + ".", false);
+            }
+            catch (Exception ex) when (ex is ApiException || ex is InvalidOperationException || ex is TimeoutException)
+            {
+                LogBackgroundProblem("aplicar o áudio da sala", ex);
+                if (announce) Announce("Não foi possível aplicar o áudio da sala: " + ex.Message, true);
+            }
+        }
+
+        /// <summary>Updates the room menu and header items that depend on the joined room.</summary>
+        private void UpdateMenuLabels()
+        {
+            bool inRoom = !string.IsNullOrEmpty(_joinedRoomId);
+            if (_miLeaveRoom != null) _miLeaveRoom.IsEnabled = inRoom;
+            UpdateActiveRoomHeader();
+        }
+
+        /// <summary>Writes a failure of background work, with what was being done, to the local error log.</summary>
+        private static void LogBackgroundProblem(string doing, Exception ex)
+        {
+            ErrorLog.Write(new InvalidOperationException("Falha ao " + doing + ".", ex));
+        }
+
+        /// <summary>
+        /// Announces the text; while push-to-talk holds or waits for the floor, when speech is
+        /// easily talked over, it is also kept in the room's event list to be read again.
+        /// </summary>
+        private void AnnounceAndPushToTalk(string message, bool assertive)
+        {
+            Announce(message, assertive);
+            if (_pttLiveActive || _pttWaitingFloor) AddSystemRoomEvent(message);
+        }
+
+        /// <summary>Whether the capability list names the capability (exact, case-sensitive match).</summary>
+        private static bool HasCapability(string[] capabilities, string capability)
+        {
+            return capabilities != null && capabilities.Any(c => string.Equals(c, capability, StringComparison.Ordinal));
+        }
+
+        /// <summary>
+        /// Ends the media the audio page still holds when the window closes: the voice room,
+        /// push-to-talk, playback and effects. Each step is tried, and failures are only logged.
+        /// </summary>
+        private async Task CloseWindowMediaHostAsync()
+        {
+            if (!_audio.IsReady) return;
+            foreach (Func<Task> step in new Func<Task>[] { _audio.LeaveRoomAsync, _audio.PttLeaveAsync, _audio.StopPlaybackAsync, _audio.StopEffectsAsync })
+            {
+                try { await step(); }
+                catch (Exception ex) when (ex is InvalidOperationException || ex is TimeoutException) { LogBackgroundProblem("encerrar a mídia ao fechar", ex); }
+            }
+        }
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern uint SetThreadExecutionState(uint flags);
+
+        /// <summary>Withdraws any request of this process to keep the computer and display awake.</summary>
+        private static void RestoreSleep()
+        {
+            const uint EsContinuous = 0x80000000;
+            SetThreadExecutionState(EsContinuous);
         }
     }
 }

@@ -67,6 +67,8 @@ namespace QuaroNia
         public string video_id { get; set; }
         public string playlist_id { get; set; }
         public string title { get; set; }
+        /// <summary>Who put the track in the room's player; null for tracks the radio picked.</summary>
+        public ProfileDto requested_by { get; set; }
 
         /// <summary>The text the lists show and screen readers speak.</summary>
         public string Display { get { return title; } }

@@ -238,6 +238,8 @@ namespace QuaroNia {
             // With a realtime connection the poll only serves as a fallback, so it slows from 2 to
             // 30 seconds.
             _timer.Interval = TimeSpan.FromSeconds(connected ? 30 : 2);
+            _realtimeConnected = connected;
+            if (connected && _catchUpOnConnect) CatchUpOnConnect();
         }
 
         internal void Nudge() {
@@ -249,6 +251,7 @@ namespace QuaroNia {
         internal void End() {
             _closed = true;
             _timer.Stop();
+            _sourceCancellation.Cancel();
         }
 
         internal void FocusSearch() {
@@ -408,6 +411,7 @@ namespace QuaroNia {
                 }
             }
             UpdateControls();
+            ServeLoadingTrack(state);
             // The player panel and its play/pause controls are an all-or-
             // nothing group: while this room has no current track there is
             // nothing useful to show, so the block stays collapsed in the
@@ -622,5 +626,113 @@ namespace QuaroNia {
             return api.Message;
         }
 
+
+        // ---- Fontes de música fornecidas por este cliente ----
+
+        /// <summary>
+        /// Serves one music-source request of this room (the app's downloader and transfer);
+        /// set by the window when the downloader is available. Without it the panel serves none.
+        /// </summary>
+        internal Func<MusicSourceRequestDto, System.Threading.CancellationToken, Task<MusicSourceOutcome>> MusicSourceInvoker { get; set; }
+
+        /// <summary>Auto while this client supplies the room's missing audio by itself, Off otherwise.</summary>
+        internal MusicSourceMode MusicSourceMode {
+            get { return ClientSourceSupported && MusicSourceInvoker != null ? MusicSourceMode.Auto : MusicSourceMode.Off; }
+        }
+
+        private const int MaxMusicSourceAttempts = 5;
+        private readonly System.Threading.CancellationTokenSource _sourceCancellation = new System.Threading.CancellationTokenSource();
+        private readonly Dictionary<long, int> _sourceAttempts = new Dictionary<long, int>();
+        private bool _serving;
+        private bool _catchUpOnConnect;
+        private bool _realtimeConnected;
+        private long _servedLoadingRevision = -1;
+
+        /// <summary>
+        /// Tries the given requests again after 10 seconds, each at most five times in all, so a
+        /// source that keeps failing for a passing reason is not given up on the first try.
+        /// </summary>
+        internal async void RetryMusicSourceInvocations(IEnumerable<long> requestIds) {
+            var ids = new HashSet<long>();
+            foreach (var id in requestIds) {
+                int tries;
+                _sourceAttempts.TryGetValue(id, out tries);
+                if (tries + 1 >= MaxMusicSourceAttempts) continue;
+                _sourceAttempts[id] = tries + 1;
+                ids.Add(id);
+            }
+            if (ids.Count == 0) return;
+            try { await Task.Delay(TimeSpan.FromSeconds(10), _sourceCancellation.Token); }
+            catch (OperationCanceledException) { return; }
+            await ServeMusicSourceRequestsAsync(null, ids);
+        }
+
+        /// <summary>
+        /// Reconciles with the server's request queue as soon as the realtime channel is up: at
+        /// once when it already is, otherwise on the next connection.
+        /// </summary>
+        internal async void CatchUpOnConnect() {
+            if (!_realtimeConnected) { _catchUpOnConnect = true; return; }
+            _catchUpOnConnect = false;
+            await ServeMusicSourceRequestsAsync(null, null);
+        }
+
+        /// <summary>Serves the request the server reported as pending.</summary>
+        internal async void NotifyPendingMusicSourceResponse(MusicSourceRequestDto pending) {
+            if (pending == null) return;
+            await ServeMusicSourceRequestsAsync(pending, null);
+        }
+
+        /// <summary>Called with each accepted room state: a track waiting for audio gets this client's request queue served once per revision.</summary>
+        private void ServeLoadingTrack(RoomMusicDto state) {
+            if (!state.loading || state.revision == _servedLoadingRevision || MusicSourceMode != MusicSourceMode.Auto) return;
+            _servedLoadingRevision = state.revision;
+            _ = ServeMusicSourceRequestsAsync(null, null);
+        }
+
+        /// <summary>
+        /// Serves the one request given, or else the room's request feed (only the ids given, when
+        /// any), in order of slot and id. A request this client cannot serve turns client sources
+        /// off for the room; passing failures are retried later. Never two runs at a time.
+        /// </summary>
+        private async Task ServeMusicSourceRequestsAsync(MusicSourceRequestDto only, ICollection<long> onlyIds) {
+            if (_serving || _closed || MusicSourceMode != MusicSourceMode.Auto) return;
+            _serving = true;
+            var retry = new List<long>();
+            try {
+                var requests = new List<MusicSourceRequestDto>();
+                if (only != null) requests.Add(only);
+                else {
+                    var feed = await _api.ClientMusicSourceRequestsAsync(_roomId);
+                    if (feed.Requests != null) requests.AddRange(feed.Requests);
+                    var legacy = MusicSourceRequestDto.FromLegacyNext(feed.LegacyNext);
+                    if (requests.Count == 0 && legacy != null) requests.Add(legacy);
+                }
+                requests.Sort(delegate(MusicSourceRequestDto a, MusicSourceRequestDto b) {
+                    return a.slot != b.slot ? a.slot.CompareTo(b.slot) : a.id.CompareTo(b.id);
+                });
+                foreach (var request in requests) {
+                    if (_closed) break;
+                    if (onlyIds != null && !onlyIds.Contains(request.id)) continue;
+                    var outcome = await MusicSourceInvoker(request, _sourceCancellation.Token);
+                    if (outcome == MusicSourceOutcome.ClientUnsupported) {
+                        ClientSourceSupported = false;
+                        break;
+                    }
+                    if (outcome == MusicSourceOutcome.Retryable) retry.Add(request.id);
+                }
+            } catch (Exception ex) when (ex is ApiException || ex is HttpRequestException || ex is OperationCanceledException) {
+                if (!_closed) ErrorLog.Write(ex);
+            } finally {
+                _serving = false;
+            }
+            if (retry.Count > 0 && !_closed) RetryMusicSourceInvocations(retry);
+        }
+    }
+
+    /// <summary>Whether a client supplies the audio of the room's tracks by itself.</summary>
+    internal enum MusicSourceMode {
+        Off,
+        Auto
     }
 }

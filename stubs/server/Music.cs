@@ -9,7 +9,7 @@ namespace QuaroNia.StandIn;
 public sealed class Track
 {
     public string EntryId = "", VideoId = "", Title = "";
-    public string? PlaylistId;
+    public string? PlaylistId, RequestedBy;
     public bool NeedsSource, SourceReady;
 }
 
@@ -43,18 +43,20 @@ public static class MusicApi
             .ToList();
     }
 
-    /// <summary>The video id of a link: its "v" query value, or else its last path segment.</summary>
+    /// <summary>The video id of a link: its "v" query value, or else the whole link, which the client's downloader fetches.</summary>
     private static string? LinkId(string q)
     {
         if (!Uri.TryCreate(q, UriKind.Absolute, out var uri) || (uri.Scheme != "http" && uri.Scheme != "https")) return null;
         foreach (string pair in uri.Query.TrimStart('?').Split('&'))
             if (pair.StartsWith("v=", StringComparison.Ordinal) && pair.Length > 2) return Uri.UnescapeDataString(pair[2..]);
-        string last = uri.AbsolutePath.Trim('/');
-        last = last.Contains('/') ? last[(last.LastIndexOf('/') + 1)..] : last;
-        return last.Length > 0 ? last : null;
+        return uri.AbsolutePath.Trim('/').Length > 0 ? uri.AbsoluteUri : null;
     }
 
-    private static object TrackView(Track t) => new { entry_id = t.EntryId, video_id = t.VideoId, playlist_id = t.PlaylistId, title = t.Title };
+    private static object TrackView(Store s, Track t) => new
+    {
+        entry_id = t.EntryId, video_id = t.VideoId, playlist_id = t.PlaylistId, title = t.Title,
+        requested_by = t.RequestedBy != null && s.Accounts.TryGetValue(t.RequestedBy, out var by) ? s.Profile(by) : null,
+    };
 
     private static bool CanControl(Store s, Room r, Account me) => s.RoomOf(me) == r.Id || r.OwnerId == me.Id || s.IsAdmin(me);
 
@@ -64,7 +66,7 @@ public static class MusicApi
         return new
         {
             configured = s.Config["Music:Enabled"] != "false", revision = m.Revision,
-            current = m.Current == null ? null : TrackView(m.Current), queue = m.Queue.Select(TrackView).ToList(),
+            current = m.Current == null ? null : TrackView(s, m.Current), queue = m.Queue.Select(t => TrackView(s, t)).ToList(),
             queue_count = m.Queue.Count, paused = m.Paused, loading = m.Current is { NeedsSource: true, SourceReady: false },
             radio = m.Radio, volume = m.Volume, playback_error = m.Error, can_control = CanControl(s, r, me),
             can_previous = m.History.Count > 0, can_next = m.Queue.Count > 0 || (m.Radio && Library(s).Count > 0),
@@ -196,7 +198,10 @@ public static class MusicApi
                 string action = b.Required("action", "Informe a ação.");
                 if (action != "enqueue" && b["revision"] != null && b.Int("revision") != r.Music.Revision)
                     throw new Fail(409, "A música da sala mudou. Confira o estado atual e tente de novo.");
+                var before = r.Music.Queue.Append(r.Music.Current).Concat(r.Music.History).ToHashSet();
                 Apply(s, r.Music, action, b);
+                if (action is "enqueue" or "play_next" or "play_now" or "play_radio")
+                    foreach (var t in r.Music.Queue.Append(r.Music.Current).Where(t => t != null && !before.Contains(t))) t!.RequestedBy = me.Id;
                 r.Music.Error = null;
                 Changed(s, r);
                 return Results.Json(View(s, r, me));

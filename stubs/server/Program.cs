@@ -665,4 +665,6 @@ app.MapGet("/v1/inbox", (HttpContext c, int? after_message, int? after_note) =>
 
 LiveApi.Map(app, s);
 MusicApi.Map(app, s);
+MusicSourceApi.Map(app, s);
+CallMediaApi.Map(app, s);
 app.Run();
