@@ -1011,10 +1011,16 @@ namespace QuaroNia
         /// </summary>
         private bool _qualityRequestInFlight;
 
-        /// <summary>Animates volume ramps of the call window; stopped when the window closes.</summary>
+        /// <summary>
+        /// The timer of volume ramps. No part of this version starts it yet; it exists so that
+        /// closing the window stops it whatever starts it.
+        /// </summary>
         private readonly DispatcherTimer _rampTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
 
-        /// <summary>Refreshes the voice diagnostics while they are shown; stopped when the window closes.</summary>
+        /// <summary>
+        /// The timer of the voice diagnostics refresh. No part of this version starts it yet; it
+        /// exists so that closing the window stops it whatever starts it.
+        /// </summary>
         private readonly DispatcherTimer _diagnosticsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
 
         /// <summary>Plays the slot's effect only for this user, as the "Ouvir" buttons say.</summary>
