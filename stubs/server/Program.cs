@@ -671,4 +671,6 @@ CallRosterApi.Map(app, s);
 DirectMessagesApi.Map(app, s);
 SignInApi.Map(app, s);
 ChatClearApi.Map(app, s);
+MusicSourceApi.Map(app, s);
+CallMediaApi.Map(app, s);
 app.Run();
