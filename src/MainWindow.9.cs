@@ -1,5 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using System;
+using System.Collections.Generic;
 using System.Media;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -284,6 +285,345 @@ namespace QuaroNia
                 var res = WhisperEnd(node);
                 await ApplyWhisperEndResultAsync(res);
             }
+        }
+
+        // ------------------------------
+        // Gaps joined for the handlers above
+        // ------------------------------
+
+        /// <summary>
+        /// Forgets the remembered login on this device. Unless the caller skips it, the user
+        /// confirms first, because the saved session and e-mail cannot be recovered afterwards.
+        /// </summary>
+        private void ForgetSavedLogin(bool skipConfirmation)
+        {
+            if (!skipConfirmation)
+            {
+                var answer = MessageBox.Show(this,
+                    "Esquecer o login salvo neste computador? O e-mail e a sessão lembrados serão apagados.",
+                    "Esquecer login", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                if (answer != MessageBoxResult.Yes)
+                {
+                    Announce("Login salvo mantido.", false);
+                    return;
+                }
+            }
+            ForgetSavedLoginData();
+        }
+
+        /// <summary>
+        /// A direct message that arrived: it joins the open conversation when it belongs to it,
+        /// and a message from someone else plays the message earcon and, when the preference
+        /// is on, is announced.
+        /// </summary>
+        private void OnDmIncomingMessage(MessageDto message)
+        {
+            if (message == null) return;
+            bool mine = _me != null && message.sender_id == _me.id;
+            string peer = mine ? message.receiver_id : message.sender_id;
+            if (!string.IsNullOrEmpty(peer) && peer == _activeContactId)
+            {
+                AddDmTextEntry(message);
+                _ = MarkDmReadIfVisibleAsync();
+            }
+            if (mine) return;
+            _audio.PlayEarconFireAndForget("newMsg");
+            if (_prefs.AnnouncePrivateMessages)
+                Announce(ResolveUserName(message.sender_id) + " disse no privado: " + DmEntryText(message), false);
+        }
+
+        /// <summary>
+        /// The direct-message view became active: the call buttons follow the open contact and
+        /// what is now visible is marked as read.
+        /// </summary>
+        private void OnDmActiveChanged()
+        {
+            UpdateStartCallButtonVisibility();
+            _ = MarkDmReadIfVisibleAsync();
+        }
+
+        /// <summary>
+        /// Shows in the status bar who is in the room selected in the tree, from the same member
+        /// list the tree itself shows.
+        /// </summary>
+        private void updateMembersForSelection(RoomDto room)
+        {
+            if (room == null || _txtFooterStatus == null) return;
+            bool isMyRoom = _voiceConnected && room.id == _joinedRoomId;
+            List<string> members = ReconcileRoomMembers(room, isMyRoom, out List<string> ids);
+            _txtFooterStatus.Text = members.Count == 0
+                ? "Sala " + room.title + ": ninguém conectado."
+                : "Sala " + room.title + ": " + members.Count + (members.Count == 1 ? " pessoa: " : " pessoas: ") + string.Join(", ", members) + ".";
+        }
+
+        /// <summary>Bans a user chosen in the tree, after the confirmation dialog.</summary>
+        private Task AdminBanAsync(string email, string accountId, string label)
+        {
+            return ShowAdminBanDialogAsync(email, accountId, label);
+        }
+
+        /// <summary>
+        /// Asks for the e-mail of a banned person and lifts the ban on the server.
+        /// </summary>
+        private void ShowUnbanDialog()
+        {
+            var dlg = CreateStyledDialog("Desbanir pessoa", 460, 220);
+            var panel = new StackPanel { Margin = new Thickness(16) };
+            var lbl = new TextBlock { Text = "E-mail da pessoa banida", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) };
+            var txt = new TextBox { MinHeight = 36, Padding = new Thickness(6), MaxLength = 320, Margin = new Thickness(0, 0, 0, 12) };
+            AutomationProperties.SetName(txt, "E-mail da pessoa banida");
+            var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+            AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Assertive);
+            var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+            var btnNo = MakeButton("Fechar (Esc)", "default", (s, e) => dlg.Close());
+            btnNo.IsCancel = true;
+            btnNo.Margin = new Thickness(0, 0, 8, 0);
+            var btnYes = MakeButton("Desbanir", "primary", async (s, e) =>
+            {
+                string email = (txt.Text ?? "").Trim();
+                if (!email.Contains("@"))
+                {
+                    status.Text = "Digite o e-mail da pessoa.";
+                    Announce(status.Text, true);
+                    txt.Focus();
+                    return;
+                }
+                try
+                {
+                    await _api.AdminUnbanAsync(email);
+                    Announce(email + " foi desbanido e pode entrar de novo.", true);
+                    dlg.Close();
+                }
+                catch (Exception ex)
+                {
+                    status.Text = "Não foi possível desbanir: " + ex.Message;
+                    Announce(status.Text, true);
+                }
+            });
+            btnYes.IsDefault = true;
+            actions.Children.Add(btnNo);
+            actions.Children.Add(btnYes);
+            panel.Children.Add(lbl);
+            panel.Children.Add(txt);
+            panel.Children.Add(status);
+            panel.Children.Add(actions);
+            dlg.Content = panel;
+            ApplyStyleRecursive(panel, ThemePalette.ForName(_prefs.Theme), 14 * (_prefs.FontScale / 100.0));
+            dlg.Loaded += delegate { txt.Focus(); };
+            dlg.ShowDialog();
+        }
+
+        /// <summary>
+        /// Gives the person a new temporary password on the server, after confirmation, and
+        /// shows it to the administrator to pass on. Without an e-mail, the person chosen in the
+        /// tree's context menu is the target.
+        /// </summary>
+        private async Task AdminResetPasswordAsync(string email, string label)
+        {
+            string accountId = string.IsNullOrEmpty(email) ? _menuUser?.AccountId : null;
+            string who = label ?? email;
+            if (string.IsNullOrEmpty(email) && string.IsNullOrEmpty(accountId))
+            {
+                Announce("Escolha uma pessoa para redefinir a senha.", true);
+                return;
+            }
+            var answer = MessageBox.Show(this,
+                "Redefinir a senha de " + who + "? A pessoa é desconectada e só entra de novo com a senha temporária.",
+                "Redefinir senha", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                AdminPasswordResetDto reset = await _api.AdminResetPasswordAsync(email, accountId);
+                Announce("Senha de " + who + " redefinida.", true);
+                MessageBox.Show(this,
+                    "Senha temporária de " + who + ": " + reset.temporary_password + "\n\nPasse-a para a pessoa; ela pode trocá-la depois de entrar.",
+                    "Senha redefinida", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                _audio.PlayEarconFireAndForget("error");
+                Announce("Não foi possível redefinir a senha: " + ex.Message, true);
+            }
+        }
+
+        // ------------------------------
+        // Whisper: the microphone goes only to chosen people of the voice room
+        // ------------------------------
+
+        /// <summary>The outcome of choosing whisper targets from a tree node.</summary>
+        private sealed class WhisperResult
+        {
+            /// <summary>No usable person was found on the node, so one must be picked.</summary>
+            public bool NeedTarget { get; set; }
+            /// <summary>The people the microphone goes to after this step; empty ends the whisper.</summary>
+            public List<RoomUserNode> Targets { get; set; } = new List<RoomUserNode>();
+        }
+
+        private readonly List<RoomUserNode> _whisperTargets = new List<RoomUserNode>();
+        private List<RoomUserNode> _lastWhisperTargets = new List<RoomUserNode>();
+
+        /// <summary>Whispering needs a live voice connection to a room.</summary>
+        private bool RequireRoomVoiceTarget()
+        {
+            if (_voiceConnected && !string.IsNullOrEmpty(_joinedRoomId)) return true;
+            Announce("Entre na voz de uma sala para cochichar.", false);
+            return false;
+        }
+
+        /// <summary>The person on a tree node, when that person is in the joined voice room and is not the user.</summary>
+        private RoomUserNode WhisperPerson(TreeViewItem node)
+        {
+            var user = node?.Tag as RoomUserNode;
+            if (user == null || string.IsNullOrEmpty(user.AccountId)) return null;
+            if (_me != null && user.AccountId == _me.id) return null;
+            if (user.Room != null && user.Room.id != _joinedRoomId) return null;
+            return user;
+        }
+
+        /// <summary>Starts a whisper to the person on the node alone.</summary>
+        private WhisperResult WhisperStart(TreeViewItem node)
+        {
+            var person = RequireRoomVoiceTarget() ? WhisperPerson(node) : null;
+            var res = new WhisperResult { NeedTarget = person == null };
+            if (person != null) res.Targets.Add(person);
+            return res;
+        }
+
+        /// <summary>Adds the person on the node to the people already whispered to.</summary>
+        private WhisperResult WhisperAdd(TreeViewItem node)
+        {
+            var person = RequireRoomVoiceTarget() ? WhisperPerson(node) : null;
+            var res = new WhisperResult { NeedTarget = person == null };
+            if (person == null) return res;
+            res.Targets.AddRange(_whisperTargets);
+            if (!res.Targets.Exists(t => t.AccountId == person.AccountId)) res.Targets.Add(person);
+            return res;
+        }
+
+        /// <summary>
+        /// Takes the person on the node out of the whisper, or ends the whole whisper when the
+        /// node has no one who is being whispered to.
+        /// </summary>
+        private WhisperResult WhisperEnd(TreeViewItem node)
+        {
+            var person = node?.Tag as RoomUserNode;
+            var res = new WhisperResult();
+            if (person != null && _whisperTargets.Exists(t => t.AccountId == person.AccountId))
+                res.Targets.AddRange(_whisperTargets.FindAll(t => t.AccountId != person.AccountId));
+            return res;
+        }
+
+        /// <summary>
+        /// Prepares a reply to the last whisper group: those people become the targets again.
+        /// Returns their names, or null when there was no whisper yet.
+        /// </summary>
+        private string WhisperReply()
+        {
+            var people = _lastWhisperTargets.FindAll(t => t.Room == null || t.Room.id == _joinedRoomId);
+            if (people.Count == 0) return null;
+            _ = ApplyWhisperStartResultAsync(new WhisperResult { Targets = people });
+            return string.Join(", ", people.ConvertAll(t => t.Label));
+        }
+
+        /// <summary>Sends the microphone only to the result's people and opens it.</summary>
+        private async Task ApplyWhisperStartResultAsync(WhisperResult res)
+        {
+            if (res == null || res.Targets.Count == 0 || !RequireRoomVoiceTarget()) return;
+            try
+            {
+                await _audio.SetWhisperTargetsAsync(res.Targets.ConvertAll(t => t.AccountId));
+                await _audio.SetMicAsync(true);
+                _whisperTargets.Clear();
+                _whisperTargets.AddRange(res.Targets);
+                _lastWhisperTargets = new List<RoomUserNode>(res.Targets);
+                _audio.PlayEarconFireAndForget("micOpen");
+                Announce("Cochichando com " + string.Join(", ", res.Targets.ConvertAll(t => t.Label)) + ". Shift mais E encerra.", false);
+            }
+            catch (Exception ex)
+            {
+                _audio.PlayEarconFireAndForget("error");
+                Announce("Não foi possível cochichar: " + ex.Message, true);
+            }
+        }
+
+        /// <summary>
+        /// Narrows the whisper to the result's people, or, with none left, sends the microphone
+        /// to the whole room again in the open or closed state it had before.
+        /// </summary>
+        private async Task ApplyWhisperEndResultAsync(WhisperResult res)
+        {
+            if (_whisperTargets.Count == 0)
+            {
+                Announce("Nenhum cochicho em andamento.", false);
+                return;
+            }
+            try
+            {
+                if (res != null && res.Targets.Count > 0)
+                {
+                    await _audio.SetWhisperTargetsAsync(res.Targets.ConvertAll(t => t.AccountId));
+                    _whisperTargets.Clear();
+                    _whisperTargets.AddRange(res.Targets);
+                    Announce("Cochicho segue com " + string.Join(", ", res.Targets.ConvertAll(t => t.Label)) + ".", false);
+                    return;
+                }
+                await _audio.SetWhisperTargetsAsync(new List<string>());
+                if (_voiceConnected) await _audio.SetMicAsync(_liveMicOn);
+                _whisperTargets.Clear();
+                _audio.PlayEarconFireAndForget("micClose");
+                Announce("Cochicho encerrado. O microfone volta para a sala toda.", false);
+            }
+            catch (Exception ex)
+            {
+                _audio.PlayEarconFireAndForget("error");
+                Announce("Não foi possível encerrar o cochicho: " + ex.Message, true);
+            }
+        }
+
+        /// <summary>
+        /// Lets the user pick the person to whisper to from the participants of the joined
+        /// voice room, when the tree node did not name one.
+        /// </summary>
+        private void WhisperFallbackDialog()
+        {
+            if (!RequireRoomVoiceTarget()) return;
+            var people = _participants.FindAll(p => p != null && !string.IsNullOrEmpty(p.id) && (_me == null || p.id != _me.id));
+            if (people.Count == 0)
+            {
+                Announce("Não há outra pessoa na voz desta sala para cochichar.", false);
+                return;
+            }
+            var dlg = CreateStyledDialog("Cochichar com", 420, 320);
+            var panel = new DockPanel { Margin = new Thickness(16) };
+            var list = new ListBox { MinHeight = 160 };
+            AutomationProperties.SetName(list, "Pessoas na voz da sala. Enter começa o cochicho.");
+            foreach (var p in people)
+                list.Items.Add(new ListBoxItem { Content = string.IsNullOrWhiteSpace(p.name) ? p.id : p.name, Tag = p });
+            list.SelectedIndex = 0;
+            Func<Task> start = async () =>
+            {
+                var p = (list.SelectedItem as ListBoxItem)?.Tag as ParticipantDto;
+                if (p == null) return;
+                dlg.Close();
+                var res = new WhisperResult();
+                res.Targets.Add(new RoomUserNode { AccountId = p.id, Label = string.IsNullOrWhiteSpace(p.name) ? p.id : p.name, Room = _rooms.Find(r => r.id == _joinedRoomId) });
+                await ApplyWhisperStartResultAsync(res);
+            };
+            list.KeyDown += async (s, e) => { if (e.Key == Key.Enter) { e.Handled = true; await start(); } };
+            var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
+            var btnNo = MakeButton("Cancelar (Esc)", "default", (s, e) => dlg.Close());
+            btnNo.IsCancel = true;
+            btnNo.Margin = new Thickness(0, 0, 8, 0);
+            var btnYes = MakeButton("Cochichar", "primary", async (s, e) => await start());
+            actions.Children.Add(btnNo);
+            actions.Children.Add(btnYes);
+            DockPanel.SetDock(actions, Dock.Bottom);
+            panel.Children.Add(actions);
+            panel.Children.Add(list);
+            dlg.Content = panel;
+            ApplyStyleRecursive(panel, ThemePalette.ForName(_prefs.Theme), 14 * (_prefs.FontScale / 100.0));
+            dlg.Loaded += delegate { list.Focus(); };
+            dlg.ShowDialog();
         }
     }
 }

@@ -367,5 +367,24 @@ namespace QuaroNia
                 Announce($"Não foi possível conectar na voz: {ex.Message}", true);
             }
         }
+
+        /// <summary>
+        /// Rebuilds the rooms tree without moving keyboard focus into it, for the callers that
+        /// only refresh what the tree shows.
+        /// </summary>
+        private void RebuildRoomsTree()
+        {
+            RebuildRoomsTree(false);
+        }
+
+        /// <summary>
+        /// Loads the active room's messages in the named form other callers use: a reset or a
+        /// silent load is the initial load (whole history, nothing announced); otherwise only
+        /// new messages are taken.
+        /// </summary>
+        private Task LoadRoomMessagesAsync(bool reset = false, bool silent = false)
+        {
+            return LoadRoomMessagesAsync(reset || silent);
+        }
     }
 }

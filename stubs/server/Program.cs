@@ -665,4 +665,5 @@ app.MapGet("/v1/inbox", (HttpContext c, int? after_message, int? after_note) =>
 
 LiveApi.Map(app, s);
 MusicApi.Map(app, s);
+AdminApi.Map(app, s);
 app.Run();
