@@ -485,7 +485,7 @@ namespace QuaroNia
 
                 AddRoomTextEntry(new RoomMessageDto
                 {
-                    id = "test-" + Guid.NewGuid().ToString("N"),
+                    id = -(Guid.NewGuid().GetHashCode() & int.MaxValue),
                     sender_id = _me?.id ?? "local",
                     sender_name = "Agente de Testes",
                     text = $"[TESTE] Áudio {_prefs.TestCodec.ToUpperInvariant()} gerado localmente a 990 Hertz.",
@@ -505,6 +505,7 @@ namespace QuaroNia
 
         private async Task HandleRecordedNoteAsync(RecordedNoteArgs args)
         {
+            PrepareRecordedNote(args);
             string scope = args.Scope;
             string targetId = args.TargetId;
             string cachePath = args.FilePath;
@@ -526,7 +527,7 @@ namespace QuaroNia
                     Key = "local-rec-" + Guid.NewGuid().ToString("N"),
                     IsAudio = true,
                     Scope = "room",
-                    RemoteId = "",
+                    RemoteId = 0,
                     SenderName = "Você",
                     TimeText = ShortTime(DateTime.Now.ToString("o")),
                     Author = $"Você • {ShortTime(DateTime.Now.ToString("o"))}",
@@ -649,7 +650,7 @@ namespace QuaroNia
                     IsAudio = false,
                     IsSystem = true,
                     Scope = "room",
-                    RemoteId = "uploading_optimistic",
+                    RemoteId = 0,
                     SenderName = _me?.display_name ?? "Você",
                     TimeText = "Pendente...",
                     Author = $"Você • Agora (Publicando...)",
@@ -769,6 +770,7 @@ namespace QuaroNia
                         if (m.seq > queuedSince) queuedSince = m.seq;
                     }
                 }
+                DrainRoomMessageEvents(messages);
                 // After a poll, the baseline moves to the highest queued sequence, so those
                 // messages are not queued again.
                 if (!initial) _roomMessageBaselineSeq = queuedSince;
@@ -979,9 +981,9 @@ namespace QuaroNia
                     // When the cached file is missing, a room recording is downloaded again from
                     // the active room. The entry is assumed to belong to the room that is active
                     // now.
-                    if (string.Equals(entry.Scope, "room", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(entry.RemoteId))
+                    if (string.Equals(entry.Scope, "room", StringComparison.OrdinalIgnoreCase) && entry.RemoteId > 0)
                     {
-                        string downloadUrl = _audio.Api.ResolveUrl("/api/rooms/" + Uri.EscapeDataString(_activeRoomId) + "/recordings/" + Uri.EscapeDataString(entry.RemoteId) + "/download");
+                        string downloadUrl = _audio.Api.ResolveUrl("/v1/room-recordings/" + entry.RemoteId + "/content");
                         string ext = string.IsNullOrWhiteSpace(entry.Codec) ? "wav" : entry.Codec.ToLowerInvariant();
                         Announce("Baixando áudio original para exportação local...", false);
                         sourcePath = await _audio.DownloadRecordingAsync(downloadUrl, entry.RemoteId + "." + ext);
@@ -1091,6 +1093,386 @@ namespace QuaroNia
             _audio.PlayEarconFireAndForget("dmOpen");
             Announce("Abrindo IM com " + contact.display_name, false);
             _ = LoadChatMessagesAsync(true);
+        }
+
+        // ------------------------------
+        // Room chat, recorded notes and feed audio: the members the methods above use
+        // ------------------------------
+
+        /// <summary>The server client under the name the room-message code uses.</summary>
+        private ApiClient Api { get { return _api; } }
+
+        // Keeps room message polls from overlapping.
+        private bool _messagePollInFlight;
+        // The highest room message sequence already taken into the feed or the event queue.
+        private long _roomMessageBaselineSeq;
+        // The highest room message sequence fetched for the active room.
+        private long _roomLastAuditSeq;
+        // Messages found by a poll and not yet put into the room feed.
+        private readonly Queue<RealtimeMessageEvent> _roomMessageEventQueue = new Queue<RealtimeMessageEvent>();
+        // A view selector whose "chats" item shows an unread badge; the tabbed layout has none, so
+        // it stays null and the badge code skips itself.
+        private ComboBox _viewCombo;
+        // The feed entry whose export menu is open.
+        private FeedEntry _activeMenuEntry;
+        // The audio file picked for the next room message.
+        private string _draftMediaFilePath;
+        private string _draftMediaType;
+        private string _draftTranscodeSuffix;
+        private Button _btnAttachRoomMedia;
+        private Button _btnSendRoomChat;
+
+        /// <summary>The room chat input under the name the send code uses.</summary>
+        private TextBox _roomChatInput { get { return _txtRoomChatInput; } }
+
+        /// <summary>The private conversation's title under the name the contact code uses.</summary>
+        private TextBlock _dmHeader { get { return _txtDmTitle; } }
+
+        /// <summary>The private conversation's feed (text and voice) under the name the contact code uses.</summary>
+        private ObservableCollection<FeedEntry> _dmAudioFeed { get { return _dmFeed; } }
+
+        /// <summary>Loads the open private conversation; the initial load takes its whole history.</summary>
+        private Task LoadChatMessagesAsync(bool initial)
+        {
+            return LoadDmHistoryAsync(initial);
+        }
+
+        /// <summary>Background poll failures go to the local error log.</summary>
+        private void ReportMonitorError(Exception ex)
+        {
+            ErrorLog.Write(ex);
+        }
+
+        /// <summary>A short text for announcing a message: its text, or what it carries.</summary>
+        private static string MessagePreview(string text, string fileName, string messageType)
+        {
+            string t = (text ?? "").Trim();
+            if (string.IsNullOrEmpty(fileName))
+            {
+                if (!string.IsNullOrEmpty(t)) return t;
+                return string.Equals(messageType, "audio", StringComparison.OrdinalIgnoreCase) ? "mensagem de voz" : "mensagem vazia";
+            }
+            string kind = string.Equals(messageType, "audio", StringComparison.OrdinalIgnoreCase) ? "áudio" : "arquivo";
+            return string.IsNullOrEmpty(t) ? kind + " " + fileName : t + " (" + kind + " " + fileName + ")";
+        }
+
+        /// <summary>The highest room message id the room feed shows, 0 when it shows none.</summary>
+        private long TrackedRoomMessageRevision()
+        {
+            long latest = 0;
+            foreach (FeedEntry e in _roomFeed)
+            {
+                if (e.Key != null && e.Key.StartsWith("room-msg-", StringComparison.Ordinal) && e.RemoteId > latest)
+                    latest = e.RemoteId;
+            }
+            return latest;
+        }
+
+        /// <summary>
+        /// Puts the messages a poll queued into the room feed, announcing each new one from
+        /// someone else when room messages are announced.
+        /// </summary>
+        private void DrainRoomMessageEvents(List<RoomMessageDto> messages)
+        {
+            while (_roomMessageEventQueue.Count > 0)
+            {
+                RealtimeMessageEvent ev = _roomMessageEventQueue.Dequeue();
+                RoomMessageDto m = messages.Find(x => x.id == ev.Id);
+                if (m == null || ev.Scope != "room") continue;
+                string key = "room-msg-" + m.id;
+                bool shown = _roomFeed.Any(e => e.Key == key);
+                AddRoomTextEntry(m, false);
+                bool fromOther = _me == null || m.sender_id != _me.id;
+                if (!shown && fromOther && _prefs.AnnounceRoomMessages)
+                {
+                    _audio.PlayEarconFireAndForget("newMsg");
+                    Announce(ev.SenderName + " disse: " + ev.PreviewText, false);
+                }
+            }
+        }
+
+        /// <summary>A name that is safe as one folder or file name ("Sem nome" when nothing is left).</summary>
+        private static string ToSafePathComponent(string name)
+        {
+            string safe = (name ?? "").Trim();
+            foreach (char c in Path.GetInvalidFileNameChars()) safe = safe.Replace(c, '_');
+            safe = safe.Trim(' ', '.');
+            if (safe.Length > 80) safe = safe.Substring(0, 80).TrimEnd(' ', '.');
+            return safe.Length == 0 ? "Sem nome" : safe;
+        }
+
+        /// <summary>
+        /// Checks that files can be written into the folder, creating it first when asked. A
+        /// failure goes to the error log and gives false.
+        /// </summary>
+        private static bool TryFileTransferAccess(string folder, bool create)
+        {
+            try
+            {
+                if (!Directory.Exists(folder))
+                {
+                    if (!create) return false;
+                    Directory.CreateDirectory(folder);
+                }
+                string probe = Path.Combine(folder, ".quaronia_" + Guid.NewGuid().ToString("N"));
+                File.WriteAllBytes(probe, new byte[0]);
+                File.Delete(probe);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Write(ex);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Completes a note from the audio page for its handling: the recording state ends, and the
+        /// note gets the destination chosen when recording began and its file in the cache.
+        /// </summary>
+        private void PrepareRecordedNote(RecordedNoteArgs args)
+        {
+            if (_isRecording) FinishRecordingState();
+            if (string.IsNullOrEmpty(args.Scope)) args.Scope = _recordingScope == "dm" ? "dm" : "room";
+            if (string.IsNullOrEmpty(args.TargetId))
+                args.TargetId = !string.IsNullOrEmpty(_recordingTargetId) ? _recordingTargetId : (args.Scope == "dm" ? _activeContactId : _activeRoomId);
+            if (string.IsNullOrEmpty(args.FilePath) || !File.Exists(args.FilePath))
+            {
+                if (string.IsNullOrEmpty(args.Label)) args.Label = args.Scope == "dm" ? "voz_privada" : "voz_sala";
+                _audio.CacheRecordingBytes(args);
+            }
+        }
+
+        /// <summary>
+        /// Publishes a recorded note to the room or the contact, trying again on busy or failing
+        /// server answers up to the number of attempts. A room note's local feed entry then
+        /// becomes the server's recording. When every attempt fails, one more try is scheduled
+        /// and the error goes to the caller.
+        /// </summary>
+        private async Task UploadRecordingFireAndForgetAsync(string scope, string targetId, RecordedNoteArgs args, int attempts)
+        {
+            string b64 = !string.IsNullOrEmpty(args.AudioBase64) ? args.AudioBase64 : Convert.ToBase64String(File.ReadAllBytes(args.FilePath));
+            string codec = string.IsNullOrEmpty(args.Mime) ? AudioBridge.MimeForExtension(args.MediaType) : args.Mime;
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    byte[] bytes = Convert.FromBase64String(b64);
+                    if (scope == "dm")
+                    {
+                        VoiceNoteDto note = await _api.CreateVoiceNoteAsync(targetId, codec, b64);
+                        string path = AudioCacheStore.SaveBytes("dm-note-" + note.id, note.codec, bytes);
+                        if (_activeContactId == targetId) AddOrUpdateDmAudio(note, path, bytes.Length);
+                        _audio.PlayEarconFireAndForget("msgSent");
+                        Announce(string.Format("Mensagem de voz privada enviada ({0}).", AudioCacheStore.FormatBytes(bytes.Length)), false);
+                    }
+                    else
+                    {
+                        string roomId = string.IsNullOrEmpty(targetId) ? _activeRoomId : targetId;
+                        RoomRecordingDto rec = await _api.CreateRoomRecordingAsync(roomId, codec, b64);
+                        foreach (FeedEntry e in _roomFeed)
+                        {
+                            if (!ReferenceEquals(e.Tag, args)) continue;
+                            // The local entry takes the recording's key, so the next listing of
+                            // the room's recordings finds it instead of adding it again.
+                            e.Key = "room-rec-" + rec.id;
+                            e.RemoteId = rec.id;
+                            e.Tag = null;
+                            e.Refresh(e.Author, $"Mensagem de voz ({rec.codec} • {AudioCacheStore.FormatBytes(bytes.Length)}) — pressione Enter para reproduzir");
+                            break;
+                        }
+                        _audio.PlayEarconFireAndForget("msgSent");
+                        Announce("Mensagem de voz publicada na sala.", false);
+                    }
+                    UpdateVaultStats();
+                    return;
+                }
+                catch (Exception ex) when (attempt < attempts && IsRetryableUploadError(ex))
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, 2 * attempt)));
+                }
+                catch (Exception ex) when (attempts > 1 && IsRetryableUploadError(ex))
+                {
+                    _ = RetryRecordingUploadLaterAsync(scope, targetId, args, ex);
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>Busy, failing or unreachable servers are worth another try; refusals are not.</summary>
+        private static bool IsRetryableUploadError(Exception ex)
+        {
+            var api = ex as ApiException;
+            if (api != null) return api.StatusCode == 429 || api.StatusCode == 408 || api.StatusCode >= 500;
+            return ex is System.Net.Http.HttpRequestException || ex is TaskCanceledException || ex is TimeoutException;
+        }
+
+        /// <summary>
+        /// The one later try promised when a note could not be published: after the wait the
+        /// server asked for (8 s by default), the note is sent once more.
+        /// </summary>
+        private async Task RetryRecordingUploadLaterAsync(string scope, string targetId, RecordedNoteArgs args, Exception reason)
+        {
+            int seconds = 8;
+            var match = System.Text.RegularExpressions.Regex.Match(reason.Message ?? "", @"(?i)retry_after_seconds[^0-9]*(\d+)");
+            if (match.Success) int.TryParse(match.Groups[1].Value, out seconds);
+            await Task.Delay(TimeSpan.FromSeconds(seconds));
+            try
+            {
+                await UploadRecordingFireAndForgetAsync(scope, targetId, args, 1);
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Write(ex);
+                _audio.PlayEarconFireAndForget("error");
+                Announce("Não foi possível publicar a mensagem de voz: " + ex.Message, true);
+            }
+        }
+
+        /// <summary>Room messages need a signed-in user and an open room.</summary>
+        private bool CanSendRoomMessages(out string err)
+        {
+            err = null;
+            if (!_api.IsAuthenticated) err = "Entre na sua conta para enviar mensagens.";
+            else if (string.IsNullOrEmpty(_activeRoomId)) err = "Entre em uma sala para enviar mensagens.";
+            return err == null;
+        }
+
+        /// <summary>A room message needs text or audio; text is up to 4000 characters and audio up to 16 MB.</summary>
+        private bool TryValidateMessageDraft(MessageDraftArgs args, out string err)
+        {
+            err = null;
+            string text = (args.Text ?? "").Trim();
+            if (!args.HasMedia && text.Length == 0) err = "Escreva uma mensagem ou escolha um áudio.";
+            else if (text.Length > 4000) err = "A mensagem deve ter até 4000 caracteres.";
+            else if (args.HasMedia && !File.Exists(args.MediaFilePath)) err = "O áudio escolhido não foi encontrado.";
+            else if (args.HasMedia && new FileInfo(args.MediaFilePath).Length > 16L * 1024 * 1024) err = "O áudio deve ter até 16 MB.";
+            return err == null;
+        }
+
+        /// <summary>Forgets the audio picked for the next room message.</summary>
+        private void ClearDraftMedia()
+        {
+            _draftMediaFilePath = null;
+            _draftMediaType = null;
+            _draftTranscodeSuffix = null;
+        }
+
+        /// <summary>
+        /// Lets the user pick an audio file and sends it to the room, with the typed text as its
+        /// caption. Uncompressed files are converted to WebM first to keep them small.
+        /// </summary>
+        private async Task PickAndSendRoomMediaAsync()
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Escolher áudio para enviar na sala",
+                Filter = "Arquivos de áudio|*.mp3;*.wav;*.ogg;*.opus;*.webm;*.m4a;*.aac;*.flac|Todos os arquivos|*.*"
+            };
+            if (dlg.ShowDialog(this) != true)
+            {
+                Announce("Envio de áudio cancelado.", false);
+                return;
+            }
+            string ext = Path.GetExtension(dlg.FileName).TrimStart('.').ToLowerInvariant();
+            _draftMediaFilePath = dlg.FileName;
+            _draftMediaType = ext;
+            _draftTranscodeSuffix = ext == "wav" || ext == "flac" ? "webm" : null;
+            Announce("Áudio escolhido: " + Path.GetFileName(dlg.FileName) + ".", false);
+            await SendRoomChatMessageAsync();
+            // A send that was refused keeps nothing picked for a later text message.
+            ClearDraftMedia();
+        }
+
+        /// <summary>
+        /// Publishes a prepared room message: the audio as a room recording and the text as a room
+        /// message. The optimistic entry then gives way to what the server kept; on failure it
+        /// says so and the error goes to the caller.
+        /// </summary>
+        private async Task UploadMessageFileFireAndForgetAsync(MessageDraftPayload payload, string optimisticKey)
+        {
+            string roomId = _activeRoomId;
+            FeedEntry optimistic = null;
+            foreach (FeedEntry e in _roomFeed)
+                if (e.Key == optimisticKey) { optimistic = e; break; }
+            try
+            {
+                RoomRecordingDto rec = null;
+                RoomMessageDto msg = null;
+                if (payload.HasMedia)
+                    rec = await _api.CreateRoomRecordingAsync(roomId, payload.Mime, Convert.ToBase64String(payload.File.Data));
+                if (!string.IsNullOrEmpty(payload.Text))
+                    msg = await _api.SendRoomMessageAsync(roomId, payload.Text);
+                if (optimistic != null) _roomFeed.Remove(optimistic);
+                if (roomId == _activeRoomId)
+                {
+                    if (rec != null)
+                    {
+                        string path = AudioCacheStore.SaveBytes("room-rec-" + rec.id, rec.codec, payload.File.Data);
+                        AddOrUpdateRoomAudio(rec, path, payload.File.Data.LongLength);
+                        UpdateVaultStats();
+                    }
+                    if (msg != null) AddRoomTextEntry(msg, false);
+                }
+                _txtRoomAudioCount.Text = $"{_roomFeed.Count} item(ns) na sala";
+            }
+            catch (Exception ex)
+            {
+                if (optimistic != null)
+                    optimistic.Refresh("Você • Não enviado", payload.ServerText + " [Falha no envio: " + ex.Message + "]");
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Saves the audio of the entry whose export menu is open, as the chosen format: the same
+        /// format is copied, any other is converted by the audio page.
+        /// </summary>
+        private async Task SaveFeedAudioAsAsync(string sourcePath, string extension)
+        {
+            FeedEntry entry = _activeMenuEntry;
+            string ext = string.IsNullOrEmpty(extension) ? ".wav" : extension;
+            string baseName = ToSafePathComponent((entry != null ? entry.SenderName ?? "audio" : "audio") + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            var dlg = new Microsoft.Win32.SaveFileDialog
+            {
+                Title = "Exportar áudio",
+                FileName = baseName + ext,
+                DefaultExt = ext,
+                Filter = "Arquivo " + ext + "|*" + Path.GetExtension(ext) + "|Todos os arquivos|*.*",
+                OverwritePrompt = true
+            };
+            if (dlg.ShowDialog(this) != true)
+            {
+                Announce("Exportação cancelada.", false);
+                return;
+            }
+            try
+            {
+                string sourceExt = Path.GetExtension(sourcePath);
+                if (string.Equals(ext, sourceExt, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Copy(sourcePath, dlg.FileName, true);
+                }
+                else
+                {
+                    Announce("Convertendo áudio para " + ext + "...", false);
+                    await EnsureAudioReadyWithPrefsAsync();
+                    string format = ext.TrimStart('.').ToLowerInvariant();
+                    if (format == "g711.wav") format = "g711";
+                    string mime = entry != null && !string.IsNullOrEmpty(entry.Codec) && entry.Codec.Contains("/")
+                        ? entry.Codec
+                        : AudioBridge.MimeForExtension(sourceExt);
+                    var converted = await _audio.ConvertAudioAsync(File.ReadAllBytes(sourcePath), mime, format);
+                    File.WriteAllBytes(dlg.FileName, converted.Item1);
+                }
+                _audio.PlayEarconFireAndForget("success");
+                Announce("Áudio exportado: " + Path.GetFileName(dlg.FileName) + ".", false);
+            }
+            catch (Exception ex)
+            {
+                _audio.PlayEarconFireAndForget("error");
+                Announce("Erro ao exportar áudio: " + ex.Message, true);
+            }
         }
     }
 }

@@ -303,6 +303,19 @@ namespace QuaroNia
         public string sender_name { get; set; }
         public string text { get; set; }
         public string created_at { get; set; }
+
+        /// <summary>
+        /// The message's place in the room's order. Room message ids grow with every message, so
+        /// the id is the sequence.
+        /// </summary>
+        public long seq { get { return id; } }
+
+        /// <summary>"text" for a typed message; servers that attach a file to a room message
+        /// send another kind together with the file fields below.</summary>
+        public string message_type { get; set; }
+        public string file_name { get; set; }
+        public long size_bytes { get; set; }
+        public string transcode_suffix { get; set; }
     }
 
     public class RoomRecordingDto
@@ -422,6 +435,17 @@ namespace QuaroNia
         public string CacheFile { get; set; }
         public long SizeBytes { get; set; }
         public double Speed { get; set; }
+
+        /// <summary>What the entry was made from before the server knew it (the recorded note or
+        /// the prepared message), so its upload can find the entry again.</summary>
+        public object Tag { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public string FileName { get; set; }
+        public string TranscodeSuffix { get; set; }
+        public string ClientMessageId { get; set; }
+
+        /// <summary>Set when the user stopped this clip, so playing on to the next clip skips it.</summary>
+        public bool PlaybackCancelled { get; set; }
 
         /// <summary>
         /// Playback speed starts at 1.0, which is normal speed.

@@ -308,6 +308,13 @@ public partial class MainWindow
         var roomSendBtn = MakeButton("Enviar na sala", "primary", async (_, _) => await SendRoomChatAsync());
         roomSendBtn.Margin = new Thickness(0, 0, 8, 0);
         Grid.SetColumn(roomSendBtn, 1);
+        _btnSendRoomChat = roomSendBtn;
+        // Sends a picked audio file to the room, with the typed text as its caption.
+        _btnAttachRoomMedia = MakeButton("Enviar áudio", "default", async (_, _) => await PickAndSendRoomMediaAsync());
+        AutomationProperties.SetName(_btnAttachRoomMedia, "Enviar arquivo de áudio na sala, com o texto digitado como legenda");
+        _btnAttachRoomMedia.Margin = new Thickness(0, 0, 8, 0);
+        Grid.SetColumn(_btnAttachRoomMedia, 2);
+        roomChatBar.Children.Add(_btnAttachRoomMedia);
         roomChatBar.Children.Add(_txtRoomChatInput);
         roomChatBar.Children.Add(roomSendBtn);
         Grid.SetRow(roomChatBar, 1);

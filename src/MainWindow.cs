@@ -438,6 +438,8 @@ namespace QuaroNia
             _hiddenWebView.Focusable = false;
             string audioFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "audio");
             _audio = new AudioBridge(_hiddenWebView, audioFolder);
+            // Audio that comes from or goes to the server (test tones, downloads) uses the same session.
+            _audio.Api = _api;
             WireAudioEvents();
             WireVideoEvents();
 

@@ -42,5 +42,33 @@ namespace QuaroNia
         public string AudioBase64 { get; set; }
         public int DurationSec { get; set; }
         public long SizeBytes { get; set; }
+
+        /// <summary>Where the note goes: "room" or "dm".</summary>
+        public string Scope { get; set; }
+        /// <summary>The room id or the contact id the note goes to.</summary>
+        public string TargetId { get; set; }
+        /// <summary>The note's audio file in the local cache, once written there.</summary>
+        public string FilePath { get; set; }
+        /// <summary>A name for the note's cache file, such as "Teste WAV".</summary>
+        public string Label { get; set; }
+
+        private string _mediaType;
+
+        /// <summary>
+        /// The file type of the audio ("webm", "ogg", "wav"); unless set, it follows the MIME type.
+        /// </summary>
+        public string MediaType
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(_mediaType)) return _mediaType;
+                string mime = (Mime ?? "").ToLowerInvariant();
+                if (mime.Contains("ogg")) return "ogg";
+                if (mime.Contains("wav")) return "wav";
+                if (mime.Contains("mpeg") || mime.Contains("mp3")) return "mp3";
+                return "webm";
+            }
+            set { _mediaType = value; }
+        }
     }
 }

@@ -666,4 +666,5 @@ app.MapGet("/v1/inbox", (HttpContext c, int? after_message, int? after_note) =>
 LiveApi.Map(app, s);
 MusicApi.Map(app, s);
 AdminApi.Map(app, s);
+TestAudioApi.Map(app, s);
 app.Run();
