@@ -60,6 +60,8 @@ namespace QuaroNia
                 {
                     await _audio.StopPlaybackAsync();
                     _currentPlayingKey = null;
+                    // A clip the user stopped is skipped when playback runs on to the next clip.
+                    entry.PlaybackCancelled = true;
                     Announce("Reprodução pausada.");
                     return;
                 }
@@ -85,6 +87,7 @@ namespace QuaroNia
                 // The key is set before playback starts, so a second press during playback takes
                 // the stop branch above.
                 _currentPlayingKey = entry.Key;
+                entry.PlaybackCancelled = false;
                 string b64 = Convert.ToBase64String(bytes);
                 await _audio.PlayBase64Async(b64, entry.Codec, entry.Speed);
                 Announce(string.Format("Reproduzindo áudio em {0}x.", entry.Speed));
