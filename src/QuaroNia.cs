@@ -51,6 +51,32 @@ namespace QuaroNia
         public string FilePath { get; set; }
         /// <summary>Length of the note in milliseconds.</summary>
         public int DurationMs { get; set; }
+
+        /// <summary>Where the note goes: "room" or "dm".</summary>
+        public string Scope { get; set; }
+        /// <summary>The room id or the contact id the note goes to.</summary>
+        public string TargetId { get; set; }
+        /// <summary>A name for the note's cache file, such as "Teste WAV".</summary>
+        public string Label { get; set; }
+
+        private string _mediaType;
+
+        /// <summary>
+        /// The file type of the audio ("webm", "ogg", "wav"); unless set, it follows the MIME type.
+        /// </summary>
+        public string MediaType
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(_mediaType)) return _mediaType;
+                string mime = (Mime ?? "").ToLowerInvariant();
+                if (mime.Contains("ogg")) return "ogg";
+                if (mime.Contains("wav")) return "wav";
+                if (mime.Contains("mpeg") || mime.Contains("mp3")) return "mp3";
+                return "webm";
+            }
+            set { _mediaType = value; }
+        }
     }
 
     /// <summary>The server's answer to the sign-up e-mail check (POST /v1/auth/test-email).</summary>

@@ -673,4 +673,6 @@ SignInApi.Map(app, s);
 ChatClearApi.Map(app, s);
 MusicSourceApi.Map(app, s);
 CallMediaApi.Map(app, s);
+AdminApi.Map(app, s);
+TestAudioApi.Map(app, s);
 app.Run();
