@@ -8,7 +8,7 @@
   var state = {
     prefs: { earconsEnabled: true, earconVolume: 0.7, bitrate: 128000, ignoreSilence: true },
     inputId: '', outputId: '',
-    room: null, leaving: false, roomAudio: null, musicMuted: false, micOn: false,
+    room: null, leaving: false, roomAudio: null, musicMuted: false, micOn: false, remoteMuted: false, voiceVolume: 1,
     pttRoom: null,
     effects: {}, effect: null,
     recorder: null, playback: null, meter: null,
@@ -57,13 +57,20 @@
     playlistLoop: [[660, 0.05], [660, 0.05]]
   };
 
-  function earcon(name) {
+  function earcon(name, outputId) {
     if (!state.prefs.earconsEnabled) return;
     var notes = EARCONS[name] || [[600, 0.08]];
     var c = audioContext(), t = c.currentTime;
     var gain = c.createGain();
     gain.gain.value = 0.3 * state.prefs.earconVolume;
-    gain.connect(c.destination);
+    if (outputId && outputId !== state.outputId) {
+      // Another device than the page's: the tones go through an audio element set to that sink.
+      var dest = c.createMediaStreamDestination(), el = new Audio();
+      gain.connect(dest);
+      el.srcObject = dest.stream;
+      el.setSinkId(outputId).then(function () { return el.play(); }).catch(function () { });
+      setTimeout(function () { el.pause(); }, 3000);
+    } else gain.connect(c.destination);
     notes.forEach(function (n) {
       if (n[0] > 0) {
         var o = c.createOscillator();
@@ -107,13 +114,15 @@
     var c = audioContext(), source = c.createMediaStreamSource(stream), analyser = c.createAnalyser();
     analyser.fftSize = 512;
     source.connect(analyser);
-    var data = new Float32Array(analyser.fftSize), m = { source: source, peak: 0 };
+    var data = new Float32Array(analyser.fftSize), m = { source: source, peak: 0, sum: 0, count: 0 };
     m.timer = setInterval(function () {
       analyser.getFloatTimeDomainData(data);
       var p = 0;
       for (var i = 0; i < data.length; i++) p = Math.max(p, Math.abs(data[i]));
       var pct = Math.min(100, Math.round(p * 100));
       m.peak = Math.max(m.peak, pct);
+      m.sum += pct;
+      m.count++;
       post({ event: 'micLevel', pct: pct });
     }, 200);
     state.meter = m;
@@ -141,7 +150,8 @@
   function attach(track, pub) {
     var el = track.attach();
     if (track.kind === 'audio') {
-      el.muted = state.musicMuted && pub && pub.trackName === 'music';
+      if (track.setVolume) track.setVolume(state.voiceVolume);
+      el.muted = state.remoteMuted || (state.musicMuted && pub && pub.trackName === 'music');
       if (state.outputId && el.setSinkId) el.setSinkId(state.outputId).catch(function () { });
     }
     document.getElementById('media').appendChild(el);
@@ -149,7 +159,7 @@
   }
 
   async function connect(url, token, main) {
-    var room = new LK.Room({ adaptiveStream: false, dynacast: false });
+    var room = new LK.Room({ adaptiveStream: false, dynacast: false, webAudioMix: true });
     room.on(LK.RoomEvent.TrackSubscribed, function (track, pub) { attach(track, pub); });
     room.on(LK.RoomEvent.TrackUnsubscribed, function (track) {
       track.detach().forEach(function (el) { el.remove(); });
@@ -216,6 +226,14 @@
     if (!out) return null;
     var c = out.codecId ? codecs[out.codecId] : null;
     return { bytes: out.bytesSent, t: out.timestamp, fmtp: c && c.sdpFmtpLine ? c.sdpFmtpLine : '' };
+  }
+
+  function forRemoteAudio(fn) {
+    [state.room, state.pttRoom].filter(Boolean).forEach(function (r) {
+      r.remoteParticipants.forEach(function (p) {
+        p.audioTrackPublications.forEach(function (pub) { if (pub.track) fn(pub.track, pub); });
+      });
+    });
   }
 
   // ---------- notes ----------
@@ -391,22 +409,101 @@
     } finally { state.outputId = previous; }
   }
 
-  async function testMicrophone(inputId, outputId) {
+  async function testMicrophone(inputId, outputId, durationMs, measureOnly) {
     var stream = await navigator.mediaDevices.getUserMedia({ audio: inputId ? { deviceId: { exact: inputId } } : true })
       .catch(function (e) { throw fail('microphone_denied', e.message); });
     meter(stream);
-    var peak = 0;
+    var peak = 0, avg = 0;
     var blob = await new Promise(function (resolve) {
       var rec = startRecorder(stream, 64000, function (b) { resolve(b); });
-      setTimeout(function () { peak = state.meter ? state.meter.peak : 0; rec.stop(); }, 3000);
+      setTimeout(function () {
+        var m = state.meter;
+        if (m) { peak = m.peak; avg = m.count ? Math.round(m.sum / m.count) : 0; }
+        rec.stop();
+      }, durationMs || 3000);
     });
     stream.getTracks().forEach(function (t) { t.stop(); });
     meter(null);
+    var result = { peak: peak, avg: avg, db: avg > 0 ? 20 * Math.log10(avg / 100) : -90, seconds: (durationMs || 3000) / 1000 };
+    if (measureOnly) return result;
     var el = new Audio(URL.createObjectURL(blob));
     if (outputId && el.setSinkId) await el.setSinkId(outputId).catch(function () { });
     await el.play();
     await new Promise(function (r) { el.onended = r; });
-    return { peak: peak, seconds: 3 };
+    return result;
+  }
+
+  // ---------- conversion ----------
+  function wav(buffer, mulaw) {
+    var ch = buffer.getChannelData(0), n = ch.length, bytesPer = mulaw ? 1 : 2;
+    var out = new DataView(new ArrayBuffer(44 + n * bytesPer));
+    function str(o, t) { for (var i = 0; i < t.length; i++) out.setUint8(o + i, t.charCodeAt(i)); }
+    str(0, 'RIFF'); out.setUint32(4, 36 + n * bytesPer, true); str(8, 'WAVEfmt ');
+    out.setUint32(16, 16, true); out.setUint16(20, mulaw ? 7 : 1, true); out.setUint16(22, 1, true);
+    out.setUint32(24, buffer.sampleRate, true); out.setUint32(28, buffer.sampleRate * bytesPer, true);
+    out.setUint16(32, bytesPer, true); out.setUint16(34, bytesPer * 8, true); str(36, 'data'); out.setUint32(40, n * bytesPer, true);
+    for (var i = 0; i < n; i++) {
+      var v = Math.max(-1, Math.min(1, ch[i]));
+      if (mulaw) out.setUint8(44 + i, muLaw(Math.round(v * 32767)));
+      else out.setInt16(44 + i * 2, Math.round(v * 32767), true);
+    }
+    return new Blob([out.buffer], { type: 'audio/wav' });
+  }
+
+  function muLaw(sample) {
+    var sign = sample < 0 ? 0x80 : 0, exponent = 7;
+    sample = Math.min(32635, Math.abs(sample)) + 132;
+    for (var mask = 0x4000; (sample & mask) === 0 && exponent > 0; exponent--, mask >>= 1) { }
+    return ~(sign | (exponent << 4) | ((sample >> (exponent + 3)) & 0x0f)) & 0xff;
+  }
+
+  async function resample(buffer, rate) {
+    var off = new OfflineAudioContext(1, Math.ceil(buffer.duration * rate), rate), src = off.createBufferSource();
+    src.buffer = buffer;
+    src.connect(off.destination);
+    src.start();
+    return off.startRendering();
+  }
+
+  function waveform(buffer) {
+    var canvas = document.createElement('canvas'), g = canvas.getContext('2d'), ch = buffer.getChannelData(0);
+    canvas.width = 1200; canvas.height = 240;
+    g.fillStyle = '#ffffff'; g.fillRect(0, 0, 1200, 240); g.fillStyle = '#003399';
+    var step = Math.max(1, Math.floor(ch.length / 1200));
+    for (var x = 0; x < 1200; x++) {
+      var p = 0;
+      for (var i = x * step; i < Math.min(ch.length, (x + 1) * step); i++) p = Math.max(p, Math.abs(ch[i]));
+      g.fillRect(x, 120 - p * 118, 1, Math.max(1, p * 236));
+    }
+    return new Promise(function (r) { canvas.toBlob(r, 'image/png'); });
+  }
+
+  async function recordBuffer(buffer, mime) {
+    var c = audioContext(), dest = c.createMediaStreamDestination(), src = c.createBufferSource();
+    src.buffer = buffer;
+    src.connect(dest);
+    var blob = await new Promise(function (resolve) {
+      var rec = new MediaRecorder(dest.stream, { mimeType: mime, audioBitsPerSecond: state.prefs.bitrate });
+      var chunks = [];
+      rec.ondataavailable = function (e) { if (e.data.size) chunks.push(e.data); };
+      rec.onstop = function () { resolve(new Blob(chunks, { type: mime })); };
+      src.onended = function () { rec.stop(); };
+      rec.start(250);
+      src.start();
+    });
+    return blob;
+  }
+
+  async function convertAudio(b64, format) {
+    var buffer = await audioContext().decodeAudioData(fromBase64(b64));
+    var blob;
+    if (format === 'wav') blob = wav(buffer, false);
+    else if (format === 'g711') blob = wav(await resample(buffer, 8000), true);
+    else if (format === 'png') blob = await waveform(buffer);
+    else if ((format === 'webm' || format === 'opus') && MediaRecorder.isTypeSupported('audio/webm;codecs=opus')) blob = await recordBuffer(buffer, 'audio/webm;codecs=opus');
+    else if (format === 'ogg' && MediaRecorder.isTypeSupported('audio/ogg;codecs=opus')) blob = await recordBuffer(buffer, 'audio/ogg;codecs=opus');
+    else throw fail('format_unsupported', 'Formato não suportado para conversão: ' + format);
+    return { audio: await toBase64(blob), mime: blob.type };
   }
 
   // ---------- camera ----------
@@ -428,7 +525,25 @@
     setAudioPrefs: function (m) {
       state.prefs = { earconsEnabled: !!m.earconsEnabled, earconVolume: Number(m.earconVolume), bitrate: Number(m.bitrate), ignoreSilence: !!m.ignoreSilence };
     },
-    earcon: function (m) { earcon(m.name); },
+    earcon: function (m) { earcon(m.name, m.outputDeviceId); },
+    voiceVolume: function (m) {
+      state.voiceVolume = Math.max(0, Math.min(2, Number(m.volume)));
+      forRemoteAudio(function (t) { if (t.setVolume) t.setVolume(state.voiceVolume); });
+    },
+    muteRemote: function (m) {
+      state.remoteMuted = !!m.muted;
+      forRemoteAudio(function (t, pub) {
+        t.attachedElements.forEach(function (el) { el.muted = state.remoteMuted || (state.musicMuted && pub.trackName === 'music'); });
+      });
+    },
+    whisper: async function (m) {
+      if (!state.room) throw fail('not_connected', 'Sem conexão de voz.');
+      var targets = m.targets || [];
+      // Only the chosen people may subscribe to this client's tracks; none chosen is everyone.
+      state.room.localParticipant.setTrackSubscriptionPermissions(targets.length === 0,
+        targets.map(function (id) { return { participantIdentity: id, allowAll: true }; }));
+    },
+    convertAudio: function (m) { return convertAudio(m.audio, String(m.format || '').toLowerCase()); },
     roomMusicMute: function (m) {
       state.musicMuted = !!m.muted;
       if (state.room) state.room.remoteParticipants.forEach(function (p) {
@@ -483,7 +598,7 @@
     listDevices: listDevices,
     setDevices: function (m) { return setDevices(m.inputDeviceId, m.outputDeviceId); },
     testSpeaker: function (m) { return testSpeaker(m.outputDeviceId); },
-    testMicrophone: function (m) { return testMicrophone(m.inputDeviceId, m.outputDeviceId); }
+    testMicrophone: function (m) { return testMicrophone(m.inputDeviceId, m.outputDeviceId, Number(m.durationMs) || 0, !!m.measure); }
   };
 
   async function handle(m) {

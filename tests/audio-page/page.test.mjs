@@ -104,7 +104,23 @@ test('effects load, play, pause, resume and stop; an empty slot is refused', asy
   assert.equal(empty.reason, 'effect_empty');
 });
 
+test('a note converts to WAV and to G.711 μ-law; an unknown format is refused', async () => {
+  const at = await mark();
+  await send('generateTestAudio', { bitrate: 32000 });
+  const note = await nextEvent('noteRecorded', at);
+  const pcm = await send('convertAudio', { audio: note.audio, mime: note.mime, format: 'wav' });
+  const g711 = await send('convertAudio', { audio: note.audio, mime: note.mime, format: 'g711' });
+  const header = (b64) => Buffer.from(b64, 'base64');
+  assert.equal(header(pcm.audio).toString('latin1', 0, 4), 'RIFF');
+  assert.equal(header(pcm.audio).readUInt16LE(20), 1);
+  assert.equal(header(g711.audio).readUInt16LE(20), 7);
+  assert.equal(header(g711.audio).readUInt32LE(24), 8000);
+  assert.equal((await send('convertAudio', { audio: note.audio, mime: note.mime, format: 'mp3' })).reason, 'format_unsupported');
+});
+
 test('devices are listed and voice commands need a room', async () => {
+  const level = await send('testMicrophone', { inputDeviceId: '', durationMs: 600, measure: true });
+  assert.ok(level.ok && level.peak >= level.avg && level.db <= 0);
   const devices = await send('listDevices');
   assert.ok(devices.inputs.length > 0);
   assert.ok(devices.inputs.every((d) => d.id && d.label));
