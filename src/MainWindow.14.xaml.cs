@@ -101,7 +101,7 @@ namespace QuaroNia
                     if (key == Key.M) { e.Handled = true; await ToggleLiveMicAsync(); return; }
 
                     // Demais atalhos com Ctrl: efeitos.
-                    HandleEffectShortcut(sender, e);
+                    EffectHotkey_KeyDown(sender, e);
                     // Ctrl shortcuts the effect handler does not claim fall through to the Esc and
                     // PTT checks below.
                     if (e.Handled) return;

@@ -262,6 +262,7 @@ public partial class MainWindow
         micMeterStack.Children.Add(_barMicLevel);
         recRow.Children.Add(_txtRecTimer);
         recRow.Children.Add(micMeterStack);
+        mediaStack.Children.Add(recRow);
 
         mediaCard.Child = mediaStack;
         DockPanel.SetDock(mediaCard, Dock.Top);

@@ -447,6 +447,8 @@ namespace QuaroNia
             ApplyThemeAndTypography();
             PreviewKeyDown += OnWindowPreviewKeyDown;
             PreviewKeyUp += OnWindowPreviewKeyUp;
+            PreviewKeyDown += OnPreviewKey;
+            PreviewKeyUp += OnPreviewKeyUp;
             InstallFocusMask();
             KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.None);
             WireTabArrows(_tabs);

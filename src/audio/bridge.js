@@ -321,6 +321,7 @@
     if (toRoom && state.room) {
       var dest = c.createMediaStreamDestination();
       src.connect(dest);
+      e.dest = dest;
       var track = new LK.LocalAudioTrack(dest.stream.getAudioTracks()[0]);
       e.published = track;
       await state.room.localParticipant.publishTrack(track, { name: 'effect' });
@@ -359,6 +360,7 @@
       var c = audioContext(), src = c.createBufferSource();
       src.buffer = state.effects[e.slot];
       src.connect(c.destination);
+      if (e.dest) src.connect(e.dest);
       src.onended = e.source.onended;
       e.source = src;
       e.startedAt = c.currentTime;
