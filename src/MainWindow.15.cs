@@ -123,6 +123,8 @@ namespace QuaroNia
                 {
                     // DM: sem canal de sala para preservar — sai do canal privado.
                     try { await _audio.PttLeaveAsync(); } catch { /* melhor esforço */ }
+                    // The page's private channel is gone, including one joined to listen.
+                    _pttIncomingChannelKey = null;
                 }
                 // room+restoreContinuous: fica conectado.
             }

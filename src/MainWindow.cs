@@ -445,10 +445,10 @@ namespace QuaroNia
 
             BuildLayout();
             ApplyThemeAndTypography();
-            PreviewKeyDown += OnWindowPreviewKeyDown;
-            PreviewKeyUp += OnWindowPreviewKeyUp;
             PreviewKeyDown += OnPreviewKey;
             PreviewKeyUp += OnPreviewKeyUp;
+            PreviewKeyDown += OnWindowPreviewKeyDown;
+            PreviewKeyUp += OnWindowPreviewKeyUp;
             InstallFocusMask();
             KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.None);
             WireTabArrows(_tabs);
