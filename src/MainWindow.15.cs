@@ -202,6 +202,8 @@ namespace QuaroNia
             // Aguardando o floor: poll do estado para detectar grant pronto.
             try
             {
+                // The place in the queue lapses unless it is renewed like a grant.
+                await _api.PttRenewAsync(_pttLiveChannelKey);
                 var status = await _api.PttStatusAsync(_pttLiveScope, _pttLiveTargetId);
                 // A grant is accepted only when the server marks it as this user's and gives a
                 // grant id. Other statuses keep the wait going.
