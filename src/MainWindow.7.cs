@@ -54,7 +54,7 @@ namespace QuaroNia
             if (deleted == null) return;
             await _api.LeaveRoomAsync(deleted.id);
             await _api.StopRoomPresenceAsync();
-            SetJoinedRoom(null);
+            await LeaveCurrentRoomLocallyAsync();
             // Resetting the saved room id keeps the next start from rejoining a room that no
             // longer exists.
             _prefs.SavedRoomId = 0;
