@@ -20,6 +20,7 @@ namespace QuaroNia
     {
         private async void OnPreviewKey(object sender, KeyEventArgs e)
         {
+            if (e.Handled) return;
             // Alt combinations arrive as Key.System with the real key in SystemKey, so every check
             // below compares this normalized key.
             var key = e.Key == Key.System ? e.SystemKey : e.Key;

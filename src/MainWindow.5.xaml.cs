@@ -162,6 +162,8 @@ namespace QuaroNia
             string finalName = string.IsNullOrWhiteSpace(_me.display_name) ? _me.username : $"{_me.display_name} ({_me.username})";
             _txtHeaderUser.Text = finalName;
             _txtHeaderUser.Text += _me.is_admin ? " - Administrador" : " - Usuário";
+            // The admin panel's button follows the signed-in account from the first sign-in on.
+            if (_btnAdmin != null) _btnAdmin.Visibility = IsAdmin ? Visibility.Visible : Visibility.Collapsed;
 
             if (_txtProfDisplayName != null) _txtProfDisplayName.Text = _me.display_name ?? "";
             if (_txtProfUsername != null) _txtProfUsername.Text = _me.username ?? "";

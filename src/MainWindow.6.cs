@@ -545,6 +545,7 @@ namespace QuaroNia
                 ApplyStyleRecursive(panel, ThemePalette.ForName(_prefs.Theme), 14 * (_prefs.FontScale / 100.0));
 
                 callWin.PreviewKeyDown += HandleEffectShortcut;
+                callWin.PreviewKeyDown += OnCallWinKeyDown;
                 callWin.PreviewKeyDown += async delegate(object s, KeyEventArgs e)
                 {
                     if (e.Key == Key.End && e.KeyboardDevice.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))

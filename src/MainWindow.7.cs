@@ -94,6 +94,8 @@ namespace QuaroNia
         }
         private async Task AnswerOrJumpToCallAsync()
         {
+            // A call ringing for this user is answered here; its call window opens once it is accepted.
+            if (IncomingCallShowing) { await RespondCallAsync("accept"); return; }
             var win = _callWindow;
             // An already-loaded call window answers directly; otherwise the server's voice session
             // decides whether a call is active.
@@ -415,7 +417,7 @@ namespace QuaroNia
                     await TogglePttLiveAccessibleAsync(
                         "dm", (_activeContact.Tag as ProfileDto)?.user_id);
             }
-            else if (e.Key == Key.R && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
+            else if (e.Key == Key.R && (Keyboard.Modifiers & ModifierKeys.Control) != 0 && !(_tabs.SelectedIndex == 1 && !string.IsNullOrEmpty(_activeContactId)))
             {
                 e.Handled = true;
                 if (_isRecording && _currentRecordTargetRoomId > 0)
@@ -668,7 +670,7 @@ namespace QuaroNia
             var item = new MenuItem { Header = label, Padding = new Thickness(9, 6, 12, 6), Icon = new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe MDL2 Assets") } };
             // The recipient falls back to the list's selected value when no contact window is
             // active; the cast assumes a selection exists.
-            item.Click += async delegate { if (_contacts.Count == 0) { Speak("Selecione uma conversa primeiro."); return; } int recipientId = _activeContact != null ? _activeContact.id : (int)_dmContacts.SelectedValue; await AttachRecordingToContactAsync(recipientId, filter); };
+            item.Click += async delegate { if (_contacts.Count == 0) { Speak("Selecione uma conversa primeiro."); return; } int recipientId = _activeContact != null ? _activeContact.id : LocalNumber(((_dmContacts.SelectedItem as ListBoxItem)?.Tag as ProfileDto)?.id); await AttachRecordingToContactAsync(recipientId, filter); };
             menu.Items.Add(item);
         }
 

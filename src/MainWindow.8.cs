@@ -235,6 +235,8 @@ namespace QuaroNia
             _loadedArchiveThread = thread;
             _archiveHasMore = ChatHistoryStore.HasMore(_me.id, _activeContactId);
             _dmFeed.Clear();
+            // The voice notes left with the cleared feed; the next history read lists them again.
+            _lastDmNoteId = 0;
             if (_archiveHasMore)
             {
                 _dmFeed.Add(FeedEntry.Loading("dm-older", "Mais antigas", "Carregar mais antigas", "Carregar uma página de mensagens no dispositivo: tecla Aplicações e carregar mais antigas."));
@@ -648,7 +650,7 @@ namespace QuaroNia
             string dl;
             // The temporary name carries the message ID, so concurrent downloads of different
             // messages do not share a file.
-            try { dl = System.IO.Path.GetRandomFileName() + ".download-" + m.id; }
+            try { dl = dest + "." + m.id + ".baixando"; }
             catch
             {
                 Announce("Não foi possível preparar um nome temporário seguro para baixar o arquivo.");

@@ -446,7 +446,11 @@ namespace QuaroNia
             BuildLayout();
             ApplyThemeAndTypography();
             PreviewKeyDown += OnWindowPreviewKeyDown;
+            // The rest of the window's shortcuts (Alt+1..5, Alt+H, Alt+A/Alt+D, Ctrl+R in an open
+            // conversation, Esc, the PTT keys) get what F3/F4/F9/Ctrl+R above left unhandled.
+            PreviewKeyDown += OnPreviewKey;
             PreviewKeyUp += OnWindowPreviewKeyUp;
+            PreviewKeyUp += OnPreviewKeyUp;
             InstallFocusMask();
             KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.None);
             WireTabArrows(_tabs);
