@@ -1045,6 +1045,8 @@ namespace QuaroNia
 
         private async Task RepeatLastAudioAsync()
         {
+            // On the Messages tab Alt+R replays the open conversation's newest voice note.
+            if (_tabs.SelectedIndex == 1) { await PlayLastAudioAsync(); return; }
             // Only the newest feed entry is checked. If it is text, nothing is played, even when
             // older audio exists.
             FeedEntry last = _roomFeed.Count > 0 ? _roomFeed[_roomFeed.Count - 1] : null;
