@@ -102,7 +102,7 @@ namespace QuaroNia
                     if (key == Key.M) { e.Handled = true; await ToggleLiveMicAsync(); return; }
 
                     // Demais atalhos com Ctrl: efeitos.
-                    HandleEffectShortcut(sender, e);
+                    if (TryEffectSlot(key, out _) || key == Key.D0 || key == Key.NumPad0 || key == Key.Space) HandleEffectShortcut(sender, e);
                     // Ctrl shortcuts the effect handler does not claim fall through to the Esc and
                     // PTT checks below.
                     if (e.Handled) return;
