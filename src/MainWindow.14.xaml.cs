@@ -20,6 +20,7 @@ namespace QuaroNia
     {
         private async void OnPreviewKey(object sender, KeyEventArgs e)
         {
+            if (e.Handled) return;
             // Alt combinations arrive as Key.System with the real key in SystemKey, so every check
             // below compares this normalized key.
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
@@ -101,7 +102,8 @@ namespace QuaroNia
                     if (key == Key.M) { e.Handled = true; await ToggleLiveMicAsync(); return; }
 
                     // Demais atalhos com Ctrl: efeitos.
-                    EffectHotkey_KeyDown(sender, e);
+                    if (key == Key.Space) HandleEffectShortcut(sender, e);
+                    else EffectHotkey_KeyDown(sender, e);
                     // Ctrl shortcuts the effect handler does not claim fall through to the Esc and
                     // PTT checks below.
                     if (e.Handled) return;
