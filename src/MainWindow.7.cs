@@ -453,6 +453,8 @@ namespace QuaroNia
             _recTimer.Stop();
             _callTimer.Stop();
             if (_ringTimer != null) _ringTimer.Stop();
+            // A closed window (logout opens a new one) no longer checks for updates.
+            _updateTimer.Stop();
             CloseCallWindow();
             // Desliga a fala ao vivo: libera a vaga no servidor antes de sair.
             if (_pttRenewTimer != null) _pttRenewTimer.Stop();

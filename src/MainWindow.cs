@@ -440,6 +440,8 @@ namespace QuaroNia
             _audio = new AudioBridge(_hiddenWebView, audioFolder);
             // Audio that comes from or goes to the server (test tones, downloads) uses the same session.
             _audio.Api = _api;
+            // The page gets every sound setting from prefs.json, also when the settings tab changes only one of them.
+            _audio.EarconsEnabled = _prefs.EarconsEnabled; _audio.EarconVolume = _prefs.EarconVolume; _audio.Bitrate = _prefs.Bitrate; _audio.IgnoreSilence = _prefs.IgnoreSilence;
             WireAudioEvents();
             WireVideoEvents();
 

@@ -253,6 +253,7 @@ namespace QuaroNia
 
             stack.Children.Add(_tglTextSpacing);
             stack.Children.Add(_tglUltraFocus);
+            stack.Children.Add(_tglReducedMotion);
             stack.Children.Add(_tglTts);
 
             stack.Children.Add(new TextBlock { Text = "Avisos e mensagens", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 14, 0, 6), Tag = "h2" });
