@@ -361,6 +361,8 @@ namespace QuaroNia
         /// Best-effort: se a ponte ainda não estiver pronta, nada é enviado e nada falha.</summary>
         public async Task SyncAudioPrefsAsync(bool earconsEnabled, int earconVolumePct, int bitrate, bool ignoreSilence)
         {
+            // Kept here too, so a later single-setting message (SendToWebAsync) carries these values.
+            _earconsEnabled = earconsEnabled; EarconVolume = earconVolumePct; _bitrate = bitrate; _ignoreSilence = ignoreSilence;
             try
             {
                 // When the bridge is not ready this returns without calling CallAsync, which would

@@ -240,6 +240,7 @@ namespace QuaroNia
                     {
                         Type t = Type.GetTypeFromProgID("SAPI.SpVoice");
                         if (t != null) _sapiVoice = Activator.CreateInstance(t);
+                        ApplySpeechVolume();
                     }
                     if (_sapiVoice != null)
                         _sapiVoice.GetType().InvokeMember("Speak", BindingFlags.InvokeMethod, null, _sapiVoice, new object[] { message, 3 });

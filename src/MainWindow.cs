@@ -277,7 +277,8 @@ namespace QuaroNia
             _updateTimer.Interval = TimeSpan.FromMinutes(5);
             _updateTimer.Tick += async (s, e) =>
             {
-                await CheckForUpdateAsync();
+                // Without a connection the next tick tries again; it is logged, not announced as an error.
+                try { await CheckForUpdateAsync(); } catch (Exception ex) { ErrorLog.Write(ex); }
             };
             _updateTimer.Start();
             _api.UpdateRequired += () =>
@@ -442,6 +443,7 @@ namespace QuaroNia
             _audio.Api = _api;
             // The page gets every sound setting from prefs.json, also when the settings tab changes only one of them.
             _audio.EarconsEnabled = _prefs.EarconsEnabled; _audio.EarconVolume = _prefs.EarconVolume; _audio.Bitrate = _prefs.Bitrate; _audio.IgnoreSilence = _prefs.IgnoreSilence;
+            _audio.TtsVolume = _prefs.EarconVolume / 100.0;
             WireAudioEvents();
             WireVideoEvents();
 
