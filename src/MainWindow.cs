@@ -451,6 +451,9 @@ namespace QuaroNia
             ApplyThemeAndTypography();
             PreviewKeyDown += OnWindowPreviewKeyDown;
             PreviewKeyUp += OnWindowPreviewKeyUp;
+            // The window shortcuts the UI names (Alt+1 to Alt+5, Alt+H, Ctrl+M, Esc, effects); F3, F4, F9 and Ctrl+R stay with the handler above.
+            PreviewKeyDown += OnPreviewKey;
+            PreviewKeyUp += OnPreviewKeyUp;
             InstallFocusMask();
             KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.None);
             WireTabArrows(_tabs);
