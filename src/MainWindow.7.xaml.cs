@@ -33,8 +33,9 @@ namespace QuaroNia
                     try
                     {
                         _api.SetRefreshToken(refresh);
-                        _me = await _api.GetMeAsync();
+                        // Set before the call: a refresh inside it replaces this with the new token.
                         _refreshToken = refresh;
+                        _me = await _api.GetMeAsync();
                     }
                     catch (ApiException ex) when (ex.StatusCode == 401 && !string.IsNullOrWhiteSpace(refresh))
                     {
