@@ -101,7 +101,8 @@ namespace QuaroNia
                     if (key == Key.M) { e.Handled = true; await ToggleLiveMicAsync(); return; }
 
                     // Demais atalhos com Ctrl: efeitos.
-                    HandleEffectShortcut(sender, e);
+                    // Only the effect keys (Ctrl+Space, Ctrl+0 to Ctrl+9): copy, paste, Ctrl+Enter and the rest stay with the focused control.
+                    if (key == Key.Space || key == Key.D0 || key == Key.NumPad0 || TryEffectSlot(key, out _)) HandleEffectShortcut(sender, e);
                     // Ctrl shortcuts the effect handler does not claim fall through to the Esc and
                     // PTT checks below.
                     if (e.Handled) return;
