@@ -924,7 +924,7 @@ namespace QuaroNia
             StopMusicSourceWorker();
             if (_musicWindow != null) { _musicWindow.Close(); _musicWindow = null; }
             // Stops the page's media before the audio engine is disposed.
-            await EvalJsAsync("window.__quaronia.stop()");
+            if (_audio.IsReady) try { await EvalJsAsync("window.__quaronia.stop()"); } catch (Exception ex) { ErrorLog.Write(ex); }
             _audio.Dispose();
         }
 

@@ -477,6 +477,8 @@ namespace QuaroNia
             _ringTimer.Interval = TimeSpan.FromMilliseconds(2500);
             _ringTimer.Tick += async delegate { await RingOnceAsync(); };
             Closing += OnWindowClosing;
+            // Closed (program end, or logout that opens a new window) leaves voice and ends the audio page.
+            Closed += MainWindow_Closed;
 
             _recTimer = new DispatcherTimer();
             _recTimer.Interval = TimeSpan.FromMilliseconds(250);
