@@ -455,6 +455,8 @@ namespace QuaroNia
             if (_ringTimer != null) _ringTimer.Stop();
             // A closed window (logout opens a new one) no longer checks for updates.
             _updateTimer.Stop();
+            // The per-contact counters are static: the next window (another account after logout) starts without them.
+            _unreadByPeer.Clear(); _lastIdByPeer.Clear();
             CloseCallWindow();
             // Desliga a fala ao vivo: libera a vaga no servidor antes de sair.
             if (_pttRenewTimer != null) _pttRenewTimer.Stop();
