@@ -137,6 +137,8 @@ namespace QuaroNia
                     _prefs.Bitrate = br;
                     _audio.Bitrate = br;
                     _prefs.Save();
+                    // The room header badge and the hour estimate show the new rate at once.
+                    UpdateCodecBadge(); UpdateVaultStats();
                     // The spoken notice is given only when the web view is not ready. The new
                     // bitrate is still saved and kept in _audio.
                     if (WebBridge.WebViewReady) await WebBridge.SendToWebAsync(new { type = "audio/prefs", bitrate = br });
