@@ -117,7 +117,7 @@ namespace QuaroNia
             }
 
             // Load devices once when tab is shown the first time
-            if (idx == 3 && !_devicesLoadedOnce && !_loadingDevices)
+            if (idx == 4 && !_devicesLoadedOnce && !_loadingDevices)
             {
                 // The flag is set before awaiting so that a second selection of this tab during
                 // the refresh does not start another device load; a failed load is not retried
