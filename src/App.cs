@@ -18,8 +18,10 @@ namespace QuaroNia
             app.DispatcherUnhandledException += OnDispatcherUnhandledException;
             app.Startup += delegate
             {
-                while (new MainWindow().ShowDialog() == true) { }
-                app.Shutdown();
+                // A window that fails to open (its error goes to erros.log) ends the program
+                // instead of leaving it running with no window.
+                try { while (new MainWindow().ShowDialog() == true) { } }
+                finally { app.Shutdown(); }
             };
             app.Run();
         }
