@@ -277,7 +277,8 @@ namespace QuaroNia
             _updateTimer.Interval = TimeSpan.FromMinutes(5);
             _updateTimer.Tick += async (s, e) =>
             {
-                await CheckForUpdateAsync();
+                // Without a connection the next tick tries again; it is logged, not announced as an error.
+                try { await CheckForUpdateAsync(); } catch (Exception ex) { ErrorLog.Write(ex); }
             };
             _updateTimer.Start();
             _api.UpdateRequired += () =>
@@ -440,6 +441,9 @@ namespace QuaroNia
             _audio = new AudioBridge(_hiddenWebView, audioFolder);
             // Audio that comes from or goes to the server (test tones, downloads) uses the same session.
             _audio.Api = _api;
+            // The page gets every sound setting from prefs.json, also when the settings tab changes only one of them.
+            _audio.EarconsEnabled = _prefs.EarconsEnabled; _audio.EarconVolume = _prefs.EarconVolume; _audio.Bitrate = _prefs.Bitrate; _audio.IgnoreSilence = _prefs.IgnoreSilence;
+            _audio.TtsVolume = _prefs.EarconVolume / 100.0;
             WireAudioEvents();
             WireVideoEvents();
 
@@ -472,6 +476,8 @@ namespace QuaroNia
             _ringTimer.Interval = TimeSpan.FromMilliseconds(2500);
             _ringTimer.Tick += async delegate { await RingOnceAsync(); };
             Closing += OnWindowClosing;
+            // Closed (program end, or logout that opens a new window) leaves voice and ends the audio page.
+            Closed += MainWindow_Closed;
 
             _recTimer = new DispatcherTimer();
             _recTimer.Interval = TimeSpan.FromMilliseconds(250);

@@ -137,6 +137,8 @@ namespace QuaroNia
                     _prefs.Bitrate = br;
                     _audio.Bitrate = br;
                     _prefs.Save();
+                    // The room header badge and the hour estimate show the new rate at once.
+                    UpdateCodecBadge(); UpdateVaultStats();
                     // The spoken notice is given only when the web view is not ready. The new
                     // bitrate is still saved and kept in _audio.
                     if (WebBridge.WebViewReady) await WebBridge.SendToWebAsync(new { type = "audio/prefs", bitrate = br });
@@ -253,6 +255,7 @@ namespace QuaroNia
 
             stack.Children.Add(_tglTextSpacing);
             stack.Children.Add(_tglUltraFocus);
+            stack.Children.Add(_tglReducedMotion);
             stack.Children.Add(_tglTts);
 
             stack.Children.Add(new TextBlock { Text = "Avisos e mensagens", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 14, 0, 6), Tag = "h2" });
