@@ -204,73 +204,58 @@ namespace QuaroNia
         private async Task PollServerEventsAsync()
         {
             if (!_api.IsAuthenticated) return;
-            int backoffSec = 1;
-            const int maxBackoffSec = 30;
-            while (_api.IsAuthenticated)
+            try
             {
-                try
+                // With no valid position yet, this poll only sets the starting id and announces
+                // nothing.
+                if (_lastServerEventId < 0)
                 {
-                    // With no valid position yet, this poll only sets the starting id and announces
-                    // nothing.
-                    if (_lastServerEventId < 0)
+                    ServerEventsResultDto snapshot = await _api.GetServerEventsAsync(null);
+                    if (snapshot != null) _lastServerEventId = snapshot.last_id;
+                    return;
+                }
+                ServerEventsResultDto result = await _api.GetServerEventsAsync(_lastServerEventId);
+                if (result == null) return;
+                var pieces = new List<string>();
+                if (result.events != null)
+                {
+                    foreach (ServerEventDto ev in result.events)
                     {
-                        ServerEventsResultDto snapshot = await _api.GetServerEventsAsync(null);
-                        if (snapshot != null) _lastServerEventId = snapshot.last_id;
-                        return;
+                        string label = await HandleServerEventAsync(ev);
+                        if (!string.IsNullOrEmpty(label)) pieces.Add(label);
                     }
-                    ServerEventsResultDto result = await _api.GetServerEventsAsync(_lastServerEventId);
-                    if (result == null) return;
-                    var pieces = new List<string>();
-                    if (result.events != null)
-                    {
-                        foreach (ServerEventDto ev in result.events)
-                        {
-                            string label = await HandleServerEventAsync(ev);
-                            if (!string.IsNullOrEmpty(label)) pieces.Add(label);
-                        }
-                    }
-                    // The position moves forward only after every event in the batch has been handled;
-                    // if handling throws, the same batch is fetched again next time.
-                    _lastServerEventId = result.last_id;
-                    if (pieces.Count > 0)
-                    {
-                        // The earcon is queued by the event handlers and plays once per batch, only
-                        // when something will be spoken.
-                        if (_pendingEventEarcon != null) _audio.PlayEarconFireAndForget(_pendingEventEarcon);
-                        Announce(string.Join(" ", pieces), false);
-                    }
-                    // The pending earcon is cleared even when nothing was spoken, so a queued sound
-                    // never carries over to a later batch.
-                    _pendingEventEarcon = null;
+                }
+                // The position moves forward only after every event in the batch has been handled;
+                // if handling throws, the same batch is fetched again next time.
+                _lastServerEventId = result.last_id;
+                if (pieces.Count > 0)
+                {
+                    // The earcon is queued by the event handlers and plays once per batch, only
+                    // when something will be spoken.
+                    if (_pendingEventEarcon != null) _audio.PlayEarconFireAndForget(_pendingEventEarcon);
+                    Announce(string.Join(" ", pieces), false);
+                }
+                // The pending earcon is cleared even when nothing was spoken, so a queued sound
+                // never carries over to a later batch.
+                _pendingEventEarcon = null;
 
-                    // Reconciliação da tabela online: o diff push não é satisfatório
-                    // para eventos `left` quando o heartbeat de 550s do servidor mata
-                    // sockets sem FIN — clientes remanescentes ficariam pra sempre bolha
-                    // sobre o avatar. O snapshot fallback (cada 60s server-side) + poll
-                    // contínuo de presença garante inclusão/remoção validadas em ~5s.
-                    await RefreshContactStatusAsync();
-                    return;
-                }
-                catch (ApiException ex) when (ex.StatusCode == 401)
-                {
-                    _pollTimer?.Stop();
-                    Speak("Sessão expirada. Faça login novamente.");
-                    return;
-                }
-                // Only a transport failure (server unreachable) is retried here; any other
-                // failure gives up until the next poll.
-                catch (HttpRequestException) { }
-                catch { return; }
-                // Waits backoffSec seconds in 100 ms slices so a logout during the wait ends
-                // the loop within about 100 ms instead of up to 30 s.
-                for (int waited = 0; waited < backoffSec * 10 && _api.IsAuthenticated; waited++)
-                {
-                    await Task.Delay(100);
-                }
-                // Backoff doubles per consecutive failure and caps at 30 s: 1, 2, 4, 8, 16,
-                // 30, 30. A successful poll resets it to 1.
-                backoffSec = Math.Min(maxBackoffSec, backoffSec * 2);
+                // Reconciliação da tabela online: o diff push não é satisfatório
+                // para eventos `left` quando o heartbeat de 550s do servidor mata
+                // sockets sem FIN — clientes remanescentes ficariam pra sempre bolha
+                // sobre o avatar. O snapshot fallback (cada 60s server-side) + poll
+                // contínuo de presença garante inclusão/remoção validadas em ~5s.
+                await RefreshContactStatusAsync();
+                return;
             }
+            catch (ApiException ex) when (ex.StatusCode == 401)
+            {
+                _pollTimer?.Stop();
+                Speak("Sessão expirada. Faça login novamente.");
+                return;
+            }
+            // Any other failure, the server being unreachable among them, waits for the next
+            // poll of the timer; sign-in awaits this poll, so it must not wait out an outage.
+            catch { }
         }
     }
 }
