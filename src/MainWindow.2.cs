@@ -184,6 +184,13 @@ namespace QuaroNia
                 }));
             };
 
+            // A sound effect someone played to the room is announced with who played it.
+            _audio.SoundReceived += (name, from) =>
+            {
+                Dispatcher.BeginInvoke(new Action(() =>
+                    Announce(string.IsNullOrEmpty(from) ? name + " na sala." : from + " tocou " + name + ".", false)));
+            };
+
             _audio.PlaybackEnded += () =>
             {
                 Dispatcher.BeginInvoke(new Action(async () =>
