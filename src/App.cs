@@ -59,8 +59,7 @@ namespace QuaroNia
         private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             ErrorLog.Write(e.Exception);
-            foreach (Window w in Current.Windows)
-                if (w is MainWindow main) main.ReportUnexpectedError(e.Exception);
+            OpenMainWindow()?.ReportUnexpectedError(e.Exception);
             e.Handled = true;
         }
     }
