@@ -6,17 +6,6 @@ using System.Web.Script.Serialization;
 
 namespace QuaroNia
 {
-    /// <summary>
-    /// Outcome of a server call that reports failure as a value instead of throwing: Ok with the
-    /// reply in Data, or the server's message in Error.
-    /// </summary>
-    public class ApiCallResult<T>
-    {
-        public bool Ok { get; set; }
-        public T Data { get; set; }
-        public string Error { get; set; }
-    }
-
     /// <summary>The voice call this account is in, as the call and DM shortcuts see it.</summary>
     public class VoiceSessionDto
     {
@@ -43,20 +32,22 @@ namespace QuaroNia
         public string PendingNativeCallTargetUserId { get; set; }
 
         /// <summary>Runs a call and turns an ApiException into a failed result.</summary>
-        private static async Task<ApiCallResult<T>> AsResultAsync<T>(Func<Task<T>> call)
+        private static async Task<DmResult<T>> AsResultAsync<T>(Func<Task<T>> call)
         {
             try
             {
-                return new ApiCallResult<T> { Ok = true, Data = await call().ConfigureAwait(false) };
+                return new DmResult<T> { Ok = true, Data = await call().ConfigureAwait(false) };
             }
             catch (ApiException ex)
             {
-                return new ApiCallResult<T> { Ok = false, Error = ex.Message };
+                var failed = new DmResult<T>();
+                DmResult.Fill(failed, ex);
+                return failed;
             }
         }
 
         /// <summary>Marks this account online on the server (the presence heartbeat).</summary>
-        public Task<ApiCallResult<string>> GoOnlineAsync()
+        public Task<DmResult<string>> GoOnlineAsync()
         {
             return AsResultAsync(() => SendPresenceHeartbeatAsync());
         }
@@ -77,7 +68,7 @@ namespace QuaroNia
         }
 
         /// <summary>The ringing or accepted call this account is in, from the calls list.</summary>
-        public Task<ApiCallResult<VoiceSessionDto>> GetVoiceSessionAsync()
+        public Task<DmResult<VoiceSessionDto>> GetVoiceSessionAsync()
         {
             return AsResultAsync(async () =>
             {
@@ -98,7 +89,7 @@ namespace QuaroNia
         }
 
         /// <summary>Ends (or, while it rings, cancels) the call with the given id.</summary>
-        public Task<ApiCallResult<CallDto>> StopVoiceSessionAsync(string sessionId)
+        public Task<DmResult<CallDto>> StopVoiceSessionAsync(string sessionId)
         {
             return AsResultAsync(() => CallActionAsync(sessionId, "end"));
         }
@@ -140,7 +131,7 @@ namespace QuaroNia
         }
 
         /// <summary>The live private PTT transmissions now offered to this account.</summary>
-        public Task<ApiCallResult<List<PttOfferDto>>> PttIncomingOffersAsync()
+        public Task<DmResult<List<PttOfferDto>>> PttIncomingOffersAsync()
         {
             return AsResultAsync(async () =>
             {
