@@ -346,7 +346,7 @@ namespace QuaroNia
             ApplyStyleRecursive(stack, ThemePalette.ForName(_prefs.Theme), 14 * (_prefs.FontScale / 100.0));
 
             dlg.Loaded += (s, e2) => btnNo.Focus();
-            if (dlg.ShowDialog() == true) _ = DeleteConfirmedRoomAsync(room);
+            dlg.ShowDialog();
         }
 
         private void UpdateActiveRoomHeader()

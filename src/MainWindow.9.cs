@@ -158,7 +158,7 @@ namespace QuaroNia
         private void MenuDelete_Click(object sender, RoutedEventArgs e)
         {
             var room = MenuRoom();
-            if (room != null) ShowDeleteRoomDialog(room);
+            if (room != null) _ = DeleteRoomAsync(room);
         }
 
         private async void RoomsTree_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -189,7 +189,7 @@ namespace QuaroNia
                 if (selectedItem != null && selectedItem.Tag is RoomDto deleteRoom)
                 {
                     e.Handled = true;
-                    ShowDeleteRoomDialog(deleteRoom);
+                    _ = DeleteRoomAsync(deleteRoom);
                 }
                 return;
             }

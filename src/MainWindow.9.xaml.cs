@@ -275,44 +275,6 @@ namespace QuaroNia
             confirm.ShowDialog();
         }
 
-        /// <summary>
-        /// Deletes a room the user has confirmed deleting: its voice is dropped first when it is the
-        /// joined room, then the server deletes it and the list and header are refreshed.
-        /// </summary>
-        private async Task DeleteConfirmedRoomAsync(RoomDto room)
-        {
-            try
-            {
-                if (_joinedRoomId == room.id)
-                {
-                    SetJoinedRoom(null);
-                    if (_voiceConnected)
-                    {
-                        try { await _audio.LeaveRoomAsync(); } catch { }
-                        _voiceConnected = false;
-                        _liveMicOn = false;
-                        UpdateVoiceButtons();
-                    }
-                }
-                await _api.DeleteRoomAsync(room.id);
-                if (_activeRoomId == room.id)
-                {
-                    _activeRoomId = null;
-                    _activeRoomTitle = "";
-                    ClearRoomContent();
-                }
-                await LoadRoomsAsync();
-                UpdateActiveRoomHeader();
-                _audio.PlayEarconFireAndForget("roomLeave");
-                Announce($"Sala {room.title} excluída com sucesso.", true);
-            }
-            catch (Exception ex)
-            {
-                _audio.PlayEarconFireAndForget("error");
-                Announce($"Não foi possível excluir a sala: {ex.Message}", true);
-            }
-        }
-
         private async Task SelectRoomAsync(RoomDto? room)
         {
             if (room == null) return;

@@ -70,7 +70,7 @@ public partial class MainWindow
         var miRenameRoom = new MenuItem { Header = "Renomear sala (F2)" };
         miRenameRoom.Click += (_, _) => { var r = MenuRoom(); if (r != null) ShowRenameRoomDialog(r); };
         var miDeleteRoom = new MenuItem { Header = "Excluir sala (Delete)" };
-        miDeleteRoom.Click += (_, _) => { var r = MenuRoom(); if (r != null) ShowDeleteRoomDialog(r); };
+        miDeleteRoom.Click += (_, _) => { var r = MenuRoom(); if (r != null) _ = DeleteRoomAsync(r); };
         var miRoomAudio = new MenuItem { Header = "Áudio da sala (qualidade, como no TeamTalk)" };
         miRoomAudio.Click += (_, _) => { var r = MenuRoom(); if (r != null) ShowRoomAudioDialog(r); };
         var miRoomQuality = new MenuItem { Header = "Qualidade real da voz (medir agora)" };
