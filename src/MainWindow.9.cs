@@ -363,54 +363,12 @@ namespace QuaroNia
         }
 
         /// <summary>
-        /// Asks for the e-mail of a banned person and lifts the ban on the server.
+        /// Lifting a ban goes through the list of banned e-mails, where the chosen one is unbanned.
         /// </summary>
-        private void ShowUnbanDialog()
+        private async void ShowUnbanDialog()
         {
-            var dlg = CreateStyledDialog("Desbanir pessoa", 460, 220);
-            var panel = new StackPanel { Margin = new Thickness(16) };
-            var lbl = new TextBlock { Text = "E-mail da pessoa banida", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) };
-            var txt = new TextBox { MinHeight = 36, Padding = new Thickness(6), MaxLength = 320, Margin = new Thickness(0, 0, 0, 12) };
-            AutomationProperties.SetName(txt, "E-mail da pessoa banida");
-            var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
-            AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Assertive);
-            var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
-            var btnNo = MakeButton("Fechar (Esc)", "default", (s, e) => dlg.Close());
-            btnNo.IsCancel = true;
-            btnNo.Margin = new Thickness(0, 0, 8, 0);
-            var btnYes = MakeButton("Desbanir", "primary", async (s, e) =>
-            {
-                string email = (txt.Text ?? "").Trim();
-                if (!email.Contains("@"))
-                {
-                    status.Text = "Digite o e-mail da pessoa.";
-                    Announce(status.Text, true);
-                    txt.Focus();
-                    return;
-                }
-                try
-                {
-                    await _api.AdminUnbanAsync(email);
-                    Announce(email + " foi desbanido e pode entrar de novo.", true);
-                    dlg.Close();
-                }
-                catch (Exception ex)
-                {
-                    status.Text = "Não foi possível desbanir: " + ex.Message;
-                    Announce(status.Text, true);
-                }
-            });
-            btnYes.IsDefault = true;
-            actions.Children.Add(btnNo);
-            actions.Children.Add(btnYes);
-            panel.Children.Add(lbl);
-            panel.Children.Add(txt);
-            panel.Children.Add(status);
-            panel.Children.Add(actions);
-            dlg.Content = panel;
-            ApplyStyleRecursive(panel, ThemePalette.ForName(_prefs.Theme), 14 * (_prefs.FontScale / 100.0));
-            dlg.Loaded += delegate { txt.Focus(); };
-            dlg.ShowDialog();
+            var r = await ShowBannedEmailsDialogAsync();
+            if (!r.Ok) Announce(Errors.MessageFor(r, "Não foi possível carregar os banidos"), true);
         }
 
         /// <summary>
