@@ -23,7 +23,7 @@ namespace QuaroNia
         /// </summary>
         async Task ClearActiveDmChatAsync(bool requireConfirmation = true)
         {
-            if (_activeContactId == null || _me == null)
+            if (string.IsNullOrEmpty(_activeContactId) || _me == null)
             {
                 Announce("Selecione uma conversa primeiro.");
                 return;

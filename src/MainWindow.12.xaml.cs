@@ -80,7 +80,6 @@ namespace QuaroNia
 			await this.PollServerEventsAsync();
 			try
 			{
-				await this.PollCallsAsync();
 				if (!string.IsNullOrEmpty(this._joinedRoomId))
 				{
 					try
@@ -91,17 +90,13 @@ namespace QuaroNia
 					{
 					}
 				}
-				// Tab 0 loads recordings, messages and the room list; tab 1 loads direct-message
-				// history only when a contact is selected.
+				// Tab 0 loads recordings, messages and the room list. The calls and the open
+				// conversation's history are polled by PollUpdatesAsync on the same tick.
 				if (this._tabs.SelectedIndex == 0)
 				{
 					await this.LoadRoomRecordingsAsync(false);
 					await this.LoadRoomMessagesAsync(false);
 					await this.LoadRoomsAsync();
-				}
-				else if (this._tabs.SelectedIndex == 1 && !string.IsNullOrEmpty(this._activeContactId))
-				{
-					await this.LoadDmHistoryAsync(false);
 				}
 				// Contact statuses are refreshed for both tab 1 and tab 2, independent of the
 				// branch above.

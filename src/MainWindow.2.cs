@@ -213,6 +213,8 @@ namespace QuaroNia
                             await _audio.SetLiveMicEnabledAsync(true);
                         }
                     }
+                    // The end of a voice note or room recording goes on to the next one of its feed.
+                    if (_currentPlayingKey != null) PlayNextFeedAudioAsync();
                 }));
             };
         }

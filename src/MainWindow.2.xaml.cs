@@ -740,6 +740,8 @@ namespace QuaroNia
                 {
                     // Usuário que aparece pela primeira vez: constrói um nó acessível.
                     ci = MakeUserNode(r, members[i], aid);
+                    // W, A, Ctrl+R and Shift+E on the person: whisper to them (WhisperUser_PreviewKeyDown).
+                    ci.PreviewKeyDown += WhisperUser_PreviewKeyDown;
                 }
                 desired.Add(ci);
             }

@@ -100,6 +100,9 @@ namespace QuaroNia
             actions.Children.Add(conversationHead);
             Grid.SetColumn(_btnStartVideoCall,1);Grid.SetColumn(_btnStartCall,2);Grid.SetColumn(dmSearchButton,3);
             actions.Children.Add(_btnStartVideoCall);actions.Children.Add(_btnStartCall);actions.Children.Add(dmSearchButton);
+            // Column 4: clearing the open conversation for this user.
+            var dmClearButton=MakeButton("Limpar conversa","default",BtnClearDm_Click);dmClearButton.Margin=new Thickness(8,0,0,0);
+            actions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});Grid.SetColumn(dmClearButton,4);actions.Children.Add(dmClearButton);
             DockPanel.SetDock(actions,Dock.Top);dock.Children.Add(actions);
             _callBanner=new Border{CornerRadius=new CornerRadius(8),BorderThickness=new Thickness(3),Padding=new Thickness(10),Margin=new Thickness(0,0,0,8),Visibility=Visibility.Collapsed,Tag="elevated"};
             var callPanel=new StackPanel();

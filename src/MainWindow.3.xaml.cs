@@ -574,6 +574,7 @@ namespace QuaroNia
             if (_miMoveUser != null) { _miMoveUser.Visibility = uVis; _miMoveUser.Header = "Mover " + (userEligible ? selNode.Label : "usuário") + " para outra sala (administrador)"; }
             if (_miKickUser != null) { _miKickUser.Visibility = uVis; _miKickUser.Header = "Chutar " + (userEligible ? selNode.Label : "usuário") + " do servidor (administrador)"; }
             if (_miBanUser != null) { _miBanUser.Visibility = uVis; _miBanUser.Header = "Banir " + (userEligible ? selNode.Label : "usuário") + " (administrador)"; }
+            if (_miResetPwUser != null) { _miResetPwUser.Visibility = uVis; _miResetPwUser.Header = "Redefinir a senha de " + (userEligible ? selNode.Label : "usuário") + " (administrador)"; }
 
             var menu = _roomsTree.ContextMenu;
             AutomationProperties.SetName(menu, userEligible ? $"Opções de {selNode.Label} e da sala {r.title}" : $"Opções da sala {r.title}");

@@ -419,7 +419,9 @@ namespace QuaroNia
                     await TogglePttLiveAccessibleAsync(
                         "dm", (_activeContact.Tag as ProfileDto)?.user_id);
             }
-            else if (e.Key == Key.R && (Keyboard.Modifiers & ModifierKeys.Control) != 0 && !(_tabs.SelectedIndex == 1 && !string.IsNullOrEmpty(_activeContactId)))
+            // On a person of the rooms tree, Ctrl+R is the whisper reply of that node.
+            else if (e.Key == Key.R && (Keyboard.Modifiers & ModifierKeys.Control) != 0 && !(_tabs.SelectedIndex == 1 && !string.IsNullOrEmpty(_activeContactId))
+                && !(Keyboard.FocusedElement is TreeViewItem { Tag: RoomUserNode }))
             {
                 e.Handled = true;
                 if (_isRecording && _currentRecordTargetRoomId > 0)

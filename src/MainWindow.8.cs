@@ -743,8 +743,9 @@ namespace QuaroNia
             }
 
             Key key = e.Key == Key.System ? e.SystemKey : e.Key;
-            // Every Ctrl key is marked handled, including unmapped ones and repeats, so held keys
-            // never reach other controls.
+            // Only the keys acted on below (Ctrl+Space, Ctrl+1 to 9, Ctrl+0) and their repeats are
+            // marked handled; other Ctrl keys, such as the call window's Ctrl+M, reach their controls.
+            if (key != Key.Space && key != Key.D0 && key != Key.NumPad0 && !TryEffectSlot(key, out _)) return;
             e.Handled = true;
             if (e.IsRepeat)
             {

@@ -63,7 +63,7 @@ namespace QuaroNia
             // next clip is found; the captured key decides what comes next.
             var key = _currentPlayingKey;
             _currentPlayingKey = null;
-            var played = await PlayNextFeedAudioAsync(key);
+            var played = await TryPlayAdjacentFeedAudioAsync(key);
             // Only when no further clip plays is the end of playback announced.
             if (!played)
                 Announce("Fim da reprodução do áudio.", false);
@@ -174,8 +174,9 @@ namespace QuaroNia
                 return;
             }
 
-            // R leaves the current room no matter which node is selected.
-            if (e.Key == Key.R)
+            // R leaves the current room no matter which node is selected; Ctrl+R is left to the
+            // whisper reply of a person's node.
+            if (e.Key == Key.R && Keyboard.Modifiers != ModifierKeys.Control)
             {
                 e.Handled = true;
                 await LeaveCurrentRoomAsync();

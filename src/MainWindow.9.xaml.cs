@@ -263,6 +263,8 @@ namespace QuaroNia
                 }
             };
             btnNo.Click += (s, e) => confirm.Close();
+            // Esc closes the confirmation like the other dialogs' cancel buttons.
+            btnNo.IsCancel = true;
             btnPanel.Children.Add(btnYes);
             btnPanel.Children.Add(btnNo);
             panel.Children.Add(btnPanel);

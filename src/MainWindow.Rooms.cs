@@ -89,15 +89,19 @@ public partial class MainWindow
             // The kick request carries the selected room's id, so both a menu user and a selected
             // room are required.
             if (_menuUser == null || _selectedRoom == null) return;
+            // The user is taken before the request: the menu's closing clears _menuUser meanwhile.
+            var user = _menuUser;
             // Kicking yourself is rejected here, before any request is sent.
-            if (IsSelf(_menuUser.AccountId)) { SetStatus("Você não pode se chutar do servidor."); return; }
+            if (IsSelf(user.AccountId)) { SetStatus("Você não pode se chutar do servidor."); return; }
             // The reason is always sent as an empty string from this menu item.
-            var (ok, err) = await ApiReasonAsync(() => _api.AdminKickAsync(null, _menuUser.AccountId));
+            var (ok, err) = await ApiReasonAsync(() => _api.AdminKickAsync(null, user.AccountId));
             // On failure the status shows the error text returned by ApiReasonAsync.
-            SetStatus(ok ? $"{_menuUser.Label} chutado do servidor." : "Falha ao chutar: " + err);
+            SetStatus(ok ? $"{user.Label} chutado do servidor." : "Falha ao chutar: " + err);
         };
         _miBanUser = new MenuItem { Header = "Banir usuário (administrador)" };
         _miBanUser.Click += (_, _) => { if (_menuUser != null) ConfirmAdminBan(null, _menuUser.AccountId, _menuUser.Label); };
+        _miResetPwUser = new MenuItem { Header = "Redefinir senha do usuário (administrador)" };
+        _miResetPwUser.Click += Admin_Resetpw_Click;
         treeContext.Items.Add(miEnterRoom);
         treeContext.Items.Add(miLeaveRoom);
         treeContext.Items.Add(new Separator());
@@ -110,6 +114,7 @@ public partial class MainWindow
         treeContext.Items.Add(_miMoveUser);
         treeContext.Items.Add(_miKickUser);
         treeContext.Items.Add(_miBanUser);
+        treeContext.Items.Add(_miResetPwUser);
         _roomsTree.ContextMenu = treeContext;
         // A tecla Aplicações abre o menu de opções da sala em vez do menu padrão.
         _roomsTree.ContextMenuOpening += (_, e) =>
@@ -319,6 +324,10 @@ public partial class MainWindow
         roomChatBar.Children.Add(_btnAttachRoomMedia);
         roomChatBar.Children.Add(_txtRoomChatInput);
         roomChatBar.Children.Add(roomSendBtn);
+        // Clears the joined room's chat for this user only, after confirming.
+        var btnClearRoom = MakeButton("Limpar chat da sala", "default", BtnClearRoom_Click);
+        Grid.SetColumn(btnClearRoom, 3);
+        roomChatBar.Children.Add(btnClearRoom);
         Grid.SetRow(roomChatBar, 1);
         roomFeedGrid.Children.Add(roomChatBar);
 

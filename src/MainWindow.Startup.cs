@@ -141,10 +141,15 @@ namespace QuaroNia
             }
         }
 
-        /// <summary>Tick of the polling timer.</summary>
-        private Task RefreshTickAsync()
+        /// <summary>
+        /// Tick of the polling timer: the updates poll (open conversation, profile, calls), then
+        /// the periodic work of DeferredInitAsync (presence heartbeat, events, the joined room's
+        /// presence, the visible tab's lists, contact statuses, incoming push-to-talk).
+        /// </summary>
+        private async Task RefreshTickAsync()
         {
-            return PollUpdatesAsync();
+            await PollUpdatesAsync();
+            await DeferredInitAsync();
         }
     }
 }

@@ -218,6 +218,7 @@ namespace QuaroNia
         private MenuItem _miMoveUser;
         private MenuItem _miKickUser;
         private MenuItem _miBanUser;
+        private MenuItem _miResetPwUser;
         private RoomDto _menuRoom;
         private RoomUserNode _menuUser;
         private Button _btnAdmin;

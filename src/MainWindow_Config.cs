@@ -288,6 +288,11 @@ namespace QuaroNia
                 Announce(v ? "A tecla Espaço será falada nos campos de texto." : "A tecla Espaço não será falada pelo GS Talk.");
             }));
 
+            // The settings window holds the rest, such as the sound when sending a private message.
+            var btnSettings = MakeButton("Mais configurações (som ao enviar mensagem privada e outras)", "default", BtnSettings_Click);
+            btnSettings.Margin = new Thickness(0, 12, 0, 0);
+            stack.Children.Add(btnSettings);
+
             card.Child = stack;
             scroll.Content = card;
             tiAccess.Content = scroll;
