@@ -94,16 +94,21 @@ namespace QuaroNia
         }
 
         /// <summary>True when the archive holds messages older than the last page read from the
-        /// server, which the feed does not show.</summary>
+        /// server, which the feed does not show until they are loaded.</summary>
         public static bool HasMore(string accountId, string peerId)
+        {
+            return OlderMessages(accountId, peerId).Count > 0;
+        }
+
+        /// <summary>The archived messages of the account's conversation that are older than the
+        /// last page read from the server, oldest first.</summary>
+        public static List<MessageDto> OlderMessages(string accountId, string peerId)
         {
             lock (Gate)
             {
                 Archive a = Load(peerId);
-                if (a.page_start_id <= 0) return false;
-                foreach (MessageDto m in a.messages)
-                    if (m.id < a.page_start_id && (accountId == null || m.sender_id == accountId || m.receiver_id == accountId)) return true;
-                return false;
+                if (a.page_start_id <= 0) return new List<MessageDto>();
+                return a.messages.FindAll(m => m.id < a.page_start_id && (accountId == null || m.sender_id == accountId || m.receiver_id == accountId));
             }
         }
 

@@ -85,7 +85,8 @@ namespace QuaroNia
                     n.codec, size),
                 Codec = n.codec,
                 CacheFile = cachePath,
-                SizeBytes = sizeBytes
+                SizeBytes = sizeBytes,
+                CreatedAt = ServerTime(n.created_at)
             });
         }
 

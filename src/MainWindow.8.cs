@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Windows.Automation;
@@ -203,6 +204,12 @@ namespace QuaroNia
                 return;
             }
 
+            // Messages older than the server's page come from this device's archive, before the
+            // page; the feed starts at the page until "Carregar mais antigas" moves _dmPageStart back.
+            List<MessageDto> older = ChatHistoryStore.OlderMessages(_me.id, _activeContactId);
+            if (_dmPagePeer != _activeContactId) { _dmPagePeer = _activeContactId; _dmPageStart = older.Count; }
+            thread.InsertRange(0, older);
+
             MessageDto lastMine = null;
             MessageDto lastFromPeer = null;
             for (int i = thread.Count - 1; i >= 0; i--)
@@ -234,10 +241,10 @@ namespace QuaroNia
             int selected = LastMessageId(_lstDmFeed.SelectedItem as FeedEntry);
             _loadedArchiveThread = thread;
             _archiveHasMore = ChatHistoryStore.HasMore(_me.id, _activeContactId);
+            // The voice notes are kept and put back at once, each in its place by time.
+            List<FeedEntry> notes = _dmFeed.Where(e => e.Key != null && e.Key.StartsWith("dm-note-")).ToList();
             _dmFeed.Clear();
-            // The voice notes left with the cleared feed; the next history read lists them again.
-            _lastDmNoteId = 0;
-            if (_archiveHasMore)
+            if (_archiveHasMore && _dmPageStart > 0)
             {
                 _dmFeed.Add(FeedEntry.Loading("dm-older", "Mais antigas", "Carregar mais antigas", "Carregar uma página de mensagens no dispositivo: tecla Aplicações e carregar mais antigas."));
             }
@@ -250,6 +257,7 @@ namespace QuaroNia
                 _dmFeed.Add(FeedEntry.Dm(thread[i], ResolveUserName(thread[i].sender_id), DmEntryText(thread[i])));
                 _dmFeed[_dmFeed.Count - 1].IsOutgoing = thread[i].sender_id == _me.id;
             }
+            foreach (FeedEntry note in notes) InsertDmNoteByTime(note);
             AnnounceArchiveProgress(thread.Count - showFrom);
 
             // Put the reader where it was when possible; otherwise show the latest message.
@@ -375,28 +383,34 @@ namespace QuaroNia
         private void OpenDmMessageMenu()
         {
             FeedEntry fe = _lstDmFeed.SelectedItem as FeedEntry;
-            if (fe == null || fe.Message == null)
+            // The "Mais antigas" entry at the top offers loading the older messages of the archive.
+            bool olderEntry = fe != null && fe.Key == "dm-older";
+            if (!olderEntry && (fe == null || fe.Message == null))
             {
                 Announce(fe != null && fe.IsAudio
                     ? "Mensagem de voz: Enter reproduz. As opções valem para mensagens de texto e arquivos."
                     : "Escolha uma mensagem com as setas para ver as opções.", false);
                 return;
             }
-            MessageDto m = fe.Message;
-            bool own = _me != null && m.sender_id == _me.id;
             _dmMenu.Items.Clear();
+            if (olderEntry) AddMenu("Carregar mais antigas", async delegate { await Guard(LoadOlderDmMessagesAsync()); });
+            else
+            {
+                MessageDto m = fe.Message;
+                bool own = _me != null && m.sender_id == _me.id;
 
-            AddMenu("Responder", delegate { SetReplyTo(m); _txtDmInput.Focus(); });
-            if (m.file != null && m.file.available) AddMenu("Baixar arquivo", async delegate { await Guard(DownloadDmFileAsync(m)); });
-            if (!m.deleted && m.file == null) AddMenu("Copiar texto", delegate { TrySetClipboard(m.text); Announce("Texto copiado."); });
-            if (own && !m.deleted && m.file == null) AddMenu("Editar", delegate { ShowEditDmDialog(m); });
-            if (!m.deleted && m.file == null) AddMenu("Encaminhar", delegate { ShowForwardDialog(m); });
-            bool isPinned = _pinned != null && _pinned.id == m.id;
-            // isPinned is captured when the menu is built, so the item acts on the state shown at
-            // that time.
-            AddMenu(isPinned ? "Desafixar" : "Fixar na conversa", async delegate { await Guard(PinDmAsync(isPinned ? null : m)); });
-            AddMenu("Apagar só para mim", async delegate { await Guard(DeleteDmAsync(m, false)); });
-            if (own && !m.deleted) AddMenu("Apagar para todos", async delegate { await Guard(DeleteDmAsync(m, true)); });
+                AddMenu("Responder", delegate { SetReplyTo(m); _txtDmInput.Focus(); });
+                if (m.file != null && m.file.available) AddMenu("Baixar arquivo", async delegate { await Guard(DownloadDmFileAsync(m)); });
+                if (!m.deleted && m.file == null) AddMenu("Copiar texto", delegate { TrySetClipboard(m.text); Announce("Texto copiado."); });
+                if (own && !m.deleted && m.file == null) AddMenu("Editar", delegate { ShowEditDmDialog(m); });
+                if (!m.deleted && m.file == null) AddMenu("Encaminhar", delegate { ShowForwardDialog(m); });
+                bool isPinned = _pinned != null && _pinned.id == m.id;
+                // isPinned is captured when the menu is built, so the item acts on the state shown at
+                // that time.
+                AddMenu(isPinned ? "Desafixar" : "Fixar na conversa", async delegate { await Guard(PinDmAsync(isPinned ? null : m)); });
+                AddMenu("Apagar só para mim", async delegate { await Guard(DeleteDmAsync(m, false)); });
+                if (own && !m.deleted) AddMenu("Apagar para todos", async delegate { await Guard(DeleteDmAsync(m, true)); });
+            }
 
             AutomationProperties.SetName(_dmMenu, "Opções da mensagem");
             ListBoxItem container = _lstDmFeed.ItemContainerGenerator.ContainerFromItem(fe) as ListBoxItem;
@@ -825,8 +839,13 @@ namespace QuaroNia
         private List<MessageDto> _loadedArchiveThread;
         /// <summary>Whether the feed was built with the "older messages" entry.</summary>
         private bool _archiveHasMore;
-        /// <summary>Index in the thread of the first message shown in the feed.</summary>
+        /// <summary>Index in the thread (the archive's older messages, then the server's page) of
+        /// the first message shown in the feed.</summary>
         private int _dmPageStart;
+        /// <summary>The conversation _dmPageStart belongs to; another one starts at its server page.</summary>
+        private string _dmPagePeer;
+        /// <summary>How many older messages "Carregar mais antigas" adds at a time.</summary>
+        private const int DmArchivePageSize = 50;
         private string _archiveAnnouncedFor;
         private CallsTab _callsTab;
 
@@ -1046,6 +1065,44 @@ namespace QuaroNia
             dlg.DialogResult = true;
             _audio.PlayEarconFireAndForget("msgSent");
             Announce("Mensagem encaminhada para " + targetName + ".");
+        }
+
+        /// <summary>
+        /// "Carregar mais antigas": one more page of the messages kept on this device shows above
+        /// the others, and the reader stays on the message that was the first shown.
+        /// </summary>
+        private async Task LoadOlderDmMessagesAsync()
+        {
+            // The feed shows the whole thread when the page start lies beyond it.
+            int shownFrom = _loadedArchiveThread != null && _dmPageStart < _loadedArchiveThread.Count ? _dmPageStart : 0;
+            if (shownFrom <= 0)
+            {
+                Announce("Não há mensagens mais antigas guardadas neste computador.", false);
+                return;
+            }
+            FeedEntry first = _dmFeed.FirstOrDefault(e => e.Message != null);
+            _dmPageStart = Math.Max(0, shownFrom - DmArchivePageSize);
+            _loadedArchiveThread = null;
+            await ReloadDmInPlaceAsync();
+            if (first != null) SelectFeedMessage(first.Message.id);
+            Announce((shownFrom - _dmPageStart) + " mensagens mais antigas carregadas acima.", false);
+        }
+
+        /// <summary>Puts a voice note back in the open conversation, before the first message sent
+        /// after it.</summary>
+        private void InsertDmNoteByTime(FeedEntry note)
+        {
+            int at = _dmFeed.Count;
+            for (int i = 0; i < _dmFeed.Count; i++)
+                if (_dmFeed[i].Message != null && ServerTime(_dmFeed[i].Message.created_at) > note.CreatedAt) { at = i; break; }
+            _dmFeed.Insert(at, note);
+        }
+
+        /// <summary>A time the server sent (ISO 8601); DateTime.MinValue when missing or unreadable.</summary>
+        private static DateTime ServerTime(string iso)
+        {
+            DateTime dt;
+            return !string.IsNullOrEmpty(iso) && DateTime.TryParse(iso, out dt) ? dt : DateTime.MinValue;
         }
 
         /// <summary>

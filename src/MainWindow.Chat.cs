@@ -144,7 +144,8 @@ namespace QuaroNia
                 }
                 // Keeps at most 60 entries in the feed, so repeated refreshes do not let it grow
                 // without limit.
-                TrimFeed(_dmFeed, 60);
+                // A conversation with older messages on this device keeps the page the reader loaded.
+                if (!_archiveHasMore) TrimFeed(_dmFeed, 60);
 
                 // This runs once, after every text and audio entry is merged. Both scroll state
                 // values passed here come from before the merge, so follow-to-bottom or anchor
