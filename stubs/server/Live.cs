@@ -29,13 +29,19 @@ public static class LiveApi
 
     private static bool Involved(Call k, string id) => k.CallerId == id || k.CalleeId == id || k.Members.Contains(id) || k.Invited.Contains(id);
 
-    /// <summary>The call as one account sees it: an invitation rings for the invited person.</summary>
+    /// <summary>The call as one account sees it: an invitation rings for the invited person, and a call
+    /// that goes on without them reads as declined for one who declined it and as ended for one who left.</summary>
     internal static object CallView(Call k, string viewer) => new
     {
         id = k.Id, caller_id = k.CallerId, callee_id = k.Invited.Contains(viewer) ? viewer : k.CalleeId,
-        state = k.Invited.Contains(viewer) && k.State == "accepted" ? "ringing" : k.State, created_at = k.CreatedAt,
-        room = k.Room, member_count = k.Members.Count, group = k.Group, video = k.Video,
+        state = k.State != "accepted" || k.Members.Contains(viewer) ? k.State
+            : k.Invited.Contains(viewer) ? "ringing" : k.Declined.Contains(viewer) ? "declined" : "ended",
+        created_at = k.CreatedAt, room = k.Room, member_count = k.Members.Count, group = k.Group, video = k.Video,
     };
+
+    /// <summary>Who is in the call besides the account: the members, the invited and the callee of a ringing call.</summary>
+    private static string[] Others(Call k, string id) =>
+        [.. k.Members.Concat(k.Invited).Concat(k.State == "ringing" ? [k.CalleeId] : []).Where(x => x != id).Distinct()];
 
     private static bool Busy(Store s, string id) => s.Calls.Values.Any(k => (k.State is "ringing" or "accepted") && (k.Members.Contains(id) || k.CalleeId == id));
 
@@ -181,22 +187,25 @@ public static class LiveApi
                 if (!s.Calls.TryGetValue(id, out var k) || !Involved(k, me.Id)) throw new Fail(404, "Chamada não encontrada.");
                 string action = b.Str("action") ?? "";
                 bool invited = k.Invited.Contains(me.Id);
+                var others = Others(k, me.Id);
+                string? kind = action is "end" or "cancel" ? "dm.end" : "dm." + action; // what the others are told
                 switch (action)
                 {
                     case "accept" when invited: k.Invited.Remove(me.Id); k.Members.Add(me.Id); break;
-                    case "decline" when invited: k.Invited.Remove(me.Id); break;
+                    case "decline" when invited: k.Invited.Remove(me.Id); k.Declined.Add(me.Id); break;
                     case "accept" or "decline":
                         if (k.CalleeId != me.Id || k.State != "ringing") throw new Fail(409, "Esta chamada não está tocando para você.");
                         k.State = action == "accept" ? "accepted" : "declined";
                         if (action == "accept") k.Members.Add(me.Id);
                         break;
                     case "end" or "cancel":
-                        if (k.State is not ("ringing" or "accepted")) break;
+                        if (k.State is not ("ringing" or "accepted")) { kind = null; break; }
                         k.Members.Remove(me.Id);
                         if (k.State == "ringing" || k.Members.Count < 2) { k.State = "ended"; k.Invited.Clear(); }
                         break;
                     default: throw new Fail(400, "Ação de chamada desconhecida.");
                 }
+                if (kind != null) s.Event(kind, me, null, k.Id, null, others);
                 CallChanged(s, k);
                 return Results.Json(CallView(k, me.Id));
             }
@@ -214,6 +223,7 @@ public static class LiveApi
                 if (k.Members.Contains(peer.Id)) throw new Fail(409, peer.Label + " já está na chamada.");
                 if (Busy(s, peer.Id)) throw new Fail(409, peer.Label + " está em outra chamada.");
                 k.Invited.Add(peer.Id);
+                k.Declined.Remove(peer.Id);
                 k.Group = true;
                 CallChanged(s, k);
                 return Results.Json(CallView(k, me.Id));
@@ -342,9 +352,9 @@ public static class LiveApi
         {
             lock (s.Gate)
             {
-                s.Authenticate(c);
+                var me = s.Authenticate(c);
                 int last = s.Events.Count > 0 ? s.Events[^1].Id : 0;
-                return Results.Json(new { last_id = last, events = after.HasValue ? s.Events.Where(e => e.Id > after).ToList() : [] });
+                return Results.Json(new { last_id = last, events = after.HasValue ? s.Events.Where(e => e.Id > after && (e.To == null || e.To.Contains(me.Id))).ToList() : [] });
             }
         });
 

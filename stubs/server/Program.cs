@@ -17,6 +17,8 @@ var s = new Store(app.Configuration);
 app.Lifetime.ApplicationStopped.Register(() => { try { Directory.Delete(s.FilesDir, true); } catch (IOException) { } });
 var ok = new { status = "ok" };
 var usernamePattern = new Regex("^[a-z0-9_.]{3,32}$");
+// The username as typed, lower case and without one leading '@' (the sign-up dialog shows it as "@fulano").
+string Username(string typed) { typed = typed.Trim().ToLowerInvariant(); return typed.StartsWith('@') ? typed[1..] : typed; }
 
 // Errors become {"detail": ...}; a removed account also gets the X-QuaroNia-Removed header.
 app.Use(async (ctx, next) =>
@@ -50,7 +52,7 @@ app.MapPost("/v1/accounts", async (HttpContext c) =>
 {
     var b = await Store.Body(c.Request);
     string email = b.Required("email", "Informe o e-mail.").ToLowerInvariant();
-    string username = b.Required("username", "Informe o nome de usuário.").ToLowerInvariant();
+    string username = Username(b.Required("username", "Informe o nome de usuário."));
     string password = b.Str("password") ?? "";
     if (!Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$")) throw new Fail(400, "E-mail inválido.");
     if (!usernamePattern.IsMatch(username)) throw new Fail(400, "O nome de usuário deve ter de 3 a 32 letras minúsculas, números, ponto ou sublinhado.");
@@ -156,7 +158,7 @@ app.MapMethods("/v1/me", ["PATCH"], async (HttpContext c) =>
             me.DisplayName = name.Trim().Length <= 60 ? name.Trim() : throw new Fail(400, "O nome de exibição deve ter até 60 caracteres.");
         if (b.Str("username") is string user)
         {
-            user = user.Trim().ToLowerInvariant();
+            user = Username(user);
             if (!usernamePattern.IsMatch(user)) throw new Fail(400, "O nome de usuário deve ter de 3 a 32 letras minúsculas, números, ponto ou sublinhado.");
             if (s.Accounts.Values.Any(a => a.Username == user && a != me)) throw new Fail(409, "Este nome de usuário já está em uso.");
             me.Username = user;

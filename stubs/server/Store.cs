@@ -3,6 +3,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace QuaroNia.StandIn;
 
@@ -89,7 +90,7 @@ public sealed class Call
 {
     public string Id = "", CallerId = "", CalleeId = "", State = "ringing", CreatedAt = "";
     public bool Video, Group;
-    public HashSet<string> Members = [], Invited = [];
+    public HashSet<string> Members = [], Invited = [], Declined = [];
     public string Room => "call-" + Id;
 }
 
@@ -102,8 +103,9 @@ public sealed class PttChannel
     public List<(string AccountId, DateTime Expires)> Queue = [];
 }
 
+/// <summary>One server event; To says who may see it (null for everyone).</summary>
 public sealed record ServerEvent(int Id, string Kind, string? AccountId, string? Label, string? RoomId, string? RoomTitle,
-    string? Detail, string? Text, string CreatedAt);
+    string? Detail, string? Text, string CreatedAt, [property: JsonIgnore] string[]? To = null);
 
 /// <summary>One entry of the change feed: the topics, the rooms they concern and who may see
 /// them (null for everyone).</summary>
@@ -325,11 +327,11 @@ public sealed class Store
 
     // ---------------- events and the change feed ----------------
 
-    public void Event(string kind, Account? who, Room? room = null, string? detail = null, string? text = null)
+    public void Event(string kind, Account? who, Room? room = null, string? detail = null, string? text = null, string[]? to = null)
     {
-        Events.Add(new ServerEvent(NextId(), kind, who?.Id, who?.Label, room?.Id, room?.Title, detail, text, Now()));
+        Events.Add(new ServerEvent(NextId(), kind, who?.Id, who?.Label, room?.Id, room?.Title, detail, text, Now(), to));
         if (Events.Count > 500) Events.RemoveAt(0);
-        Notify(["events"], room == null ? [] : [room.Id], null);
+        Notify(["events"], room == null ? [] : [room.Id], to);
     }
 
     /// <summary>Records a change for /v1/stream and wakes the waiting long polls.</summary>

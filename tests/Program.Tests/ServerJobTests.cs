@@ -282,6 +282,67 @@ namespace QuaroNia.Tests
         }
 
         [Fact]
+        public async Task CallActionsReachTheOtherSideAsEvents()
+        {
+            var (a, aMe) = await _f.SignUpAsync("abel");
+            var (b, bMe) = await _f.SignUpAsync("berta");
+            var (c, _) = await _f.SignUpAsync("caio");
+            int start = (await c.GetServerEventsAsync(null)).last_id;
+            var call = await a.StartCallAsync(bMe.id);
+            await b.CallActionAsync(call.id, "accept");
+            await a.CallActionAsync(call.id, "end");
+            await b.CallActionAsync((await a.StartCallAsync(bMe.id)).id, "decline");
+            Assert.Equal(new[] { "dm.accept " + bMe.display_name, "dm.decline " + bMe.display_name }, await CallEventsAsync(a, start));
+            Assert.Equal(new[] { "dm.end " + aMe.display_name }, await CallEventsAsync(b, start));
+            Assert.Empty(await CallEventsAsync(c, start));
+        }
+
+        [Fact]
+        public async Task WhoLeavesAGroupCallReadsItAsEnded()
+        {
+            var (a, b, c, call) = await GroupCallAsync("dora", "edu", "fabio");
+            await c.CallActionAsync(call.id, "accept");
+            Assert.Equal("ended", (await a.CallActionAsync(call.id, "end")).state);
+            Assert.Equal("ended", (await a.ListCallsAsync()).Single().state);
+            Assert.Equal("accepted", (await b.ListCallsAsync()).Single().state);
+        }
+
+        [Fact]
+        public async Task AnInviteeWhoDeclinesReadsTheCallAsDeclined()
+        {
+            var (a, _, c, call) = await GroupCallAsync("gabi", "hugo", "iris");
+            Assert.Equal("declined", (await c.CallActionAsync(call.id, "decline")).state);
+            Assert.Equal("accepted", (await a.ListCallsAsync()).Single().state);
+        }
+
+        [Fact]
+        public async Task UsernameLosesOneLeadingAt()
+        {
+            var api = _f.Server.Client();
+            Assert.Equal("juca_a", (await api.RegisterAsync("juca@teste.local", "@juca_a", "senha-segura")).username);
+            await api.LoginAsync("juca@teste.local", "senha-segura", false);
+            Assert.Equal("juca_b", (await api.UpdateProfileAsync(null, "@juca_b")).username);
+        }
+
+        /// <summary>The call events (dm.*) after the given event id, each as its kind and the actor's name.</summary>
+        private static async Task<string[]> CallEventsAsync(ApiClient api, int after)
+        {
+            return (await api.GetServerEventsAsync(after)).events.Where(e => e.kind.StartsWith("dm.")).Select(e => e.kind + " " + e.label).ToArray();
+        }
+
+        /// <summary>A call the first person made and the second accepted, with the third invited.</summary>
+        private async Task<(ApiClient A, ApiClient B, ApiClient C, CallDto Call)> GroupCallAsync(string caller, string callee, string invitee)
+        {
+            var (a, _) = await _f.SignUpAsync(caller);
+            var (b, bMe) = await _f.SignUpAsync(callee);
+            var (c, cMe) = await _f.SignUpAsync(invitee);
+            var call = await a.StartCallAsync(bMe.id);
+            await b.CallActionAsync(call.id, "accept");
+            await a.InviteToCallAsync(call.id, cMe.id);
+            return (a, b, c, call);
+        }
+
+        [Fact]
         public async Task PushToTalkFloorPassesInTurn()
         {
             var (a, aMe) = await _f.SignUpAsync("mara");
