@@ -13,7 +13,7 @@ public static class CallRosterApi
                 var me = s.Authenticate(c);
                 string? roomId = s.RoomOf(me);
                 if (roomId == null) return Results.Json(new List<object>());
-                bool InCall(string id) => s.Calls.Values.Any(k => (k.State is "ringing" or "accepted") && (k.Members.Contains(id) || k.CalleeId == id || k.Invited.Contains(id)));
+                bool InCall(string id) => s.Calls.Values.Any(k => (k.State is "ringing" or "accepted") && (k.Members.Contains(id) || k.State == "ringing" && k.CalleeId == id || k.Invited.Contains(id)));
                 return Results.Json(s.Participants(s.Rooms[roomId])
                     .Where(a => a.Id != me.Id)
                     .OrderBy(a => a.Label, StringComparer.OrdinalIgnoreCase)

@@ -43,7 +43,8 @@ public static class LiveApi
     private static string[] Others(Call k, string id) =>
         [.. k.Members.Concat(k.Invited).Concat(k.State == "ringing" ? [k.CalleeId] : []).Where(x => x != id).Distinct()];
 
-    private static bool Busy(Store s, string id) => s.Calls.Values.Any(k => (k.State is "ringing" or "accepted") && (k.Members.Contains(id) || k.CalleeId == id));
+    /// <summary>In a call: a member, or the callee while it rings (a callee who left is free).</summary>
+    private static bool Busy(Store s, string id) => s.Calls.Values.Any(k => (k.State is "ringing" or "accepted") && (k.Members.Contains(id) || k.State == "ringing" && k.CalleeId == id));
 
     internal static void CallChanged(Store s, Call k) =>
         s.Notify(["calls"], [], [.. k.Members.Concat(k.Invited).Append(k.CallerId).Append(k.CalleeId)]);
@@ -196,11 +197,13 @@ public static class LiveApi
                     case "accept" or "decline":
                         if (k.CalleeId != me.Id || k.State != "ringing") throw new Fail(409, "Esta chamada não está tocando para você.");
                         k.State = action == "accept" ? "accepted" : "declined";
-                        if (action == "accept") k.Members.Add(me.Id);
+                        // The callee picking up a ringing call answers it; an invitee accepts.
+                        if (action == "accept") { k.Members.Add(me.Id); kind = "dm.answer"; }
                         break;
                     case "end" or "cancel":
                         if (k.State is not ("ringing" or "accepted")) { kind = null; break; }
-                        k.Members.Remove(me.Id);
+                        // An invitee who was never in the call leaves nothing to end.
+                        if (!k.Members.Remove(me.Id) && k.State == "accepted") { kind = null; break; }
                         if (k.State == "ringing" || k.Members.Count < 2) { k.State = "ended"; k.Invited.Clear(); }
                         break;
                     default: throw new Fail(400, "Ação de chamada desconhecida.");

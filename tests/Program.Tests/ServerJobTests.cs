@@ -292,7 +292,7 @@ namespace QuaroNia.Tests
             await b.CallActionAsync(call.id, "accept");
             await a.CallActionAsync(call.id, "end");
             await b.CallActionAsync((await a.StartCallAsync(bMe.id)).id, "decline");
-            Assert.Equal(new[] { "dm.accept " + bMe.display_name, "dm.decline " + bMe.display_name }, await CallEventsAsync(a, start));
+            Assert.Equal(new[] { "dm.answer " + bMe.display_name, "dm.decline " + bMe.display_name }, await CallEventsAsync(a, start));
             Assert.Equal(new[] { "dm.end " + aMe.display_name }, await CallEventsAsync(b, start));
             Assert.Empty(await CallEventsAsync(c, start));
         }
@@ -302,9 +302,12 @@ namespace QuaroNia.Tests
         {
             var (a, b, c, call) = await GroupCallAsync("dora", "edu", "fabio");
             await c.CallActionAsync(call.id, "accept");
-            Assert.Equal("ended", (await a.CallActionAsync(call.id, "end")).state);
-            Assert.Equal("ended", (await a.ListCallsAsync()).Single().state);
-            Assert.Equal("accepted", (await b.ListCallsAsync()).Single().state);
+            Assert.Equal("ended", (await b.CallActionAsync(call.id, "end")).state);
+            Assert.Equal("ended", (await b.ListCallsAsync()).Single().state);
+            Assert.Equal("accepted", (await a.ListCallsAsync()).Single().state);
+            // The callee who left is free for a new call.
+            var (_, gilMe) = await _f.SignUpAsync("gil");
+            Assert.Equal("ringing", (await b.StartCallAsync(gilMe.id)).state);
         }
 
         [Fact]
