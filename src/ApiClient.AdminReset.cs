@@ -22,7 +22,6 @@ namespace QuaroNia
     /// <summary>The answer to an administrator's password reset.</summary>
     public class AdminPasswordResetDto
     {
-        public string account_id { get; set; }
         public string temporary_password { get; set; }
     }
 }

@@ -77,25 +77,17 @@ namespace QuaroNia
         }
 
         /// <summary>Hides the whole conversation with the peer for the signed-in user only.</summary>
-        public Task<ChatClearResultDto> ClearDmAsync(string peerId)
+        public Task ClearDmAsync(string peerId)
         {
-            return SendJsonAsync<ChatClearResultDto>(HttpMethod.Post,
+            return SendJsonAsync<string>(HttpMethod.Post,
                 "/v1/conversations/" + Uri.EscapeDataString(peerId) + "/clear", new Dictionary<string, object>());
         }
 
         /// <summary>Hides the room's chat so far for the signed-in user only.</summary>
-        public Task<ChatClearResultDto> ClearRoomChatAsync(string roomId)
+        public Task ClearRoomChatAsync(string roomId)
         {
-            return SendJsonAsync<ChatClearResultDto>(HttpMethod.Post,
+            return SendJsonAsync<string>(HttpMethod.Post,
                 "/v1/room-messages/" + Uri.EscapeDataString(roomId) + "/clear", new Dictionary<string, object>());
         }
-    }
-
-    /// <summary>The answer of a "clear chat": how many messages were hidden and the newest id
-    /// hidden (0 when there were none).</summary>
-    public class ChatClearResultDto
-    {
-        public int cleared { get; set; }
-        public int up_to_id { get; set; }
     }
 }

@@ -19,13 +19,6 @@ namespace QuaroNia
         /// <summary>The server's message in Portuguese, when it sent one.</summary>
         public string Error { get; set; }
 
-        internal static DmResult FromException(Exception ex)
-        {
-            var r = new DmResult();
-            Fill(r, ex);
-            return r;
-        }
-
         internal static void Fill(DmResult r, Exception ex)
         {
             r.Ok = false;

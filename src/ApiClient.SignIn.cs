@@ -15,9 +15,6 @@ namespace QuaroNia
         /// </summary>
         internal string AccessToken { get { return _token; } }
 
-        /// <summary>The server address, the same as <see cref="BaseUrl"/>.</summary>
-        public string ApiBase { get { return BaseUrl; } }
-
         /// <summary>
         /// Ends the session on the server and here: the account is marked offline, the refresh
         /// token is revoked, and then both tokens are dropped. Server failures do not stop the

@@ -97,12 +97,6 @@ namespace QuaroNia
             lock (TransferGate) ActiveDownloads[messageId] = tempPath;
         }
 
-        /// <summary>True while a download of the message's file is in progress.</summary>
-        public static bool IsDownloading(int messageId)
-        {
-            lock (TransferGate) return ActiveDownloads.ContainsKey(messageId);
-        }
-
         /// <summary>Ends the download record of the message and deletes its temporary file if it
         /// is still on disk.</summary>
         public static void RemoveDownload(int messageId)

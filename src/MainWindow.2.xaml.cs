@@ -316,32 +316,34 @@ namespace QuaroNia
             }
             try
             {
-                var body = new MinJson.Obj();
-                // A saved token takes precedence, and the password is sent only when no token
-                // exists.
-                if (!string.IsNullOrEmpty(savedToken)) body.Add("sessionToken", savedToken);
-                else { body.Add("email", email); body.Add("password", password); }
-                HttpResponseMessage res = await _http.PostAsync(Config.ApiBase + "/api/login", MinJson.Http(body));
-                string raw = await res.Content.ReadAsStringAsync();
-                var j = new JavaScriptSerializer();
-                LoginResponseDto data = j.Deserialize<LoginResponseDto>(raw);
-                if (data != null && data.success)
+                ProfileDto me = null;
+                try
+                {
+                    // A saved token takes precedence, and the password is sent only when no token
+                    // exists.
+                    _refreshToken = (!string.IsNullOrEmpty(savedToken)
+                        ? await _api.RefreshSessionAsync(savedToken)
+                        : await _api.LoginAsync(email, password, _prefs.RememberLogin)).refresh_token;
+                    me = await _api.GetMeAsync();
+                }
+                catch (ApiException) { }
+                if (me != null)
                 {
                     // An existing voice connection is closed first, so the new account does not
                     // inherit the previous room.
                     if (_voiceConnected) await DoLogoutAsync();
-                    _account = data.account;
+                    _account = me;
                     // A new token is stored only when sessions are remembered; otherwise any old
                     // token is removed.
-                    if (_prefs.RememberSession) ProtectedSessionStore.SaveSessionToken(data.sessionToken); else ProtectedSessionStore.ClearSession();
-                    _prefs.ApplyRole(data.account.role);
+                    if (_prefs.RememberSession) ProtectedSessionStore.SaveSessionToken(_refreshToken); else ProtectedSessionStore.ClearSession();
+                    _prefs.ApplyRole(me.is_admin ? "admin" : "user");
                     _prefs.Save();
                     BuildMainView();
                     _mainView.Visibility = Visibility.Visible;
                     _callWindow.Visibility = Visibility.Visible;
                     _callWindow.Activate();
-                    _callWindow.Title = "GS Talk — Chamada · " + data.account.email;
-                    _txtCallWinStatus.Text = "Conectado como " + data.account.email;
+                    _callWindow.Title = "GS Talk — Chamada · " + email;
+                    _txtCallWinStatus.Text = "Conectado como " + email;
                     _roomsTree.Focus();
                     _txtFooterStatus.Text = "Conectado. Tab entre seções; nas salas, tecle Seta Direita para abrir.";
                     await LoadRoomsAsync();
@@ -373,29 +375,30 @@ namespace QuaroNia
             _btnSendCode.IsEnabled = false;
             try
             {
-                var bodyDict = new MinJson.Obj();
-                bodyDict.Add("email", email);
-                bodyDict.Add("password", password);
-                HttpResponseMessage res = await _http.PostAsync(Config.ApiBase + "/api/login", MinJson.Http(bodyDict));
-                string raw = await res.Content.ReadAsStringAsync();
-                var j = new JavaScriptSerializer();
-                LoginResponseDto data = j.Deserialize<LoginResponseDto>(raw);
-                if (data != null && data.success)
+                ProfileDto me = null;
+                string refusal = null;
+                try
+                {
+                    _refreshToken = (await _api.LoginAsync(email, password, _prefs.RememberLogin)).refresh_token;
+                    me = await _api.GetMeAsync();
+                }
+                catch (ApiException ex) { refusal = ex.Message; }
+                if (me != null)
                 {
                     if (_voiceConnected) await DoLogoutAsync();
-                    _account = data.account;
-                    if (_prefs.RememberSession) ProtectedSessionStore.SaveSessionToken(data.sessionToken); else ProtectedSessionStore.ClearSession();
+                    _account = me;
+                    if (_prefs.RememberSession) ProtectedSessionStore.SaveSessionToken(_refreshToken); else ProtectedSessionStore.ClearSession();
                     // The e-mail is persisted in both places only when login is remembered, and
                     // otherwise cleared from both.
                     if (_prefs.RememberLogin) { _prefs.LastEmail = email; ProtectedSessionStore.SaveRememberedEmail(email); } else { _prefs.LastEmail = ""; ProtectedSessionStore.ClearRememberedEmail(); }
-                    _prefs.ApplyRole(data.account.role);
+                    _prefs.ApplyRole(me.is_admin ? "admin" : "user");
                     _prefs.Save();
                     BuildMainView();
                     _mainView.Visibility = Visibility.Visible;
                     _callWindow.Visibility = Visibility.Visible;
                     _callWindow.Activate();
-                    _callWindow.Title = "GS Talk — Chamada · " + data.account.email;
-                    _txtCallWinStatus.Text = "Conectado como " + data.account.email;
+                    _callWindow.Title = "GS Talk — Chamada · " + email;
+                    _txtCallWinStatus.Text = "Conectado como " + email;
                     _roomsTree.Focus();
                     _txtFooterStatus.Text = "Conectado. Tab entre seções; nas salas, tecle Seta Direita para abrir.";
                     await LoadRoomsAsync();
@@ -403,8 +406,8 @@ namespace QuaroNia
                 }
                 else
                 {
-                    // A response that parses but reports failure shows the server's reason.
-                    _txtAuthStatus.Text = data != null ? data.reason : "Falha ao entrar.";
+                    // A refusal shows the server's reason.
+                    _txtAuthStatus.Text = refusal ?? "Falha ao entrar.";
                 }
             }
             catch (Exception ex)
@@ -543,34 +546,19 @@ namespace QuaroNia
             _txtAuthStatus.Text = "Enviando link de recuperação para " + email + "…";
             try
             {
-                var bodyDict = new MinJson.Obj();
-                bodyDict.Add("email", email);
-                HttpResponseMessage res = await _http.PostAsync(Config.ApiBase + "/api/sendRecoveryEmail", MinJson.Http(bodyDict));
-                string raw = await res.Content.ReadAsStringAsync();
-                var j = new JavaScriptSerializer();
-                RecoverResultDto data = j.Deserialize<RecoverResultDto>(raw);
-                if (data != null && data.success)
+                var parts = new List<string>();
+                parts.Add("E-mail enviado! Verifique sua caixa de entrada (e a pasta de Spam).");
+                string mailStatus = await _api.ForgotPasswordAsync(email);
+                if (mailStatus != null && mailStatus.Length > 0)
                 {
-                    var parts = new List<string>();
-                    parts.Add("E-mail enviado! Verifique sua caixa de entrada (e a pasta de Spam).");
-                    string mailStatus = data.status;
-                    if (mailStatus != null && mailStatus.Length > 0)
-                    {
-                        parts.Add(string.Concat("Status técnico: ", mailStatus));
-                    }
-                    // The reset link is only shown when the server reports the "simulated" status.
-                    if (string.Equals(mailStatus, "simulated", StringComparison.OrdinalIgnoreCase))
-                    {
-                        string reset = data.resetLink;
-                        if (reset != null && reset.Length > 0)
-                        {
-                            parts.Add("Link de recuperação (ambiente de teste, sem e-mail configurado): " + reset);
-                        }
-                    }
-                    _txtAuthStatus.Text = string.Join("\n", parts);
-                    return;
+                    parts.Add(string.Concat("Status técnico: ", mailStatus));
                 }
-                _txtAuthStatus.Text = data == null ? "Falha ao solicitar recuperação de senha." : data.reason;
+                _txtAuthStatus.Text = string.Join("\n", parts);
+            }
+            catch (ApiException ex)
+            {
+                // A refusal shows the server's reason.
+                _txtAuthStatus.Text = string.IsNullOrEmpty(ex.Message) ? "Falha ao solicitar recuperação de senha." : ex.Message;
             }
             catch (Exception ex)
             {
@@ -591,18 +579,12 @@ namespace QuaroNia
         {
             try
             {
-                HttpResponseMessage res = await _http.GetAsync(Config.ApiBase + "/api/getRooms");
-                string raw = await res.Content.ReadAsStringAsync();
-                var j = new JavaScriptSerializer();
-                GetRoomsResponseDto data = j.Deserialize<GetRoomsResponseDto>(raw);
-                if (data != null && data.success)
-                {
-                    // The room list is replaced only after a successful response, so a failed
-                    // request keeps the rooms already shown.
-                    _rooms.Clear();
-                    if (data.rooms != null) _rooms.AddRange(data.rooms);
-                    RebuildRoomsTree(false);
-                }
+                List<RoomDto> rooms = await _api.GetRoomsAsync();
+                // The room list is replaced only after a successful response, so a failed
+                // request keeps the rooms already shown.
+                _rooms.Clear();
+                if (rooms != null) _rooms.AddRange(rooms);
+                RebuildRoomsTree(false);
             }
             catch (Exception ex)
             {

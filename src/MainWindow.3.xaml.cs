@@ -694,7 +694,7 @@ namespace QuaroNia
         }
 
         /// <summary>Who a line of the call log comes from.</summary>
-        private enum ChatParticipant { Self, Peer, System }
+        private enum ChatParticipant { Self, System }
 
         /// <summary>The log of the call in progress (its window's status line), or null without a call.</summary>
         private CallSessionLog _session => _activeCall == null ? null : (_callSessionLog ?? (_callSessionLog = new CallSessionLog(this)));

@@ -296,22 +296,21 @@ namespace QuaroNia
 
         private async Task AdminKickAsync(string email, string accountId, string label)
         {
-            // The JSON body is built by hand. The email is escaped and quoted, or sent as a
-            // literal null. account_id is inserted unquoted, so it must already be valid JSON
-            // text. For example, email "a@b" with account 7 gives {"email":"a@b","account_id":7}.
-            string body = "{\"email\":" + (email == null ? "null" : "\"" + JsonEscape(email) + "\"")
-                + (accountId != null ? ",\"account_id\":" + accountId : "") + "}";
             try
             {
-                string result = await C().PostAsync("/api/admin/kick", body);
-                AdminActionResultDto r = Json.DeserializeAny(result, typeof(AdminActionResultDto)) as AdminActionResultDto;
-                // A reply with a name but ok false is read as the user not being connected. A
-                // reply with no name falls back to the caller-supplied label.
-                if (r != null && r.ok)
-                    Announce(r.name + " desconectado do servidor.", false);
+                // The account is looked up among those online (by id, else by e-mail); only one
+                // who is online is disconnected.
+                AdminOnlineDto target = null;
+                foreach (AdminOnlineDto o in await _api.AdminListOnlineAsync() ?? new List<AdminOnlineDto>())
+                    if (accountId != null ? o.account_id == accountId : email != null && string.Equals(o.email, email, StringComparison.OrdinalIgnoreCase)) { target = o; break; }
+                if (target != null) await _api.AdminKickAsync(target.email, target.account_id);
+                string name = target == null ? email : string.IsNullOrEmpty(target.label) ? target.email : target.label;
+                // One not online is read as not connected; without a name the caller-supplied label is used.
+                if (target != null)
+                    Announce(name + " desconectado do servidor.", false);
                 else
-                    Announce((r == null || string.IsNullOrEmpty(r.name)) ? ("Não foi possível desconectar " + label + ".")
-                                                                            : (r.name + " não estava conectado."), false);
+                    Announce(string.IsNullOrEmpty(name) ? ("Não foi possível desconectar " + label + ".")
+                                                                            : (name + " não estava conectado."), false);
             }
             catch (Exception ex)
             {
@@ -423,14 +422,9 @@ namespace QuaroNia
             // dados do próprio perfil
             if (_me != null)
             {
-                string singleMe = await C().GetAsync("/api/me");
-                // GetAsync returns a string, so this only skips an empty response body. A profile
-                // that cannot be parsed leaves the previous _me in place.
-                if (!(singleMe is string) || (singleMe as string) != "")
-                {
-                    ProfileDto dto = Json.DeserializeAny((string)singleMe, typeof(ProfileDto)) as ProfileDto;
-                    if (dto != null) _me = dto;
-                }
+                // A profile that cannot be read leaves the previous _me in place.
+                ProfileDto dto = await _api.GetMeAsync();
+                if (dto != null) _me = dto;
             }
 
             await PollCallsAsync();
@@ -613,15 +607,12 @@ namespace QuaroNia
 
             try
             {
-                // The video flag is written as a bare JSON literal, true or false. The callee id
-                // is escaped inside quotes.
-                string json = await C().PostAsync("/api/calls/private/start", string.Format("{{\"callee_id\":\"{0}\",\"video\":{1}}}", JsonEscape(_peerId), (!video ? "false" : "true")));
-                CallResponseDto resp = Json.Deserialize<CallResponseDto>(json);
+                CallDto call = await _api.StartCallAsync(_peerId, video);
                 // The banner is updated only when the server answers with a ringing call. Any
                 // other answer is ignored silently.
-                if (resp != null && resp.call != null && resp.call.state == "ringing")
+                if (call != null && call.state == "ringing")
                 {
-                    UpdateCallBanner(resp.call);
+                    UpdateCallBanner(call);
                     string peerName = ResolveUserName(_peerId);
                     Announce(string.Format("Chamando {0}… aguardando atender.", peerName), false);
                 }

@@ -107,18 +107,5 @@ namespace QuaroNia
                 return "sem conexão com o servidor. Verifique a internet.";
             return ex.Message;
         }
-
-        /// <summary>The text escaped for use inside a JSON string (without the quotes).</summary>
-        private static string JsonEscape(string text)
-        {
-            string quoted = new JavaScriptSerializer().Serialize(text ?? "");
-            return quoted.Substring(1, quoted.Length - 2);
-        }
-
-        /// <summary>The server routes of the older "/api/..." form, answered through _api.</summary>
-        private LegacyApiRoutes C()
-        {
-            return new LegacyApiRoutes(_api);
-        }
     }
 }

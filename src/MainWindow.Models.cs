@@ -240,7 +240,6 @@ namespace QuaroNia
     public class LiveRosterMemberDto
     {
         public string id { get; set; }
-        public string label { get; set; }
         public string email { get; set; }
         /// <summary>True while the person is in a ringing or answered call.</summary>
         public bool in_call { get; set; }
@@ -393,6 +392,12 @@ namespace QuaroNia
         public int member_count { get; set; }
         public bool group { get; set; }
         public bool video { get; set; }
+    }
+
+    /// <summary>A call answer in the envelope form: {"call": {...}}.</summary>
+    public class CallResponseDto
+    {
+        public CallDto call { get; set; }
     }
 
     public class VoiceConnectionDto

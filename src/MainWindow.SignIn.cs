@@ -7,40 +7,21 @@ namespace QuaroNia
 {
     /// <summary>
     /// Sign-in view members under the names the sign-in code uses: the server client, the
-    /// signed-in account, the form-style request adapter, sign-up with entry, and sign-out.
+    /// signed-in account, sign-up with entry, and sign-out.
     /// </summary>
     public partial class MainWindow
     {
-        private ApiHttpAdapter _httpAdapter;
-
         /// <summary>The sign-in button of the form; disabled while a sign-in request runs.</summary>
         private Button _btnSendCode;
 
         /// <summary>The server client (the profile tab's sign-out uses this name).</summary>
         private ApiClient _websiteClient { get { return _api; } }
 
-        /// <summary>The server client, for the code that reads the server address from it.</summary>
-        private ApiClient Config { get { return _api; } }
-
         /// <summary>The signed-in account, the same as <see cref="_me"/>.</summary>
         private ProfileDto _account
         {
             get { return _me; }
             set { _me = value; }
-        }
-
-        /// <summary>
-        /// Form-style requests of the sign-in code, answered through the server client. A new
-        /// session's refresh token is kept for sign-out.
-        /// </summary>
-        private ApiHttpAdapter _http
-        {
-            get
-            {
-                if (_httpAdapter == null)
-                    _httpAdapter = new ApiHttpAdapter(_api, () => _prefs.RememberLogin, token => _refreshToken = token);
-                return _httpAdapter;
-            }
         }
 
         /// <summary>

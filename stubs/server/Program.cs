@@ -676,5 +676,4 @@ ChatClearApi.Map(app, s);
 MusicSourceApi.Map(app, s);
 CallMediaApi.Map(app, s);
 AdminApi.Map(app, s);
-TestAudioApi.Map(app, s);
 app.Run();

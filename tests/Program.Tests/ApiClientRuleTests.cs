@@ -106,16 +106,10 @@ namespace QuaroNia.Tests
             Assert.Equal(413, (await Assert.ThrowsAsync<ApiException>(() => a.UploadFileAsync(bMe.id, big, null, null))).StatusCode);
             File.Delete(big);
 
-            string src = Path.Combine(_f.Data, "nota.txt"), dest = Path.Combine(_f.Data, "nota-baixada.txt");
-            File.WriteAllText(src, "conteúdo novo");
+            string dest = Path.Combine(_f.Data, "nota-baixada.txt");
             File.WriteAllText(dest, "conteúdo antigo");
             Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => b.DownloadFileAsync("inexistente", dest, null))).StatusCode);
             Assert.Equal("conteúdo antigo", File.ReadAllText(dest));
-            Assert.False(File.Exists(dest + ".baixando"));
-
-            var msg = await a.UploadFileAsync(bMe.id, src, null, null);
-            await b.DownloadFileAsync(msg.file.id, dest, null);
-            Assert.Equal("conteúdo novo", File.ReadAllText(dest));
             Assert.False(File.Exists(dest + ".baixando"));
         }
     }

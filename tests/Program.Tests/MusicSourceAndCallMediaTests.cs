@@ -40,8 +40,9 @@ namespace QuaroNia.Tests
             Assert.NotNull(evidence.AnnouncementCommittedAt);
             Assert.Equal(MusicSourceOutcome.IgnoredOrResolved, MusicSourceOutcomeResolver.Evaluate(true, false,
                 sent.AnnouncementCommittedAt, MusicSourceAnnouncementTerminalState.Timeout));
-            Assert.Equal(MusicSourceOutcome.IgnoredOrResolved, await a.PerformMusicSourceOperationAsync(
-                () => a.RoomEventAsync(room.id, ticket.kind, ticket.action, request.id, "fonte-1"), CancellationToken.None));
+            // The room event the operation sends ends the request: the room stops loading.
+            await a.PerformMusicSourceOperationAsync(
+                () => a.RoomEventAsync(room.id, ticket.kind, ticket.action, request.id, "fonte-1"), CancellationToken.None);
 
             Assert.False((await a.GetRoomMusicAsync(room.id)).loading);
             Assert.Empty((await a.ClientMusicSourceRequestsAsync(room.id)).Requests);

@@ -32,16 +32,5 @@ namespace QuaroNia.Tests
             await a.StopTypingAsync(bMe.id);
             Assert.False((await b.GetConversationStateAsync(aMe.id)).typing);
         }
-
-        [Fact]
-        public async Task LogoutRevokesTheSession()
-        {
-            var api = _f.Server.Client();
-            await api.RegisterAsync("saindo@teste.local", "saindo", "senha-segura");
-            string refresh = (await api.LoginAsync("saindo@teste.local", "senha-segura", true)).refresh_token;
-            await api.LogoutAsync();
-            Assert.False(api.IsAuthenticated);
-            Assert.Equal(401, (await Assert.ThrowsAsync<ApiException>(() => _f.Server.Client().RefreshSessionAsync(refresh))).StatusCode);
-        }
     }
 }

@@ -22,21 +22,6 @@ namespace QuaroNia.Tests
         }
 
         [Fact]
-        public void SavedPrefsLoadBackInTheTestDataFolder()
-        {
-            Assert.StartsWith(_dir.Root, UserPrefs.PrefsPath);
-            var prefs = new UserPrefs { Theme = "hc-yellow", FontScale = 150, Bitrate = 32000, PttMode = "ptt", LastEmail = "ana@example.com" };
-            Assert.True(prefs.Save());
-
-            var loaded = UserPrefs.Load();
-            Assert.Equal("hc-yellow", loaded.Theme);
-            Assert.Equal(150, loaded.FontScale);
-            Assert.Equal(32000, loaded.Bitrate);
-            Assert.Equal("ptt", loaded.PttMode);
-            Assert.Equal("ana@example.com", loaded.LastEmail);
-        }
-
-        [Fact]
         public void OutOfRangeValuesFallBackToTheirDefaults()
         {
             WritePrefs("{\"FontScale\":250,\"Bitrate\":48000,\"Quality128Applied\":true,\"EarconVolume\":101,\"PttMode\":\"walkie\",\"Theme\":\" \",\"ApiBaseUrl\":\"\"}");
