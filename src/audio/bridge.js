@@ -23,7 +23,7 @@
   function audioContext() {
     if (!ctx) ctx = new AudioContext();
     if (ctx.state === 'suspended') ctx.resume();
-    if (state.outputId && ctx.setSinkId && ctx.sinkId !== state.outputId) ctx.setSinkId(state.outputId).catch(function () { });
+    if (ctx.setSinkId && ctx.sinkId !== state.outputId) ctx.setSinkId(state.outputId).catch(function () { });
     return ctx;
   }
 
@@ -387,10 +387,10 @@
     state.outputId = outputId || '';
     var rooms = [state.room, state.pttRoom].filter(Boolean);
     for (var i = 0; i < rooms.length; i++) {
-      if (state.inputId) await rooms[i].switchActiveDevice('audioinput', state.inputId);
-      if (state.outputId) await rooms[i].switchActiveDevice('audiooutput', state.outputId);
+      await rooms[i].switchActiveDevice('audioinput', state.inputId || 'default');
+      await rooms[i].switchActiveDevice('audiooutput', state.outputId || 'default');
     }
-    if (state.outputId) {
+    if (state.outputId || ctx) {
       document.querySelectorAll('#media audio').forEach(function (el) { if (el.setSinkId) el.setSinkId(state.outputId).catch(function () { }); });
       audioContext();
     }
@@ -459,6 +459,149 @@
     return ~(sign | (exponent << 4) | ((sample >> (exponent + 3)) & 0x0f)) & 0xff;
   }
 
+  function pcm16(buffer) {
+    var ch = buffer.getChannelData(0), out = new Int16Array(ch.length);
+    for (var i = 0; i < ch.length; i++) out[i] = Math.round(Math.max(-1, Math.min(1, ch[i])) * 32767);
+    return out;
+  }
+
+  function mp3(buffer) {
+    var pcm = pcm16(buffer), enc = new window.lamejs.Mp3Encoder(1, buffer.sampleRate, 128), parts = [];
+    for (var i = 0; i < pcm.length; i += 1152) parts.push(enc.encodeBuffer(pcm.subarray(i, i + 1152)));
+    parts.push(enc.flush());
+    return new Blob(parts, { type: 'audio/mpeg' });
+  }
+
+  function sat(v) { return Math.max(-32768, Math.min(32767, v)); }
+  function bits(n) { var e = 0; while (n >> e) e++; return e; }
+
+  // G.722 at 64 kbit/s (ITU-T G.722): the transmit QMF splits 16 kHz samples into two 8 kHz sub-bands,
+  // each coded by ADPCM (6 bits for the lower, 2 for the higher); one byte per pair of samples.
+  var QMF = [3, -11, -11, 53, 12, -156, 32, 362, -210, -805, 951, 3876, 3876, 951, -805, -210, 362, 32, -156, 12, 53, -11, -11, 3];
+  var Q6 = [0, 35, 72, 110, 150, 190, 233, 276, 323, 370, 422, 473, 530, 587, 650, 714, 786, 858, 940, 1023, 1121, 1219, 1339, 1458, 1612, 1765, 1980, 2195, 2557, 2919];
+  var QM4 = [0, -20456, -12896, -8968, -6288, -4240, -2584, -1200, 20456, 12896, 8968, 6288, 4240, 2584, 1200, 0];
+  var WL = [-60, -30, 58, 172, 334, 538, 1198, 3042], RL42 = [0, 7, 6, 5, 4, 3, 2, 1, 7, 6, 5, 4, 3, 2, 1, 0];
+  var QM2 = [-7408, -1616, 7408, 1616], WH = [0, -214, 798], RH2 = [2, 1, 2, 1];
+  var ILB = [2048, 2093, 2139, 2186, 2233, 2282, 2332, 2383, 2435, 2489, 2543, 2599, 2656, 2714, 2774, 2834,
+    2896, 2960, 3025, 3091, 3158, 3228, 3298, 3371, 3444, 3520, 3597, 3676, 3756, 3838, 3922, 4008];
+
+  function subband(det) { return { det: det, nb: 0, s: 0, sz: 0, a: [0, 0, 0], r: [0, 0, 0], p: [0, 0, 0], b: [0, 0, 0, 0, 0, 0, 0], d: [0, 0, 0, 0, 0, 0, 0] }; }
+
+  // LOGSCL/LOGSCH and SCALEL/SCALEH: the log scale factor and the quantizer scale.
+  function subbandScale(band, w, limit, shift) {
+    band.nb = Math.max(0, Math.min(limit, ((band.nb * 32512) >> 15) + w));
+    var m = ILB[(band.nb >> 6) & 31], wd = shift - (band.nb >> 11);
+    band.det = (wd < 0 ? m << -wd : m >> wd) << 2;
+  }
+
+  // Block 4 (RECONS, PARREC, UPPOL2, UPPOL1, UPZERO, DELAYA, FILTEP, FILTEZ, PREDIC): the sub-band's
+  // pole-zero predictor, adapted to the quantized difference dq.
+  function subbandPredict(band, dq) {
+    var a = band.a, b = band.b, d = band.d, r = sat(band.s + dq), p = sat(dq + band.sz), i;
+    var same1 = (p < 0) === (band.p[1] < 0), same2 = (p < 0) === (band.p[2] < 0), wd = sat(a[1] * 4);
+    wd = Math.min(32767, same1 ? -wd : wd);
+    var a2 = Math.max(-12288, Math.min(12288, (wd >> 7) + (same2 ? 128 : -128) + ((a[2] * 32512) >> 15)));
+    var a1 = sat((same1 ? 192 : -192) + ((a[1] * 32640) >> 15)), lim = 15360 - a2;
+    for (i = 6; i > 0; i--) b[i] = sat((dq === 0 ? 0 : (d[i] < 0) === (dq < 0) ? 128 : -128) + ((b[i] * 32640) >> 15));
+    for (i = 6; i > 1; i--) d[i] = d[i - 1];
+    d[1] = dq;
+    band.r = [0, r, band.r[1]];
+    band.p = [0, p, band.p[1]];
+    band.a = a = [0, Math.max(-lim, Math.min(lim, a1)), a2];
+    band.sz = 0;
+    for (i = 1; i < 7; i++) band.sz += (b[i] * sat(d[i] * 2)) >> 15;
+    band.sz = sat(band.sz);
+    band.s = sat(sat(((a[1] * sat(band.r[1] * 2)) >> 15) + ((a[2] * sat(band.r[2] * 2)) >> 15)) + band.sz);
+  }
+
+  function g722(buffer) {
+    var pcm = pcm16(buffer), out = new Uint8Array(pcm.length >> 1), x = new Array(24).fill(0);
+    var low = subband(32), high = subband(8);
+    for (var n = 0; n < out.length; n++) {
+      x.unshift(pcm[2 * n + 1], pcm[2 * n]);
+      x.length = 24;
+      var xa = 0, xb = 0, i;
+      for (i = 0; i < 24; i += 2) { xa += QMF[i] * x[i]; xb += QMF[i + 1] * x[i + 1]; }
+      // Lower sub-band (SUBTL, QUANTL, INVQAL, LOGSCL, SCALEL): of the 30 levels' codes, the positive are
+      // 61 down to 32 and the negative 63, 62, then 31 down to 4; the predictor gets the 4-bit truncation.
+      var el = sat(((xa + xb) >> 14) - low.s), wl = el < 0 ? -(el + 1) : el;
+      for (i = 1; i < 30 && wl >= (Q6[i] * low.det) >> 12; i++) { }
+      var il = el >= 0 ? 62 - i : i < 3 ? 64 - i : 34 - i, dl = (low.det * QM4[il >> 2]) >> 15;
+      subbandScale(low, WL[RL42[il >> 2]], 18432, 8);
+      subbandPredict(low, dl);
+      // Higher sub-band (SUBTH, QUANTH, INVQAH, LOGSCH, SCALEH).
+      var eh = sat(((xa - xb) >> 14) - high.s), wh = eh < 0 ? -(eh + 1) : eh;
+      var ih = wh >= (564 * high.det) >> 12 ? (eh < 0 ? 0 : 2) : (eh < 0 ? 1 : 3), dh = (high.det * QM2[ih]) >> 15;
+      subbandScale(high, WH[RH2[ih]], 22528, 10);
+      subbandPredict(high, dh);
+      out[n] = (ih << 6) | il;
+    }
+    return new Blob([out], { type: 'audio/G722' });
+  }
+
+  // G.726 at 32 kbit/s (ITU-T G.726): 4-bit ADPCM of 8 kHz samples, with the adaptive quantizer, the
+  // scale factor's speed control and the two-pole, six-zero predictor; two codes a byte, the first low.
+  var QTAB = [-124, 80, 178, 246, 300, 349, 400], DQLN = [-2048, 4, 135, 213, 273, 323, 373, 425];
+  var WI = [-12, 18, 41, 64, 112, 198, 355, 1122], FI = [0, 0, 0, 1, 1, 1, 3, 7];
+
+  // FLOATA/FLOATB: sign, 4-bit exponent and 6-bit mantissa in one number.
+  function float11(mag, neg) { var e = bits(mag); return (neg ? 1024 : 0) + (e << 6) + (mag ? (mag << 6) >> e : 32); }
+
+  // FMULT: a predictor coefficient times a value in float11 form.
+  function fmult(an, f) {
+    var g = float11(an < 0 ? -(an >> 2) & 8191 : an >> 2, an < 0);
+    var e = ((g >> 6) & 15) + ((f >> 6) & 15), m = (((g & 63) * (f & 63) + 48) >> 4) << 7;
+    var w = e <= 26 ? m >> (26 - e) : (m << (e - 26)) & 32767;
+    return (g >> 10) !== (f >> 10) ? -w : w;
+  }
+
+  function g726(buffer) {
+    var pcm = pcm16(buffer), out = new Uint8Array((pcm.length + 1) >> 1), i;
+    var yl = 34816, yu = 544, dms = 0, dml = 0, ap = 0, td = false, a = [0, 0], b = [0, 0, 0, 0, 0, 0];
+    var dqs = [32, 32, 32, 32, 32, 32], srs = [32, 32], pk = [false, false];
+    for (var n = 0; n < pcm.length; n++) {
+      // FMULT, ACCUM, LIMA, MIX: the signal estimate and the quantizer scale factor.
+      var sezi = 0;
+      for (i = 0; i < 6; i++) sezi += fmult(b[i], dqs[i]);
+      var sez = sezi >> 1, se = (sezi + fmult(a[0], srs[0]) + fmult(a[1], srs[1])) >> 1;
+      var al = ap >= 256 ? 64 : ap >> 2, dif = yu - (yl >> 6);
+      var y = (yl >> 6) + (dif < 0 ? -((-dif * al) >> 6) : (dif * al) >> 6);
+      // LOG, SUBTB, QUAN: the difference's log, less the scale, against the decision levels.
+      var d = (pcm[n] >> 2) - se, dm = Math.abs(d), ex = Math.max(0, bits(dm) - 1), mag = 0;
+      var dln = (ex << 7) + (((dm << 7) >> ex) & 127) - (y >> 2);
+      while (mag < 7 && dln >= QTAB[mag]) mag++;
+      var code = d < 0 ? 15 - mag : mag || 15, neg = code > 7, im = neg ? 15 - code : code;
+      out[n >> 1] |= code << (n & 1 ? 4 : 0);
+      // RECONST, ADDA, ANTILOG, ADDB, ADDC: the quantized difference and the reconstructed signal.
+      var dql = DQLN[im] + (y >> 2), dqm = dql < 0 ? 0 : ((128 + (dql & 127)) << 7) >> (14 - ((dql >> 7) & 15));
+      var dq = neg ? -dqm : dqm, sr = se + dq, dqsez = sez + dq, pk0 = dqsez < 0;
+      // TRANS, then the scale factor (FUNCTW, FILTD, LIMB, FILTE).
+      var thr = (yl >> 15) > 9 ? 31 << 10 : (32 + ((yl >> 10) & 31)) << (yl >> 15);
+      var tr = td && dqm > (thr + (thr >> 1)) >> 1;
+      yu = Math.max(544, Math.min(5120, y + (((WI[im] << 5) - y) >> 5)));
+      yl += yu + ((-yl) >> 6);
+      // UPA2, LIMC, UPA1, LIMD, UPB; all reset on a transition (TRIGB).
+      if (tr) { a = [0, 0]; b = [0, 0, 0, 0, 0, 0]; } else {
+        var pks1 = pk0 !== pk[0], fa = Math.max(-8191, Math.min(8191, a[0])) * (pks1 ? 4 : -4);
+        var a2 = a[1] - (a[1] >> 7) + (dqsez === 0 ? 0 : ((pk0 !== pk[1] ? -16384 : 16384) + fa) >> 7);
+        a2 = Math.max(-12288, Math.min(12288, a2));
+        var a1 = a[0] - (a[0] >> 8) + (dqsez === 0 ? 0 : pks1 ? -192 : 192);
+        a = [Math.max(a2 - 15360, Math.min(15360 - a2, a1)), a2];
+        for (i = 0; i < 6; i++) b[i] = (b[i] + (dqm === 0 ? 0 : neg === (dqs[i] >= 1024) ? 128 : -128) - (b[i] >> 8)) << 16 >> 16;
+      }
+      // DELAY, FLOATA, FLOATB, TONE, then the speed control (FUNCTF, FILTA, FILTB, SUBTC, FILTC, TRIGB).
+      dqs.unshift(float11(dqm, neg));
+      dqs.pop();
+      srs = [float11(sr < 0 ? -sr & 32767 : sr, sr < 0), srs[0]];
+      pk = [pk0, pk[0]];
+      td = !tr && a[1] < -11776;
+      dms += ((FI[im] << 9) - dms) >> 5;
+      dml += ((FI[im] << 11) - dml) >> 7;
+      ap = tr ? 256 : ap + (((y < 1536 || td || Math.abs((dms << 2) - dml) >= dml >> 3 ? 512 : 0) - ap) >> 4);
+    }
+    return new Blob([out], { type: 'audio/G726-32' });
+  }
+
   async function resample(buffer, rate) {
     var off = new OfflineAudioContext(1, Math.ceil(buffer.duration * rate), rate), src = off.createBufferSource();
     src.buffer = buffer;
@@ -502,6 +645,9 @@
     if (format === 'wav') blob = wav(buffer, false);
     else if (format === 'g711') blob = wav(await resample(buffer, 8000), true);
     else if (format === 'png') blob = await waveform(buffer);
+    else if (format === 'mp3' && window.lamejs) blob = mp3(await resample(buffer, 44100));
+    else if (format === 'g722') blob = g722(await resample(buffer, 16000));
+    else if (format === 'g726') blob = g726(await resample(buffer, 8000));
     else if ((format === 'webm' || format === 'opus') && MediaRecorder.isTypeSupported('audio/webm;codecs=opus')) blob = await recordBuffer(buffer, 'audio/webm;codecs=opus');
     else if (format === 'ogg' && MediaRecorder.isTypeSupported('audio/ogg;codecs=opus')) blob = await recordBuffer(buffer, 'audio/ogg;codecs=opus');
     else throw fail('format_unsupported', 'Formato não suportado para conversão: ' + format);

@@ -14,6 +14,7 @@ const files = {
   '/index.html': path.join(pageDir, 'index.html'),
   '/bridge.js': path.join(pageDir, 'bridge.js'),
   '/livekit.js': path.join(pageDir, 'node_modules', 'livekit-client', 'dist', 'livekit-client.umd.js'),
+  '/lamejs.js': path.join(pageDir, 'node_modules', '@breezystack', 'lamejs', 'dist', 'lamejs.iife.js'),
 };
 let server, browser, page, nextId = 0;
 
@@ -115,7 +116,7 @@ test('a note converts to WAV and to G.711 μ-law; an unknown format is refused',
   assert.equal(header(pcm.audio).readUInt16LE(20), 1);
   assert.equal(header(g711.audio).readUInt16LE(20), 7);
   assert.equal(header(g711.audio).readUInt32LE(24), 8000);
-  assert.equal((await send('convertAudio', { audio: note.audio, mime: note.mime, format: 'mp3' })).reason, 'format_unsupported');
+  assert.equal((await send('convertAudio', { audio: note.audio, mime: note.mime, format: 'flac' })).reason, 'format_unsupported');
 });
 
 test('devices are listed and voice commands need a room', async () => {
@@ -130,4 +131,41 @@ test('devices are listed and voice commands need a room', async () => {
   const stats = await send('voiceStats');
   assert.equal(stats.connected, false);
   assert.equal((await send('noSuchAction')).reason, 'unknown_action');
+});
+
+test('a note converts to MP3, G.722 and G.726 at each format\'s bytes per second', async () => {
+  const at = await mark();
+  await send('generateTestAudio', { bitrate: 32000 });
+  const note = await nextEvent('noteRecorded', at);
+  const convert = async (format) => {
+    const reply = await send('convertAudio', { audio: note.audio, mime: note.mime, format });
+    assert.equal(reply.ok, true, format);
+    return Object.assign(Buffer.from(reply.audio, 'base64'), { mime: reply.mime });
+  };
+  const pcm = await convert('wav');
+  const seconds = pcm.readUInt32LE(40) / pcm.readUInt32LE(28);
+  const [mp3, g722, g726] = [await convert('mp3'), await convert('g722'), await convert('g726')];
+  assert.ok(Math.abs(g722.length / seconds - 8000) < 40, `G.722 ${g722.length} bytes in ${seconds} s`);
+  assert.ok(Math.abs(g726.length / seconds - 4000) < 20, `G.726 ${g726.length} bytes in ${seconds} s`);
+  assert.ok(Math.abs(mp3.length / seconds - 16000) < 1600, `MP3 ${mp3.length} bytes in ${seconds} s`);
+  assert.deepEqual([mp3.mime, g722.mime, g726.mime], ['audio/mpeg', 'audio/g722', 'audio/g726-32']);
+  // MPEG-1 layer III frame: 11 sync bits, version 11, layer 01; bitrate index 9 (128 kbit/s); mono.
+  assert.equal(mp3[0], 0xff);
+  assert.equal(mp3[1] & 0xfe, 0xfa);
+  assert.equal(mp3[2] >> 4, 9);
+  assert.equal(mp3[3] >> 6, 3);
+  assert.ok(new Set(g722).size > 8 && new Set(g726).size > 8);
+});
+
+test('choosing the system default after a named output moves the page back to the default', async () => {
+  const { outputs } = await send('listDevices');
+  assert.ok(outputs.length > 0);
+  await page.evaluate(() => {
+    const setSinkId = AudioContext.prototype.setSinkId;
+    AudioContext.prototype.setSinkId = function (id) { window.__sinkContext = this; return setSinkId.call(this, id); };
+  });
+  assert.equal((await send('setDevices', { inputDeviceId: '', outputDeviceId: outputs[0].id })).ok, true);
+  await waitFor(`window.__sinkContext?.sinkId === ${JSON.stringify(outputs[0].id)}`);
+  assert.equal((await send('setDevices', { inputDeviceId: '', outputDeviceId: '' })).ok, true);
+  await waitFor("window.__sinkContext.sinkId === ''");
 });
