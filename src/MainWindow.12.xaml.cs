@@ -76,7 +76,7 @@ namespace QuaroNia
 			{
 			}
 			// Not wrapped in try, so an exception from event polling ends this method before
-			// calls, rooms and contacts are loaded.
+			// rooms and contacts are loaded.
 			await this.PollServerEventsAsync();
 			try
 			{

@@ -239,6 +239,7 @@ namespace QuaroNia
 
             // The selection is read before the feed is cleared, because clearing drops it.
             int selected = LastMessageId(_lstDmFeed.SelectedItem as FeedEntry);
+            FeedEntry selectedEntry = _lstDmFeed.SelectedItem as FeedEntry;
             _loadedArchiveThread = thread;
             _archiveHasMore = ChatHistoryStore.HasMore(_me.id, _activeContactId);
             // The voice notes are kept and put back at once, each in its place by time.
@@ -262,6 +263,8 @@ namespace QuaroNia
 
             // Put the reader where it was when possible; otherwise show the latest message.
             if (selected > 0) SelectFeedMessage(selected);
+            // A voice note has no message id: the same kept entry is selected again.
+            else if (notes.Contains(selectedEntry)) SelectDmFeedEntry(selectedEntry);
             else if (_dmFeed.Count > 0) _lstDmFeed.SelectedIndex = _dmFeed.Count - 1;
             // The pinned message is fetched separately only when it is outside the shown page and
             // its ID is not newer than the archive.
@@ -438,6 +441,12 @@ namespace QuaroNia
         {
             FeedEntry fe = FindDmEntry(messageId);
             if (fe == null) { Announce("A mensagem não está entre as últimas carregadas.", false); return; }
+            SelectDmFeedEntry(fe);
+        }
+
+        /// <summary>Selects an entry of the conversation and focuses it.</summary>
+        private void SelectDmFeedEntry(FeedEntry fe)
+        {
             _lstDmFeed.SelectedItem = fe;
             _lstDmFeed.ScrollIntoView(fe);
             ListBoxItem container = _lstDmFeed.ItemContainerGenerator.ContainerFromItem(fe) as ListBoxItem;

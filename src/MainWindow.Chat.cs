@@ -199,7 +199,8 @@ namespace QuaroNia
                 if (saved.id > _lastDmMsgId)
                     _lastDmMsgId = saved.id;
                 AddDmTextEntry(saved);
-                _audio.PlayEarconFireAndForget("msgSent");
+                if (_prefs.NotifyPrivatesSound)
+                    _audio.PlayEarconFireAndForget("msgSent");
                 Announce("Mensagem enviada.");
             }
             catch (Exception ex)

@@ -149,7 +149,11 @@ namespace QuaroNia
         private async Task RefreshTickAsync()
         {
             await PollUpdatesAsync();
-            await DeferredInitAsync();
+            // The periodic work takes the refresh gate too, and is skipped as the poll is while
+            // another refresh holds it.
+            if (!_refreshGate.Wait(0)) return;
+            try { await DeferredInitAsync(); }
+            finally { _refreshGate.Release(); }
         }
     }
 }
