@@ -839,7 +839,11 @@ namespace QuaroNia
                 var req = build();
                 if (!string.IsNullOrEmpty(expired))
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", expired);
-                var resp = await _fileHttp.SendAsync(req, mode).ConfigureAwait(false);
+                HttpResponseMessage resp;
+                // A send that fails before the body is streamed leaves the request, and an
+                // upload's file stream, open unless they are disposed here.
+                try { resp = await _fileHttp.SendAsync(req, mode).ConfigureAwait(false); }
+                catch { req.Dispose(); throw; }
                 if (resp.StatusCode == HttpStatusCode.Unauthorized
                     && attempt == 0 && !string.IsNullOrEmpty(expired)
                     && await TryRefreshSessionAsync(expired).ConfigureAwait(false))
@@ -863,6 +867,8 @@ namespace QuaroNia
             private readonly long _len;
             private readonly Action<int> _progress;
             public ProgressStreamContent(Stream src, long len, Action<int> progress) { _src = src; _len = len; _progress = progress; }
+            /// <summary>Disposing the content closes the file stream even when it was never sent.</summary>
+            protected override void Dispose(bool disposing) { if (disposing) _src.Dispose(); base.Dispose(disposing); }
             protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context)
             {
                 byte[] buf = new byte[262144];

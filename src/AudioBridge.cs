@@ -59,14 +59,17 @@ namespace QuaroNia
         /// <summary>
         /// Fails every call still waiting for a reply, so their callers stop at once instead of
         /// waiting out the 15 s timeout. It also clears _initStarted and _readyTcs, so the next
-        /// EnsureReadyAsync starts the WebView2 from scratch.
+        /// EnsureReadyAsync loads the audio page again.
         /// </summary>
         private void ResetBridgeState()
         {
             IsReady = false;
             LiveKitAvailable = false;
             _initStarted = false;
+            // Callers awaiting startup fail at once too, instead of waiting out the timeout.
+            _readyTcs?.TrySetException(new InvalidOperationException("Ponte de áudio reiniciada."));
             _readyTcs = null;
+
             lock (_pending)
             {
                 foreach (var kv in _pending)
@@ -110,58 +113,64 @@ namespace QuaroNia
                             "--disable-extensions --disable-background-networking --disable-sync " +
                             "--autoplay-policy=no-user-gesture-required --js-flags=--max-old-space-size=96";
 
-                        LastStage = "CoreWebView2Environment";
-                        var envOptions = new CoreWebView2EnvironmentOptions(browserArgs);
-                        var env = await CoreWebView2Environment.CreateAsync(null, userData, envOptions);
-
-                        LastStage = "EnsureCoreWebView2Async";
-                        await _webView.EnsureCoreWebView2Async(env);
-                        var core = _webView.CoreWebView2;
-                        core.Settings.AreDevToolsEnabled = false;
-                        core.Settings.AreDefaultContextMenusEnabled = false;
-                        core.Settings.IsStatusBarEnabled = false;
-                        core.Settings.IsZoomControlEnabled = false;
-
-                        // Microphone and camera are granted without a prompt because the page is
-                        // never shown to the user. Other permission kinds keep their default
-                        // state.
-                        core.PermissionRequested += (s, e) =>
+                        // A control that already started keeps its environment, handlers and
+                        // folder mapping and takes no new environment: a retry only loads the
+                        // page again.
+                        if (_webView.CoreWebView2 == null)
                         {
-                            if (e.PermissionKind == CoreWebView2PermissionKind.Microphone
-                                || e.PermissionKind == CoreWebView2PermissionKind.Camera)
-                                e.State = CoreWebView2PermissionState.Allow;
-                        };
+                            LastStage = "CoreWebView2Environment";
+                            var envOptions = new CoreWebView2EnvironmentOptions(browserArgs);
+                            var env = await CoreWebView2Environment.CreateAsync(null, userData, envOptions);
 
-                        core.NavigationCompleted += (s, e) =>
-                        {
-                            // This only fails startup. After "ready", a failed navigation leaves
-                            // IsReady and the completed task as they are.
-                            if (!e.IsSuccess && !IsReady)
+                            LastStage = "EnsureCoreWebView2Async";
+                            await _webView.EnsureCoreWebView2Async(env);
+                            var core = _webView.CoreWebView2;
+                            core.Settings.AreDevToolsEnabled = false;
+                            core.Settings.AreDefaultContextMenusEnabled = false;
+                            core.Settings.IsStatusBarEnabled = false;
+                            core.Settings.IsZoomControlEnabled = false;
+
+                            // Microphone and camera are granted without a prompt because the page is
+                            // never shown to the user. Other permission kinds keep their default
+                            // state.
+                            core.PermissionRequested += (s, e) =>
                             {
-                                LastStage = "NavigationCompleted";
-                                _readyTcs?.TrySetException(new InvalidOperationException(
-                                    "Falha ao carregar página interna de áudio (" + e.WebErrorStatus + ")."));
-                            }
-                        };
+                                if (e.PermissionKind == CoreWebView2PermissionKind.Microphone
+                                    || e.PermissionKind == CoreWebView2PermissionKind.Camera)
+                                    e.State = CoreWebView2PermissionState.Allow;
+                            };
 
-                        core.ProcessFailed += (s, e) =>
-                        {
-                            // When the browser process dies, all pending calls fail and the bridge
-                            // is marked not ready. The next call then rebuilds it.
-                            LastStage = "ProcessFailed:" + e.ProcessFailedKind;
-                            ResetBridgeState();
-                            Disconnected?.Invoke();
-                        };
+                            core.NavigationCompleted += (s, e) =>
+                            {
+                                // This only fails startup. After "ready", a failed navigation leaves
+                                // IsReady and the completed task as they are.
+                                if (!e.IsSuccess && !IsReady)
+                                {
+                                    LastStage = "NavigationCompleted";
+                                    _readyTcs?.TrySetException(new InvalidOperationException(
+                                        "Falha ao carregar página interna de áudio (" + e.WebErrorStatus + ")."));
+                                }
+                            };
 
-                        core.WebMessageReceived += OnWebMessageReceived;
+                            core.ProcessFailed += (s, e) =>
+                            {
+                                // When the browser process dies, all pending calls fail and the bridge
+                                // is marked not ready. The next call then loads the page again.
+                                LastStage = "ProcessFailed:" + e.ProcessFailedKind;
+                                ResetBridgeState();
+                                Disconnected?.Invoke();
+                            };
 
-                        LastStage = "VirtualHostMapping";
-                        // The mapping must be set before Navigate, so that the https URL below
-                        // resolves to files in _audioDir.
-                        core.SetVirtualHostNameToFolderMapping("audio.quaronia.local", _audioDir, CoreWebView2HostResourceAccessKind.Allow);
+                            core.WebMessageReceived += OnWebMessageReceived;
+
+                            LastStage = "VirtualHostMapping";
+                            // The mapping must be set before Navigate, so that the https URL below
+                            // resolves to files in _audioDir.
+                            core.SetVirtualHostNameToFolderMapping("audio.quaronia.local", _audioDir, CoreWebView2HostResourceAccessKind.Allow);
+                        }
 
                         LastStage = "NavigateIndexHtml";
-                        core.Navigate("https://audio.quaronia.local/index.html");
+                        _webView.CoreWebView2.Navigate("https://audio.quaronia.local/index.html");
                     }
                     catch (Exception ex)
                     {

@@ -20,6 +20,8 @@ namespace QuaroNia
             // The callee declines and the caller ends. A server failure is ignored so the local
             // teardown below always runs.
             try { await _api.CallActionAsync(call.id, iAmCallee ? "decline" : "end"); } catch { }
+            // A call accepted during the request, or another call taken meanwhile, is left as it is.
+            if (_activeCall != null && (_activeCall.id != call.id || _activeCall.state != "ringing")) return;
             _activeCall = null;
             _callMuted = false;
             _callTimer.Stop();

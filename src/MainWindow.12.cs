@@ -326,8 +326,9 @@ namespace QuaroNia
                     _suppressContactSelection = false;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Announce("Não foi possível carregar os contatos: " + ex.Message, false);
             }
         }
     }

@@ -108,8 +108,10 @@ namespace QuaroNia
 				// outer catch covers all of them.
 				await this.PollIncomingPrivatePttAsync();
 			}
-			catch
+			catch (Exception ex)
 			{
+				// Written to erros.log like the other poll failures; the next tick runs the steps again.
+				this.ReportMonitorError(ex);
 			}
 		}
 

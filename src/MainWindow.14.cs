@@ -29,6 +29,8 @@ namespace QuaroNia
             List<ProfileDto> contacts;
             try { contacts = await _api.GetContactsAsync(""); }
             catch (Exception ex) { Announce("Não foi possível carregar os contatos: " + ex.Message, true); return; }
+            // The call may have ended while the contacts loaded.
+            if (_activeCall == null) { Announce("A chamada foi encerrada.", true); return; }
             if (contacts == null || contacts.Count == 0) { Announce("Nenhum contato para convidar.", true); return; }
             // Online contacts come first, then alphabetical by username ignoring case, so the
             // people most likely to join are at the top of the list.

@@ -269,8 +269,12 @@ namespace QuaroNia
                 // revision differs.
                 if (_dmRevision >= 0 && state.revision != _dmRevision)
                 {
+                    int seen = _dmRevision;
                     _dmRevision = state.revision;
-                    await ReloadDmInPlaceAsync();
+                    // A reload that fails puts the old revision back, so the next state read
+                    // reloads again.
+                    try { await ReloadDmInPlaceAsync(); }
+                    catch { if (contactId == _activeContactId) _dmRevision = seen; throw; }
                     await MarkDmReadIfVisibleAsync();
                 }
                 // This runs on every path, so the baseline is set even on the first read and after

@@ -234,13 +234,14 @@ namespace QuaroNia
             if (inc != null && inc.active && inc.voice != null && !string.IsNullOrEmpty(inc.voice.token))
             {
                 // The channel is joined only when the channel key changes. Repeated polls for the
-                // same transmission do not rejoin or announce again.
+                // same transmission do not rejoin or announce again; the key is kept only once the
+                // join succeeded, so a failed join is tried again on the next poll.
                 if (_pttIncomingChannelKey != inc.channel_key)
                 {
-                    _pttIncomingChannelKey = inc.channel_key;
                     _pttIncomingFromName = inc.from_name ?? "Contato";
                     await EnsureAudioReadyWithPrefsAsync();
                     await _audio.PttJoinAsync(inc.voice.url, inc.voice.token, false);
+                    _pttIncomingChannelKey = inc.channel_key;
                     if (_txtPttDmStatus != null)
                     {
                         _txtPttDmStatus.Text = "Ouvindo PTT privado ao vivo de " + _pttIncomingFromName + "...";
@@ -282,6 +283,14 @@ namespace QuaroNia
         var isCtrlDown = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightCtrl);
         var isShiftDown = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift) || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightShift);
         var isAltDown = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftAlt) || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightAlt);
+        // On release the physical state of the released key already reads as up, so a released
+        // modifier still counts as held for matching the binding.
+        if (e.IsUp)
+        {
+            isCtrlDown |= key == System.Windows.Input.Key.LeftCtrl || key == System.Windows.Input.Key.RightCtrl;
+            isShiftDown |= key == System.Windows.Input.Key.LeftShift || key == System.Windows.Input.Key.RightShift;
+            isAltDown |= key == System.Windows.Input.Key.LeftAlt || key == System.Windows.Input.Key.RightAlt;
+        }
         bool shouldHandle = false;
 
         switch (activationKey)

@@ -18,6 +18,7 @@ namespace QuaroNia {
             // do not cause a new apply or announcement.
             if (audio == null || (_appliedRoomAudio != null && _appliedRoomAudio.SameAs(audio))) return;
             bool firstApply = _appliedRoomAudio == null;
+            RoomAudioDto previous = _appliedRoomAudio;
             _appliedRoomAudio = audio;
             // The first settings seen for the room are only recorded. They are applied and
             // announced only when they later change.
@@ -25,7 +26,10 @@ namespace QuaroNia {
             try {
                 await _audio.ApplyRoomAudioAsync(audio);
                 Announce("O áudio da sala mudou: " + audio.Describe() + ".", false);
-            } catch {
+            } catch (Exception ex) {
+                // Not applied: the earlier settings stay recorded, so the next update tries again.
+                if (_appliedRoomAudio == audio) _appliedRoomAudio = previous;
+                Announce("Não foi possível aplicar o novo áudio da sala: " + ex.Message, false);
             }
         }
 

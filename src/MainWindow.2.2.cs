@@ -76,8 +76,8 @@ namespace QuaroNia
             _lastServerEventId = -1; _voiceConnected = false; _liveMicOn = false;
             if (!string.IsNullOrWhiteSpace(_refreshToken))
             {
-                // Not wrapped in try. If revocation throws, the session is not cleared, and the
-                // exception goes back to the caller.
+                // Best-effort as well: RevokeRefreshTokenAsync swallows its own failures, so an
+                // unreachable server or a refused revocation still ends the local session below.
                 await _api.RevokeRefreshTokenAsync(_refreshToken);
                 _refreshToken = null;
             }

@@ -156,15 +156,18 @@ namespace QuaroNia
                 if (!hasEmail()) return;
                 if (_rooms.Count == 0) { report("Não há salas para mover."); return; }
                 // The default target is the first room that is not temporary, or the first room of
-                // all. A room selected in the tree overrides it; without one, the room the person
-                // is already in, from the online list, is used.
+                // all. A room selected in the tree overrides it; without one, the target is a room
+                // other than the one the person is in, from the online list.
                 var pick = _rooms.FirstOrDefault(r => r != null && r.temporary == false) ?? _rooms[0];
                 var t = _roomsTree != null ? _roomsTree.SelectedItem as TreeViewItem : null;
                 if (t != null && t.Tag is RoomDto r0) pick = r0;
                 else
                 {
                     var who = _lstUsers.Items.OfType<OnlineUserRow>().FirstOrDefault(u => u.Email.Equals(email(), StringComparison.OrdinalIgnoreCase));
-                    if (who != null && !string.IsNullOrEmpty(who.RoomId)) pick = _rooms.FirstOrDefault(r => r != null && r.id == who.RoomId) ?? pick;
+                    if (who != null && !string.IsNullOrEmpty(who.RoomId) && pick.id == who.RoomId)
+                        pick = _rooms.FirstOrDefault(r => r != null && r.id != who.RoomId && r.temporary == false)
+                            ?? _rooms.FirstOrDefault(r => r != null && r.id != who.RoomId) ?? pick;
+                    if (who != null && pick.id == who.RoomId) { report("Não há outra sala para mover essa pessoa."); return; }
                 }
                 // Only the email is known here, so the account id is passed as null.
                 bool ok = await _poller.MoveUserAsync(null, email(), pick.id);

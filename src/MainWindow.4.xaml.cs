@@ -266,7 +266,7 @@ namespace QuaroNia
                 // de só atualizar o áudio de uma sala ainda presente localmente.
                 _rooms.Clear();
                 _rooms.AddRange(rooms);
-                if (rooms.Count > 0) await RefreshRoomsAndMusicPanelAsync(rooms);
+                await RefreshRoomsAndMusicPanelAsync(rooms);
                 var joined = rooms.FirstOrDefault(r => r.id == _joinedRoomId);
                 // A joined room that is gone or has no audio settings compares as the defaults, so
                 // the capture is reconfigured back to them.
@@ -449,6 +449,8 @@ namespace QuaroNia
                 await EvalJsAsync("window.__quaronia.enableVideo()");
                 _cameraOn = true;
                 SyncCameraButtons();
+                // The own video is shown as on the manual path (SetCameraAsync).
+                ShowVideoArea(true);
                 Announce("Câmera ligada automaticamente.", false);
             }
             catch (Exception ex) when (ex is ApiException || ex is InvalidOperationException || ex is ArgumentException)

@@ -789,7 +789,8 @@ namespace QuaroNia
                 {
                     foreach (RoomMessageDto m in messages)
                     {
-                        if (m.sender_id != _me?.id && (_viewCombo == null || _viewCombo.SelectedIndex != 0))
+                        // Only messages after the baseline this poll started from are new.
+                        if (m.seq > pendingSince && m.sender_id != _me?.id && (_viewCombo == null || _viewCombo.SelectedIndex != 0))
                         {
                             unreadCount++;
                         }
@@ -937,14 +938,16 @@ namespace QuaroNia
 
         private async Task<bool> PlayNextFeedAudioAsync(string endedKey)
         {
+            // The pool thread walks a copy taken here on the UI thread, which owns the feed.
+            var feed = _roomFeed.ToList();
             FeedEntry next = await Task.Run(() =>
             {
                 // Returns the first uncancelled audio entry after endedKey. If endedKey is not in
                 // the feed, the result is null.
                 bool sawCurrent = false;
-                for (int i = 0; i < _roomFeed.Count; i++)
+                for (int i = 0; i < feed.Count; i++)
                 {
-                    FeedEntry e = _roomFeed[i];
+                    FeedEntry e = feed[i];
                     if (!sawCurrent)
                     {
                         sawCurrent = e.Key == endedKey;

@@ -195,6 +195,9 @@ namespace QuaroNia
             // While the button or the key is held, the Click that follows the press must not also
             // toggle, or the mic would be opened twice or closed at once.
             if (_btnPttLiveDm.IsMouseCaptured || _pttLiveKeyHeld) return; // já segurando o botão
+            // A mouse Click comes after the release has freed the capture: the press and the
+            // release already ran, so only a keyboard Click toggles.
+            if (!(InputManager.Current.MostRecentInputDevice is KeyboardDevice)) return;
             await TogglePttLiveAccessibleAsync("dm", _pttContactId);
         }
 

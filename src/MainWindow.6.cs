@@ -250,7 +250,7 @@ namespace QuaroNia
                 string pwd = string.IsNullOrEmpty(pwdBox.Password) ? null : pwdBox.Password;
                 // The name is trimmed before its length is measured, so "  ab  " counts as 2 chars
                 // and is rejected.
-                if (name.Length < 3)
+                if (name.Length < 3 || name.Length > 80)
                 {
                     Announce("O nome da sala deve ter entre 3 e 80 caracteres.", true);
                     txt.Focus(); return;
@@ -691,6 +691,7 @@ namespace QuaroNia
                 }
                 catch { }
                 _callBanner.Visibility = Visibility.Collapsed;
+                if (_btnHeaderCallJump != null) _btnHeaderCallJump.Visibility = Visibility.Collapsed;
                 UpdateStartCallButtonVisibility();
                 try { Activate(); } catch { }
             }

@@ -666,7 +666,6 @@ namespace QuaroNia
             int i = 1;
             while (System.IO.File.Exists(dest))
             {
-                try { if (SignedInt64Text.IsCanonicalText(System.IO.File.ReadAllText(dest).Trim())) break; } catch { }
                 // Existing files get a counter prefix: "1-name", then "2-name", and so on.
                 dest = dir + "\\" + (i++) + "-" + baseName;
             }

@@ -157,7 +157,13 @@ namespace QuaroNia
                 // Marca como recebido se a view está visível
                 await MarkDmReadIfVisibleAsync().ConfigureAwait(true);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // Opening a conversation says why it stays empty; a failed later poll is logged
+                // and the next one tries again.
+                if (initial) Announce("Não foi possível carregar a conversa: " + ex.Message, true);
+                else ReportMonitorError(ex);
+            }
         }
 
         // --------- Send DM text ---------

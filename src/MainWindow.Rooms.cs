@@ -279,6 +279,8 @@ public partial class MainWindow
         DockPanel.SetDock(_txtRoomAudioCount, Dock.Right);
         var feedTitle = new TextBlock { Text = "Mensagens da sala", FontWeight = FontWeights.Bold };
         feedTitle.Tag = "h2";
+        // The count docks right, so it goes in before the title that fills the rest.
+        roomAudioHeader.Children.Add(_txtRoomAudioCount);
         roomAudioHeader.Children.Add(feedTitle);
         headerBody.Children.Add(roomAudioHeader);
         DockPanel.SetDock(roomAudioHeader, Dock.Top);

@@ -578,7 +578,7 @@ namespace QuaroNia {
             if (ClientSourceSupported && MusicSourceDownloader.IsAvailable
                     && (req.ContainsKey("video_id") || req.ContainsKey("playlist_id")))
                 req["prefer_client_source"] = true;
-            if (playlistId != null) {
+            if (!String.IsNullOrEmpty(playlistId)) {
                 Report(_feedback, "Carregando a playlist inteira...");
             } else if (videoId != null) {
                 Report(_feedback, "Preparando a reprodução...");
@@ -597,7 +597,7 @@ namespace QuaroNia {
                 if (result != null && String.IsNullOrEmpty(result.playback_error))
                     Report(_feedback,
                            (action == "enqueue" || action == "play_next")
-                               ? (playlistId == null ? "Faixa adicionada à reprodução da sala."
+                               ? (String.IsNullOrEmpty(playlistId) ? "Faixa adicionada à reprodução da sala."
                                                       : "Playlist adicionada à reprodução da sala.")
                                : "Reprodução da sala atualizada.");
             } catch (Exception ex) {
@@ -612,7 +612,12 @@ namespace QuaroNia {
             // A stale revision means another user changed the room music
             // between selection and send. Refresh once so the current
             // state is visible without replaying the action implicitly.
-            if (stateConflict) await RefreshAsync();
+            // A poll still in flight from before the send ends as stale, so the refresh waits for
+            // it first.
+            if (stateConflict) {
+                while (_refreshing && !_closed) await Task.Delay(50);
+                await RefreshAsync();
+            }
         }
 
         private static string ErrorMessage(Exception ex) {

@@ -22,11 +22,14 @@ namespace QuaroNia.Tests
             Assert.Equal("ana@example.com", email);
             Assert.Equal("access-1", access);
             Assert.Equal("refresh-1", refresh);
+            Assert.Equal("ana@example.com", ProtectedSessionStore.LoadRememberedEmail());
 
             ProtectedSessionStore.ClearSession();
             Assert.False(ProtectedSessionStore.HasSavedSession());
             Assert.False(ProtectedSessionStore.TryLoadSession(out email, out access, out refresh));
             Assert.Null(email);
+            // Forgetting the login clears this one file, so no remembered e-mail is left either.
+            Assert.Null(ProtectedSessionStore.LoadRememberedEmail());
         }
 
         [Fact]

@@ -219,6 +219,8 @@ namespace QuaroNia.Tests
             long got = 0;
             var down = await b.DownloadDmFileAsync(aMe.id, file.id, dest, (done, total) => got = done);
             Assert.True(down.Ok);
+            // The window reads a status of 200 as a body that failed the size check.
+            Assert.Equal(0, b.Status);
             Assert.Equal(5, got);
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(dest));
             Assert.Equal(403, (await a.FinalizeDmDeliveryAsync(bMe.id, file.id)).Status);
